@@ -1,0 +1,7 @@
+/// <summary>
+/// Implemented by anything that can take hits; damage is an integer amount.
+/// </summary>
+public interface IDamageable
+{
+    void Hurt(int damage);
+}
