@@ -65,6 +65,7 @@ namespace VRShooter.Core
         Victory = 103,
         ComboUp = 104,
         ExtendScore = 105,
+        HighScore = 106,
         UIHover = 120,
         UIClick = 121,
         UIBack = 122,

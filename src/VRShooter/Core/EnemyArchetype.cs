@@ -25,6 +25,8 @@ namespace VRShooter.Core
         // Worms
         Wormy = 20,
         SteelWorm = 21,
+        Mini = 22,
+        Frequency = 23,
         // Craft
         UAP = 30,
         Skull = 31,

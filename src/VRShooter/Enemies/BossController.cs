@@ -1218,7 +1218,7 @@ namespace VRShooter.Enemies
         void FireProjectile(Vector3 origin, Vector3 dir, float speedScale)
         {
             float mul = (_difficulty != null ? _difficulty.enemyProjectileSpeedMultiplier : 1f) * speedScale;
-            EnemyProjectile.Spawn(projectilePrefab, origin, dir, projectileSpeed * mul, predictive: true, spread: ShotAim.Wide, aimTarget: _player);
+            EnemyProjectile.Spawn(projectilePrefab, origin, dir, projectileSpeed * mul, shootable: true, aim: ShotAim.Wide, player: _player);
         }
 
         // ---- Damage ----

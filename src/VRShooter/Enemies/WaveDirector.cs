@@ -581,7 +581,7 @@ namespace VRShooter.Enemies
             // its result decides the turn.
             ChargeStyle style = Random.value < passThroughChance
                 ? ChargeStyle.PassThrough
-                : ChargeStyle.Straight;
+                : ChargeStyle.SwoopReturn;
 
             return enemy.StartCharge(style);
         }
@@ -704,7 +704,7 @@ namespace VRShooter.Enemies
                 Vector2 start = new Vector2(position.x, position.z);
                 // The rush path starts at the spawn's x and z and is built against the transit
                 // band.
-                enemy.BeginEntrance(PathLibrary.Build(PathShape.StraightRush, _bounds, start, false));
+                enemy.BeginEntrance(PathLibrary.Build(PathShape.StraightRush, _bounds, start, false), -1, 0f, 1f);
             }
 
             PublishSpawn(enemy);

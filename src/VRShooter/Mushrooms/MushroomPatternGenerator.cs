@@ -32,7 +32,7 @@ namespace VRShooter.Mushrooms
             count = Mathf.Max(0, count);
             // None picks a pattern from the seed, so the same seed always gives the same shape.
             // Abs keeps the index non-negative; int.MinValue would still overflow Abs.
-            if (type == MushroomPatternType.None) type = All[Mathf.Abs(seed) % All.Length];
+            if (type == MushroomPatternType.Random) type = All[Mathf.Abs(seed) % All.Length];
 
             // Inset from the bounds so shapes have volume, not a thin strip.
             var field = new PlayfieldBounds

@@ -18,5 +18,6 @@ namespace VRShooter.Net
         public AddressKind Kind;
         public string Label;
         public string Advice;
+        public string Code;
     }
 }

@@ -76,7 +76,7 @@ namespace VRShooter.Paths
         public static FlightPath Build(PathShape shape, PlayfieldBounds b, Vector2 endPoint, bool mirrored)
         {
             // None means pick any shape at random.
-            if (shape == PathShape.None) shape = RandomShape();
+            if (shape == PathShape.Random) shape = RandomShape();
             List<Vector2> points = Generate(shape, b, endPoint);
 
             if (mirrored)

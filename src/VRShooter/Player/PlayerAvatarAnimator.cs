@@ -1,6 +1,6 @@
 using UnityEngine;
 using VRShooter.Core;
-using VRShooter.Network;
+using VRShooter.Net;
 using VRShooter.UI;
 
 namespace VRShooter.Player

@@ -1,5 +1,5 @@
 using UnityEngine;
-using VRShooter.Network;
+using VRShooter.Net;
 using VRShooter.UI;
 
 namespace VRShooter.Player

@@ -4,7 +4,6 @@ using UnityEngine;
 using VRShooter.Core;
 using VRShooter.InputSystem;
 using VRShooter.Net;
-using VRShooter.Systems;
 using VRShooter.Weapons;
 
 namespace VRShooter.Player

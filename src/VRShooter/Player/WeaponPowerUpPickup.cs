@@ -3,7 +3,7 @@ using VRShooter.Core;
 
 namespace VRShooter.Player
 {
-    public class WeaponPowerUpPickup : MonoBehaviour, IDamageable, VRShooter.Net.INetworkPickup
+    public class WeaponPowerUpPickup : MonoBehaviour, IDamageable, VRShooter.Player.INetworkPickup
     {
         public WeaponType weaponType;
         public float rotationSpeed = 55f;

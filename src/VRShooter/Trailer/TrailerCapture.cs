@@ -159,7 +159,7 @@ namespace VRShooter.Trailer
                 {
                     gm = GameManager.Instance;
                     if (gm != null && (gm.State == GameState.LevelIntro || gm.State == GameState.Playing)) break;
-                    if (gm != null && (gm.State == GameState.Loading || gm.State == GameState.Menu))
+                    if (gm != null && (gm.State == GameState.Boot || gm.State == GameState.Menu))
                         gm.StartRun((Difficulty)_config.difficulty, Mathf.Max(1, _config.startLevel));
                     guard += Time.deltaTime;
                     yield return null;

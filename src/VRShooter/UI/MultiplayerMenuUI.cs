@@ -976,7 +976,7 @@ namespace VRShooter.UI
             {
                 // The search skips the address already shown, so the same-Wi-Fi line never repeats
                 // the main code.
-                if (i != index && hosts[i].Kind == AddressKind.Local)
+                if (i != index && hosts[i].Kind == AddressKind.LocalNetwork)
                 {
                     primaryLocal = "Same Wi-Fi: " + hosts[i].Code;
                     break;
@@ -1130,7 +1130,7 @@ namespace VRShooter.UI
                     yield break;
                 }
 
-                if (session.Role == NetworkRole.Off)
+                if (session.Role == NetRole.Offline)
                 {
                     // The session has already given up; show its reason when it gives one.
                     SetStatus(string.IsNullOrEmpty(session.LastError) ? "The host refused the connection." : session.LastError, Warn);

@@ -1,0 +1,91 @@
+using System.IO;
+using UnityEngine;
+using VRShooter.Core;
+using VRShooter.Enemies;
+
+namespace VRShooter.Host
+{
+    /// <summary>
+    /// The prefabs the Game scene names, as templates in no scene (EngineLoop.MakePrefab), built from primitives:
+    /// blank placeholders for the missing art, carrying the components, colliders, tags and
+    /// layers that the code looks for.
+    /// </summary>
+    public static class Prefabs
+    {
+        static GameObject Shape(string name, PrimitiveType type, Color color, Transform parent = null)
+        {
+            GameObject go = GameObject.CreatePrimitive(type);
+            go.name = name;
+            // A root is made a template before anything wakes on it; its children follow it.
+            if (parent != null) go.transform.SetParent(parent, false);
+            else EngineLoop.MakePrefab(go);
+            var material = new Material(Shader.Find("Universal Render Pipeline/Lit")) { color = color };
+            go.GetComponent<Renderer>().sharedMaterial = material;
+            return go;
+        }
+
+        public static GameObject Enemy(EnemyDefinition def)
+        {
+            GameObject go = Shape(def.displayName, def.isFlying ? PrimitiveType.Sphere : PrimitiveType.Cube,
+                EnemyPalette.ForArchetype(def.archetype));
+            go.tag = "Enemy";
+            go.transform.localScale = def.isFlying ? new Vector3(1.2f, 0.6f, 1.2f) : new Vector3(1.1f, 0.7f, 1.6f);
+            var head = new GameObject("Head");
+            head.transform.SetParent(go.transform, false);
+            head.transform.localPosition = new Vector3(0f, 0.3f, 0.5f);
+            return go;
+        }
+
+        public static GameObject Boss()
+        {
+            GameObject go = Shape("Boss Stinger", PrimitiveType.Sphere, new Color(0.8f, 0.2f, 0.1f));
+            go.transform.localScale = Vector3.one * 3f;
+            go.tag = "Enemy";
+            var boss = go.AddComponent<BossController>();
+            JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "Data", "Boss", "BossStinger.json")), boss);
+
+            Transform[] muzzles = new Transform[2];
+            BossWeakPoint[] weak = new BossWeakPoint[2];
+            for (int side = 0; side < 2; side++)
+            {
+                string s = side == 0 ? "L" : "R";
+                float x = side == 0 ? -0.45f : 0.45f;
+                Transform shoulder = new GameObject(s + "Shoulder").transform;
+                shoulder.SetParent(go.transform, false);
+                shoulder.localPosition = new Vector3(x, 0.1f, 0f);
+                Transform arm = new GameObject(s + "Arm").transform;
+                arm.SetParent(shoulder, false);
+                arm.localPosition = new Vector3(x * 0.6f, -0.1f, 0.2f);
+                Transform hand = Shape(s + "Hand", PrimitiveType.Sphere, new Color(0.5f, 0.1f, 0.1f), arm).transform;
+                hand.localPosition = new Vector3(x * 0.4f, -0.1f, 0.2f);
+                hand.localScale = Vector3.one * 0.25f;
+
+                GameObject eye = Shape(s + "Eye Weak Point", PrimitiveType.Sphere, new Color(1f, 0.6f, 0.1f), go.transform);
+                eye.transform.localPosition = new Vector3(x * 0.5f, 0.25f, 0.45f);
+                eye.transform.localScale = Vector3.one * 0.2f;
+                weak[side] = eye.AddComponent<BossWeakPoint>();
+                weak[side].highlightRenderer = eye.GetComponent<Renderer>();
+
+                muzzles[side] = new GameObject(s + "Muzzle").transform;
+                muzzles[side].SetParent(go.transform, false);
+                muzzles[side].localPosition = new Vector3(x, -0.2f, 0.5f);
+            }
+            boss.muzzles = muzzles;
+            boss.weakPoints = weak;
+            return go;
+        }
+
+        public static GameObject Bonus(string name, PrimitiveType type, Color color)
+        {
+            return Shape(name, type, color);
+        }
+
+        public static GameObject Mushroom()
+        {
+            GameObject go = Shape("Mushroom", PrimitiveType.Cylinder, new Color(0.9f, 0.3f, 0.5f));
+            go.layer = LayerMask.NameToLayer("Mushroom");
+            go.transform.localScale = new Vector3(1.2f, 0.6f, 1.2f);
+            return go;
+        }
+    }
+}

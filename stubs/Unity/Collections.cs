@@ -1,0 +1,195 @@
+// Stand-in of Unity.Collections: FixedString32Bytes / FixedString64Bytes - unmanaged, fixed-size UTF-8 strings
+// (a ushort length and the bytes inline: 29 / 61 bytes of text), with string round-trip, equality and ToString.
+// A string longer than the capacity is cut at the last whole UTF-8 character that fits (Unity's release behaviour;
+// the editor throws).
+using System;
+using System.Runtime.CompilerServices;
+using System.Text;
+
+namespace Unity.Collections
+{
+    [InlineArray(30)]
+    internal struct FixedBytes30
+    {
+        private byte _element0;
+    }
+
+    [InlineArray(62)]
+    internal struct FixedBytes62
+    {
+        private byte _element0;
+    }
+
+    internal static class FixedStringUtf8
+    {
+        /// <summary>Copies as many whole UTF-8 characters of s as fit into dest; returns the byte length.</summary>
+        public static int Write(string s, Span<byte> dest)
+        {
+            if (string.IsNullOrEmpty(s)) return 0;
+            byte[] bytes = Encoding.UTF8.GetBytes(s);
+            int n = bytes.Length;
+            if (n > dest.Length)
+            {
+                n = dest.Length;
+                // Back up to a character boundary (continuation bytes are 10xxxxxx).
+                while (n > 0 && (bytes[n] & 0xC0) == 0x80) n--;
+            }
+            bytes.AsSpan(0, n).CopyTo(dest);
+            return n;
+        }
+    }
+
+    [Serializable]
+    public struct FixedString32Bytes : IEquatable<FixedString32Bytes>, IComparable<FixedString32Bytes>, IEquatable<string>
+    {
+        public const int UTF8MaxLengthInBytes = 29;
+
+        private ushort utf8LengthInBytes;
+        private FixedBytes30 bytes;
+
+        public FixedString32Bytes(string source)
+        {
+            utf8LengthInBytes = 0;
+            bytes = default;
+            Span<byte> span = bytes;
+            utf8LengthInBytes = (ushort)FixedStringUtf8.Write(source, span.Slice(0, UTF8MaxLengthInBytes));
+        }
+
+        public int Capacity => UTF8MaxLengthInBytes;
+        public int Length => utf8LengthInBytes;
+        public bool IsEmpty => utf8LengthInBytes == 0;
+
+        /// <summary>Byte at index (UTF-8), as Unity's indexer gives.</summary>
+        public byte this[int index]
+        {
+            get
+            {
+                if ((uint)index >= utf8LengthInBytes) throw new IndexOutOfRangeException();
+                ReadOnlySpan<byte> span = bytes;
+                return span[index];
+            }
+        }
+
+        public override string ToString()
+        {
+            ReadOnlySpan<byte> span = bytes;
+            return Encoding.UTF8.GetString(span.Slice(0, utf8LengthInBytes));
+        }
+
+        public string Value => ToString();
+
+        public void Clear() => this = default;
+
+        public void CopyFrom(string source) => this = new FixedString32Bytes(source);
+
+        public bool Equals(FixedString32Bytes other)
+        {
+            if (utf8LengthInBytes != other.utf8LengthInBytes) return false;
+            ReadOnlySpan<byte> a = bytes;
+            ReadOnlySpan<byte> b = other.bytes;
+            return a.Slice(0, utf8LengthInBytes).SequenceEqual(b.Slice(0, utf8LengthInBytes));
+        }
+
+        public bool Equals(string other) => ToString() == (other ?? "");
+
+        public override bool Equals(object obj)
+            => obj is FixedString32Bytes f ? Equals(f) : obj is string s && Equals(s);
+
+        public override int GetHashCode()
+        {
+            ReadOnlySpan<byte> span = bytes;
+            var h = new HashCode();
+            h.AddBytes(span.Slice(0, utf8LengthInBytes));
+            return h.ToHashCode();
+        }
+
+        public int CompareTo(FixedString32Bytes other)
+        {
+            ReadOnlySpan<byte> a = bytes;
+            ReadOnlySpan<byte> b = other.bytes;
+            return a.Slice(0, utf8LengthInBytes).SequenceCompareTo(b.Slice(0, other.utf8LengthInBytes));
+        }
+
+        public static bool operator ==(FixedString32Bytes a, FixedString32Bytes b) => a.Equals(b);
+        public static bool operator !=(FixedString32Bytes a, FixedString32Bytes b) => !a.Equals(b);
+
+        public static implicit operator FixedString32Bytes(string b) => new FixedString32Bytes(b);
+    }
+
+    [Serializable]
+    public struct FixedString64Bytes : IEquatable<FixedString64Bytes>, IComparable<FixedString64Bytes>, IEquatable<string>
+    {
+        public const int UTF8MaxLengthInBytes = 61;
+
+        private ushort utf8LengthInBytes;
+        private FixedBytes62 bytes;
+
+        public FixedString64Bytes(string source)
+        {
+            utf8LengthInBytes = 0;
+            bytes = default;
+            Span<byte> span = bytes;
+            utf8LengthInBytes = (ushort)FixedStringUtf8.Write(source, span.Slice(0, UTF8MaxLengthInBytes));
+        }
+
+        public int Capacity => UTF8MaxLengthInBytes;
+        public int Length => utf8LengthInBytes;
+        public bool IsEmpty => utf8LengthInBytes == 0;
+
+        public byte this[int index]
+        {
+            get
+            {
+                if ((uint)index >= utf8LengthInBytes) throw new IndexOutOfRangeException();
+                ReadOnlySpan<byte> span = bytes;
+                return span[index];
+            }
+        }
+
+        public override string ToString()
+        {
+            ReadOnlySpan<byte> span = bytes;
+            return Encoding.UTF8.GetString(span.Slice(0, utf8LengthInBytes));
+        }
+
+        public string Value => ToString();
+
+        public void Clear() => this = default;
+
+        public void CopyFrom(string source) => this = new FixedString64Bytes(source);
+
+        public bool Equals(FixedString64Bytes other)
+        {
+            if (utf8LengthInBytes != other.utf8LengthInBytes) return false;
+            ReadOnlySpan<byte> a = bytes;
+            ReadOnlySpan<byte> b = other.bytes;
+            return a.Slice(0, utf8LengthInBytes).SequenceEqual(b.Slice(0, utf8LengthInBytes));
+        }
+
+        public bool Equals(string other) => ToString() == (other ?? "");
+
+        public override bool Equals(object obj)
+            => obj is FixedString64Bytes f ? Equals(f) : obj is string s && Equals(s);
+
+        public override int GetHashCode()
+        {
+            ReadOnlySpan<byte> span = bytes;
+            var h = new HashCode();
+            h.AddBytes(span.Slice(0, utf8LengthInBytes));
+            return h.ToHashCode();
+        }
+
+        public int CompareTo(FixedString64Bytes other)
+        {
+            ReadOnlySpan<byte> a = bytes;
+            ReadOnlySpan<byte> b = other.bytes;
+            return a.Slice(0, utf8LengthInBytes).SequenceCompareTo(b.Slice(0, other.utf8LengthInBytes));
+        }
+
+        public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
+        public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
+
+        public static implicit operator FixedString64Bytes(string b) => new FixedString64Bytes(b);
+        public static implicit operator FixedString64Bytes(FixedString32Bytes fs) => new FixedString64Bytes(fs.ToString());
+    }
+}

@@ -1,0 +1,309 @@
+// Stand-in of the Unity engine (plain, no renderer): scenes, loaded through builders the host registers.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode
+    {
+        Single = 0,
+        Additive = 1,
+    }
+
+    public struct LoadSceneParameters
+    {
+        public LoadSceneMode loadSceneMode;
+        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; }
+    }
+
+    public struct Scene : IEquatable<Scene>
+    {
+        readonly int m_Handle;
+
+        internal Scene(int handle) { m_Handle = handle; }
+
+        public int handle => m_Handle;
+
+        internal SceneManager.SceneData Data => SceneManager.GetData(m_Handle);
+
+        public string name => Data?.Name;
+        public string path => Data != null ? "Assets/Scenes/" + Data.Name + ".unity" : null;
+        public int buildIndex => Data != null ? Data.BuildIndex : -1;
+        public bool isLoaded => Data != null && Data.Loaded;
+        public int rootCount => Data != null ? EngineLoop.RootsOfScene(m_Handle).Count : 0;
+        public bool IsValid() => Data != null;
+
+        public GameObject[] GetRootGameObjects() => Data != null ? EngineLoop.RootsOfScene(m_Handle).ToArray() : new GameObject[0];
+
+        public void GetRootGameObjects(List<GameObject> rootGameObjects)
+        {
+            rootGameObjects.Clear();
+            if (Data != null) rootGameObjects.AddRange(EngineLoop.RootsOfScene(m_Handle));
+        }
+
+        public bool Equals(Scene other) => m_Handle == other.m_Handle;
+        public override bool Equals(object obj) => obj is Scene s && Equals(s);
+        public override int GetHashCode() => m_Handle;
+        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
+        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
+    }
+
+    public static class SceneManager
+    {
+        internal sealed class SceneData
+        {
+            public string Name;
+            public int BuildIndex;
+            public int Handle;
+            public bool Loaded;
+        }
+
+        internal const int DontDestroyOnLoadHandle = 1;
+        const int FirstSceneHandle = 2;
+
+        static readonly List<(string name, Action build)> s_Builders = new List<(string, Action)>();
+        static readonly Dictionary<int, SceneData> s_Scenes = new Dictionary<int, SceneData>();
+        static int s_NextHandle = FirstSceneHandle;
+        static int s_ActiveHandle;
+        static string s_PendingLoad;
+        static LoadSceneMode s_PendingMode;
+        static AsyncOperation s_PendingOp;
+
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        public static event UnityAction<Scene> sceneUnloaded;
+        public static event UnityAction<Scene, Scene> activeSceneChanged;
+
+        static SceneManager()
+        {
+            ResetState();
+        }
+
+        internal static int ActiveHandle => s_ActiveHandle;
+
+        internal static SceneData GetData(int handle) => s_Scenes.TryGetValue(handle, out var d) ? d : null;
+
+        internal static void ResetState()
+        {
+            s_Scenes.Clear();
+            s_Scenes[DontDestroyOnLoadHandle] = new SceneData { Name = "DontDestroyOnLoad", BuildIndex = -1, Handle = DontDestroyOnLoadHandle, Loaded = true };
+            // Before any load, objects go to an untitled scene (as in a fresh player before its first scene).
+            s_NextHandle = FirstSceneHandle;
+            var first = new SceneData { Name = "", BuildIndex = -1, Handle = s_NextHandle++, Loaded = true };
+            s_Scenes[first.Handle] = first;
+            s_ActiveHandle = first.Handle;
+            s_PendingLoad = null;
+            s_PendingOp = null;
+            s_Loading = false;
+        }
+
+        internal static void Register(string name, Action build)
+        {
+            for (int i = 0; i < s_Builders.Count; i++)
+            {
+                if (s_Builders[i].name == name)
+                {
+                    s_Builders[i] = (name, build);
+                    return;
+                }
+            }
+            s_Builders.Add((name, build));
+        }
+
+        public static int sceneCount
+        {
+            get
+            {
+                int n = 0;
+                foreach (var s in s_Scenes.Values) if (s.Loaded && s.Handle != DontDestroyOnLoadHandle) n++;
+                return n;
+            }
+        }
+
+        public static int sceneCountInBuildSettings => s_Builders.Count;
+
+        public static Scene GetActiveScene() => new Scene(s_ActiveHandle);
+
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.IsValid() || !scene.isLoaded) return false;
+            var old = GetActiveScene();
+            s_ActiveHandle = scene.handle;
+            activeSceneChanged?.Invoke(old, scene);
+            return true;
+        }
+
+        public static Scene GetSceneByName(string name)
+        {
+            foreach (var s in s_Scenes.Values)
+                if (s.Loaded && s.Name == name && s.Handle != DontDestroyOnLoadHandle) return new Scene(s.Handle);
+            return default;
+        }
+
+        public static Scene GetSceneAt(int index)
+        {
+            int i = 0;
+            foreach (var s in s_Scenes.Values)
+            {
+                if (!s.Loaded || s.Handle == DontDestroyOnLoadHandle) continue;
+                if (i++ == index) return new Scene(s.Handle);
+            }
+            return default;
+        }
+
+        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
+
+        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
+
+        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode)
+        {
+            if (sceneBuildIndex < 0 || sceneBuildIndex >= s_Builders.Count)
+            {
+                Debug.LogError("Scene with build index: " + sceneBuildIndex + " couldn't be loaded because it has not been added to the build settings.");
+                return;
+            }
+            LoadScene(s_Builders[sceneBuildIndex].name, mode);
+        }
+
+        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        {
+            if (BuilderIndex(sceneName) < 0)
+            {
+                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.\nTo add a scene to the build settings use the menu File->Build Settings...");
+                return;
+            }
+            s_PendingLoad = sceneName;
+            s_PendingMode = mode;
+            // Outside a frame (host start-up) the load happens right away; inside one, at the end of the frame.
+            if (!EngineLoop.InFrame && !s_Loading)
+                while (s_PendingLoad != null) ProcessPendingLoad();
+        }
+
+        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
+
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
+        {
+            if (BuilderIndex(sceneName) < 0)
+            {
+                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
+                return null;
+            }
+            var op = new AsyncOperation { m_IsDone = false };
+            s_PendingLoad = sceneName;
+            s_PendingMode = mode;
+            s_PendingOp = op;
+            if (!EngineLoop.InFrame && !s_Loading)
+                while (s_PendingLoad != null) ProcessPendingLoad();
+            return op;
+        }
+
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            if (sceneBuildIndex < 0 || sceneBuildIndex >= s_Builders.Count) return null;
+            return LoadSceneAsync(s_Builders[sceneBuildIndex].name, mode);
+        }
+
+        static int BuilderIndex(string name)
+        {
+            if (name == null) return -1;
+            for (int i = 0; i < s_Builders.Count; i++)
+                if (s_Builders[i].name == name) return i;
+            // Unity also accepts a scene path.
+            string shortName = System.IO.Path.GetFileNameWithoutExtension(name);
+            for (int i = 0; i < s_Builders.Count; i++)
+                if (s_Builders[i].name == shortName) return i;
+            return -1;
+        }
+
+        internal static void ProcessPendingLoad()
+        {
+            if (s_PendingLoad == null) return;
+            string n = s_PendingLoad;
+            var mode = s_PendingMode;
+            var op = s_PendingOp;
+            s_PendingLoad = null;
+            s_PendingOp = null;
+            DoLoad(n, mode);
+            op?.Complete();
+        }
+
+        static bool s_Loading;
+
+        static void DoLoad(string sceneName, LoadSceneMode mode)
+        {
+            s_Loading = true;
+            try { DoLoadCore(sceneName, mode); }
+            finally { s_Loading = false; }
+        }
+
+        static void DoLoadCore(string sceneName, LoadSceneMode mode)
+        {
+            int index = BuilderIndex(sceneName);
+            if (index < 0) return;
+            var (name, build) = s_Builders[index];
+
+            if (mode == LoadSceneMode.Single)
+            {
+                // Unload every loaded scene but DontDestroyOnLoad: its roots are destroyed (OnDisable, OnDestroy).
+                var unloaded = new List<SceneData>();
+                foreach (var s in new List<SceneData>(s_Scenes.Values))
+                {
+                    if (s.Handle == DontDestroyOnLoadHandle || !s.Loaded) continue;
+                    foreach (var root in EngineLoop.RootsOfScene(s.Handle)) Object.DestroyNow(root);
+                    s.Loaded = false;
+                    unloaded.Add(s);
+                    s_Scenes.Remove(s.Handle);
+                }
+                foreach (var s in unloaded)
+                {
+                    try { sceneUnloaded?.Invoke(new Scene(s.Handle)); } catch (Exception e) { Debug.LogException(e); }
+                }
+            }
+
+            var data = new SceneData { Name = name, BuildIndex = index, Handle = s_NextHandle++, Loaded = true };
+            s_Scenes[data.Handle] = data;
+            var previous = s_ActiveHandle;
+            if (mode == LoadSceneMode.Single || GetData(s_ActiveHandle) == null) s_ActiveHandle = data.Handle;
+            Time.s_LevelLoadTime = Time.s_Time;
+
+            // The builder's objects are created in the new scene (Awake/OnEnable as they are made, Start next frame).
+            int saved = s_ActiveHandle;
+            s_ActiveHandle = data.Handle;
+            // The first load runs the BeforeSceneLoad initializers; what they create lands in this scene.
+            EngineLoop.RunInitializersIfNeeded();
+            try { build?.Invoke(); }
+            catch (Exception e) { Debug.LogException(e); }
+            s_ActiveHandle = mode == LoadSceneMode.Single ? data.Handle : saved;
+
+            if (previous != s_ActiveHandle)
+            {
+                try { activeSceneChanged?.Invoke(new Scene(previous), new Scene(s_ActiveHandle)); } catch (Exception e) { Debug.LogException(e); }
+            }
+            try { sceneLoaded?.Invoke(new Scene(data.Handle), mode); } catch (Exception e) { Debug.LogException(e); }
+            if (EngineLoop.TakeAfterSceneLoadTurn()) EngineLoop.RunAfterSceneLoadInitializers();
+        }
+
+        public static AsyncOperation UnloadSceneAsync(string sceneName)
+        {
+            var s = GetSceneByName(sceneName);
+            if (s.IsValid())
+            {
+                foreach (var root in EngineLoop.RootsOfScene(s.handle)) Object.DestroyNow(root);
+                s_Scenes.Remove(s.handle);
+                if (s_ActiveHandle == s.handle)
+                {
+                    foreach (var d in s_Scenes.Values)
+                        if (d.Loaded && d.Handle != DontDestroyOnLoadHandle) { s_ActiveHandle = d.Handle; break; }
+                }
+                try { sceneUnloaded?.Invoke(s); } catch (Exception e) { Debug.LogException(e); }
+            }
+            return new AsyncOperation();
+        }
+
+        public static void MoveGameObjectToScene(GameObject go, Scene scene)
+        {
+            if (go == null || !scene.IsValid() || go.transform.parent != null) return;
+            go.SetSceneRecursive(scene.handle);
+        }
+    }
+}

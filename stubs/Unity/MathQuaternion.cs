@@ -1,0 +1,609 @@
+// Stand-in of the Unity engine (plain, no renderer): math value types - Quaternion and Matrix4x4.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Quaternion : IEquatable<Quaternion>, IFormattable
+    {
+        public const float kEpsilon = 1e-6f;
+
+        public float x;
+        public float y;
+        public float z;
+        public float w;
+
+        public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return x;
+                    case 1: return y;
+                    case 2: return z;
+                    case 3: return w;
+                    default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: x = value; break;
+                    case 1: y = value; break;
+                    case 2: z = value; break;
+                    case 3: w = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
+                }
+            }
+        }
+
+        public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+
+        public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
+
+        public Quaternion normalized => Normalize(this);
+
+        public void Normalize() { this = Normalize(this); }
+
+        public static Quaternion Normalize(Quaternion q)
+        {
+            float mag = (float)Math.Sqrt(Dot(q, q));
+            if (mag < Mathf.Epsilon) return identity;
+            return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
+        }
+
+        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+
+        static bool IsEqualUsingDot(float dot) => dot > 1f - kEpsilon;
+
+        public static Quaternion Inverse(Quaternion rotation) => new Quaternion(-rotation.x, -rotation.y, -rotation.z, rotation.w);
+
+        public static float Angle(Quaternion a, Quaternion b)
+        {
+            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
+            return IsEqualUsingDot(dot) ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
+        }
+
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            float m = axis.magnitude;
+            if (m < Mathf.Epsilon) return identity;
+            axis /= m;
+            double half = angle * Mathf.Deg2Rad * 0.5;
+            float s = (float)Math.Sin(half);
+            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
+        }
+
+        public void ToAngleAxis(out float angle, out Vector3 axis)
+        {
+            Quaternion q = Normalize(this);
+            if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
+            angle = 2f * (float)Math.Acos(Math.Min(1f, q.w)) * Mathf.Rad2Deg;
+            float s = (float)Math.Sqrt(Math.Max(0f, 1f - q.w * q.w));
+            axis = s > 1e-4f ? new Vector3(q.x / s, q.y / s, q.z / s) : new Vector3(1f, 0f, 0f);
+        }
+
+        // Unity's convention: rotation about Z, then X, then Y (extrinsic), i.e. q = qY * qX * qZ.
+        public static Quaternion Euler(float x, float y, float z)
+        {
+            double hx = x * Mathf.Deg2Rad * 0.5, hy = y * Mathf.Deg2Rad * 0.5, hz = z * Mathf.Deg2Rad * 0.5;
+            Quaternion qx = new Quaternion((float)Math.Sin(hx), 0f, 0f, (float)Math.Cos(hx));
+            Quaternion qy = new Quaternion(0f, (float)Math.Sin(hy), 0f, (float)Math.Cos(hy));
+            Quaternion qz = new Quaternion(0f, 0f, (float)Math.Sin(hz), (float)Math.Cos(hz));
+            return qy * qx * qz;
+        }
+
+        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
+
+        public Vector3 eulerAngles
+        {
+            get => ToEuler(this);
+            set => this = Euler(value);
+        }
+
+        static float WrapDegrees(float a)
+        {
+            a %= 360f;
+            if (a < 0f) a += 360f;
+            if (a >= 360f) a -= 360f;
+            return a == 0f ? 0f : a;
+        }
+
+        static Vector3 ToEuler(Quaternion q)
+        {
+            q = Normalize(q);
+            double qx = q.x, qy = q.y, qz = q.z, qw = q.w;
+            double m12 = 2.0 * (qy * qz - qx * qw);
+            double ex, ey, ez;
+            if (Math.Abs(m12) < 0.999999)
+            {
+                double m10 = 2.0 * (qx * qy + qz * qw), m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
+                double m02 = 2.0 * (qx * qz + qy * qw), m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
+                ex = Math.Asin(-m12);
+                ey = Math.Atan2(m02, m22);
+                ez = Math.Atan2(m10, m11);
+            }
+            else
+            {
+                double m00 = 1.0 - 2.0 * (qy * qy + qz * qz), m20 = 2.0 * (qx * qz - qy * qw);
+                ex = m12 < 0 ? Math.PI * 0.5 : -Math.PI * 0.5;
+                ey = Math.Atan2(-m20, m00);
+                ez = 0.0;
+            }
+            const double r2d = 180.0 / Math.PI;
+            return new Vector3(WrapDegrees((float)(ex * r2d)), WrapDegrees((float)(ey * r2d)), WrapDegrees((float)(ez * r2d)));
+        }
+
+        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
+
+        public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+        {
+            float fm = forward.magnitude;
+            if (fm < Vector3.kEpsilon)
+            {
+                Debug.Log("Look rotation viewing vector is zero");
+                return identity;
+            }
+            Vector3 f = forward / fm;
+            Vector3 r = Vector3.Cross(upwards, f);
+            if (r.sqrMagnitude < 1e-12f)
+            {
+                // up is parallel to forward: rotate the shortest way from +Z instead
+                return FromToRotation(Vector3.forward, f);
+            }
+            r = r.normalized;
+            Vector3 u = Vector3.Cross(f, r);
+            return FromBasis(r, u, f);
+        }
+
+        // Quaternion of the rotation matrix whose columns are r, u, f.
+        internal static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
+        {
+            double m00 = r.x, m10 = r.y, m20 = r.z;
+            double m01 = u.x, m11 = u.y, m21 = u.z;
+            double m02 = f.x, m12 = f.y, m22 = f.z;
+            double trace = m00 + m11 + m22;
+            double qx, qy, qz, qw;
+            if (trace > 0.0)
+            {
+                double s = Math.Sqrt(trace + 1.0) * 2.0;
+                qw = 0.25 * s;
+                qx = (m21 - m12) / s;
+                qy = (m02 - m20) / s;
+                qz = (m10 - m01) / s;
+            }
+            else if (m00 > m11 && m00 > m22)
+            {
+                double s = Math.Sqrt(1.0 + m00 - m11 - m22) * 2.0;
+                qw = (m21 - m12) / s;
+                qx = 0.25 * s;
+                qy = (m01 + m10) / s;
+                qz = (m02 + m20) / s;
+            }
+            else if (m11 > m22)
+            {
+                double s = Math.Sqrt(1.0 + m11 - m00 - m22) * 2.0;
+                qw = (m02 - m20) / s;
+                qx = (m01 + m10) / s;
+                qy = 0.25 * s;
+                qz = (m12 + m21) / s;
+            }
+            else
+            {
+                double s = Math.Sqrt(1.0 + m22 - m00 - m11) * 2.0;
+                qw = (m10 - m01) / s;
+                qx = (m02 + m20) / s;
+                qy = (m12 + m21) / s;
+                qz = 0.25 * s;
+            }
+            return Normalize(new Quaternion((float)qx, (float)qy, (float)qz, (float)qw));
+        }
+
+        public void SetLookRotation(Vector3 view) { this = LookRotation(view); }
+        public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
+
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            float fm = fromDirection.magnitude, tm = toDirection.magnitude;
+            if (fm < Vector3.kEpsilon || tm < Vector3.kEpsilon) return identity;
+            Vector3 a = fromDirection / fm, b = toDirection / tm;
+            float dot = Mathf.Clamp(Vector3.Dot(a, b), -1f, 1f);
+            if (dot > 1f - 1e-7f) return identity;
+            Vector3 axis;
+            if (dot < -1f + 1e-6f)
+            {
+                axis = Vector3.Cross(a, Math.Abs(a.x) < 0.9f ? Vector3.right : Vector3.up);
+                return AngleAxis(180f, axis);
+            }
+            axis = Vector3.Cross(a, b);
+            return AngleAxis((float)Math.Acos(dot) * Mathf.Rad2Deg, axis);
+        }
+
+        public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
+
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
+
+        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+        {
+            double dot = Dot(a, b);
+            double bx = b.x, by = b.y, bz = b.z, bw = b.w;
+            if (dot < 0.0) { dot = -dot; bx = -bx; by = -by; bz = -bz; bw = -bw; }
+            double wa, wb;
+            if (dot > 0.9995)
+            {
+                wa = 1.0 - t;
+                wb = t;
+            }
+            else
+            {
+                double theta = Math.Acos(Math.Min(1.0, dot));
+                double sin = Math.Sin(theta);
+                wa = Math.Sin((1.0 - t) * theta) / sin;
+                wb = Math.Sin(t * theta) / sin;
+            }
+            return Normalize(new Quaternion((float)(a.x * wa + bx * wb), (float)(a.y * wa + by * wb),
+                (float)(a.z * wa + bz * wb), (float)(a.w * wa + bw * wb)));
+        }
+
+        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+
+        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
+        {
+            float s = Dot(a, b) < 0f ? -1f : 1f;
+            float u = 1f - t;
+            return Normalize(new Quaternion(a.x * u + b.x * s * t, a.y * u + b.y * s * t, a.z * u + b.z * s * t, a.w * u + b.w * s * t));
+        }
+
+        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
+        {
+            float angle = Angle(from, to);
+            if (angle == 0f) return to;
+            return SlerpUnclamped(from, to, Math.Min(1f, maxDegreesDelta / angle));
+        }
+
+        public static Quaternion operator *(Quaternion l, Quaternion r) => new Quaternion(
+            l.w * r.x + l.x * r.w + l.y * r.z - l.z * r.y,
+            l.w * r.y + l.y * r.w + l.z * r.x - l.x * r.z,
+            l.w * r.z + l.z * r.w + l.x * r.y - l.y * r.x,
+            l.w * r.w - l.x * r.x - l.y * r.y - l.z * r.z);
+
+        public static Vector3 operator *(Quaternion q, Vector3 v)
+        {
+            float x2 = q.x * 2f, y2 = q.y * 2f, z2 = q.z * 2f;
+            float xx = q.x * x2, yy = q.y * y2, zz = q.z * z2;
+            float xy = q.x * y2, xz = q.x * z2, yz = q.y * z2;
+            float wx = q.w * x2, wy = q.w * y2, wz = q.w * z2;
+            return new Vector3(
+                (1f - (yy + zz)) * v.x + (xy - wz) * v.y + (xz + wy) * v.z,
+                (xy + wz) * v.x + (1f - (xx + zz)) * v.y + (yz - wx) * v.z,
+                (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
+        }
+
+        public static bool operator ==(Quaternion lhs, Quaternion rhs) => IsEqualUsingDot(Dot(lhs, rhs));
+        public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
+
+        public override bool Equals(object other) => other is Quaternion q && Equals(q);
+        public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
+        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
+
+        public override string ToString() => ToString(null, null);
+        public string ToString(string format) => ToString(format, null);
+        public string ToString(string format, IFormatProvider formatProvider)
+        {
+            if (string.IsNullOrEmpty(format)) format = "F5";
+            if (formatProvider == null) formatProvider = CultureInfo.InvariantCulture.NumberFormat;
+            return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ", " +
+                z.ToString(format, formatProvider) + ", " + w.ToString(format, formatProvider) + ")";
+        }
+    }
+
+    // Column-major like Unity: mRC is row R, column C; the 16-element index is row + column * 4.
+    [Serializable]
+    public struct Matrix4x4 : IEquatable<Matrix4x4>, IFormattable
+    {
+        public float m00, m10, m20, m30;
+        public float m01, m11, m21, m31;
+        public float m02, m12, m22, m32;
+        public float m03, m13, m23, m33;
+
+        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        {
+            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
+            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
+            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
+            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
+        }
+
+        public float this[int row, int column]
+        {
+            get => this[row + column * 4];
+            set => this[row + column * 4] = value;
+        }
+
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
+                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
+                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
+                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+        }
+
+        public static Matrix4x4 zero => new Matrix4x4();
+
+        public static Matrix4x4 identity
+        {
+            get
+            {
+                Matrix4x4 m = new Matrix4x4();
+                m.m00 = 1f; m.m11 = 1f; m.m22 = 1f; m.m33 = 1f;
+                return m;
+            }
+        }
+
+        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
+
+        public void SetColumn(int index, Vector4 column)
+        {
+            this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
+        }
+
+        public void SetRow(int index, Vector4 row)
+        {
+            this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
+        }
+
+        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
+
+        public bool isIdentity => this == identity;
+
+        public Quaternion rotation
+        {
+            get
+            {
+                Vector3 c0 = new Vector3(m00, m10, m20).normalized;
+                Vector3 c1 = new Vector3(m01, m11, m21).normalized;
+                Vector3 c2 = new Vector3(m02, m12, m22).normalized;
+                if (Vector3.Dot(Vector3.Cross(c0, c1), c2) < 0f) c0 = -c0;
+                return Quaternion.FromBasis(c0, c1, c2);
+            }
+        }
+
+        public Vector3 lossyScale
+        {
+            get
+            {
+                float sx = new Vector3(m00, m10, m20).magnitude;
+                float sy = new Vector3(m01, m11, m21).magnitude;
+                float sz = new Vector3(m02, m12, m22).magnitude;
+                if (determinant3x3 < 0f) sx = -sx;
+                return new Vector3(sx, sy, sz);
+            }
+        }
+
+        float determinant3x3 =>
+            m00 * (m11 * m22 - m12 * m21) - m01 * (m10 * m22 - m12 * m20) + m02 * (m10 * m21 - m11 * m20);
+
+        public float determinant => Determinant(this);
+
+        public static float Determinant(Matrix4x4 m)
+        {
+            double[] a = m.ToArray();
+            double[] inv = CofactorInverse(a, out double det);
+            return (float)det;
+        }
+
+        double[] ToArray()
+        {
+            double[] a = new double[16];
+            for (int r = 0; r < 4; r++)
+                for (int c = 0; c < 4; c++)
+                    a[r * 4 + c] = this[r, c];
+            return a;
+        }
+
+        // a is row-major; returns the row-major inverse (unscaled adjugate when det is 0).
+        static double[] CofactorInverse(double[] m, out double det)
+        {
+            double[] inv = new double[16];
+            inv[0] = m[5] * m[10] * m[15] - m[5] * m[11] * m[14] - m[9] * m[6] * m[15] + m[9] * m[7] * m[14] + m[13] * m[6] * m[11] - m[13] * m[7] * m[10];
+            inv[4] = -m[4] * m[10] * m[15] + m[4] * m[11] * m[14] + m[8] * m[6] * m[15] - m[8] * m[7] * m[14] - m[12] * m[6] * m[11] + m[12] * m[7] * m[10];
+            inv[8] = m[4] * m[9] * m[15] - m[4] * m[11] * m[13] - m[8] * m[5] * m[15] + m[8] * m[7] * m[13] + m[12] * m[5] * m[11] - m[12] * m[7] * m[9];
+            inv[12] = -m[4] * m[9] * m[14] + m[4] * m[10] * m[13] + m[8] * m[5] * m[14] - m[8] * m[6] * m[13] - m[12] * m[5] * m[10] + m[12] * m[6] * m[9];
+            inv[1] = -m[1] * m[10] * m[15] + m[1] * m[11] * m[14] + m[9] * m[2] * m[15] - m[9] * m[3] * m[14] - m[13] * m[2] * m[11] + m[13] * m[3] * m[10];
+            inv[5] = m[0] * m[10] * m[15] - m[0] * m[11] * m[14] - m[8] * m[2] * m[15] + m[8] * m[3] * m[14] + m[12] * m[2] * m[11] - m[12] * m[3] * m[10];
+            inv[9] = -m[0] * m[9] * m[15] + m[0] * m[11] * m[13] + m[8] * m[1] * m[15] - m[8] * m[3] * m[13] - m[12] * m[1] * m[11] + m[12] * m[3] * m[9];
+            inv[13] = m[0] * m[9] * m[14] - m[0] * m[10] * m[13] - m[8] * m[1] * m[14] + m[8] * m[2] * m[13] + m[12] * m[1] * m[10] - m[12] * m[2] * m[9];
+            inv[2] = m[1] * m[6] * m[15] - m[1] * m[7] * m[14] - m[5] * m[2] * m[15] + m[5] * m[3] * m[14] + m[13] * m[2] * m[7] - m[13] * m[3] * m[6];
+            inv[6] = -m[0] * m[6] * m[15] + m[0] * m[7] * m[14] + m[4] * m[2] * m[15] - m[4] * m[3] * m[14] - m[12] * m[2] * m[7] + m[12] * m[3] * m[6];
+            inv[10] = m[0] * m[5] * m[15] - m[0] * m[7] * m[13] - m[4] * m[1] * m[15] + m[4] * m[3] * m[13] + m[12] * m[1] * m[7] - m[12] * m[3] * m[5];
+            inv[14] = -m[0] * m[5] * m[14] + m[0] * m[6] * m[13] + m[4] * m[1] * m[14] - m[4] * m[2] * m[13] - m[12] * m[1] * m[6] + m[12] * m[2] * m[5];
+            inv[3] = -m[1] * m[6] * m[11] + m[1] * m[7] * m[10] + m[5] * m[2] * m[11] - m[5] * m[3] * m[10] - m[9] * m[2] * m[7] + m[9] * m[3] * m[6];
+            inv[7] = m[0] * m[6] * m[11] - m[0] * m[7] * m[10] - m[4] * m[2] * m[11] + m[4] * m[3] * m[10] + m[8] * m[2] * m[7] - m[8] * m[3] * m[6];
+            inv[11] = -m[0] * m[5] * m[11] + m[0] * m[7] * m[9] + m[4] * m[1] * m[11] - m[4] * m[3] * m[9] - m[8] * m[1] * m[7] + m[8] * m[3] * m[5];
+            inv[15] = m[0] * m[5] * m[10] - m[0] * m[6] * m[9] - m[4] * m[1] * m[10] + m[4] * m[2] * m[9] + m[8] * m[1] * m[6] - m[8] * m[2] * m[5];
+            det = m[0] * inv[0] + m[1] * inv[4] + m[2] * inv[8] + m[3] * inv[12];
+            return inv;
+        }
+
+        public Matrix4x4 inverse => Inverse(this);
+
+        public static Matrix4x4 Inverse(Matrix4x4 m)
+        {
+            double[] inv = CofactorInverse(m.ToArray(), out double det);
+            if (det == 0.0) return zero;
+            Matrix4x4 r = new Matrix4x4();
+            for (int row = 0; row < 4; row++)
+                for (int c = 0; c < 4; c++)
+                    r[row, c] = (float)(inv[row * 4 + c] / det);
+            return r;
+        }
+
+        public Matrix4x4 transpose => Transpose(this);
+
+        public static Matrix4x4 Transpose(Matrix4x4 m)
+        {
+            Matrix4x4 r = new Matrix4x4();
+            for (int row = 0; row < 4; row++)
+                for (int c = 0; c < 4; c++)
+                    r[row, c] = m[c, row];
+            return r;
+        }
+
+        public static Matrix4x4 Translate(Vector3 vector)
+        {
+            Matrix4x4 m = identity;
+            m.m03 = vector.x; m.m13 = vector.y; m.m23 = vector.z;
+            return m;
+        }
+
+        public static Matrix4x4 Scale(Vector3 vector)
+        {
+            Matrix4x4 m = new Matrix4x4();
+            m.m00 = vector.x; m.m11 = vector.y; m.m22 = vector.z; m.m33 = 1f;
+            return m;
+        }
+
+        public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
+
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Vector3 c0 = q * new Vector3(s.x, 0f, 0f);
+            Vector3 c1 = q * new Vector3(0f, s.y, 0f);
+            Vector3 c2 = q * new Vector3(0f, 0f, s.z);
+            Matrix4x4 m = new Matrix4x4();
+            m.m00 = c0.x; m.m10 = c0.y; m.m20 = c0.z;
+            m.m01 = c1.x; m.m11 = c1.y; m.m21 = c1.z;
+            m.m02 = c2.x; m.m12 = c2.y; m.m22 = c2.z;
+            m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z; m.m33 = 1f;
+            return m;
+        }
+
+        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
+
+        public bool ValidTRS() => m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f && Math.Abs(determinant3x3) > 1e-12f;
+
+        // OpenGL-style projection as Unity returns it (view space looks down -Z).
+        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        {
+            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
+            Matrix4x4 m = new Matrix4x4();
+            m.m00 = f / aspect;
+            m.m11 = f;
+            m.m22 = (zFar + zNear) / (zNear - zFar);
+            m.m23 = 2f * zFar * zNear / (zNear - zFar);
+            m.m32 = -1f;
+            return m;
+        }
+
+        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        {
+            Matrix4x4 m = identity;
+            m.m00 = 2f / (right - left);
+            m.m11 = 2f / (top - bottom);
+            m.m22 = -2f / (zFar - zNear);
+            m.m03 = -(right + left) / (right - left);
+            m.m13 = -(top + bottom) / (top - bottom);
+            m.m23 = -(zFar + zNear) / (zFar - zNear);
+            return m;
+        }
+
+        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) =>
+            TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
+
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
+            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
+            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
+            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
+            w = 1f / w;
+            return new Vector3(x * w, y * w, z * w);
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            m00 * p.x + m01 * p.y + m02 * p.z + m03,
+            m10 * p.x + m11 * p.y + m12 * p.z + m13,
+            m20 * p.x + m21 * p.y + m22 * p.z + m23);
+
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            m00 * v.x + m01 * v.y + m02 * v.z,
+            m10 * v.x + m11 * v.y + m12 * v.z,
+            m20 * v.x + m21 * v.y + m22 * v.z);
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            Matrix4x4 r = new Matrix4x4();
+            for (int row = 0; row < 4; row++)
+                for (int c = 0; c < 4; c++)
+                    r[row, c] = a[row, 0] * b[0, c] + a[row, 1] * b[1, c] + a[row, 2] * b[2, c] + a[row, 3] * b[3, c];
+            return r;
+        }
+
+        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
+            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
+            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
+            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
+            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+
+        public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
+            lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
+            lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
+
+        public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
+
+        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
+
+        public bool Equals(Matrix4x4 other)
+        {
+            for (int i = 0; i < 16; i++)
+                if (!this[i].Equals(other[i])) return false;
+            return true;
+        }
+
+        public override int GetHashCode() =>
+            GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
+
+        public override string ToString() => ToString(null, null);
+        public string ToString(string format) => ToString(format, null);
+        public string ToString(string format, IFormatProvider formatProvider)
+        {
+            if (string.IsNullOrEmpty(format)) format = "F5";
+            if (formatProvider == null) formatProvider = CultureInfo.InvariantCulture.NumberFormat;
+            var sb = new System.Text.StringBuilder();
+            for (int r = 0; r < 4; r++)
+            {
+                for (int c = 0; c < 4; c++)
+                {
+                    if (c > 0) sb.Append('\t');
+                    sb.Append(this[r, c].ToString(format, formatProvider));
+                }
+                sb.Append('\n');
+            }
+            return sb.ToString();
+        }
+    }
+}

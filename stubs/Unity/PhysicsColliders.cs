@@ -1,0 +1,365 @@
+// Stand-in of the Unity engine (plain, no renderer): colliders and rigidbodies in world space.
+using System;
+
+namespace UnityEngine
+{
+    public enum RigidbodyConstraints
+    {
+        None = 0,
+        FreezePositionX = 2,
+        FreezePositionY = 4,
+        FreezePositionZ = 8,
+        FreezeRotationX = 16,
+        FreezeRotationY = 32,
+        FreezeRotationZ = 64,
+        FreezePosition = 14,
+        FreezeRotation = 112,
+        FreezeAll = 126
+    }
+
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+
+    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    public class Collider : Component
+    {
+        [SerializeField] bool m_Enabled = true;
+        [SerializeField] bool m_IsTrigger;
+        // Set once the collider has been fitted to the mesh beside it (as AddComponent does in Unity).
+        [SerializeField] bool m_Fitted;
+
+        public bool enabled
+        {
+            get { return m_Enabled; }
+            set { if (m_Enabled != value) { m_Enabled = value; Physics.MarkDirty(); } }
+        }
+
+        public bool isTrigger
+        {
+            get { return m_IsTrigger; }
+            set { m_IsTrigger = value; Physics.MarkDirty(); }
+        }
+
+        public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
+
+        public Bounds bounds
+        {
+            get
+            {
+                WorldShape s;
+                if (!TryGetShape(out s)) return new Bounds(transform.position, Vector3.zero);
+                return s.Bounds;
+            }
+        }
+
+        public Vector3 ClosestPoint(Vector3 position)
+        {
+            WorldShape s;
+            if (!TryGetShape(out s)) return position;
+            return s.ClosestPoint(position);
+        }
+
+        public Vector3 ClosestPointOnBounds(Vector3 position)
+        {
+            Bounds b = bounds;
+            Vector3 mn = b.min, mx = b.max;
+            return new Vector3(Math.Clamp(position.x, mn.x, mx.x), Math.Clamp(position.y, mn.y, mx.y), Math.Clamp(position.z, mn.z, mx.z));
+        }
+
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default(RaycastHit);
+            WorldShape s;
+            if (!TryGetShape(out s)) return false;
+            Vector3 dir = ray.direction.normalized;
+            if (!s.Raycast(ray.origin, dir, maxDistance, out float t, out Vector3 n)) return false;
+            hitInfo = new RaycastHit(this, ray.origin + dir * t, n, t);
+            return true;
+        }
+
+        /// <summary>Live in the physics scene: not destroyed, enabled, on an active object.</summary>
+        internal bool IsLive
+        {
+            get { return this != null && m_Enabled && gameObject.activeInHierarchy; }
+        }
+
+        internal bool TryGetShape(out WorldShape shape)
+        {
+            Transform t = transform;
+            return TryGetShape(t.position, t.rotation, t.lossyScale, out shape);
+        }
+
+        internal virtual bool TryGetShape(Vector3 pos, Quaternion rot, Vector3 scale, out WorldShape shape)
+        {
+            shape = default(WorldShape);
+            return false;
+        }
+
+        internal static Vector3 Mul(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
+
+        internal static Vector3 Abs(Vector3 a) { return new Vector3(Math.Abs(a.x), Math.Abs(a.y), Math.Abs(a.z)); }
+
+        /// <summary>Bounds of the mesh on this object, for fitting a new collider; false when there is none.</summary>
+        internal bool TryMeshBounds(out Bounds b)
+        {
+            b = default(Bounds);
+            if (m_Fitted) return false;
+            m_Fitted = true;
+            MeshFilter mf = GetComponent<MeshFilter>();
+            if (mf == null || mf.sharedMesh == null) return false;
+            b = mf.sharedMesh.bounds;
+            return b.size.sqrMagnitude > 1e-10f;
+        }
+
+        internal override void OnInternalCreate() { Physics.MarkDirty(); }
+        internal override void OnInternalEnable() { Physics.MarkDirty(); }
+        internal override void OnInternalDisable() { Physics.MarkDirty(); }
+        internal override void OnInternalDestroy() { Physics.MarkDirty(); }
+    }
+
+    public class BoxCollider : Collider
+    {
+        [SerializeField] Vector3 m_Center = Vector3.zero;
+        [SerializeField] Vector3 m_Size = Vector3.one;
+
+        public Vector3 center { get { return m_Center; } set { m_Center = value; Physics.MarkDirty(); } }
+        public Vector3 size { get { return m_Size; } set { m_Size = value; Physics.MarkDirty(); } }
+
+        internal override void OnInternalCreate()
+        {
+            if (TryMeshBounds(out Bounds b)) { m_Center = b.center; m_Size = b.size; }
+            base.OnInternalCreate();
+        }
+
+        internal override bool TryGetShape(Vector3 pos, Quaternion rot, Vector3 scale, out WorldShape shape)
+        {
+            shape = WorldShape.Box(pos + rot * Mul(m_Center, scale), rot, Abs(Mul(m_Size, scale)) * 0.5f);
+            return true;
+        }
+    }
+
+    public class SphereCollider : Collider
+    {
+        [SerializeField] Vector3 m_Center = Vector3.zero;
+        [SerializeField] float m_Radius = 0.5f;
+
+        public Vector3 center { get { return m_Center; } set { m_Center = value; Physics.MarkDirty(); } }
+        public float radius { get { return m_Radius; } set { m_Radius = value; Physics.MarkDirty(); } }
+
+        internal override void OnInternalCreate()
+        {
+            if (TryMeshBounds(out Bounds b))
+            {
+                Vector3 e = b.extents;
+                m_Center = b.center;
+                m_Radius = Math.Max(e.x, Math.Max(e.y, e.z));
+            }
+            base.OnInternalCreate();
+        }
+
+        internal override bool TryGetShape(Vector3 pos, Quaternion rot, Vector3 scale, out WorldShape shape)
+        {
+            Vector3 s = Abs(scale);
+            float r = Math.Abs(m_Radius) * Math.Max(s.x, Math.Max(s.y, s.z));
+            shape = WorldShape.Sphere(pos + rot * Mul(m_Center, scale), r);
+            return true;
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        [SerializeField] Vector3 m_Center = Vector3.zero;
+        [SerializeField] float m_Radius = 0.5f;
+        [SerializeField] float m_Height = 2f;
+        [SerializeField] int m_Direction = 1;
+
+        public Vector3 center { get { return m_Center; } set { m_Center = value; Physics.MarkDirty(); } }
+        public float radius { get { return m_Radius; } set { m_Radius = value; Physics.MarkDirty(); } }
+        public float height { get { return m_Height; } set { m_Height = value; Physics.MarkDirty(); } }
+        /// <summary>0 = X, 1 = Y, 2 = Z.</summary>
+        public int direction { get { return m_Direction; } set { m_Direction = value; Physics.MarkDirty(); } }
+
+        internal override void OnInternalCreate()
+        {
+            if (TryMeshBounds(out Bounds b))
+            {
+                Vector3 e = b.extents;
+                m_Center = b.center;
+                m_Direction = e.y >= e.x && e.y >= e.z ? 1 : (e.x >= e.z ? 0 : 2);
+                float along = m_Direction == 0 ? e.x : m_Direction == 1 ? e.y : e.z;
+                float r0 = m_Direction == 0 ? Math.Max(e.y, e.z) : m_Direction == 1 ? Math.Max(e.x, e.z) : Math.Max(e.x, e.y);
+                m_Radius = r0;
+                m_Height = along * 2f;
+            }
+            base.OnInternalCreate();
+        }
+
+        internal override bool TryGetShape(Vector3 pos, Quaternion rot, Vector3 scale, out WorldShape shape)
+        {
+            Vector3 s = Abs(scale);
+            Vector3 axis;
+            float axisScale, radial;
+            switch (m_Direction)
+            {
+                case 0: axis = Vector3.right; axisScale = s.x; radial = Math.Max(s.y, s.z); break;
+                case 2: axis = Vector3.forward; axisScale = s.z; radial = Math.Max(s.x, s.y); break;
+                default: axis = Vector3.up; axisScale = s.y; radial = Math.Max(s.x, s.z); break;
+            }
+            float r = Math.Abs(m_Radius) * radial;
+            float halfLen = Math.Max(0f, Math.Abs(m_Height) * axisScale * 0.5f - r);
+            Vector3 c = pos + rot * Mul(m_Center, scale);
+            Vector3 w = rot * axis * halfLen;
+            shape = WorldShape.Capsule(c - w, c + w, r);
+            return true;
+        }
+    }
+
+    /// <summary>Collides as the box of its mesh's bounds.</summary>
+    public class MeshCollider : Collider
+    {
+        [SerializeField] Mesh m_Mesh;
+        [SerializeField] bool m_Convex;
+
+        public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; Physics.MarkDirty(); } }
+        public bool convex { get { return m_Convex; } set { m_Convex = value; } }
+
+        internal override bool TryGetShape(Vector3 pos, Quaternion rot, Vector3 scale, out WorldShape shape)
+        {
+            shape = default(WorldShape);
+            Mesh mesh = m_Mesh;
+            if (mesh == null)
+            {
+                MeshFilter mf = GetComponent<MeshFilter>();
+                mesh = mf != null ? mf.sharedMesh : null;
+            }
+            if (mesh == null) return false;
+            Bounds b = mesh.bounds;
+            shape = WorldShape.Box(pos + rot * Mul(b.center, scale), rot, Abs(Mul(b.size, scale)) * 0.5f);
+            return true;
+        }
+    }
+
+    public class Rigidbody : Component
+    {
+        [SerializeField] float m_Mass = 1f;
+        [SerializeField] float m_Drag;
+        [SerializeField] float m_AngularDrag = 0.05f;
+        [SerializeField] bool m_UseGravity = true;
+        [SerializeField] bool m_IsKinematic;
+        [SerializeField] RigidbodyConstraints m_Constraints;
+        [SerializeField] RigidbodyInterpolation m_Interpolation;
+        [SerializeField] CollisionDetectionMode m_CollisionDetection;
+        [SerializeField] bool m_DetectCollisions = true;
+
+        [NonSerialized] Vector3 _velocity;
+        [NonSerialized] Vector3 _angularVelocity;
+        [NonSerialized] Vector3 _force;
+        [NonSerialized] bool _hasMovePos, _hasMoveRot;
+        [NonSerialized] Vector3 _movePos;
+        [NonSerialized] Quaternion _moveRot;
+        [NonSerialized] bool _sleeping;
+        // Displacement of the last fixed step, for continuous collision detection.
+        [NonSerialized] internal Vector3 stepDelta;
+
+        public float mass { get { return m_Mass; } set { m_Mass = Math.Max(1e-7f, value); } }
+        public float drag { get { return m_Drag; } set { m_Drag = value; } }
+        public float angularDrag { get { return m_AngularDrag; } set { m_AngularDrag = value; } }
+        public bool useGravity { get { return m_UseGravity; } set { m_UseGravity = value; } }
+        public bool isKinematic { get { return m_IsKinematic; } set { m_IsKinematic = value; Physics.MarkDirty(); } }
+        public RigidbodyConstraints constraints { get { return m_Constraints; } set { m_Constraints = value; } }
+        public RigidbodyInterpolation interpolation { get { return m_Interpolation; } set { m_Interpolation = value; } }
+        public CollisionDetectionMode collisionDetectionMode { get { return m_CollisionDetection; } set { m_CollisionDetection = value; } }
+        public bool detectCollisions { get { return m_DetectCollisions; } set { m_DetectCollisions = value; } }
+
+        public Vector3 velocity { get { return _velocity; } set { _velocity = value; _sleeping = false; } }
+        public Vector3 angularVelocity { get { return _angularVelocity; } set { _angularVelocity = value; _sleeping = false; } }
+
+        public Vector3 position
+        {
+            get { return _hasMovePos ? _movePos : transform.position; }
+            set { _hasMovePos = false; transform.position = value; }
+        }
+
+        public Quaternion rotation
+        {
+            get { return _hasMoveRot ? _moveRot : transform.rotation; }
+            set { _hasMoveRot = false; transform.rotation = value; }
+        }
+
+        public Vector3 worldCenterOfMass { get { return transform.position; } }
+
+        /// <summary>The body moves there in the next fixed step.</summary>
+        public void MovePosition(Vector3 position) { _movePos = position; _hasMovePos = true; }
+
+        public void MoveRotation(Quaternion rot) { _moveRot = rot; _hasMoveRot = true; }
+
+        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
+
+        public void AddForce(float x, float y, float z) { AddForce(new Vector3(x, y, z), ForceMode.Force); }
+
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (m_IsKinematic) return;
+            _sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force: _force += force / m_Mass; break;
+                case ForceMode.Acceleration: _force += force; break;
+                case ForceMode.Impulse: _velocity += force / m_Mass; break;
+                case ForceMode.VelocityChange: _velocity += force; break;
+            }
+        }
+
+        public void Sleep() { _sleeping = true; _velocity = Vector3.zero; _angularVelocity = Vector3.zero; }
+        public void WakeUp() { _sleeping = false; }
+        public bool IsSleeping() { return _sleeping; }
+
+        internal bool IsDynamic { get { return !m_IsKinematic; } }
+
+        internal bool IsContinuous { get { return !m_IsKinematic && m_CollisionDetection != CollisionDetectionMode.Discrete; } }
+
+        /// <summary>One fixed step: queued moves, then forces, gravity, drag and velocity for dynamic bodies.</summary>
+        internal void Step(float dt)
+        {
+            Transform t = transform;
+            Vector3 start = t.position;
+            Vector3 pos = start;
+            bool moved = false;
+            if (_hasMovePos) { pos = _movePos; _hasMovePos = false; moved = true; }
+            if (_hasMoveRot) { t.rotation = _moveRot; _hasMoveRot = false; }
+            if (!m_IsKinematic && !_sleeping)
+            {
+                if (m_UseGravity) _velocity += Physics.gravity * dt;
+                _velocity += _force * dt;
+                if (m_Drag > 0f) _velocity *= Math.Clamp(1f - m_Drag * dt, 0f, 1f);
+                RigidbodyConstraints c = m_Constraints;
+                if ((c & RigidbodyConstraints.FreezePositionX) != 0) _velocity.x = 0f;
+                if ((c & RigidbodyConstraints.FreezePositionY) != 0) _velocity.y = 0f;
+                if ((c & RigidbodyConstraints.FreezePositionZ) != 0) _velocity.z = 0f;
+                if (_velocity.sqrMagnitude > 0f) { pos += _velocity * dt; moved = true; }
+
+                if (m_AngularDrag > 0f) _angularVelocity *= Math.Clamp(1f - m_AngularDrag * dt, 0f, 1f);
+                if ((c & RigidbodyConstraints.FreezeRotationX) != 0) _angularVelocity.x = 0f;
+                if ((c & RigidbodyConstraints.FreezeRotationY) != 0) _angularVelocity.y = 0f;
+                if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) _angularVelocity.z = 0f;
+                float w = _angularVelocity.magnitude;
+                if (w > 1e-6f)
+                    t.rotation = Quaternion.AngleAxis(w * dt * (180f / (float)Math.PI), _angularVelocity / w) * t.rotation;
+            }
+            _force = Vector3.zero;
+            if (moved) t.position = pos;
+            stepDelta = pos - start;
+        }
+
+        internal void ResolveContact(Vector3 normal, float depth)
+        {
+            transform.position = transform.position + normal * depth;
+            float vn = Vector3.Dot(_velocity, normal);
+            if (vn < 0f) _velocity -= normal * vn;
+        }
+    }
+}

@@ -1,0 +1,1062 @@
+// Stand-in of the Unity engine (plain, no renderer): rendering assets - Shader, Material, MaterialPropertyBlock,
+// Texture, Texture2D (real pixels; PNG/JPG encoding through StbImageWriteSharp), Sprite, ScreenCapture, RenderTexture,
+// and the UnityEngine.Rendering enums.
+//
+// Shader.Find returns a named Shader for any name (no renderer to compile it). Material.HasProperty answers from a small
+// table of the properties each shader named in src declares, plus every property set on the material since.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode
+    {
+        Off = 0,
+        On = 1,
+        TwoSided = 2,
+        ShadowsOnly = 3
+    }
+
+    public enum LightProbeUsage
+    {
+        Off = 0,
+        BlendProbes = 1,
+        UseProxyVolume = 2,
+        CustomProvided = 4
+    }
+
+    public enum ReflectionProbeUsage
+    {
+        Off = 0,
+        BlendProbes = 1,
+        BlendProbesAndSkybox = 2,
+        Simple = 3
+    }
+
+    public enum BlendMode
+    {
+        Zero = 0,
+        One = 1,
+        DstColor = 2,
+        SrcColor = 3,
+        OneMinusDstColor = 4,
+        SrcAlpha = 5,
+        OneMinusSrcColor = 6,
+        DstAlpha = 7,
+        OneMinusDstAlpha = 8,
+        SrcAlphaSaturate = 9,
+        OneMinusSrcAlpha = 10
+    }
+
+    public enum RenderQueue
+    {
+        Background = 1000,
+        Geometry = 2000,
+        AlphaTest = 2450,
+        GeometryLast = 2500,
+        Transparent = 3000,
+        Overlay = 4000
+    }
+
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2
+    }
+
+    public enum CompareFunction
+    {
+        Disabled = 0,
+        Never = 1,
+        Less = 2,
+        Equal = 3,
+        LessEqual = 4,
+        Greater = 5,
+        NotEqual = 6,
+        GreaterEqual = 7,
+        Always = 8
+    }
+
+    public enum IndexFormat
+    {
+        UInt16 = 0,
+        UInt32 = 1
+    }
+
+    public enum MeshUpdateFlags
+    {
+        Default = 0,
+        DontValidateIndices = 1,
+        DontResetBoneBounds = 2,
+        DontNotifyMeshUsers = 4,
+        DontRecalculateBounds = 8
+    }
+
+    public enum ShadowSamplingMode
+    {
+        CompareDepths = 0,
+        RawDepth = 1,
+        None = 2
+    }
+}
+
+namespace UnityEngine
+{
+    using UnityEngine.Rendering;
+
+    public enum MeshTopology
+    {
+        Triangles = 0,
+        Quads = 2,
+        Lines = 3,
+        LineStrip = 4,
+        Points = 5
+    }
+
+    public enum TextureFormat
+    {
+        Alpha8 = 1,
+        ARGB4444 = 2,
+        RGB24 = 3,
+        RGBA32 = 4,
+        ARGB32 = 5,
+        RGB565 = 7,
+        R16 = 9,
+        DXT1 = 10,
+        DXT5 = 12,
+        RGBA4444 = 13,
+        BGRA32 = 14,
+        RHalf = 15,
+        RGHalf = 16,
+        RGBAHalf = 17,
+        RFloat = 18,
+        RGFloat = 19,
+        RGBAFloat = 20,
+        R8 = 63,
+        RG16 = 62
+    }
+
+    public enum FilterMode
+    {
+        Point = 0,
+        Bilinear = 1,
+        Trilinear = 2
+    }
+
+    public enum TextureWrapMode
+    {
+        Repeat = 0,
+        Clamp = 1,
+        Mirror = 2,
+        MirrorOnce = 3
+    }
+
+    public enum RenderTextureFormat
+    {
+        ARGB32 = 0,
+        Depth = 1,
+        ARGBHalf = 2,
+        Default = 7,
+        ARGBFloat = 11,
+        RGHalf = 13,
+        DefaultHDR = 9
+    }
+
+    public enum RenderTextureReadWrite
+    {
+        Default = 0,
+        Linear = 1,
+        sRGB = 2
+    }
+
+    public enum SpriteMeshType
+    {
+        FullRect = 0,
+        Tight = 1
+    }
+
+    public enum MaterialGlobalIlluminationFlags
+    {
+        None = 0,
+        RealtimeEmissive = 1,
+        BakedEmissive = 2,
+        EmissiveIsBlack = 4,
+        AnyEmissive = 3
+    }
+
+    // ------------------------------------------------------------------
+    // Shader
+    // ------------------------------------------------------------------
+
+    public sealed class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>(StringComparer.Ordinal);
+        static readonly Dictionary<string, int> s_PropertyIds = new Dictionary<string, int>(StringComparer.Ordinal);
+        static readonly List<string> s_PropertyNames = new List<string>();
+        static readonly Dictionary<int, object> s_Globals = new Dictionary<int, object>();
+        static readonly HashSet<string> s_GlobalKeywords = new HashSet<string>(StringComparer.Ordinal);
+
+        // Properties the shaders named in src declare (the ones their callers probe with HasProperty).
+        static readonly Dictionary<string, string[]> s_DeclaredProperties = new Dictionary<string, string[]>(StringComparer.Ordinal)
+        {
+            ["Standard"] = new[] { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_Metallic", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" },
+            ["Universal Render Pipeline/Lit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Cutoff", "_Smoothness", "_Metallic", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_ReceiveShadows", "_QueueOffset" },
+            ["Universal Render Pipeline/Simple Lit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Cutoff", "_SpecColor", "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_QueueOffset" },
+            ["Universal Render Pipeline/Unlit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Cutoff", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_QueueOffset" },
+            ["Universal Render Pipeline/Particles/Unlit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Cutoff", "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_ColorMode", "_QueueOffset" },
+            ["Sprites/Default"] = new[] { "_MainTex", "_Color", "_RendererColor", "_Flip", "_AlphaTex", "_EnableExternalAlpha" },
+            ["Unlit/Color"] = new[] { "_Color" },
+            ["Unlit/Texture"] = new[] { "_MainTex" },
+            ["UI/Default"] = new[] { "_MainTex", "_Color", "_StencilComp", "_Stencil", "_StencilOp", "_StencilWriteMask", "_StencilReadMask", "_ColorMask" },
+            ["GUI/Text Shader"] = new[] { "_MainTex", "_Color" },
+            ["VRShooter/ArcadeGlow"] = new[] { "_GlowColor", "_EdgeColor", "_Intensity", "_Alpha", "_Cull", "_SrcBlend", "_DstBlend", "_RimStrength", "_RimPower", "_ViewMask", "_ViewMaskInner", "_ViewMaskOuter", "_ViewMaskFloor", "_ScrollSpeed", "_PulseSpeed", "_PulseAmount", "_MainTex" },
+            ["VRShooter/MobileFlashWhite"] = new[] { "_Color" },
+        };
+
+        static readonly Dictionary<string, int> s_ShaderQueues = new Dictionary<string, int>(StringComparer.Ordinal)
+        {
+            ["Sprites/Default"] = 3000,
+            ["UI/Default"] = 3000,
+            ["GUI/Text Shader"] = 3000,
+            ["Universal Render Pipeline/Particles/Unlit"] = 3000,
+            ["VRShooter/ArcadeGlow"] = 3000,
+        };
+
+        [NonSerialized] internal HashSet<int> m_Declared = new HashSet<int>();
+
+        public Shader() { }
+
+        Shader(string shaderName)
+        {
+            name = shaderName;
+            if (s_DeclaredProperties.TryGetValue(shaderName, out var props))
+                foreach (var p in props) m_Declared.Add(PropertyToID(p));
+            renderQueue = s_ShaderQueues.TryGetValue(shaderName, out int q) ? q : (int)RenderQueue.Geometry;
+        }
+
+        public int renderQueue { get; private set; } = (int)RenderQueue.Geometry;
+        public bool isSupported => true;
+        public int maximumLOD { get; set; } = -1;
+        public static int globalMaximumLOD { get; set; } = -1;
+        public int passCount => 1;
+
+        public static Shader Find(string name)
+        {
+            if (name == null) return null;
+            if (s_Shaders.TryGetValue(name, out var s) && s != null) return s;
+            s = new Shader(name);
+            s_Shaders[name] = s;
+            return s;
+        }
+
+        public static int PropertyToID(string name)
+        {
+            if (name == null) name = "";
+            lock (s_PropertyIds)
+            {
+                if (s_PropertyIds.TryGetValue(name, out int id)) return id;
+                id = s_PropertyNames.Count + 1;
+                s_PropertyIds[name] = id;
+                s_PropertyNames.Add(name);
+                return id;
+            }
+        }
+
+        internal static string PropertyName(int id)
+        {
+            lock (s_PropertyIds) return id >= 1 && id <= s_PropertyNames.Count ? s_PropertyNames[id - 1] : null;
+        }
+
+        internal bool Declares(int id) => m_Declared != null && m_Declared.Contains(id);
+
+        public int GetPropertyCount() => m_Declared == null ? 0 : m_Declared.Count;
+        public int FindPropertyIndex(string propertyName) => Declares(PropertyToID(propertyName)) ? 0 : -1;
+
+        public static void SetGlobalFloat(string name, float value) => s_Globals[PropertyToID(name)] = value;
+        public static void SetGlobalFloat(int nameID, float value) => s_Globals[nameID] = value;
+        public static void SetGlobalInt(string name, int value) => s_Globals[PropertyToID(name)] = (float)value;
+        public static void SetGlobalColor(string name, Color value) => s_Globals[PropertyToID(name)] = value;
+        public static void SetGlobalColor(int nameID, Color value) => s_Globals[nameID] = value;
+        public static void SetGlobalVector(string name, Vector4 value) => s_Globals[PropertyToID(name)] = value;
+        public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals[nameID] = value;
+        public static void SetGlobalTexture(string name, Texture value) => s_Globals[PropertyToID(name)] = value;
+        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is float f ? f : 0f;
+        public static Color GetGlobalColor(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is Color c ? c : default;
+        public static Vector4 GetGlobalVector(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is Vector4 c ? c : default;
+        public static void EnableKeyword(string keyword) => s_GlobalKeywords.Add(keyword);
+        public static void DisableKeyword(string keyword) => s_GlobalKeywords.Remove(keyword);
+        public static bool IsKeywordEnabled(string keyword) => s_GlobalKeywords.Contains(keyword);
+        public static void WarmupAllShaders() { }
+    }
+
+    // ------------------------------------------------------------------
+    // Material and MaterialPropertyBlock
+    // ------------------------------------------------------------------
+
+    public class Material : Object
+    {
+        [SerializeField] private Shader m_Shader;
+        [SerializeField] private int m_CustomRenderQueue = -1;
+        [SerializeField] private Dictionary<int, float> m_Floats = new Dictionary<int, float>();
+        [SerializeField] private Dictionary<int, Color> m_Colors = new Dictionary<int, Color>();
+        [SerializeField] private Dictionary<int, Vector4> m_Vectors = new Dictionary<int, Vector4>();
+        [SerializeField] private Dictionary<int, Texture> m_Textures = new Dictionary<int, Texture>();
+        [SerializeField] private Dictionary<int, Vector2> m_TextureScales = new Dictionary<int, Vector2>();
+        [SerializeField] private Dictionary<int, Vector2> m_TextureOffsets = new Dictionary<int, Vector2>();
+        [SerializeField] private Dictionary<int, Matrix4x4> m_Matrices = new Dictionary<int, Matrix4x4>();
+        [SerializeField] private List<string> m_Keywords = new List<string>();
+        [SerializeField] private Dictionary<string, string> m_Tags = new Dictionary<string, string>();
+
+        public bool enableInstancing { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+
+        public Material(Shader shader)
+        {
+            m_Shader = shader;
+            if (shader != null) name = "";
+        }
+
+        public Material(Material source)
+        {
+            if (source == null) throw new ArgumentNullException(nameof(source));
+            m_Shader = source.m_Shader;
+            name = source.name;
+            CopyPropertiesFromMaterial(source);
+            m_CustomRenderQueue = source.m_CustomRenderQueue;
+            enableInstancing = source.enableInstancing;
+            doubleSidedGI = source.doubleSidedGI;
+            globalIlluminationFlags = source.globalIlluminationFlags;
+        }
+
+        public Shader shader
+        {
+            get => m_Shader;
+            set => m_Shader = value;
+        }
+
+        // Like Unity's [MainColor] / [MainTexture]: URP shaders expose _BaseColor / _BaseMap, older ones _Color / _MainTex.
+        int ColorId => m_Shader != null && m_Shader.Declares(Ids.BaseColor) ? Ids.BaseColor : Ids.Color;
+        int MainTexId => m_Shader != null && m_Shader.Declares(Ids.BaseMap) ? Ids.BaseMap : Ids.MainTex;
+
+        public Color color
+        {
+            get => GetColor(ColorId);
+            set => SetColor(ColorId, value);
+        }
+
+        public Texture mainTexture
+        {
+            get => GetTexture(MainTexId);
+            set => SetTexture(MainTexId, value);
+        }
+
+        public Vector2 mainTextureScale
+        {
+            get => GetTextureScale(MainTexId);
+            set => SetTextureScale(MainTexId, value);
+        }
+
+        public Vector2 mainTextureOffset
+        {
+            get => GetTextureOffset(MainTexId);
+            set => SetTextureOffset(MainTexId, value);
+        }
+
+        public int renderQueue
+        {
+            get => m_CustomRenderQueue >= 0 ? m_CustomRenderQueue : (m_Shader != null ? m_Shader.renderQueue : (int)RenderQueue.Geometry);
+            set => m_CustomRenderQueue = value;
+        }
+
+        public int rawRenderQueue => m_CustomRenderQueue;
+
+        public int passCount => 1;
+
+        public string[] shaderKeywords
+        {
+            get => m_Keywords.ToArray();
+            set
+            {
+                m_Keywords.Clear();
+                if (value != null) foreach (var k in value) if (!m_Keywords.Contains(k)) m_Keywords.Add(k);
+            }
+        }
+
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
+
+        public bool HasProperty(int nameID)
+        {
+            if (m_Shader != null && m_Shader.Declares(nameID)) return true;
+            return m_Floats.ContainsKey(nameID) || m_Colors.ContainsKey(nameID) || m_Vectors.ContainsKey(nameID)
+                   || m_Textures.ContainsKey(nameID) || m_Matrices.ContainsKey(nameID);
+        }
+
+        public bool HasFloat(string name) => HasProperty(name);
+        public bool HasInt(string name) => HasProperty(name);
+        public bool HasInteger(string name) => HasProperty(name);
+        public bool HasColor(string name) => HasProperty(name);
+        public bool HasVector(string name) => HasProperty(name);
+        public bool HasTexture(string name) => HasProperty(name);
+
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+        public void SetFloat(int nameID, float value) => m_Floats[nameID] = value;
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public float GetFloat(int nameID) => m_Floats.TryGetValue(nameID, out float v) ? v : 0f;
+
+        public void SetInt(string name, int value) => SetFloat(name, value);
+        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int nameID) => (int)GetFloat(nameID);
+        public void SetInteger(string name, int value) => SetFloat(name, value);
+        public void SetInteger(int nameID, int value) => SetFloat(nameID, value);
+        public int GetInteger(string name) => (int)GetFloat(name);
+        public int GetInteger(int nameID) => (int)GetFloat(nameID);
+
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+        public void SetColor(int nameID, Color value) => m_Colors[nameID] = value;
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+
+        public Color GetColor(int nameID)
+        {
+            if (m_Colors.TryGetValue(nameID, out var c)) return c;
+            if (m_Vectors.TryGetValue(nameID, out var v)) return new Color(v.x, v.y, v.z, v.w);
+            // Colour properties a shader declares default to white, as most shaders define them.
+            return m_Shader != null && m_Shader.Declares(nameID) ? Color.white : new Color(0f, 0f, 0f, 0f);
+        }
+
+        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
+        public void SetVector(int nameID, Vector4 value) => m_Vectors[nameID] = value;
+        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
+
+        public Vector4 GetVector(int nameID)
+        {
+            if (m_Vectors.TryGetValue(nameID, out var v)) return v;
+            if (m_Colors.TryGetValue(nameID, out var c)) return new Vector4(c.r, c.g, c.b, c.a);
+            return Vector4.zero;
+        }
+
+        public void SetMatrix(string name, Matrix4x4 value) => m_Matrices[Shader.PropertyToID(name)] = value;
+        public void SetMatrix(int nameID, Matrix4x4 value) => m_Matrices[nameID] = value;
+        public Matrix4x4 GetMatrix(string name) => m_Matrices.TryGetValue(Shader.PropertyToID(name), out var m) ? m : Matrix4x4.identity;
+
+        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+        public void SetTexture(int nameID, Texture value) => m_Textures[nameID] = value;
+        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+        public Texture GetTexture(int nameID) => m_Textures.TryGetValue(nameID, out var t) ? t : null;
+
+        public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
+        public void SetTextureScale(int nameID, Vector2 value) => m_TextureScales[nameID] = value;
+        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
+        public Vector2 GetTextureScale(int nameID) => m_TextureScales.TryGetValue(nameID, out var v) ? v : Vector2.one;
+
+        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
+        public void SetTextureOffset(int nameID, Vector2 value) => m_TextureOffsets[nameID] = value;
+        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
+        public Vector2 GetTextureOffset(int nameID) => m_TextureOffsets.TryGetValue(nameID, out var v) ? v : Vector2.zero;
+
+        public string[] GetTexturePropertyNames()
+        {
+            var list = new List<string>();
+            foreach (var id in m_Textures.Keys) list.Add(Shader.PropertyName(id));
+            return list.ToArray();
+        }
+
+        public void EnableKeyword(string keyword)
+        {
+            if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword);
+        }
+
+        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
+
+        public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
+        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
+
+        public void SetShaderPassEnabled(string passName, bool enabled) { }
+        public bool GetShaderPassEnabled(string passName) => true;
+        public bool SetPass(int pass) => true;
+
+        public void CopyPropertiesFromMaterial(Material mat)
+        {
+            if (mat == null) throw new ArgumentNullException(nameof(mat));
+            m_Floats = new Dictionary<int, float>(mat.m_Floats);
+            m_Colors = new Dictionary<int, Color>(mat.m_Colors);
+            m_Vectors = new Dictionary<int, Vector4>(mat.m_Vectors);
+            m_Textures = new Dictionary<int, Texture>(mat.m_Textures);
+            m_TextureScales = new Dictionary<int, Vector2>(mat.m_TextureScales);
+            m_TextureOffsets = new Dictionary<int, Vector2>(mat.m_TextureOffsets);
+            m_Matrices = new Dictionary<int, Matrix4x4>(mat.m_Matrices);
+            m_Keywords = new List<string>(mat.m_Keywords);
+            m_Tags = new Dictionary<string, string>(mat.m_Tags);
+        }
+
+        public void Lerp(Material start, Material end, float t)
+        {
+            foreach (var kv in start.m_Floats)
+                if (end.m_Floats.TryGetValue(kv.Key, out float e)) m_Floats[kv.Key] = Mathf.Lerp(kv.Value, e, t);
+            foreach (var kv in start.m_Colors)
+                if (end.m_Colors.TryGetValue(kv.Key, out Color e)) m_Colors[kv.Key] = Color.Lerp(kv.Value, e, t);
+        }
+
+        internal static class Ids
+        {
+            public static readonly int Color = Shader.PropertyToID("_Color");
+            public static readonly int BaseColor = Shader.PropertyToID("_BaseColor");
+            public static readonly int MainTex = Shader.PropertyToID("_MainTex");
+            public static readonly int BaseMap = Shader.PropertyToID("_BaseMap");
+        }
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
+
+        public bool isEmpty => m_Values.Count == 0;
+
+        public void Clear() => m_Values.Clear();
+
+        internal void CopyFrom(MaterialPropertyBlock other)
+        {
+            m_Values.Clear();
+            if (other == null) return;
+            foreach (var kv in other.m_Values) m_Values[kv.Key] = kv.Value;
+        }
+
+        public bool HasProperty(string name) => m_Values.ContainsKey(Shader.PropertyToID(name));
+        public bool HasProperty(int nameID) => m_Values.ContainsKey(nameID);
+        public bool HasFloat(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float;
+        public bool HasColor(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color;
+        public bool HasVector(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4;
+        public bool HasTexture(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Texture;
+
+        public void SetFloat(string name, float value) => m_Values[Shader.PropertyToID(name)] = value;
+        public void SetFloat(int nameID, float value) => m_Values[nameID] = value;
+        public void SetInt(string name, int value) => m_Values[Shader.PropertyToID(name)] = (float)value;
+        public void SetInt(int nameID, int value) => m_Values[nameID] = (float)value;
+        public void SetInteger(string name, int value) => m_Values[Shader.PropertyToID(name)] = (float)value;
+        public void SetInteger(int nameID, int value) => m_Values[nameID] = (float)value;
+        public void SetColor(string name, Color value) => m_Values[Shader.PropertyToID(name)] = value;
+        public void SetColor(int nameID, Color value) => m_Values[nameID] = value;
+        public void SetVector(string name, Vector4 value) => m_Values[Shader.PropertyToID(name)] = value;
+        public void SetVector(int nameID, Vector4 value) => m_Values[nameID] = value;
+        public void SetTexture(string name, Texture value) => m_Values[Shader.PropertyToID(name)] = value;
+        public void SetTexture(int nameID, Texture value) => m_Values[nameID] = value;
+        public void SetMatrix(string name, Matrix4x4 value) => m_Values[Shader.PropertyToID(name)] = value;
+        public void SetMatrix(int nameID, Matrix4x4 value) => m_Values[nameID] = value;
+        public void SetFloatArray(string name, float[] values) => m_Values[Shader.PropertyToID(name)] = values?.Clone();
+        public void SetVectorArray(string name, Vector4[] values) => m_Values[Shader.PropertyToID(name)] = values?.Clone();
+
+        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+        public float GetFloat(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int nameID) => (int)GetFloat(nameID);
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+
+        public Color GetColor(int nameID)
+        {
+            if (!m_Values.TryGetValue(nameID, out var v)) return new Color(0f, 0f, 0f, 0f);
+            if (v is Color c) return c;
+            if (v is Vector4 q) return new Color(q.x, q.y, q.z, q.w);
+            return new Color(0f, 0f, 0f, 0f);
+        }
+
+        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
+
+        public Vector4 GetVector(int nameID)
+        {
+            if (!m_Values.TryGetValue(nameID, out var v)) return Vector4.zero;
+            if (v is Vector4 q) return q;
+            if (v is Color c) return new Vector4(c.r, c.g, c.b, c.a);
+            return Vector4.zero;
+        }
+
+        public Texture GetTexture(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
+        public Texture GetTexture(int nameID) => m_Values.TryGetValue(nameID, out var v) ? v as Texture : null;
+        public Matrix4x4 GetMatrix(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Matrix4x4 m ? m : Matrix4x4.identity;
+    }
+
+    // ------------------------------------------------------------------
+    // Textures
+    // ------------------------------------------------------------------
+
+    public class Texture : Object
+    {
+        [SerializeField] internal int m_Width;
+        [SerializeField] internal int m_Height;
+
+        public static int masterTextureLimit { get; set; }
+        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
+
+        public virtual int width
+        {
+            get => m_Width;
+            set => throw new NotSupportedException("Can't set width of this texture type.");
+        }
+
+        public virtual int height
+        {
+            get => m_Height;
+            set => throw new NotSupportedException("Can't set height of this texture type.");
+        }
+
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+
+        public TextureWrapMode wrapModeU { get; set; }
+        public TextureWrapMode wrapModeV { get; set; }
+        public TextureWrapMode wrapModeW { get; set; }
+
+        public TextureWrapMode wrapMode
+        {
+            get => wrapModeU;
+            set { wrapModeU = value; wrapModeV = value; wrapModeW = value; }
+        }
+
+        public virtual bool isReadable => false;
+        public virtual int mipmapCount => 1;
+        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
+        public uint updateCount { get; internal set; }
+        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
+        public void IncrementUpdateCount() => updateCount++;
+    }
+
+    public enum AnisotropicFiltering
+    {
+        Disable = 0,
+        Enable = 1,
+        ForceEnable = 2
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        [SerializeField] private Color32[] m_Pixels;
+        [SerializeField] private TextureFormat m_Format;
+        [SerializeField] private bool m_MipChain;
+        [SerializeField] private bool m_Linear;
+        [SerializeField] private bool m_Readable = true;
+
+        static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
+            m_Width = width;
+            m_Height = height;
+            m_Format = textureFormat;
+            m_MipChain = mipChain;
+            m_Linear = linear;
+            m_Pixels = new Color32[width * height];
+            // A fresh Unity texture reads back grey-ish white; the stand-in starts at opaque white.
+            for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color32(255, 255, 255, 255);
+        }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
+            : this(width, height, textureFormat, mipCount != 1, linear) { }
+
+        public TextureFormat format => m_Format;
+        public override bool isReadable => m_Readable;
+        public override int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(m_Width, m_Height), 2)) : 1;
+        public bool alphaIsTransparency { get; set; }
+        public bool isLinear => m_Linear;
+
+        public static Texture2D whiteTexture => s_White != null ? s_White : s_White = Solid("UnityWhite", new Color32(255, 255, 255, 255));
+        public static Texture2D blackTexture => s_Black != null ? s_Black : s_Black = Solid("UnityBlack", new Color32(0, 0, 0, 0));
+        public static Texture2D grayTexture => s_Gray != null ? s_Gray : s_Gray = Solid("UnityGrey", new Color32(128, 128, 128, 255));
+        public static Texture2D normalTexture => s_Normal != null ? s_Normal : s_Normal = Solid("UnityNormalMap", new Color32(128, 128, 255, 255));
+        public static Texture2D redTexture => s_Red != null ? s_Red : s_Red = Solid("UnityRed", new Color32(255, 0, 0, 255));
+
+        static Texture2D Solid(string n, Color32 c)
+        {
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = n };
+            for (int i = 0; i < t.m_Pixels.Length; i++) t.m_Pixels[i] = c;
+            return t;
+        }
+
+        void CheckReadable()
+        {
+            if (!m_Readable)
+                throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings.");
+        }
+
+        int Wrap(int v, int size, TextureWrapMode mode)
+        {
+            switch (mode)
+            {
+                case TextureWrapMode.Repeat:
+                    v %= size;
+                    return v < 0 ? v + size : v;
+                case TextureWrapMode.Mirror:
+                {
+                    int period = size * 2;
+                    v %= period;
+                    if (v < 0) v += period;
+                    return v < size ? v : period - 1 - v;
+                }
+                case TextureWrapMode.MirrorOnce:
+                    if (v < 0) v = -v - 1;
+                    return Math.Min(v, size - 1);
+                default:
+                    return Math.Clamp(v, 0, size - 1);
+            }
+        }
+
+        Color32 Texel(int x, int y) => m_Pixels[Wrap(y, m_Height, wrapModeV) * m_Width + Wrap(x, m_Width, wrapModeU)];
+
+        public Color GetPixel(int x, int y)
+        {
+            CheckReadable();
+            return Texel(x, y);
+        }
+
+        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
+
+        /// <summary>Bilinear sample at normalised coordinates (texel centres at (i + 0.5) / size), honouring the wrap mode.</summary>
+        public Color GetPixelBilinear(float u, float v)
+        {
+            CheckReadable();
+            float x = u * m_Width - 0.5f;
+            float y = v * m_Height - 0.5f;
+            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
+            float fx = x - x0, fy = y - y0;
+            Color c00 = Texel(x0, y0), c10 = Texel(x0 + 1, y0), c01 = Texel(x0, y0 + 1), c11 = Texel(x0 + 1, y0 + 1);
+            Color a = Color.LerpUnclamped(c00, c10, fx);
+            Color b = Color.LerpUnclamped(c01, c11, fx);
+            return Color.LerpUnclamped(a, b, fy);
+        }
+
+        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            CheckReadable();
+            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
+            m_Pixels[y * m_Width + x] = color;
+        }
+
+        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
+
+        public Color[] GetPixels() => GetPixels(0, 0, m_Width, m_Height);
+        public Color[] GetPixels(int miplevel) => GetPixels();
+
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            CheckReadable();
+            CheckBlock(x, y, blockWidth, blockHeight);
+            var result = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    result[j * blockWidth + i] = m_Pixels[(y + j) * m_Width + x + i];
+            return result;
+        }
+
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
+
+        public void SetPixels(Color[] colors) => SetPixels(0, 0, m_Width, m_Height, colors);
+        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
+
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        {
+            CheckReadable();
+            if (colors == null) throw new ArgumentNullException(nameof(colors));
+            CheckBlock(x, y, blockWidth, blockHeight);
+            if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    m_Pixels[(y + j) * m_Width + x + i] = colors[j * blockWidth + i];
+        }
+
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
+
+        public Color32[] GetPixels32() => GetPixels32(0);
+
+        public Color32[] GetPixels32(int miplevel)
+        {
+            CheckReadable();
+            return (Color32[])m_Pixels.Clone();
+        }
+
+        public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
+
+        public void SetPixels32(Color32[] colors, int miplevel)
+        {
+            CheckReadable();
+            if (colors == null) throw new ArgumentNullException(nameof(colors));
+            if (colors.Length < m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
+            Array.Copy(colors, m_Pixels, m_Pixels.Length);
+        }
+
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
+        {
+            CheckReadable();
+            CheckBlock(x, y, blockWidth, blockHeight);
+            for (int j = 0; j < blockHeight; j++)
+                Array.Copy(colors, j * blockWidth, m_Pixels, (y + j) * m_Width + x, blockWidth);
+        }
+
+        void CheckBlock(int x, int y, int w, int h)
+        {
+            if (x < 0 || y < 0 || w < 0 || h < 0 || x + w > m_Width || y + h > m_Height)
+                throw new ArgumentException("Texture rectangle is out of bounds (" + x + "+" + w + "," + y + "+" + h + " vs " + m_Width + "x" + m_Height + ")");
+        }
+
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+            CheckReadable();
+            updateCount++;
+            if (makeNoLongerReadable) m_Readable = false;
+        }
+
+        public bool Reinitialize(int width, int height) => Reinitialize(width, height, m_Format, m_MipChain);
+
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
+        {
+            CheckReadable();
+            m_Width = width;
+            m_Height = height;
+            m_Format = format;
+            m_MipChain = hasMipMap;
+            m_Pixels = new Color32[width * height];
+            return true;
+        }
+
+        public bool Resize(int width, int height) => Reinitialize(width, height);
+
+        public byte[] GetRawTextureData()
+        {
+            CheckReadable();
+            var bytes = new byte[m_Pixels.Length * 4];
+            for (int i = 0; i < m_Pixels.Length; i++)
+            {
+                bytes[i * 4] = m_Pixels[i].r;
+                bytes[i * 4 + 1] = m_Pixels[i].g;
+                bytes[i * 4 + 2] = m_Pixels[i].b;
+                bytes[i * 4 + 3] = m_Pixels[i].a;
+            }
+            return bytes;
+        }
+
+        public void LoadRawTextureData(byte[] data)
+        {
+            CheckReadable();
+            if (data == null || data.Length < m_Pixels.Length * 4) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
+            for (int i = 0; i < m_Pixels.Length; i++)
+                m_Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
+        }
+
+        /// <summary>Top-down RGBA rows (Unity stores row 0 at the bottom; image files start at the top).</summary>
+        byte[] TopDownBytes(bool withAlpha)
+        {
+            int comps = withAlpha ? 4 : 3;
+            var bytes = new byte[m_Width * m_Height * comps];
+            int k = 0;
+            for (int y = m_Height - 1; y >= 0; y--)
+            {
+                int row = y * m_Width;
+                for (int x = 0; x < m_Width; x++)
+                {
+                    var p = m_Pixels[row + x];
+                    bytes[k++] = p.r;
+                    bytes[k++] = p.g;
+                    bytes[k++] = p.b;
+                    if (withAlpha) bytes[k++] = p.a;
+                }
+            }
+            return bytes;
+        }
+
+        bool HasAlpha => m_Format != TextureFormat.RGB24 && m_Format != TextureFormat.RGB565 && m_Format != TextureFormat.DXT1;
+
+        public byte[] EncodeToJPG() => EncodeToJPG(75);
+
+        public byte[] EncodeToJPG(int quality)
+        {
+            CheckReadable();
+            quality = Math.Clamp(quality, 1, 100);
+            using (var ms = new MemoryStream())
+            {
+                var writer = new StbImageWriteSharp.ImageWriter();
+                writer.WriteJpg(TopDownBytes(false), m_Width, m_Height, StbImageWriteSharp.ColorComponents.RedGreenBlue, ms, quality);
+                return ms.ToArray();
+            }
+        }
+
+        public byte[] EncodeToPNG()
+        {
+            CheckReadable();
+            using (var ms = new MemoryStream())
+            {
+                var writer = new StbImageWriteSharp.ImageWriter();
+                bool alpha = HasAlpha;
+                writer.WritePng(TopDownBytes(alpha), m_Width, m_Height,
+                    alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, ms);
+                return ms.ToArray();
+            }
+        }
+
+        public byte[] EncodeToTGA()
+        {
+            CheckReadable();
+            using (var ms = new MemoryStream())
+            {
+                new StbImageWriteSharp.ImageWriter().WriteTga(TopDownBytes(true), m_Width, m_Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
+                return ms.ToArray();
+            }
+        }
+    }
+
+    public static class ImageConversion
+    {
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => tex.EncodeToJPG(quality);
+        public static byte[] EncodeToJPG(this Texture2D tex) => tex.EncodeToJPG();
+        public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
+    }
+
+    public class RenderTexture : Texture
+    {
+        public static RenderTexture active { get; set; }
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            m_Width = width;
+            m_Height = height;
+            this.depth = depth;
+            this.format = format;
+        }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+            : this(width, height, depth, format) { }
+
+        public override int width { get => m_Width; set => m_Width = value; }
+        public override int height { get => m_Height; set => m_Height = value; }
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool enableRandomWrite { get; set; }
+        public bool IsCreated() => m_Created;
+        private bool m_Created;
+        public bool Create() { m_Created = true; return true; }
+        public void Release() => m_Created = false;
+        public void DiscardContents() { }
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
+            => new RenderTexture(width, height, depthBuffer, format);
+
+        public static void ReleaseTemporary(RenderTexture temp) { }
+    }
+
+    public static class ScreenCapture
+    {
+        public enum StereoScreenCaptureMode
+        {
+            LeftEye = 1,
+            RightEye = 2,
+            BothEyes = 3
+        }
+
+        /// <summary>No renderer: a blank (opaque black) RGBA32 texture of the screen size.</summary>
+        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
+
+        public static Texture2D CaptureScreenshotAsTexture(int superSize)
+        {
+            int s = Math.Max(1, superSize);
+            var tex = new Texture2D(Math.Max(1, Screen.width) * s, Math.Max(1, Screen.height) * s, TextureFormat.RGBA32, false);
+            var black = new Color32[tex.width * tex.height];
+            for (int i = 0; i < black.Length; i++) black[i] = new Color32(0, 0, 0, 255);
+            tex.SetPixels32(black);
+            return tex;
+        }
+
+        public static Texture2D CaptureScreenshotAsTexture(StereoScreenCaptureMode stereoCaptureMode) => CaptureScreenshotAsTexture(1);
+
+        /// <summary>Writes the blank frame as a PNG file (relative paths under the working directory, as on desktop).</summary>
+        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
+
+        public static void CaptureScreenshot(string filename, int superSize)
+        {
+            var tex = CaptureScreenshotAsTexture(superSize);
+            File.WriteAllBytes(filename, tex.EncodeToPNG());
+        }
+    }
+
+    // ------------------------------------------------------------------
+    // Sprite
+    // ------------------------------------------------------------------
+
+    public sealed class Sprite : Object
+    {
+        [SerializeField] private Texture2D m_Texture;
+        [SerializeField] private Rect m_Rect;
+        [SerializeField] private Vector2 m_Pivot;
+        [SerializeField] private float m_PixelsPerUnit = 100f;
+        [SerializeField] private Vector4 m_Border;
+
+        public Sprite() { }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
+            => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+            => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude)
+            => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
+            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
+            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
+        {
+            if (texture == null) return null;
+            if (rect.xMin < 0f || rect.yMin < 0f || rect.xMax > texture.width || rect.yMax > texture.height)
+                throw new ArgumentException("Could not create sprite (" + rect.x + ", " + rect.y + ", " + rect.width + ", " + rect.height
+                                            + ") from a " + texture.width + "x" + texture.height + " texture.");
+            if (pixelsPerUnit <= 0f) throw new ArgumentException("Sprite pixelsPerUnit must be greater than 0.");
+            return new Sprite
+            {
+                m_Texture = texture,
+                m_Rect = rect,
+                m_Pivot = pivot,
+                m_PixelsPerUnit = pixelsPerUnit,
+                m_Border = border
+            };
+        }
+
+        public Texture2D texture => m_Texture;
+        public Rect rect => m_Rect;
+        public Rect textureRect => m_Rect;
+        public Vector2 textureRectOffset => Vector2.zero;
+        public Vector2 pivot => new Vector2(m_Pivot.x * m_Rect.width, m_Pivot.y * m_Rect.height);
+        public float pixelsPerUnit => m_PixelsPerUnit;
+        public Vector4 border => m_Border;
+        public bool packed => false;
+
+        public Bounds bounds
+        {
+            get
+            {
+                var size = new Vector3(m_Rect.width / m_PixelsPerUnit, m_Rect.height / m_PixelsPerUnit, 0.2f);
+                var center = new Vector3((0.5f - m_Pivot.x) * size.x, (0.5f - m_Pivot.y) * size.y, 0f);
+                return new Bounds(center, size);
+            }
+        }
+    }
+}

@@ -1,0 +1,715 @@
+// Stand-in of the Unity engine (plain, no renderer): Mesh (real vertex data, sub-meshes, bounds, normals) and
+// BoneWeight, plus the built-in primitive meshes GameObject.CreatePrimitive uses (Mesh.CreatePrimitiveMesh).
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct BoneWeight : IEquatable<BoneWeight>
+    {
+        [SerializeField] private float m_Weight0;
+        [SerializeField] private float m_Weight1;
+        [SerializeField] private float m_Weight2;
+        [SerializeField] private float m_Weight3;
+        [SerializeField] private int m_BoneIndex0;
+        [SerializeField] private int m_BoneIndex1;
+        [SerializeField] private int m_BoneIndex2;
+        [SerializeField] private int m_BoneIndex3;
+
+        public float weight0 { get => m_Weight0; set => m_Weight0 = value; }
+        public float weight1 { get => m_Weight1; set => m_Weight1 = value; }
+        public float weight2 { get => m_Weight2; set => m_Weight2 = value; }
+        public float weight3 { get => m_Weight3; set => m_Weight3 = value; }
+        public int boneIndex0 { get => m_BoneIndex0; set => m_BoneIndex0 = value; }
+        public int boneIndex1 { get => m_BoneIndex1; set => m_BoneIndex1 = value; }
+        public int boneIndex2 { get => m_BoneIndex2; set => m_BoneIndex2 = value; }
+        public int boneIndex3 { get => m_BoneIndex3; set => m_BoneIndex3 = value; }
+
+        public bool Equals(BoneWeight other)
+            => m_BoneIndex0 == other.m_BoneIndex0 && m_BoneIndex1 == other.m_BoneIndex1 && m_BoneIndex2 == other.m_BoneIndex2
+               && m_BoneIndex3 == other.m_BoneIndex3 && m_Weight0 == other.m_Weight0 && m_Weight1 == other.m_Weight1
+               && m_Weight2 == other.m_Weight2 && m_Weight3 == other.m_Weight3;
+
+        public override bool Equals(object other) => other is BoneWeight b && Equals(b);
+        public override int GetHashCode() => m_BoneIndex0 ^ (m_BoneIndex1 << 2) ^ m_Weight0.GetHashCode();
+        public static bool operator ==(BoneWeight lhs, BoneWeight rhs) => lhs.Equals(rhs);
+        public static bool operator !=(BoneWeight lhs, BoneWeight rhs) => !lhs.Equals(rhs);
+    }
+
+    public sealed class Mesh : Object
+    {
+        [SerializeField] private Vector3[] m_Vertices = new Vector3[0];
+        [SerializeField] private Vector3[] m_Normals = new Vector3[0];
+        [SerializeField] private Vector4[] m_Tangents = new Vector4[0];
+        [SerializeField] private Color[] m_Colors = new Color[0];
+        [SerializeField] private Vector2[][] m_UVs = NewUVs();
+        [SerializeField] private Matrix4x4[] m_Bindposes = new Matrix4x4[0];
+        [SerializeField] private BoneWeight[] m_BoneWeights = new BoneWeight[0];
+        [SerializeField] private List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
+        [SerializeField] private List<MeshTopology> m_Topologies = new List<MeshTopology> { MeshTopology.Triangles };
+        [SerializeField] private Bounds m_Bounds;
+        [SerializeField] private IndexFormat m_IndexFormat = IndexFormat.UInt16;
+        [SerializeField] private bool m_Readable = true;
+
+        public Mesh() { }
+
+        static Vector2[][] NewUVs()
+        {
+            var uvs = new Vector2[8][];
+            for (int i = 0; i < uvs.Length; i++) uvs[i] = new Vector2[0];
+            return uvs;
+        }
+
+        void CheckReadable()
+        {
+            if (!m_Readable)
+                throw new UnityException("Not allowed to access vertices on mesh '" + name + "' (isReadable is false; Read/Write must be enabled in import settings)");
+        }
+
+        public bool isReadable => m_Readable;
+        public int vertexCount => m_Vertices.Length;
+        public int subMeshCount
+        {
+            get => m_SubMeshes.Count;
+            set
+            {
+                if (value < 0) throw new ArgumentException("subMeshCount can't be negative");
+                while (m_SubMeshes.Count > value) { m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1); m_Topologies.RemoveAt(m_Topologies.Count - 1); }
+                while (m_SubMeshes.Count < value) { m_SubMeshes.Add(new int[0]); m_Topologies.Add(MeshTopology.Triangles); }
+            }
+        }
+
+        public IndexFormat indexFormat
+        {
+            get => m_IndexFormat;
+            set => m_IndexFormat = value;
+        }
+
+        public Bounds bounds
+        {
+            get => m_Bounds;
+            set => m_Bounds = value;
+        }
+
+        public int vertexBufferCount => 1;
+        public int blendShapeCount => 0;
+
+        // ---- vertex attributes (getters return copies, as Unity does) ----
+
+        public Vector3[] vertices
+        {
+            get { CheckReadable(); return (Vector3[])m_Vertices.Clone(); }
+            set
+            {
+                CheckReadable();
+                var v = value ?? new Vector3[0];
+                if (m_IndexFormat == IndexFormat.UInt16 && v.Length > 65535)
+                {
+                    Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65535 vertices when using the IndexFormat.UInt16 format.");
+                    return;
+                }
+                bool resized = v.Length != m_Vertices.Length;
+                m_Vertices = (Vector3[])v.Clone();
+                if (resized)
+                {
+                    // Other attributes no longer match the vertex count; Unity drops them the same way.
+                    if (m_Normals.Length != 0 && m_Normals.Length != m_Vertices.Length) m_Normals = new Vector3[0];
+                    if (m_Tangents.Length != 0 && m_Tangents.Length != m_Vertices.Length) m_Tangents = new Vector4[0];
+                    if (m_Colors.Length != 0 && m_Colors.Length != m_Vertices.Length) m_Colors = new Color[0];
+                    for (int i = 0; i < m_UVs.Length; i++)
+                        if (m_UVs[i].Length != 0 && m_UVs[i].Length != m_Vertices.Length) m_UVs[i] = new Vector2[0];
+                    if (m_BoneWeights.Length != 0 && m_BoneWeights.Length != m_Vertices.Length) m_BoneWeights = new BoneWeight[0];
+                }
+                // A mesh with no triangles yet has its bounds follow its vertices.
+                if (TotalIndexCount() == 0) RecalculateBounds();
+            }
+        }
+
+        bool CheckAttributeLength(int length, string what)
+        {
+            if (length != 0 && length != m_Vertices.Length)
+            {
+                Debug.LogError("Mesh." + what + " is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
+                return false;
+            }
+            return true;
+        }
+
+        public Vector3[] normals
+        {
+            get { CheckReadable(); return (Vector3[])m_Normals.Clone(); }
+            set { var v = value ?? new Vector3[0]; if (CheckAttributeLength(v.Length, "normals")) m_Normals = (Vector3[])v.Clone(); }
+        }
+
+        public Vector4[] tangents
+        {
+            get { CheckReadable(); return (Vector4[])m_Tangents.Clone(); }
+            set { var v = value ?? new Vector4[0]; if (CheckAttributeLength(v.Length, "tangents")) m_Tangents = (Vector4[])v.Clone(); }
+        }
+
+        public Color[] colors
+        {
+            get { CheckReadable(); return (Color[])m_Colors.Clone(); }
+            set { var v = value ?? new Color[0]; if (CheckAttributeLength(v.Length, "colors")) m_Colors = (Color[])v.Clone(); }
+        }
+
+        public Color32[] colors32
+        {
+            get
+            {
+                CheckReadable();
+                var r = new Color32[m_Colors.Length];
+                for (int i = 0; i < r.Length; i++) r[i] = m_Colors[i];
+                return r;
+            }
+            set
+            {
+                var v = value ?? new Color32[0];
+                if (!CheckAttributeLength(v.Length, "colors32")) return;
+                var c = new Color[v.Length];
+                for (int i = 0; i < c.Length; i++) c[i] = v[i];
+                m_Colors = c;
+            }
+        }
+
+        Vector2[] GetUV(int channel) { CheckReadable(); return (Vector2[])m_UVs[channel].Clone(); }
+
+        void SetUV(int channel, Vector2[] value)
+        {
+            var v = value ?? new Vector2[0];
+            if (CheckAttributeLength(v.Length, channel == 0 ? "uv" : "uv" + (channel + 1))) m_UVs[channel] = (Vector2[])v.Clone();
+        }
+
+        public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
+        public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
+        public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
+        public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
+        public Vector2[] uv5 { get => GetUV(4); set => SetUV(4, value); }
+        public Vector2[] uv6 { get => GetUV(5); set => SetUV(5, value); }
+        public Vector2[] uv7 { get => GetUV(6); set => SetUV(6, value); }
+        public Vector2[] uv8 { get => GetUV(7); set => SetUV(7, value); }
+
+        public Matrix4x4[] bindposes
+        {
+            get => (Matrix4x4[])m_Bindposes.Clone();
+            set => m_Bindposes = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0];
+        }
+
+        public BoneWeight[] boneWeights
+        {
+            get { CheckReadable(); return (BoneWeight[])m_BoneWeights.Clone(); }
+            set { var v = value ?? new BoneWeight[0]; if (CheckAttributeLength(v.Length, "boneWeights")) m_BoneWeights = (BoneWeight[])v.Clone(); }
+        }
+
+        public void GetVertices(List<Vector3> vertices) { CheckReadable(); vertices.Clear(); vertices.AddRange(m_Vertices); }
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
+        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
+        public void GetNormals(List<Vector3> normals) { CheckReadable(); normals.Clear(); normals.AddRange(m_Normals); }
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
+        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
+        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
+        public void GetColors(List<Color> colors) { CheckReadable(); colors.Clear(); colors.AddRange(m_Colors); }
+        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
+        public void SetColors(Color[] inColors) => colors = inColors;
+        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
+        public void SetColors(Color32[] inColors) => colors32 = inColors;
+        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(GetUV(channel)); }
+        public void SetUVs(int channel, List<Vector2> uvs) => SetUV(channel, uvs.ToArray());
+        public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs);
+
+        // ---- indices ----
+
+        int TotalIndexCount()
+        {
+            int n = 0;
+            foreach (var s in m_SubMeshes) n += s.Length;
+            return n;
+        }
+
+        public int[] triangles
+        {
+            get
+            {
+                CheckReadable();
+                var all = new List<int>();
+                for (int i = 0; i < m_SubMeshes.Count; i++)
+                    if (m_Topologies[i] == MeshTopology.Triangles) all.AddRange(m_SubMeshes[i]);
+                return all.ToArray();
+            }
+            set
+            {
+                CheckReadable();
+                var t = value ?? new int[0];
+                if (!ValidIndices(t, 3, "triangles")) return;
+                m_SubMeshes.Clear();
+                m_Topologies.Clear();
+                m_SubMeshes.Add((int[])t.Clone());
+                m_Topologies.Add(MeshTopology.Triangles);
+                RecalculateBounds();
+            }
+        }
+
+        bool ValidIndices(int[] indices, int multiple, string what)
+        {
+            if (multiple > 1 && indices.Length % multiple != 0)
+            {
+                Debug.LogError("Failed setting " + what + ". The number of supplied " + what + " indices must be a multiple of " + multiple + ".");
+                return false;
+            }
+            foreach (int i in indices)
+            {
+                if (i < 0 || i >= m_Vertices.Length)
+                {
+                    Debug.LogError("Failed setting " + what + ". Some indices are referencing out of bounds vertices. IndexCount: "
+                                   + indices.Length + ", VertexCount: " + m_Vertices.Length);
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        void CheckSubmesh(int submesh)
+        {
+            if (submesh < 0 || submesh >= m_SubMeshes.Count)
+                throw new IndexOutOfRangeException("Specified sub mesh (" + submesh + ") is out of range. Must be greater or equal to 0 and less than subMeshCount (" + m_SubMeshes.Count + ").");
+        }
+
+        public int[] GetTriangles(int submesh)
+        {
+            CheckReadable();
+            CheckSubmesh(submesh);
+            return m_Topologies[submesh] == MeshTopology.Triangles ? (int[])m_SubMeshes[submesh].Clone() : new int[0];
+        }
+
+        public void GetTriangles(List<int> triangles, int submesh)
+        {
+            triangles.Clear();
+            triangles.AddRange(GetTriangles(submesh));
+        }
+
+        public int[] GetIndices(int submesh)
+        {
+            CheckReadable();
+            CheckSubmesh(submesh);
+            return (int[])m_SubMeshes[submesh].Clone();
+        }
+
+        public MeshTopology GetTopology(int submesh)
+        {
+            CheckSubmesh(submesh);
+            return m_Topologies[submesh];
+        }
+
+        public uint GetIndexCount(int submesh)
+        {
+            CheckSubmesh(submesh);
+            return (uint)m_SubMeshes[submesh].Length;
+        }
+
+        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
+        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true, 0);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds, 0);
+
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex)
+            => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
+
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true, 0);
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetIndices(indices, topology, submesh, calculateBounds, 0);
+
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex)
+        {
+            CheckReadable();
+            CheckSubmesh(submesh);
+            var t = (int[])(indices ?? new int[0]).Clone();
+            if (baseVertex != 0) for (int i = 0; i < t.Length; i++) t[i] += baseVertex;
+            int multiple = topology == MeshTopology.Triangles ? 3 : topology == MeshTopology.Quads ? 4 : topology == MeshTopology.Lines ? 2 : 1;
+            if (!ValidIndices(t, multiple, "indices")) return;
+            m_SubMeshes[submesh] = t;
+            m_Topologies[submesh] = topology;
+            if (calculateBounds) RecalculateBounds();
+        }
+
+        // ---- recalculation ----
+
+        public void RecalculateBounds() => RecalculateBounds(MeshUpdateFlags.Default);
+
+        public void RecalculateBounds(MeshUpdateFlags flags)
+        {
+            if (m_Vertices.Length == 0)
+            {
+                m_Bounds = new Bounds(Vector3.zero, Vector3.zero);
+                return;
+            }
+            Vector3 min = m_Vertices[0], max = m_Vertices[0];
+            for (int i = 1; i < m_Vertices.Length; i++)
+            {
+                min = Vector3.Min(min, m_Vertices[i]);
+                max = Vector3.Max(max, m_Vertices[i]);
+            }
+            m_Bounds = new Bounds((min + max) * 0.5f, max - min);
+        }
+
+        /// <summary>Area-weighted face normals summed per vertex (vertices are not welded, as in Unity).</summary>
+        public void RecalculateNormals() => RecalculateNormals(MeshUpdateFlags.Default);
+
+        public void RecalculateNormals(MeshUpdateFlags flags)
+        {
+            var n = new Vector3[m_Vertices.Length];
+            for (int s = 0; s < m_SubMeshes.Count; s++)
+            {
+                if (m_Topologies[s] != MeshTopology.Triangles) continue;
+                var t = m_SubMeshes[s];
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    Vector3 a = m_Vertices[t[i]], b = m_Vertices[t[i + 1]], c = m_Vertices[t[i + 2]];
+                    Vector3 face = Vector3.Cross(b - a, c - a);
+                    n[t[i]] += face;
+                    n[t[i + 1]] += face;
+                    n[t[i + 2]] += face;
+                }
+            }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 1e-20f ? n[i].normalized : Vector3.zero;
+            m_Normals = n;
+        }
+
+        public void RecalculateTangents() => RecalculateTangents(MeshUpdateFlags.Default);
+
+        public void RecalculateTangents(MeshUpdateFlags flags)
+        {
+            var tan = new Vector4[m_Vertices.Length];
+            var uv0 = m_UVs[0];
+            for (int i = 0; i < tan.Length; i++)
+            {
+                Vector3 normal = i < m_Normals.Length ? m_Normals[i] : Vector3.up;
+                Vector3 t = Vector3.Cross(normal, Vector3.up);
+                if (t.sqrMagnitude < 1e-6f) t = Vector3.Cross(normal, Vector3.forward);
+                t.Normalize();
+                tan[i] = new Vector4(t.x, t.y, t.z, uv0.Length == tan.Length ? 1f : 1f);
+            }
+            m_Tangents = tan;
+        }
+
+        public void Clear() => Clear(true);
+
+        public void Clear(bool keepVertexLayout)
+        {
+            m_Vertices = new Vector3[0];
+            m_Normals = new Vector3[0];
+            m_Tangents = new Vector4[0];
+            m_Colors = new Color[0];
+            m_UVs = NewUVs();
+            m_BoneWeights = new BoneWeight[0];
+            m_SubMeshes = new List<int[]> { new int[0] };
+            m_Topologies = new List<MeshTopology> { MeshTopology.Triangles };
+            m_Bounds = new Bounds(Vector3.zero, Vector3.zero);
+        }
+
+        public void MarkDynamic() { }
+        public void Optimize() { }
+        public void OptimizeIndexBuffers() { }
+        public void OptimizeReorderVertexBuffer() { }
+
+        public void UploadMeshData(bool markNoLongerReadable)
+        {
+            if (markNoLongerReadable) m_Readable = false;
+        }
+
+        public void MarkModified() { }
+
+        /// <summary>Stand-in helper: a shallow data copy (used by SkinnedMeshRenderer.BakeMesh).</summary>
+        internal void CopyFrom(Mesh src)
+        {
+            m_Vertices = (Vector3[])src.m_Vertices.Clone();
+            m_Normals = (Vector3[])src.m_Normals.Clone();
+            m_Tangents = (Vector4[])src.m_Tangents.Clone();
+            m_Colors = (Color[])src.m_Colors.Clone();
+            m_UVs = new Vector2[8][];
+            for (int i = 0; i < 8; i++) m_UVs[i] = (Vector2[])src.m_UVs[i].Clone();
+            m_SubMeshes = new List<int[]>();
+            foreach (var s in src.m_SubMeshes) m_SubMeshes.Add((int[])s.Clone());
+            m_Topologies = new List<MeshTopology>(src.m_Topologies);
+            m_Bounds = src.m_Bounds;
+            m_IndexFormat = src.m_IndexFormat;
+        }
+
+        internal Vector3[] RawVertices => m_Vertices;
+        internal Vector3[] RawNormals => m_Normals;
+        internal BoneWeight[] RawBoneWeights => m_BoneWeights;
+        internal Matrix4x4[] RawBindposes => m_Bindposes;
+
+        internal void SetRawVertices(Vector3[] v, Vector3[] n)
+        {
+            m_Vertices = v;
+            if (n != null) m_Normals = n;
+        }
+
+        // ------------------------------------------------------------------
+        // Built-in primitives
+        // ------------------------------------------------------------------
+
+        static readonly Dictionary<PrimitiveType, Mesh> s_Primitives = new Dictionary<PrimitiveType, Mesh>();
+
+        /// <summary>
+        /// The shared built-in mesh of a primitive, with Unity's dimensions: cube 1x1x1, sphere diameter 1,
+        /// capsule height 2 / diameter 1, cylinder height 2 / diameter 1, plane 10x10 (XZ, facing up), quad 1x1 (XY, facing -Z).
+        /// </summary>
+        public static Mesh CreatePrimitiveMesh(PrimitiveType type)
+        {
+            if (s_Primitives.TryGetValue(type, out var m) && m != null) return m;
+            switch (type)
+            {
+                case PrimitiveType.Sphere: m = BuildSphere(); break;
+                case PrimitiveType.Capsule: m = BuildCapsule(); break;
+                case PrimitiveType.Cylinder: m = BuildCylinder(); break;
+                case PrimitiveType.Plane: m = BuildPlane(); break;
+                case PrimitiveType.Quad: m = BuildQuad(); break;
+                default: m = BuildCube(); break;
+            }
+            m.name = type == PrimitiveType.Cube ? "Cube" : type == PrimitiveType.Sphere ? "Sphere" : type == PrimitiveType.Capsule ? "Capsule"
+                : type == PrimitiveType.Cylinder ? "Cylinder" : type == PrimitiveType.Plane ? "Plane" : "Quad";
+            s_Primitives[type] = m;
+            return m;
+        }
+
+        static Material s_DefaultMaterial;
+
+        /// <summary>The material built-in primitives start with.</summary>
+        internal static Material DefaultMaterial
+        {
+            get
+            {
+                if (s_DefaultMaterial == null) s_DefaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
+                return s_DefaultMaterial;
+            }
+        }
+
+#pragma warning disable CA2255 // runs when the engine assembly loads, before any CreatePrimitive
+        [ModuleInitializer]
+        internal static void InstallPrimitiveHook()
+        {
+            // GameObject.CreatePrimitive adds a MeshFilter and a MeshRenderer; this gives them the mesh and material.
+            GameObject.PrimitiveHook = (go, type) =>
+            {
+                var mf = go.GetComponent<MeshFilter>();
+                if (mf != null) mf.sharedMesh = CreatePrimitiveMesh(type);
+                var mr = go.GetComponent<MeshRenderer>();
+                if (mr != null && mr.sharedMaterial == null) mr.sharedMaterial = DefaultMaterial;
+            };
+        }
+#pragma warning restore CA2255
+
+        static Mesh Build(List<Vector3> v, List<Vector3> n, List<Vector2> uv, List<int> t)
+        {
+            var m = new Mesh();
+            m.m_Vertices = v.ToArray();
+            m.m_Normals = n.ToArray();
+            m.m_UVs[0] = uv.ToArray();
+            m.m_SubMeshes[0] = t.ToArray();
+            m.RecalculateBounds();
+            m.RecalculateTangents();
+            return m;
+        }
+
+        static Mesh BuildCube()
+        {
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            Vector3[] normals = { Vector3.forward, Vector3.back, Vector3.up, Vector3.down, Vector3.right, Vector3.left };
+            foreach (var normal in normals)
+            {
+                // Two axes spanning the face.
+                Vector3 u = Mathf.Abs(normal.y) > 0.5f ? Vector3.right : Vector3.Cross(Vector3.up, normal);
+                Vector3 w = Vector3.Cross(normal, u);
+                int start = v.Count;
+                Vector3 c = normal * 0.5f;
+                v.Add(c - u * 0.5f - w * 0.5f); uv.Add(new Vector2(0f, 0f));
+                v.Add(c + u * 0.5f - w * 0.5f); uv.Add(new Vector2(1f, 0f));
+                v.Add(c + u * 0.5f + w * 0.5f); uv.Add(new Vector2(1f, 1f));
+                v.Add(c - u * 0.5f + w * 0.5f); uv.Add(new Vector2(0f, 1f));
+                for (int i = 0; i < 4; i++) n.Add(normal);
+                AddQuad(t, start, v, normal);
+            }
+            return Build(v, n, uv, t);
+        }
+
+        /// <summary>
+        /// Adds the quad start..start+3 with Unity's winding: clockwise seen from the side the normal faces, which
+        /// numerically means cross(b - a, c - a) points along the normal (as in Unity's own quad, 0-3-1).
+        /// </summary>
+        static void AddQuad(List<int> t, int start, List<Vector3> v, Vector3 normal)
+        {
+            Vector3 face = Vector3.Cross(v[start + 1] - v[start], v[start + 2] - v[start]);
+            if (Vector3.Dot(face, normal) > 0f)
+            {
+                t.Add(start); t.Add(start + 1); t.Add(start + 2);
+                t.Add(start); t.Add(start + 2); t.Add(start + 3);
+            }
+            else
+            {
+                t.Add(start); t.Add(start + 2); t.Add(start + 1);
+                t.Add(start); t.Add(start + 3); t.Add(start + 2);
+            }
+        }
+
+        static void AddGridTriangles(List<int> t, int start, int cols, int rows, List<Vector3> v, List<Vector3> n)
+        {
+            for (int r = 0; r < rows; r++)
+            {
+                for (int c = 0; c < cols; c++)
+                {
+                    int a = start + r * (cols + 1) + c;
+                    int b = a + 1;
+                    int d = a + cols + 1;
+                    int e = d + 1;
+                    // Each triangle is wound like Unity's front faces, seen from the side its normals face.
+                    AddTri(t, a, d, b, v, n);
+                    AddTri(t, b, d, e, v, n);
+                }
+            }
+        }
+
+        static void AddTri(List<int> t, int a, int b, int c, List<Vector3> v, List<Vector3> n)
+        {
+            Vector3 face = Vector3.Cross(v[b] - v[a], v[c] - v[a]);
+            Vector3 avg = n[a] + n[b] + n[c];
+            if (face.sqrMagnitude < 1e-14f) { t.Add(a); t.Add(b); t.Add(c); return; }
+            if (Vector3.Dot(face, avg) > 0f) { t.Add(a); t.Add(b); t.Add(c); }
+            else { t.Add(a); t.Add(c); t.Add(b); }
+        }
+
+        static Mesh BuildSphere()
+        {
+            const int lon = 24, lat = 16;
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            for (int r = 0; r <= lat; r++)
+            {
+                float theta = Mathf.PI * r / lat;
+                for (int c = 0; c <= lon; c++)
+                {
+                    float phi = 2f * Mathf.PI * c / lon;
+                    var dir = new Vector3(Mathf.Sin(theta) * Mathf.Cos(phi), -Mathf.Cos(theta), Mathf.Sin(theta) * Mathf.Sin(phi));
+                    v.Add(dir * 0.5f);
+                    n.Add(dir);
+                    uv.Add(new Vector2((float)c / lon, (float)r / lat));
+                }
+            }
+            AddGridTriangles(t, 0, lon, lat, v, n);
+            return Build(v, n, uv, t);
+        }
+
+        static Mesh BuildCapsule()
+        {
+            // Radius 0.5, total height 2: hemispheres centred at y = +-0.5 joined by a cylinder.
+            const int lon = 24, capRings = 8;
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            int rows = capRings * 2 + 1;
+            for (int r = 0; r <= rows; r++)
+            {
+                float theta;
+                float yOffset;
+                if (r <= capRings)
+                {
+                    theta = Mathf.PI * 0.5f * r / capRings;
+                    yOffset = -0.5f;
+                }
+                else
+                {
+                    theta = Mathf.PI * 0.5f + Mathf.PI * 0.5f * (r - capRings - 1) / capRings;
+                    yOffset = 0.5f;
+                }
+                for (int c = 0; c <= lon; c++)
+                {
+                    float phi = 2f * Mathf.PI * c / lon;
+                    var dir = new Vector3(Mathf.Sin(theta) * Mathf.Cos(phi), -Mathf.Cos(theta), Mathf.Sin(theta) * Mathf.Sin(phi));
+                    var p = dir * 0.5f + new Vector3(0f, yOffset, 0f);
+                    v.Add(p);
+                    n.Add(dir);
+                    uv.Add(new Vector2((float)c / lon, (p.y + 1f) * 0.5f));
+                }
+            }
+            AddGridTriangles(t, 0, lon, rows, v, n);
+            return Build(v, n, uv, t);
+        }
+
+        static Mesh BuildCylinder()
+        {
+            // Radius 0.5, height 2 (y from -1 to 1), with capped ends.
+            const int seg = 24;
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            for (int r = 0; r <= 1; r++)
+            {
+                float y = r == 0 ? -1f : 1f;
+                for (int c = 0; c <= seg; c++)
+                {
+                    float phi = 2f * Mathf.PI * c / seg;
+                    var dir = new Vector3(Mathf.Cos(phi), 0f, Mathf.Sin(phi));
+                    v.Add(dir * 0.5f + new Vector3(0f, y, 0f));
+                    n.Add(dir);
+                    uv.Add(new Vector2((float)c / seg, r));
+                }
+            }
+            AddGridTriangles(t, 0, seg, 1, v, n);
+            foreach (float y in new[] { -1f, 1f })
+            {
+                var normal = new Vector3(0f, y, 0f);
+                int centre = v.Count;
+                v.Add(new Vector3(0f, y, 0f)); n.Add(normal); uv.Add(new Vector2(0.5f, 0.5f));
+                for (int c = 0; c <= seg; c++)
+                {
+                    float phi = 2f * Mathf.PI * c / seg;
+                    v.Add(new Vector3(Mathf.Cos(phi) * 0.5f, y, Mathf.Sin(phi) * 0.5f));
+                    n.Add(normal);
+                    uv.Add(new Vector2(Mathf.Cos(phi) * 0.5f + 0.5f, Mathf.Sin(phi) * 0.5f + 0.5f));
+                }
+                for (int c = 0; c < seg; c++) AddTri(t, centre, centre + 1 + c, centre + 2 + c, v, n);
+            }
+            return Build(v, n, uv, t);
+        }
+
+        static Mesh BuildPlane()
+        {
+            // 10x10 units in XZ, 10x10 quads, facing +Y.
+            const int cells = 10;
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            for (int r = 0; r <= cells; r++)
+            {
+                for (int c = 0; c <= cells; c++)
+                {
+                    v.Add(new Vector3(5f - c, 0f, 5f - r));
+                    n.Add(Vector3.up);
+                    uv.Add(new Vector2((float)c / cells, (float)r / cells));
+                }
+            }
+            AddGridTriangles(t, 0, cells, cells, v, n);
+            return Build(v, n, uv, t);
+        }
+
+        static Mesh BuildQuad()
+        {
+            // 1x1 in XY, visible from -Z (normals point at -Z).
+            var v = new List<Vector3> { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f), new Vector3(0.5f, 0.5f, 0f) };
+            var n = new List<Vector3> { Vector3.back, Vector3.back, Vector3.back, Vector3.back };
+            var uv = new List<Vector2> { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f) };
+            var t = new List<int> { 0, 3, 1, 3, 0, 2 };
+            return Build(v, n, uv, t);
+        }
+    }
+}

@@ -1,0 +1,1787 @@
+// Stand-in of the Unity engine (plain, no renderer): UnityEngine.UI widgets as data with their events
+// (Graphic, Text, Image, Selectable, Button, Slider, Toggle, InputField, CanvasScaler, GraphicRaycaster, Shadow, Outline...).
+using System;
+using System.Collections.Generic;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    // ------------------------------------------------------------------
+    // Graphics
+    // ------------------------------------------------------------------
+
+    [DisallowMultipleComponent]
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class Graphic : UIBehaviour
+    {
+        static Material s_DefaultUI;
+
+        [SerializeField] protected Material m_Material;
+        [SerializeField] private Color m_Color = Color.white;
+        [SerializeField] private bool m_RaycastTarget = true;
+        [SerializeField] private Vector4 m_RaycastPadding;
+
+        public static Material defaultGraphicMaterial
+        {
+            get
+            {
+                if (s_DefaultUI == null) s_DefaultUI = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
+                return s_DefaultUI;
+            }
+        }
+
+        public virtual Color color
+        {
+            get => m_Color;
+            set => m_Color = value;
+        }
+
+        public virtual bool raycastTarget
+        {
+            get => m_RaycastTarget;
+            set => m_RaycastTarget = value;
+        }
+
+        public Vector4 raycastPadding
+        {
+            get => m_RaycastPadding;
+            set => m_RaycastPadding = value;
+        }
+
+        public virtual Material defaultMaterial => defaultGraphicMaterial;
+
+        public virtual Material material
+        {
+            get => m_Material != null ? m_Material : defaultMaterial;
+            set => m_Material = value;
+        }
+
+        public virtual Material materialForRendering => material;
+
+        public virtual Texture mainTexture => null;
+
+        public RectTransform rectTransform
+        {
+            get
+            {
+                var t = transform as RectTransform;
+                if (t == null && gameObject != null) t = gameObject.AddComponent<RectTransform>();
+                return t;
+            }
+        }
+
+        public Canvas canvas
+        {
+            get
+            {
+                // The nearest enabled Canvas above (or on) this object.
+                for (Transform t = transform; t != null; t = t.parent)
+                {
+                    var c = t.GetComponent<Canvas>();
+                    if (c != null && c.isActiveAndEnabled) return c;
+                }
+                return null;
+            }
+        }
+
+        public int depth
+        {
+            get
+            {
+                var c = canvas;
+                if (c == null) return -1;
+                int i = 0;
+                foreach (var g in c.GetComponentsInChildren<Graphic>())
+                {
+                    if (g == this) return i;
+                    i++;
+                }
+                return -1;
+            }
+        }
+
+        public CanvasRenderer canvasRenderer
+        {
+            get
+            {
+                var r = GetComponent<CanvasRenderer>();
+                if (r == null) r = gameObject.AddComponent<CanvasRenderer>();
+                return r;
+            }
+        }
+
+        public virtual void SetAllDirty() { }
+        public virtual void SetLayoutDirty() { }
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetMaterialDirty() { }
+        public virtual void SetNativeSize() { }
+        public virtual void Rebuild(CanvasUpdate update) { }
+
+        /// <summary>Unity tweens the CanvasRenderer colour; here the target is reached at once.</summary>
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
+            => canvasRenderer.SetColor(targetColor);
+
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
+            => canvasRenderer.SetColor(targetColor);
+
+        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
+            => canvasRenderer.SetAlpha(alpha);
+
+        /// <summary>Whether a screen point hits this graphic (its rect, and every CanvasGroup above lets raycasts through).</summary>
+        public virtual bool Raycast(Vector2 sp, Camera eventCamera)
+        {
+            if (!isActiveAndEnabled) return false;
+            bool ignoreParentGroups = false;
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                foreach (var g in t.GetComponents<CanvasGroup>())
+                {
+                    if (!g.enabled || ignoreParentGroups) continue;
+                    if (!g.blocksRaycasts) return false;
+                    if (g.ignoreParentGroups) ignoreParentGroups = true;
+                }
+            }
+            return true;
+        }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            // Graphics need a RectTransform, as AddComponent does in Unity.
+            if (!(transform is RectTransform) && gameObject != null) gameObject.AddComponent<RectTransform>();
+        }
+    }
+
+    public enum CanvasUpdate
+    {
+        Prelayout = 0,
+        Layout = 1,
+        PostLayout = 2,
+        PreRender = 3,
+        LatePreRender = 4,
+        MaxUpdateValue = 5
+    }
+
+    public abstract class MaskableGraphic : Graphic
+    {
+        [SerializeField] private bool m_Maskable = true;
+
+        public bool maskable
+        {
+            get => m_Maskable;
+            set => m_Maskable = value;
+        }
+
+        public bool isMaskingGraphic { get; set; }
+    }
+
+    public class Text : MaskableGraphic
+    {
+        [SerializeField] private Font m_Font;
+        [SerializeField] private int m_FontSize = 14;
+        [SerializeField] private FontStyle m_FontStyle = FontStyle.Normal;
+        [SerializeField] private bool m_BestFit;
+        [SerializeField] private int m_MinSize = 10;
+        [SerializeField] private int m_MaxSize = 40;
+        [SerializeField] private TextAnchor m_Alignment = TextAnchor.UpperLeft;
+        [SerializeField] private bool m_AlignByGeometry;
+        [SerializeField] private bool m_RichText = true;
+        [SerializeField] private HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
+        [SerializeField] private VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
+        [SerializeField] private float m_LineSpacing = 1f;
+        [SerializeField] protected string m_Text = string.Empty;
+
+        public virtual string text
+        {
+            get => m_Text;
+            set => m_Text = value ?? string.Empty;
+        }
+
+        public Font font
+        {
+            get => m_Font;
+            set => m_Font = value;
+        }
+
+        public int fontSize
+        {
+            get => m_FontSize;
+            set => m_FontSize = value;
+        }
+
+        public FontStyle fontStyle
+        {
+            get => m_FontStyle;
+            set => m_FontStyle = value;
+        }
+
+        public TextAnchor alignment
+        {
+            get => m_Alignment;
+            set => m_Alignment = value;
+        }
+
+        public bool alignByGeometry
+        {
+            get => m_AlignByGeometry;
+            set => m_AlignByGeometry = value;
+        }
+
+        public bool supportRichText
+        {
+            get => m_RichText;
+            set => m_RichText = value;
+        }
+
+        public bool resizeTextForBestFit
+        {
+            get => m_BestFit;
+            set => m_BestFit = value;
+        }
+
+        public int resizeTextMinSize
+        {
+            get => m_MinSize;
+            set => m_MinSize = value;
+        }
+
+        public int resizeTextMaxSize
+        {
+            get => m_MaxSize;
+            set => m_MaxSize = value;
+        }
+
+        public HorizontalWrapMode horizontalOverflow
+        {
+            get => m_HorizontalOverflow;
+            set => m_HorizontalOverflow = value;
+        }
+
+        public VerticalWrapMode verticalOverflow
+        {
+            get => m_VerticalOverflow;
+            set => m_VerticalOverflow = value;
+        }
+
+        public float lineSpacing
+        {
+            get => m_LineSpacing;
+            set => m_LineSpacing = value;
+        }
+
+        public override Texture mainTexture => m_Font != null && m_Font.material != null ? m_Font.material.mainTexture : null;
+
+        public float pixelsPerUnit
+        {
+            get
+            {
+                var c = canvas;
+                return c != null ? c.scaleFactor : 1f;
+            }
+        }
+
+        // Rough metrics (no font rasteriser): half an em per character, one line per '\n'.
+        public virtual float preferredWidth
+        {
+            get
+            {
+                float widest = 0f;
+                foreach (var line in (m_Text ?? "").Split('\n')) widest = Mathf.Max(widest, line.Length * m_FontSize * 0.5f);
+                return widest;
+            }
+        }
+
+        public virtual float preferredHeight => ((m_Text ?? "").Split('\n').Length) * m_FontSize * m_LineSpacing * 1.15f;
+    }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type
+        {
+            Simple,
+            Sliced,
+            Tiled,
+            Filled
+        }
+
+        public enum FillMethod
+        {
+            Horizontal,
+            Vertical,
+            Radial90,
+            Radial180,
+            Radial360
+        }
+
+        public enum OriginHorizontal { Left, Right }
+        public enum OriginVertical { Bottom, Top }
+        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
+        public enum Origin180 { Bottom, Left, Top, Right }
+        public enum Origin360 { Bottom, Right, Top, Left }
+
+        [SerializeField] private Sprite m_Sprite;
+        [NonSerialized] private Sprite m_OverrideSprite;
+        [SerializeField] private Type m_Type = Type.Simple;
+        [SerializeField] private bool m_PreserveAspect;
+        [SerializeField] private bool m_FillCenter = true;
+        [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
+        [SerializeField] private float m_FillAmount = 1f;
+        [SerializeField] private bool m_FillClockwise = true;
+        [SerializeField] private int m_FillOrigin;
+        [SerializeField] private float m_AlphaHitTestMinimumThreshold;
+        [SerializeField] private bool m_UseSpriteMesh;
+        [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
+
+        public Sprite sprite
+        {
+            get => m_Sprite;
+            set => m_Sprite = value;
+        }
+
+        public Sprite overrideSprite
+        {
+            get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
+            set => m_OverrideSprite = value;
+        }
+
+        public Type type
+        {
+            get => m_Type;
+            set => m_Type = value;
+        }
+
+        public bool preserveAspect
+        {
+            get => m_PreserveAspect;
+            set => m_PreserveAspect = value;
+        }
+
+        public bool fillCenter
+        {
+            get => m_FillCenter;
+            set => m_FillCenter = value;
+        }
+
+        public FillMethod fillMethod
+        {
+            get => m_FillMethod;
+            set => m_FillMethod = value;
+        }
+
+        public float fillAmount
+        {
+            get => m_FillAmount;
+            set => m_FillAmount = Mathf.Clamp01(value);
+        }
+
+        public bool fillClockwise
+        {
+            get => m_FillClockwise;
+            set => m_FillClockwise = value;
+        }
+
+        public int fillOrigin
+        {
+            get => m_FillOrigin;
+            set => m_FillOrigin = value;
+        }
+
+        public float alphaHitTestMinimumThreshold
+        {
+            get => m_AlphaHitTestMinimumThreshold;
+            set => m_AlphaHitTestMinimumThreshold = value;
+        }
+
+        public bool useSpriteMesh
+        {
+            get => m_UseSpriteMesh;
+            set => m_UseSpriteMesh = value;
+        }
+
+        public float pixelsPerUnitMultiplier
+        {
+            get => m_PixelsPerUnitMultiplier;
+            set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value);
+        }
+
+        public bool hasBorder => overrideSprite != null && overrideSprite.border.sqrMagnitude > 0f;
+
+        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
+
+        public override void SetNativeSize()
+        {
+            var s = overrideSprite;
+            if (s == null) return;
+            rectTransform.sizeDelta = new Vector2(s.rect.width, s.rect.height) / Mathf.Max(0.0001f, s.pixelsPerUnit) * 100f;
+        }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        [SerializeField] private Texture m_Texture;
+        [SerializeField] private Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
+
+        public Texture texture
+        {
+            get => m_Texture;
+            set => m_Texture = value;
+        }
+
+        public Rect uvRect
+        {
+            get => m_UVRect;
+            set => m_UVRect = value;
+        }
+
+        public override Texture mainTexture => m_Texture;
+    }
+
+    // ------------------------------------------------------------------
+    // Mesh effects
+    // ------------------------------------------------------------------
+
+    [RequireComponent(typeof(RectTransform))]
+    public abstract class BaseMeshEffect : UIBehaviour
+    {
+        public Graphic graphic => GetComponent<Graphic>();
+    }
+
+    public class Shadow : BaseMeshEffect
+    {
+        [SerializeField] private Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
+        [SerializeField] private Vector2 m_EffectDistance = new Vector2(1f, -1f);
+        [SerializeField] private bool m_UseGraphicAlpha = true;
+
+        public Color effectColor
+        {
+            get => m_EffectColor;
+            set => m_EffectColor = value;
+        }
+
+        public Vector2 effectDistance
+        {
+            get => m_EffectDistance;
+            set
+            {
+                // Unity clamps each component to +-600.
+                m_EffectDistance = new Vector2(Mathf.Clamp(value.x, -600f, 600f), Mathf.Clamp(value.y, -600f, 600f));
+            }
+        }
+
+        public bool useGraphicAlpha
+        {
+            get => m_UseGraphicAlpha;
+            set => m_UseGraphicAlpha = value;
+        }
+    }
+
+    public class Outline : Shadow
+    {
+    }
+
+    public class PositionAsUV1 : BaseMeshEffect
+    {
+    }
+
+    // ------------------------------------------------------------------
+    // Selectables
+    // ------------------------------------------------------------------
+
+    [Serializable]
+    public struct ColorBlock : IEquatable<ColorBlock>
+    {
+        [SerializeField] private Color m_NormalColor;
+        [SerializeField] private Color m_HighlightedColor;
+        [SerializeField] private Color m_PressedColor;
+        [SerializeField] private Color m_SelectedColor;
+        [SerializeField] private Color m_DisabledColor;
+        [SerializeField] private float m_ColorMultiplier;
+        [SerializeField] private float m_FadeDuration;
+
+        public Color normalColor { get => m_NormalColor; set => m_NormalColor = value; }
+        public Color highlightedColor { get => m_HighlightedColor; set => m_HighlightedColor = value; }
+        public Color pressedColor { get => m_PressedColor; set => m_PressedColor = value; }
+        public Color selectedColor { get => m_SelectedColor; set => m_SelectedColor = value; }
+        public Color disabledColor { get => m_DisabledColor; set => m_DisabledColor = value; }
+        public float colorMultiplier { get => m_ColorMultiplier; set => m_ColorMultiplier = value; }
+        public float fadeDuration { get => m_FadeDuration; set => m_FadeDuration = value; }
+
+        public static ColorBlock defaultColorBlock
+        {
+            get
+            {
+                return new ColorBlock
+                {
+                    m_NormalColor = new Color32(255, 255, 255, 255),
+                    m_HighlightedColor = new Color32(245, 245, 245, 255),
+                    m_PressedColor = new Color32(200, 200, 200, 255),
+                    m_SelectedColor = new Color32(245, 245, 245, 255),
+                    m_DisabledColor = new Color32(200, 200, 200, 128),
+                    m_ColorMultiplier = 1f,
+                    m_FadeDuration = 0.1f
+                };
+            }
+        }
+
+        public bool Equals(ColorBlock other)
+            => normalColor == other.normalColor && highlightedColor == other.highlightedColor && pressedColor == other.pressedColor
+               && selectedColor == other.selectedColor && disabledColor == other.disabledColor
+               && colorMultiplier == other.colorMultiplier && fadeDuration == other.fadeDuration;
+
+        public override bool Equals(object obj) => obj is ColorBlock other && Equals(other);
+        public override int GetHashCode() => normalColor.GetHashCode() ^ (pressedColor.GetHashCode() << 2);
+        public static bool operator ==(ColorBlock a, ColorBlock b) => a.Equals(b);
+        public static bool operator !=(ColorBlock a, ColorBlock b) => !a.Equals(b);
+    }
+
+    [Serializable]
+    public struct SpriteState
+    {
+        public Sprite highlightedSprite { get; set; }
+        public Sprite pressedSprite { get; set; }
+        public Sprite selectedSprite { get; set; }
+        public Sprite disabledSprite { get; set; }
+    }
+
+    [Serializable]
+    public struct Navigation : IEquatable<Navigation>
+    {
+        [Flags]
+        public enum Mode
+        {
+            None = 0,
+            Horizontal = 1,
+            Vertical = 2,
+            Automatic = 3,
+            Explicit = 4
+        }
+
+        [SerializeField] private Mode m_Mode;
+        [SerializeField] private bool m_WrapAround;
+        [SerializeField] private Selectable m_SelectOnUp;
+        [SerializeField] private Selectable m_SelectOnDown;
+        [SerializeField] private Selectable m_SelectOnLeft;
+        [SerializeField] private Selectable m_SelectOnRight;
+
+        public Mode mode { get => m_Mode; set => m_Mode = value; }
+        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
+        public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
+        public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
+        public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
+        public Selectable selectOnRight { get => m_SelectOnRight; set => m_SelectOnRight = value; }
+
+        public static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic, m_WrapAround = false };
+
+        public bool Equals(Navigation other)
+            => mode == other.mode && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown
+               && selectOnLeft == other.selectOnLeft && selectOnRight == other.selectOnRight;
+    }
+
+    [DisallowMultipleComponent]
+    public class Selectable : UIBehaviour,
+        IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    {
+        public enum Transition
+        {
+            None,
+            ColorTint,
+            SpriteSwap,
+            Animation
+        }
+
+        protected enum SelectionState
+        {
+            Normal,
+            Highlighted,
+            Pressed,
+            Selected,
+            Disabled
+        }
+
+        private static readonly List<Selectable> s_Selectables = new List<Selectable>();
+
+        [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
+        [SerializeField] private Transition m_Transition = Transition.ColorTint;
+        [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] private SpriteState m_SpriteState;
+        [SerializeField] private bool m_Interactable = true;
+        [SerializeField] private Graphic m_TargetGraphic;
+
+        [NonSerialized] private bool isPointerInside;
+        [NonSerialized] private bool isPointerDown;
+        [NonSerialized] private bool hasSelection;
+
+        public static Selectable[] allSelectablesArray
+        {
+            get
+            {
+                s_Selectables.RemoveAll(s => s == null);
+                return s_Selectables.ToArray();
+            }
+        }
+
+        public static int allSelectableCount => allSelectablesArray.Length;
+
+        public Navigation navigation
+        {
+            get => m_Navigation;
+            set => m_Navigation = value;
+        }
+
+        public Transition transition
+        {
+            get => m_Transition;
+            set => m_Transition = value;
+        }
+
+        public ColorBlock colors
+        {
+            get => m_Colors;
+            set => m_Colors = value;
+        }
+
+        public SpriteState spriteState
+        {
+            get => m_SpriteState;
+            set => m_SpriteState = value;
+        }
+
+        public Graphic targetGraphic
+        {
+            get => m_TargetGraphic;
+            set => m_TargetGraphic = value;
+        }
+
+        public bool interactable
+        {
+            get => m_Interactable;
+            set
+            {
+                if (m_Interactable == value) return;
+                m_Interactable = value;
+                if (!m_Interactable && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject
+                    && !EventSystem.current.alreadySelecting)
+                    EventSystem.current.SetSelectedGameObject(null);
+            }
+        }
+
+        public Image image
+        {
+            get => m_TargetGraphic as Image;
+            set => m_TargetGraphic = value;
+        }
+
+        public Animator animator => GetComponent<Animator>();
+
+        protected SelectionState currentSelectionState
+        {
+            get
+            {
+                if (!IsInteractable()) return SelectionState.Disabled;
+                if (isPointerDown) return SelectionState.Pressed;
+                if (hasSelection) return SelectionState.Selected;
+                if (isPointerInside) return SelectionState.Highlighted;
+                return SelectionState.Normal;
+            }
+        }
+
+        /// <summary>Interactable, and no enabled CanvasGroup above says otherwise (until one that ignores its parents).</summary>
+        public virtual bool IsInteractable()
+        {
+            if (!m_Interactable) return false;
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                bool stop = false;
+                foreach (var g in t.GetComponents<CanvasGroup>())
+                {
+                    if (!g.enabled) continue;
+                    if (!g.interactable) return false;
+                    if (g.ignoreParentGroups) stop = true;
+                }
+                if (stop) break;
+            }
+            return true;
+        }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>();
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            if (!s_Selectables.Contains(this)) s_Selectables.Add(this);
+            if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject) hasSelection = true;
+            isPointerDown = false;
+        }
+
+        protected override void OnDisable()
+        {
+            s_Selectables.Remove(this);
+            isPointerInside = false;
+            isPointerDown = false;
+            hasSelection = false;
+            base.OnDisable();
+        }
+
+        public virtual void Select()
+        {
+            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
+            EventSystem.current.SetSelectedGameObject(gameObject);
+        }
+
+        public bool IsHighlighted() => IsActive() && IsInteractable() && isPointerInside && !isPointerDown && !hasSelection;
+        public bool IsPressed() => IsActive() && IsInteractable() && isPointerDown;
+
+        public virtual Selectable FindSelectableOnLeft() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnLeft : null;
+        public virtual Selectable FindSelectableOnRight() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnRight : null;
+        public virtual Selectable FindSelectableOnUp() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnUp : null;
+        public virtual Selectable FindSelectableOnDown() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnDown : null;
+
+        public virtual void OnMove(AxisEventData eventData)
+        {
+            Selectable next = null;
+            switch (eventData.moveDir)
+            {
+                case MoveDirection.Left: next = FindSelectableOnLeft(); break;
+                case MoveDirection.Right: next = FindSelectableOnRight(); break;
+                case MoveDirection.Up: next = FindSelectableOnUp(); break;
+                case MoveDirection.Down: next = FindSelectableOnDown(); break;
+            }
+            if (next != null && next.IsActive())
+            {
+                eventData.selectedObject = next.gameObject;
+                eventData.Use();
+            }
+        }
+
+        public virtual void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+                EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            isPointerDown = true;
+        }
+
+        public virtual void OnPointerUp(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            isPointerDown = false;
+        }
+
+        public virtual void OnPointerEnter(PointerEventData eventData) => isPointerInside = true;
+        public virtual void OnPointerExit(PointerEventData eventData) => isPointerInside = false;
+        public virtual void OnSelect(BaseEventData eventData) => hasSelection = true;
+        public virtual void OnDeselect(BaseEventData eventData) => hasSelection = false;
+    }
+
+    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable]
+        public class ButtonClickedEvent : UnityEvent { }
+
+        [SerializeField] private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+
+        public ButtonClickedEvent onClick
+        {
+            get
+            {
+                if (m_OnClick == null) m_OnClick = new ButtonClickedEvent();
+                return m_OnClick;
+            }
+            set => m_OnClick = value;
+        }
+
+        private void Press()
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            onClick.Invoke();
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            Press();
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData)
+        {
+            Press();
+        }
+    }
+
+    public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
+    {
+        public enum Direction
+        {
+            LeftToRight,
+            RightToLeft,
+            BottomToTop,
+            TopToBottom
+        }
+
+        [Serializable]
+        public class SliderEvent : UnityEvent<float> { }
+
+        [SerializeField] private RectTransform m_FillRect;
+        [SerializeField] private RectTransform m_HandleRect;
+        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
+        [SerializeField] private float m_MinValue;
+        [SerializeField] private float m_MaxValue = 1f;
+        [SerializeField] private bool m_WholeNumbers;
+        [SerializeField] protected float m_Value;
+        [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
+
+        public RectTransform fillRect { get => m_FillRect; set => m_FillRect = value; }
+        public RectTransform handleRect { get => m_HandleRect; set => m_HandleRect = value; }
+        public Direction direction { get => m_Direction; set => m_Direction = value; }
+
+        public float minValue
+        {
+            get => m_MinValue;
+            set
+            {
+                if (m_MinValue == value) return;
+                m_MinValue = value;
+                Set(m_Value);
+            }
+        }
+
+        public float maxValue
+        {
+            get => m_MaxValue;
+            set
+            {
+                if (m_MaxValue == value) return;
+                m_MaxValue = value;
+                Set(m_Value);
+            }
+        }
+
+        public bool wholeNumbers
+        {
+            get => m_WholeNumbers;
+            set
+            {
+                if (m_WholeNumbers == value) return;
+                m_WholeNumbers = value;
+                Set(m_Value);
+            }
+        }
+
+        public virtual float value
+        {
+            get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value;
+            set => Set(value);
+        }
+
+        public float normalizedValue
+        {
+            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
+            set => this.value = Mathf.Lerp(minValue, maxValue, value);
+        }
+
+        public SliderEvent onValueChanged
+        {
+            get
+            {
+                if (m_OnValueChanged == null) m_OnValueChanged = new SliderEvent();
+                return m_OnValueChanged;
+            }
+            set => m_OnValueChanged = value;
+        }
+
+        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+
+        float ClampValue(float input)
+        {
+            float newValue = Mathf.Clamp(input, minValue, maxValue);
+            if (wholeNumbers) newValue = Mathf.Round(newValue);
+            return newValue;
+        }
+
+        protected virtual void Set(float input, bool sendCallback = true)
+        {
+            float newValue = ClampValue(input);
+            if (m_Value == newValue) return;
+            m_Value = newValue;
+            if (sendCallback) onValueChanged.Invoke(newValue);
+        }
+
+        public virtual void OnDrag(PointerEventData eventData) { }
+        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
+    }
+
+    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        public enum ToggleTransition
+        {
+            None,
+            Fade
+        }
+
+        [Serializable]
+        public class ToggleEvent : UnityEvent<bool> { }
+
+        public ToggleTransition toggleTransition = ToggleTransition.Fade;
+        public Graphic graphic;
+
+        [SerializeField] private ToggleGroup m_Group;
+        [SerializeField] private bool m_IsOn;
+        public ToggleEvent onValueChanged = new ToggleEvent();
+
+        public ToggleGroup group
+        {
+            get => m_Group;
+            set
+            {
+                if (m_Group != null) m_Group.UnregisterToggle(this);
+                m_Group = value;
+                if (m_Group != null && IsActive())
+                {
+                    m_Group.RegisterToggle(this);
+                    if (m_IsOn) m_Group.NotifyToggleOn(this);
+                }
+            }
+        }
+
+        public bool isOn
+        {
+            get => m_IsOn;
+            set => Set(value);
+        }
+
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        void Set(bool value, bool sendCallback = true)
+        {
+            if (m_IsOn == value) return;
+            m_IsOn = value;
+            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive())
+            {
+                if (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
+                {
+                    m_IsOn = true;
+                    m_Group.NotifyToggleOn(this, sendCallback);
+                }
+            }
+            if (graphic != null) graphic.canvasRenderer.SetAlpha(m_IsOn ? 1f : 0f);
+            if (sendCallback) onValueChanged?.Invoke(m_IsOn);
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            if (m_Group != null) m_Group.RegisterToggle(this);
+        }
+
+        protected override void OnDisable()
+        {
+            if (m_Group != null) m_Group.UnregisterToggle(this);
+            base.OnDisable();
+        }
+
+        void InternalToggle()
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            isOn = !isOn;
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            InternalToggle();
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
+    }
+
+    [DisallowMultipleComponent]
+    public class ToggleGroup : UIBehaviour
+    {
+        [SerializeField] private bool m_AllowSwitchOff;
+        [NonSerialized] protected List<Toggle> m_Toggles = new List<Toggle>();
+
+        public bool allowSwitchOff
+        {
+            get => m_AllowSwitchOff;
+            set => m_AllowSwitchOff = value;
+        }
+
+        List<Toggle> Toggles
+        {
+            get
+            {
+                if (m_Toggles == null) m_Toggles = new List<Toggle>();
+                return m_Toggles;
+            }
+        }
+
+        public void RegisterToggle(Toggle toggle)
+        {
+            if (!Toggles.Contains(toggle)) Toggles.Add(toggle);
+        }
+
+        public void UnregisterToggle(Toggle toggle) => Toggles.Remove(toggle);
+
+        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        {
+            foreach (var t in Toggles.ToArray())
+            {
+                if (t == toggle) continue;
+                if (sendCallback) t.isOn = false;
+                else t.SetIsOnWithoutNotify(false);
+            }
+        }
+
+        public bool AnyTogglesOn() => Toggles.Exists(t => t != null && t.isOn);
+
+        public IEnumerable<Toggle> ActiveToggles() => Toggles.FindAll(t => t != null && t.isOn);
+
+        public Toggle GetFirstActiveToggle() => Toggles.Find(t => t != null && t.isOn);
+
+        public void SetAllTogglesOff(bool sendCallback = true)
+        {
+            bool old = m_AllowSwitchOff;
+            m_AllowSwitchOff = true;
+            foreach (var t in Toggles.ToArray())
+            {
+                if (sendCallback) t.isOn = false;
+                else t.SetIsOnWithoutNotify(false);
+            }
+            m_AllowSwitchOff = old;
+        }
+    }
+
+    /// <summary>
+    /// The legacy text field. It takes keyboard text from Input.inputString while focused: the field is focused
+    /// (from the next frame) once selected, clicked or ActivateInputField is called; Backspace deletes, Return
+    /// (single line) or Escape ends the edit and fires onEndEdit (Escape restores the text the edit started with).
+    /// </summary>
+    public class InputField : Selectable, IUpdateSelectedHandler, IPointerClickHandler, ISubmitHandler
+    {
+        public enum ContentType
+        {
+            Standard,
+            Autocorrected,
+            IntegerNumber,
+            DecimalNumber,
+            Alphanumeric,
+            Name,
+            EmailAddress,
+            Password,
+            Pin,
+            Custom
+        }
+
+        public enum InputType
+        {
+            Standard,
+            AutoCorrect,
+            Password
+        }
+
+        public enum CharacterValidation
+        {
+            None,
+            Integer,
+            Decimal,
+            Alphanumeric,
+            Name,
+            EmailAddress
+        }
+
+        public enum LineType
+        {
+            SingleLine,
+            MultiLineSubmit,
+            MultiLineNewline
+        }
+
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
+
+        [Serializable]
+        public class SubmitEvent : UnityEvent<string> { }
+
+        [Serializable]
+        public class EndEditEvent : UnityEvent<string> { }
+
+        [Serializable]
+        public class OnChangeEvent : UnityEvent<string> { }
+
+        [SerializeField] protected Text m_TextComponent;
+        [SerializeField] protected Graphic m_Placeholder;
+        [SerializeField] private ContentType m_ContentType = ContentType.Standard;
+        [SerializeField] private InputType m_InputType = InputType.Standard;
+        [SerializeField] private char m_AsteriskChar = '*';
+        [SerializeField] private TouchScreenKeyboardType m_KeyboardType = TouchScreenKeyboardType.Default;
+        [SerializeField] private LineType m_LineType = LineType.SingleLine;
+        [SerializeField] private bool m_HideMobileInput;
+        [SerializeField] private CharacterValidation m_CharacterValidation = CharacterValidation.None;
+        [SerializeField] private int m_CharacterLimit;
+        [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
+        [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
+        [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
+        [SerializeField] private Color m_CaretColor = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
+        [SerializeField] private bool m_CustomCaretColor;
+        [SerializeField] private Color m_SelectionColor = new Color(168f / 255f, 206f / 255f, 255f / 255f, 192f / 255f);
+        [SerializeField] protected string m_Text = string.Empty;
+        [SerializeField] private float m_CaretBlinkRate = 0.85f;
+        [SerializeField] private int m_CaretWidth = 1;
+        [SerializeField] private bool m_ReadOnly;
+
+        [NonSerialized] private bool m_AllowInput;
+        [NonSerialized] private bool m_ShouldActivateNextUpdate;
+        [NonSerialized] private string m_OriginalText = "";
+        [NonSerialized] private bool m_WasCanceled;
+        [NonSerialized] private int m_CaretPosition;
+        [NonSerialized] private int m_CaretSelectPosition;
+
+        public OnValidateInput onValidateInput { get; set; }
+
+        public Text textComponent
+        {
+            get => m_TextComponent;
+            set
+            {
+                m_TextComponent = value;
+                UpdateLabel();
+            }
+        }
+
+        public Graphic placeholder
+        {
+            get => m_Placeholder;
+            set
+            {
+                m_Placeholder = value;
+                UpdateLabel();
+            }
+        }
+
+        public string text
+        {
+            get => m_Text;
+            set => SetText(value, true);
+        }
+
+        public void SetTextWithoutNotify(string input) => SetText(input, false);
+
+        public bool isFocused => m_AllowInput;
+
+        public int characterLimit
+        {
+            get => m_CharacterLimit;
+            set
+            {
+                m_CharacterLimit = Math.Max(0, value);
+                if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit) SetText(m_Text, true);
+            }
+        }
+
+        public ContentType contentType
+        {
+            get => m_ContentType;
+            set
+            {
+                m_ContentType = value;
+                switch (value)
+                {
+                    case ContentType.Standard: m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.None; break;
+                    case ContentType.Autocorrected: m_InputType = InputType.AutoCorrect; m_CharacterValidation = CharacterValidation.None; break;
+                    case ContentType.IntegerNumber: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Integer; break;
+                    case ContentType.DecimalNumber: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Decimal; break;
+                    case ContentType.Alphanumeric: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Alphanumeric; break;
+                    case ContentType.Name: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Name; break;
+                    case ContentType.EmailAddress: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.EmailAddress; break;
+                    case ContentType.Password: m_LineType = LineType.SingleLine; m_InputType = InputType.Password; m_CharacterValidation = CharacterValidation.None; break;
+                    case ContentType.Pin: m_LineType = LineType.SingleLine; m_InputType = InputType.Password; m_CharacterValidation = CharacterValidation.Integer; break;
+                }
+            }
+        }
+
+        public LineType lineType { get => m_LineType; set => m_LineType = value; }
+        public InputType inputType { get => m_InputType; set => m_InputType = value; }
+        public TouchScreenKeyboardType keyboardType { get => m_KeyboardType; set => m_KeyboardType = value; }
+        public CharacterValidation characterValidation { get => m_CharacterValidation; set => m_CharacterValidation = value; }
+        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
+        public bool multiLine => m_LineType == LineType.MultiLineNewline || m_LineType == LineType.MultiLineSubmit;
+        public char asteriskChar { get => m_AsteriskChar; set => m_AsteriskChar = value; }
+        public bool shouldHideMobileInput { get => m_HideMobileInput; set => m_HideMobileInput = value; }
+        public Color caretColor { get => m_CaretColor; set => m_CaretColor = value; }
+        public bool customCaretColor { get => m_CustomCaretColor; set => m_CustomCaretColor = value; }
+        public Color selectionColor { get => m_SelectionColor; set => m_SelectionColor = value; }
+        public float caretBlinkRate { get => m_CaretBlinkRate; set => m_CaretBlinkRate = value; }
+        public int caretWidth { get => m_CaretWidth; set => m_CaretWidth = value; }
+        public bool wasCanceled => m_WasCanceled;
+
+        public int caretPosition
+        {
+            get => m_CaretSelectPosition;
+            set { m_CaretPosition = m_CaretSelectPosition = Mathf.Clamp(value, 0, m_Text.Length); }
+        }
+
+        public int selectionAnchorPosition { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
+        public int selectionFocusPosition { get => m_CaretSelectPosition; set => m_CaretSelectPosition = Mathf.Clamp(value, 0, m_Text.Length); }
+
+        public SubmitEvent onEndEdit
+        {
+            get
+            {
+                if (m_OnEndEdit == null) m_OnEndEdit = new SubmitEvent();
+                return m_OnEndEdit;
+            }
+            set => m_OnEndEdit = value;
+        }
+
+        public SubmitEvent onSubmit
+        {
+            get
+            {
+                if (m_OnSubmit == null) m_OnSubmit = new SubmitEvent();
+                return m_OnSubmit;
+            }
+            set => m_OnSubmit = value;
+        }
+
+        public OnChangeEvent onValueChanged
+        {
+            get
+            {
+                if (m_OnValueChanged == null) m_OnValueChanged = new OnChangeEvent();
+                return m_OnValueChanged;
+            }
+            set => m_OnValueChanged = value;
+        }
+
+        void SetText(string value, bool sendCallback)
+        {
+            if (m_Text == value) return;
+            if (value == null) value = "";
+            value = value.Replace("\0", string.Empty);
+            if (m_LineType == LineType.SingleLine) value = value.Replace("\n", "").Replace("\t", "");
+
+            string filtered;
+            if (onValidateInput != null || m_CharacterValidation != CharacterValidation.None)
+            {
+                var sb = new System.Text.StringBuilder();
+                for (int i = 0; i < value.Length; i++)
+                {
+                    char c = onValidateInput != null ? onValidateInput(sb.ToString(), sb.Length, value[i]) : Validate(sb.ToString(), sb.Length, value[i]);
+                    if (c != 0) sb.Append(c);
+                }
+                filtered = sb.ToString();
+            }
+            else
+            {
+                filtered = value;
+            }
+            if (m_CharacterLimit > 0 && filtered.Length > m_CharacterLimit) filtered = filtered.Substring(0, m_CharacterLimit);
+
+            if (m_Text == filtered) return;
+            m_Text = filtered;
+            if (m_CaretPosition > m_Text.Length) m_CaretPosition = m_Text.Length;
+            if (m_CaretSelectPosition > m_Text.Length) m_CaretSelectPosition = m_Text.Length;
+            if (sendCallback) onValueChanged.Invoke(m_Text);
+            UpdateLabel();
+        }
+
+        /// <summary>The character filter of the content type (a subset of Unity's rules).</summary>
+        protected char Validate(string text, int pos, char ch)
+        {
+            switch (m_CharacterValidation)
+            {
+                case CharacterValidation.None:
+                    return ch;
+                case CharacterValidation.Integer:
+                    if (ch >= '0' && ch <= '9') return ch;
+                    if (ch == '-' && pos == 0 && !text.Contains("-")) return ch;
+                    return '\0';
+                case CharacterValidation.Decimal:
+                    if (ch >= '0' && ch <= '9') return ch;
+                    if (ch == '-' && pos == 0 && !text.Contains("-")) return ch;
+                    if ((ch == '.' || ch == ',') && !text.Contains(".") && !text.Contains(",")) return ch;
+                    return '\0';
+                case CharacterValidation.Alphanumeric:
+                    return char.IsLetterOrDigit(ch) && ch < 128 ? ch : '\0';
+                case CharacterValidation.Name:
+                    if (char.IsLetter(ch))
+                    {
+                        bool startOfWord = pos == 0 || text[pos - 1] == ' ';
+                        return startOfWord ? char.ToUpperInvariant(ch) : char.ToLowerInvariant(ch);
+                    }
+                    if (ch == '\'' && !text.Contains("'")) return ch;
+                    if (ch == ' ' && pos > 0 && text[pos - 1] != ' ') return ch;
+                    return '\0';
+                case CharacterValidation.EmailAddress:
+                    if (char.IsLetterOrDigit(ch) && ch < 128) return ch;
+                    if (ch == '@' && !text.Contains("@")) return ch;
+                    if ("!#$%&'*+-/=?^_`{|}~.".IndexOf(ch) >= 0) return ch;
+                    return '\0';
+            }
+            return ch;
+        }
+
+        void UpdateLabel()
+        {
+            if (m_Placeholder != null) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
+            if (m_TextComponent == null) return;
+            m_TextComponent.text = m_InputType == InputType.Password ? new string(m_AsteriskChar, m_Text.Length) : m_Text;
+        }
+
+        public void ActivateInputField()
+        {
+            if (m_TextComponent == null || !IsActive() || !IsInteractable()) return;
+            if (isFocused) return;
+            m_ShouldActivateNextUpdate = true;
+        }
+
+        void ActivateInputFieldInternal()
+        {
+            if (EventSystem.current == null) return;
+            if (EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
+            m_AllowInput = true;
+            m_OriginalText = m_Text;
+            m_WasCanceled = false;
+            m_CaretPosition = m_CaretSelectPosition = m_Text.Length;
+            UpdateLabel();
+        }
+
+        public void DeactivateInputField()
+        {
+            if (!m_AllowInput) return;
+            m_AllowInput = false;
+            if (m_WasCanceled) text = m_OriginalText;
+            m_CaretPosition = m_CaretSelectPosition = 0;
+            UpdateLabel();
+            onEndEdit.Invoke(m_Text);
+        }
+
+        public void MoveTextEnd(bool shift) => m_CaretPosition = m_CaretSelectPosition = m_Text.Length;
+        public void MoveTextStart(bool shift) => m_CaretPosition = m_CaretSelectPosition = 0;
+        public void ForceLabelUpdate() => UpdateLabel();
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            UpdateLabel();
+        }
+
+        protected override void OnDisable()
+        {
+            DeactivateInputField();
+            base.OnDisable();
+        }
+
+        protected virtual void LateUpdate()
+        {
+            if (m_ShouldActivateNextUpdate)
+            {
+                if (!isFocused)
+                {
+                    ActivateInputFieldInternal();
+                    m_ShouldActivateNextUpdate = false;
+                    return;
+                }
+                m_ShouldActivateNextUpdate = false;
+            }
+            if (!isFocused || m_ReadOnly) return;
+
+            if (Input.GetKeyDown(KeyCode.Escape))
+            {
+                m_WasCanceled = true;
+                DeactivateInputField();
+                return;
+            }
+
+            string typed = Input.inputString;
+            if (string.IsNullOrEmpty(typed)) return;
+            foreach (char c in typed)
+            {
+                if (c == '\b')
+                {
+                    if (m_Text.Length > 0) text = m_Text.Substring(0, m_Text.Length - 1);
+                    continue;
+                }
+                if (c == '\n' || c == '\r')
+                {
+                    if (m_LineType != LineType.MultiLineNewline)
+                    {
+                        DeactivateInputField();
+                        if (EventSystem.current != null && !m_WasCanceled) onSubmit.Invoke(m_Text);
+                        return;
+                    }
+                }
+                Append(c);
+            }
+        }
+
+        protected virtual void Append(char input)
+        {
+            if (m_ReadOnly) return;
+            if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit) return;
+            if (char.IsControl(input) && input != '\n' && input != '\t') return;
+            char c = onValidateInput != null ? onValidateInput(m_Text, m_Text.Length, input) : Validate(m_Text, m_Text.Length, input);
+            if (c == 0) return;
+            text = m_Text + c;
+            m_CaretPosition = m_CaretSelectPosition = m_Text.Length;
+        }
+
+        public virtual void OnUpdateSelected(BaseEventData eventData) { }
+
+        public override void OnSelect(BaseEventData eventData)
+        {
+            base.OnSelect(eventData);
+            if (IsActive() && IsInteractable()) ActivateInputField();
+        }
+
+        public override void OnDeselect(BaseEventData eventData)
+        {
+            DeactivateInputField();
+            base.OnDeselect(eventData);
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            if (IsActive() && IsInteractable()) ActivateInputField();
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            if (!isFocused) m_ShouldActivateNextUpdate = true;
+        }
+    }
+
+    // ------------------------------------------------------------------
+    // Canvas helpers, layout and scroll components (data only)
+    // ------------------------------------------------------------------
+
+    [RequireComponent(typeof(Canvas))]
+    [DisallowMultipleComponent]
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode
+        {
+            ConstantPixelSize,
+            ScaleWithScreenSize,
+            ConstantPhysicalSize
+        }
+
+        public enum ScreenMatchMode
+        {
+            MatchWidthOrHeight = 0,
+            Expand = 1,
+            Shrink = 2
+        }
+
+        public enum Unit
+        {
+            Centimeters,
+            Millimeters,
+            Inches,
+            Points,
+            Picas
+        }
+
+        [SerializeField] private ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
+        [SerializeField] protected float m_ReferencePixelsPerUnit = 100f;
+        [SerializeField] protected float m_ScaleFactor = 1f;
+        [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
+        [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
+        [SerializeField] protected float m_MatchWidthOrHeight;
+        [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
+        [SerializeField] protected float m_FallbackScreenDPI = 96f;
+        [SerializeField] protected float m_DefaultSpriteDPI = 96f;
+        [SerializeField] protected float m_DynamicPixelsPerUnit = 1f;
+
+        public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
+        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
+        public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
+        public Vector2 referenceResolution
+        {
+            get => m_ReferenceResolution;
+            set
+            {
+                // Unity keeps each component at least 0.00001.
+                m_ReferenceResolution = new Vector2(Mathf.Max(value.x, 0.00001f), Mathf.Max(value.y, 0.00001f));
+            }
+        }
+        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
+        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
+        public Unit physicalUnit { get => m_PhysicalUnit; set => m_PhysicalUnit = value; }
+        public float fallbackScreenDPI { get => m_FallbackScreenDPI; set => m_FallbackScreenDPI = value; }
+        public float defaultSpriteDPI { get => m_DefaultSpriteDPI; set => m_DefaultSpriteDPI = Mathf.Max(1f, value); }
+        public float dynamicPixelsPerUnit { get => m_DynamicPixelsPerUnit; set => m_DynamicPixelsPerUnit = value; }
+
+        /// <summary>The canvas scale this scaler asks for at the current Screen size.</summary>
+        internal float ComputeScaleFactor()
+        {
+            switch (m_UiScaleMode)
+            {
+                case ScaleMode.ScaleWithScreenSize:
+                {
+                    var screen = new Vector2(Screen.width, Screen.height);
+                    switch (m_ScreenMatchMode)
+                    {
+                        case ScreenMatchMode.Expand:
+                            return Mathf.Min(screen.x / m_ReferenceResolution.x, screen.y / m_ReferenceResolution.y);
+                        case ScreenMatchMode.Shrink:
+                            return Mathf.Max(screen.x / m_ReferenceResolution.x, screen.y / m_ReferenceResolution.y);
+                        default:
+                        {
+                            float logWidth = Mathf.Log(screen.x / m_ReferenceResolution.x, 2f);
+                            float logHeight = Mathf.Log(screen.y / m_ReferenceResolution.y, 2f);
+                            float logWeighted = Mathf.Lerp(logWidth, logHeight, m_MatchWidthOrHeight);
+                            return Mathf.Pow(2f, logWeighted);
+                        }
+                    }
+                }
+                case ScaleMode.ConstantPhysicalSize:
+                    return 1f;
+                default:
+                    return m_ScaleFactor;
+            }
+        }
+    }
+
+    [RequireComponent(typeof(Canvas))]
+    public class GraphicRaycaster : BaseRaycaster
+    {
+        public enum BlockingObjects
+        {
+            None = 0,
+            TwoD = 1,
+            ThreeD = 2,
+            All = 3
+        }
+
+        [SerializeField] private bool m_IgnoreReversedGraphics = true;
+        [SerializeField] private BlockingObjects m_BlockingObjects = BlockingObjects.None;
+        [SerializeField] protected LayerMask m_BlockingMask = -1;
+
+        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
+        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
+        public LayerMask blockingMask { get => m_BlockingMask; set => m_BlockingMask = value; }
+
+        Canvas canvas => GetComponent<Canvas>();
+
+        public override int sortOrderPriority
+        {
+            get
+            {
+                var c = canvas;
+                return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : base.sortOrderPriority;
+            }
+        }
+
+        public override Camera eventCamera
+        {
+            get
+            {
+                var c = canvas;
+                if (c == null || c.renderMode == RenderMode.ScreenSpaceOverlay
+                    || (c.renderMode == RenderMode.ScreenSpaceCamera && c.worldCamera == null)) return null;
+                return c.worldCamera != null ? c.worldCamera : Camera.main;
+            }
+        }
+
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        {
+            var c = canvas;
+            if (c == null || !c.isActiveAndEnabled) return;
+            Canvas.RefreshLayout(c);
+            Camera cam = eventCamera;
+            var graphics = c.GetComponentsInChildren<Graphic>();
+            for (int i = 0; i < graphics.Length; i++)
+            {
+                var g = graphics[i];
+                if (g == null || !g.raycastTarget || !g.isActiveAndEnabled) continue;
+                // A graphic under a nested, disabled canvas is not drawn.
+                var owner = g.canvas;
+                if (owner == null) continue;
+                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, cam)) continue;
+                if (!g.Raycast(eventData.position, cam)) continue;
+                resultAppendList.Add(new RaycastResult
+                {
+                    gameObject = g.gameObject,
+                    module = this,
+                    distance = 0f,
+                    index = resultAppendList.Count,
+                    depth = i,
+                    sortingLayer = owner.sortingLayerID,
+                    sortingOrder = owner.rootCanvas.sortingOrder,
+                    screenPosition = eventData.position,
+                    worldPosition = g.transform.position,
+                    worldNormal = -g.transform.forward
+                });
+            }
+        }
+    }
+
+    public abstract class LayoutGroup : UIBehaviour
+    {
+        [SerializeField] protected RectOffset m_Padding = new RectOffset();
+        [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
+
+        public RectOffset padding { get => m_Padding; set => m_Padding = value; }
+        public TextAnchor childAlignment { get => m_ChildAlignment; set => m_ChildAlignment = value; }
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
+        public bool childScaleWidth { get; set; }
+        public bool childScaleHeight { get; set; }
+        public bool reverseArrangement { get; set; }
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public class GridLayoutGroup : LayoutGroup
+    {
+        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
+        public enum Axis { Horizontal, Vertical }
+        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+
+        public Corner startCorner { get; set; }
+        public Axis startAxis { get; set; }
+        public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
+        public Vector2 spacing { get; set; }
+        public Constraint constraint { get; set; }
+        public int constraintCount { get; set; } = 2;
+    }
+
+    [Serializable]
+    public class RectOffset
+    {
+        public int left;
+        public int right;
+        public int top;
+        public int bottom;
+
+        public RectOffset() { }
+
+        public RectOffset(int left, int right, int top, int bottom)
+        {
+            this.left = left;
+            this.right = right;
+            this.top = top;
+            this.bottom = bottom;
+        }
+
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+
+    public class ContentSizeFitter : UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
+
+    public class LayoutElement : UIBehaviour
+    {
+        public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
+        public int layoutPriority { get; set; } = 1;
+    }
+
+    public class AspectRatioFitter : UIBehaviour
+    {
+        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
+
+        public AspectMode aspectMode { get; set; }
+        public float aspectRatio { get; set; } = 1f;
+    }
+
+    public class Mask : UIBehaviour
+    {
+        public bool showMaskGraphic { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+        public Graphic graphic => GetComponent<Graphic>();
+        public virtual bool MaskEnabled() => IsActive() && graphic != null;
+    }
+
+    public class RectMask2D : UIBehaviour
+    {
+        public Vector4 padding { get; set; }
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+
+        [Serializable]
+        public class ScrollRectEvent : UnityEvent<Vector2> { }
+
+        [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
+
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float elasticity { get; set; } = 0.1f;
+        public bool inertia { get; set; } = true;
+        public float decelerationRate { get; set; } = 0.135f;
+        public float scrollSensitivity { get; set; } = 1f;
+        public Vector2 velocity { get; set; }
+
+        public ScrollRectEvent onValueChanged
+        {
+            get
+            {
+                if (m_OnValueChanged == null) m_OnValueChanged = new ScrollRectEvent();
+                return m_OnValueChanged;
+            }
+            set => m_OnValueChanged = value;
+        }
+
+        private Vector2 m_NormalizedPosition;
+
+        public Vector2 normalizedPosition
+        {
+            get => m_NormalizedPosition;
+            set
+            {
+                var v = new Vector2(Mathf.Clamp01(value.x), Mathf.Clamp01(value.y));
+                if (v == m_NormalizedPosition) return;
+                m_NormalizedPosition = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+
+        public float horizontalNormalizedPosition
+        {
+            get => m_NormalizedPosition.x;
+            set => normalizedPosition = new Vector2(value, m_NormalizedPosition.y);
+        }
+
+        public float verticalNormalizedPosition
+        {
+            get => m_NormalizedPosition.y;
+            set => normalizedPosition = new Vector2(m_NormalizedPosition.x, value);
+        }
+
+        public void StopMovement() => velocity = Vector2.zero;
+    }
+}
