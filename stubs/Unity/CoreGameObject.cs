@@ -16,6 +16,8 @@ namespace UnityEngine
         internal int m_SceneHandle;
         // A prefab asset (stand-in only, see EngineLoop.CreatePrefab): never active in the hierarchy, in no scene.
         internal bool m_IsPrefabAsset;
+        /// <summary>Made while a scene builder runs: not awake until the whole scene stands, as a scene file loads.</summary>
+        internal bool m_Loading;
         internal int m_RegistryIndex = -1;
 
         public GameObject() : this("New Game Object") { }
@@ -38,6 +40,7 @@ namespace UnityEngine
         {
             m_Name = name ?? "";
             m_SceneHandle = SceneManager.ActiveHandle;
+            m_Loading = SceneManager.s_Building;
             EngineLoop.RegisterGameObject(this);
             var t = rectTransform ? new RectTransform() : new Transform();
             AttachComponent(t);
@@ -98,7 +101,7 @@ namespace UnityEngine
                 {
                     var g = t.m_GameObject;
                     if (!g.m_ActiveSelf) return false;
-                    if (t.m_Parent == null) return !g.m_IsPrefabAsset;
+                    if (t.m_Parent == null) return !g.m_IsPrefabAsset && !g.m_Loading;
                     t = t.m_Parent;
                 }
                 return true;

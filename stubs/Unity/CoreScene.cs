@@ -271,8 +271,15 @@ namespace UnityEngine.SceneManagement
             s_ActiveHandle = data.Handle;
             // The first load runs the BeforeSceneLoad initializers; what they create lands in this scene.
             EngineLoop.RunInitializersIfNeeded();
+            // As a scene file loads, every object and its inspector wiring stands before the first Awake.
+            var made = new List<GameObject>();
+            s_Building = true;
             try { build?.Invoke(); }
             catch (Exception e) { Debug.LogException(e); }
+            finally { s_Building = false; }
+            foreach (var g in EngineLoop.AllGameObjects()) if (g.m_Loading) { g.m_Loading = false; made.Add(g); }
+            foreach (var g in made)
+                if (!g.m_Destroyed && g.m_Transform.m_Parent == null && g.activeInHierarchy) g.OnHierarchyActiveChanged(true);
             s_ActiveHandle = mode == LoadSceneMode.Single ? data.Handle : saved;
 
             if (previous != s_ActiveHandle)
@@ -282,6 +289,8 @@ namespace UnityEngine.SceneManagement
             try { sceneLoaded?.Invoke(new Scene(data.Handle), mode); } catch (Exception e) { Debug.LogException(e); }
             if (EngineLoop.TakeAfterSceneLoadTurn()) EngineLoop.RunAfterSceneLoadInitializers();
         }
+
+        internal static bool s_Building;
 
         public static AsyncOperation UnloadSceneAsync(string sceneName)
         {
