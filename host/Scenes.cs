@@ -85,10 +85,10 @@ namespace VRShooter.Host
             menu.levelSelectPanel = levels;
             menu.highScorePanel = scores;
             menu.optionsPanel = options;
-            menu.difficultyLabel = difficulty.GetComponentInChildren<Text>();
+            menu.difficultyLabel = difficulty.GetComponentInChildren<Text>(true);
             menu.levelButtonContainer = container.transform;
             menu.highScoreList = list;
-            menu.controlSchemeLabel = scheme.GetComponentInChildren<Text>();
+            menu.controlSchemeLabel = scheme.GetComponentInChildren<Text>(true);
         }
     }
 }
