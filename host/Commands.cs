@@ -126,7 +126,7 @@ namespace VRShooter.Host
             Button button = Visible<Button>().LastOrDefault(b => b.IsInteractable() && Matches(b, label));
             if (button == null)
             {
-                _out.WriteLine("? no button \"" + label + "\" to click");
+                _out.WriteLine("? no button \"" + label + "\" to click" + (Visible<Button>().Any(b => Matches(b, label)) ? " (locked)" : ""));
                 return;
             }
             var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };

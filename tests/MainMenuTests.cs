@@ -1,4 +1,8 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
 using VRShooter.Core;
+using VRShooter.UI;
 using Xunit;
 
 namespace VRShooter.Tests
@@ -6,6 +10,10 @@ namespace VRShooter.Tests
     /// <summary>The main menu's jobs, through the host's MainMenu scene and typed commands.</summary>
     public class MainMenuTests
     {
+        static string SaveFile(TestHost host) => Path.Combine(host.Home, "persistent", "vrshooter_save_demo.json");
+
+        static SaveData Saved(TestHost host) => JsonUtility.FromJson<SaveData>(File.ReadAllText(SaveFile(host)));
+
         [Fact]
         public void MenuShowsTitleDemoBadgeAndMultiplayer()
         {
@@ -25,6 +33,106 @@ namespace VRShooter.Tests
             Assert.Contains("[DIFFICULTY:  EASY]", host.Run("click DIFFICULTY:  HARD", "screen"));
             using var again = host.Restart();
             Assert.Contains("[DIFFICULTY:  EASY]", again.Screen());
+        }
+
+        [Fact]
+        public void OptionsChangeTheSaveFileAndSurviveARestart()
+        {
+            using var host = new TestHost();
+            host.Run("click OPTIONS", "set Music 0.2", "set Sensitivity 7", "set INVERT Y on", "set SCREEN SHAKE off", "click CONTROLS:  AUTO");
+            SaveData saved = Saved(host);
+            Assert.Equal(0.2f, saved.musicVolume, 3);
+            Assert.Equal(7f, saved.lookSensitivity, 3);
+            Assert.True(saved.invertY);
+            Assert.False(saved.screenShakeEnabled);
+            Assert.Equal(1, saved.controlScheme);
+
+            using var again = host.Restart();
+            string screen = again.Run("click OPTIONS", "screen");
+            Assert.Contains("Music = 0.2", screen);
+            Assert.Contains("Sensitivity = 7", screen);
+            Assert.Contains("INVERT Y [x]", screen);
+            Assert.Contains("SCREEN SHAKE [ ]", screen);
+            Assert.Contains("[CONTROLS:  KEYBOARD + MOUSE]", screen);
+        }
+
+        [Fact]
+        public void ResetProgressRestoresTheOptions()
+        {
+            using var host = new TestHost();
+            host.Run("click OPTIONS", "set Master 0.3", "set GYRO on", "click CONTROLS:  AUTO");
+            string screen = host.Run("click RESET PROGRESS", "screen");
+            Assert.Contains("Master = 1", screen);
+            Assert.Contains("GYRO [ ]", screen);
+            Assert.Contains("[CONTROLS:  AUTO]", screen);
+            SaveData saved = Saved(host);
+            Assert.Equal(1f, saved.masterVolume, 3);
+            Assert.False(saved.gyroEnabled);
+            Assert.Equal(0, saved.controlScheme);
+        }
+
+        [Fact]
+        public void LevelSelectShowsStageOneOpenAndALockedClickLoadsNothing()
+        {
+            using var host = new TestHost();
+            string screen = host.Run("click LEVEL SELECT", "screen");
+            Assert.Contains("[1]\n", screen);
+            Assert.Equal(2, screen.Split("[?] (locked)").Length - 1);
+            Assert.Contains("(locked)", host.Run("click Stage02"));
+            Assert.Contains("scene=MainMenu", host.Run("wait 0.5", "state"));
+        }
+
+        [Fact]
+        public void LockedStagePlaysTheBackSoundAndLoadsNothing()
+        {
+            // The locked button ignores clicks (it is not interactable); StartLevel's own guard is what
+            // answers any request for a locked stage.
+            using var host = new TestHost();
+            bool BackPlayed() => AudioManager.Instance.GetComponentsInChildren<AudioSource>(true)
+                .Any(v => v.clip != null && v.clip.name == "Fallback_" + AudioEvent.UIBack);
+            Assert.False(BackPlayed());
+            Object.FindObjectOfType<MainMenuUI>().StartLevel(2);
+            Assert.True(BackPlayed());
+            Assert.Contains("scene=MainMenu", host.Run("wait 0.5", "state"));
+        }
+
+        [Fact]
+        public void KonamiCodeOnTheKeyboardUnlocksAllStages()
+        {
+            using var host = new TestHost();
+            string screen = host.Run("press UpArrow", "press UpArrow", "press DownArrow", "press DownArrow",
+                "press LeftArrow", "press RightArrow", "press LeftArrow", "press RightArrow",
+                "press LeftControl", "press LeftControl", "press Space", "press Space", "screen");
+            Assert.Contains("ALL STAGES OPEN", screen);
+            Assert.Contains("[2]", screen);
+            Assert.Contains("[BOSS]", screen);
+            Assert.DoesNotContain("(locked)", screen);
+            Assert.True(Saved(host).cheatLevelsUnlocked);
+        }
+
+        [Fact]
+        public void HighScoresListsTheSavedTable()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "vrshooter-test-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(home, "persistent"));
+            File.WriteAllText(Path.Combine(home, "persistent", "vrshooter_save_demo.json"),
+                "{\"highScores\":[{\"name\":\"BOB\",\"score\":4210,\"levelReached\":2,\"difficulty\":0,\"date\":\"2024-01-02\"},"
+                + "{\"name\":\"ANN\",\"score\":9000,\"levelReached\":3,\"difficulty\":2,\"date\":\"2024-01-03\"}]}");
+            using var host = new TestHost(home);
+            string screen = host.Run("click HIGH SCORES", "screen");
+            int ann = screen.IndexOf(" 01  ANN  0009000  BOSS   H   2024-01-03");
+            Assert.True(ann >= 0, screen);
+            Assert.True(screen.IndexOf(" 02  BOB  0004210  LV02   E   2024-01-02") > ann, screen);
+        }
+
+        [Fact]
+        public void QuitSavesAndStopsTheProgram()
+        {
+            using var host = new TestHost();
+            Assert.False(File.Exists(SaveFile(host)));
+            host.Run("click QUIT");
+            Assert.True(EngineLoop.QuitRequested);
+            Assert.True(File.Exists(SaveFile(host)));
         }
     }
 }

@@ -78,10 +78,6 @@ namespace VRShooter.UI
 
         private void ReadKeyboard()
         {
-            if (Input.GetKeyDown(KeyCode.UpArrow)    || Input.GetKeyDown(KeyCode.W)) Push(Beat.Up);
-            if (Input.GetKeyDown(KeyCode.DownArrow)  || Input.GetKeyDown(KeyCode.S)) Push(Beat.Down);
-            if (Input.GetKeyDown(KeyCode.LeftArrow)  || Input.GetKeyDown(KeyCode.A)) Push(Beat.Left);
-            if (Input.GetKeyDown(KeyCode.RightArrow) || Input.GetKeyDown(KeyCode.D)) Push(Beat.Right);
             // The left mouse button also counts as shoot, so a click on a menu button can advance
             // or break a run.
             if (Input.GetKeyDown(KeyCode.LeftControl) || Input.GetKeyDown(KeyCode.RightShift)

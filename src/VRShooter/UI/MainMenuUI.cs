@@ -324,6 +324,7 @@ namespace VRShooter.UI
             RefreshLevelButtons();
             // The reset changes the option values too, so the widgets are refilled from the save.
             BindOptionWidgets();
+            RefreshControlSchemeLabel();
             AudioManager.PlaySfx(AudioEvent.UIBack);
         }
 
