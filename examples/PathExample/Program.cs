@@ -2,347 +2,174 @@
 // PathFollower, PathPlacer, PathSpawner) and each loose component of src (Rotate, DestroyinSeconds, DissolveText,
 // Flash, WeaponPickup, MeshAnimationController + AnimatedMesh). It does the scene author's part (objects, inspector
 // fields, moving the walker, setting hurt and health) and the editor's part (PathPlacer.TriggerUpdate), runs 6
-// simulated seconds at 64 frames per second (a frame time exact in binary, so times add up without rounding) and
-// prints what each component did next to what its code should give.
+// simulated seconds at 64 frames a second and prints what each component did, with what its code should give.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using PathCreation;
 using PathCreation.Examples;
 using UnityEngine;
 
 public static class Program
 {
-    const float Fps = 64f;
-    const float Dt = 1f / Fps;
-    const int Frames = 384; // 6 s
+    const float Dt = 1f / 64; // exact in binary, so simulated times add up without rounding
 
-    static int F(float seconds) => (int)Math.Round(seconds * Fps);
-
-    static readonly List<string> followerLog = new List<string>();
-    static readonly List<string> spawnerLog = new List<string>();
-    static readonly List<string> rotateLog = new List<string>();
-    static readonly List<string> destroyLog = new List<string>();
-    static readonly List<string> dissolveLog = new List<string>();
-    static readonly List<string> flashLog = new List<string>();
-    static readonly List<string> pickupLog = new List<string>();
-    static readonly List<string> walkerLog = new List<string>();
-
-    public static int Main()
+    public static void Main()
     {
-        Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-        // Project setting: one physics step per frame, so the walker's per-step speed is its real speed.
-        Time.fixedDeltaTime = Dt;
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        Time.fixedDeltaTime = Dt; // project setting: one physics step a frame
 
-        // --- Path: a closed loop through four waypoints, generated at Start by GeneratePathExample. ---
+        // A closed path generated at Start from four waypoints, and a follower on it.
         var pathObject = new GameObject("Path");
-        PathCreator creator = pathObject.AddComponent<PathCreator>();
-        var generator = pathObject.AddComponent<GeneratePathExample>();
-        generator.waypoints = new[]
-        {
-            Waypoint("Waypoint 0", 4, 0, 0), Waypoint("Waypoint 1", 0, 0, 4),
-            Waypoint("Waypoint 2", -4, 0, 0), Waypoint("Waypoint 3", 0, 0, -4)
-        };
-        generator.closedLoop = true;
+        PathCreator path = pathObject.AddComponent<PathCreator>();
+        pathObject.AddComponent<GeneratePathExample>().waypoints = new[] { Point(4, 0, 0), Point(0, 0, 4), Point(-4, 0, 0), Point(0, 0, -4) };
+        var follower = new GameObject("Follower").AddComponent<PathFollower>();
+        follower.pathCreator = path;
 
-        // Follower starts on the first waypoint, so resyncing on the new path puts it at distance 0.
-        var followerObject = new GameObject("Follower");
-        followerObject.transform.position = new Vector3(4, 0, 0);
-        var follower = followerObject.AddComponent<PathFollower>();
-        follower.pathCreator = creator;
-        follower.speed = 5;
-        follower.endOfPathInstruction = EndOfPathInstruction.Loop;
-
-        // --- PathPlacer, with what its editor does: TriggerUpdate whenever the path changes (autoUpdate). ---
-        var marker = new GameObject("Marker");
-        var holder = new GameObject("Markers");
+        // A PathPlacer; its editor calls TriggerUpdate whenever the path changes (autoUpdate).
         var placer = new GameObject("Placer").AddComponent<PathPlacer>();
-        placer.pathCreator = creator;
-        placer.prefab = marker;
-        placer.holder = holder;
-        placer.spacing = 3;
-        creator.pathUpdated += () => { if (placer.autoUpdate) placer.TriggerUpdate(); };
+        placer.pathCreator = path;
+        placer.prefab = EngineLoop.CreatePrefab("Marker");
+        placer.holder = new GameObject("Markers");
+        path.pathUpdated += () => { if (placer.autoUpdate) placer.TriggerUpdate(); };
 
-        // --- PathSpawner: a path prefab (open, three points) and a follower prefab, copied to two spawn points. ---
-        var pathPrefab = new GameObject("Path Prefab").AddComponent<PathCreator>();
-        Transform[] prefabPoints = { Waypoint("P0", 0, 0, 0), Waypoint("P1", 3, 0, 0), Waypoint("P2", 6, 0, 3) };
-        pathPrefab.bezierPath = new BezierPath(prefabPoints, false, PathSpace.xyz);
-        var followerPrefab = new GameObject("Follower Prefab").AddComponent<PathFollower>();
-        followerPrefab.speed = 2;
-        followerPrefab.endOfPathInstruction = EndOfPathInstruction.Reverse;
+        // A PathSpawner copying an open three-point path and a follower (2 m/s, Reverse) to two spawn points.
         var spawner = new GameObject("Spawner").AddComponent<PathSpawner>();
-        spawner.pathPrefab = pathPrefab;
-        spawner.followerPrefab = followerPrefab;
-        Transform spawnA = Waypoint("Spawn A", 20, 0, 0);
-        Transform spawnB = Waypoint("Spawn B", 20, 0, 10);
-        spawnB.rotation = Quaternion.Euler(0, 90, 0);
-        spawner.spawnPoints = new[] { spawnA, spawnB };
+        spawner.pathPrefab = EngineLoop.CreatePrefab("Path Prefab").AddComponent<PathCreator>();
+        spawner.pathPrefab.bezierPath = new BezierPath(new[] { Point(0, 0, 0), Point(3, 0, 0), Point(6, 0, 3) }, false, PathSpace.xyz);
+        spawner.followerPrefab = EngineLoop.CreatePrefab("Follower Prefab").AddComponent<PathFollower>();
+        spawner.followerPrefab.speed = 2;
+        spawner.followerPrefab.endOfPathInstruction = EndOfPathInstruction.Reverse;
+        spawner.spawnPoints = new[] { Point(20, 0, 0), Point(20, 0, 10) };
+        spawner.spawnPoints[1].rotation = Quaternion.Euler(0, 90, 0);
 
-        // --- Rotate ---
         var rotate = new GameObject("Rotor").AddComponent<Rotate>();
         rotate.speed = 30;
+        new GameObject("Doomed").AddComponent<DestroyinSeconds>().Seconds = 1.5f;
 
-        // --- DestroyinSeconds ---
-        var doomed = new GameObject("Doomed").AddComponent<DestroyinSeconds>();
-        doomed.Seconds = 1.5f;
-        GameObject doomedObject = doomed.gameObject;
-
-        // --- DissolveText: its own renderer (found in Start), two more renderers and a separate fireball. ---
-        var dissolveObject = new GameObject("Title");
-        dissolveObject.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Dissolve 1" };
-        var letters2 = new GameObject("Letters 2").AddComponent<MeshRenderer>();
-        letters2.sharedMaterial = new Material(Shader.Find("Standard")) { name = "Dissolve 2" };
-        var letters3 = new GameObject("Letters 3").AddComponent<MeshRenderer>();
-        letters3.sharedMaterial = new Material(Shader.Find("Standard")) { name = "Dissolve 3" };
-        var fireball = new GameObject("Fireball");
-        var dissolve = dissolveObject.AddComponent<DissolveText>();
-        dissolve.Fireball = fireball;
-        dissolve.rend2 = letters2;
-        dissolve.rend3 = letters3;
+        // DissolveText: its own renderer (found in Start), two more on its letters, and a fireball.
+        var title = new GameObject("Title");
+        title.AddComponent<MeshRenderer>().sharedMaterial = Mat("Dissolve");
+        var dissolve = title.AddComponent<DissolveText>();
+        dissolve.rend2 = Child(title.transform, "Letters 2", Mat("Dissolve"));
+        dissolve.rend3 = Child(title.transform, "Letters 3", Mat("Dissolve"));
+        dissolve.Fireball = new GameObject("Fireball");
         dissolve.rate = 0.05f;
 
-        // --- Flash: two child renderers, one with two material slots. ---
-        var flashObject = new GameObject("Flasher");
-        var body = new GameObject("Body").AddComponent<MeshRenderer>();
-        body.transform.SetParent(flashObject.transform, false);
-        body.sharedMaterials = new[] { NamedMaterial("Skin") };
-        var visor = new GameObject("Visor").AddComponent<MeshRenderer>();
-        visor.transform.SetParent(flashObject.transform, false);
-        visor.sharedMaterials = new[] { NamedMaterial("Metal"), NamedMaterial("Glass") };
-        var flash = flashObject.AddComponent<Flash>();
-        flash.redMaterial = NamedMaterial("Red");
-        flash.whiteMaterial = NamedMaterial("White");
+        // Flash over two child renderers, one with two material slots.
+        var flash = new GameObject("Flasher").AddComponent<Flash>();
+        flash.redMaterial = Mat("Red");
+        flash.whiteMaterial = Mat("White");
+        MeshRenderer body = Child(flash.transform, "Body", Mat("Skin")), visor = Child(flash.transform, "Visor", Mat("Metal"), Mat("Glass"));
 
-        // --- WeaponPickup: the shown ray gun and three hidden guns, all tagged "Gun". ---
-        var rayGun = Gun("Ray Gun", true);
-        var gun1 = Gun("Gun 1", false);
-        var gun2 = Gun("Gun 2", false);
-        var gun3 = Gun("Gun 3", false);
-        var sparkles = new GameObject("Sparkles");
+        // WeaponPickup: the ray gun shows, three guns are hidden, all tagged "Gun".
+        GameObject[] guns = { Gun("Ray Gun", true), Gun("Gun 1", false), Gun("Gun 2", false), Gun("Gun 3", false) };
         var pickup = new GameObject("Pickup").AddComponent<WeaponPickup>();
         pickup.transform.position = new Vector3(0, 1, 8);
         pickup.powerUp = 1;
         pickup.RotationSpeed = 90;
-        pickup.Sparkles = sparkles;
-        pickup.Gun1 = gun1;
-        pickup.Gun2 = gun2;
-        pickup.Gun3 = gun3;
-        GameObject pickupObject = pickup.gameObject;
+        pickup.Sparkles = EngineLoop.CreatePrefab("Sparkles");
+        (pickup.Gun1, pickup.Gun2, pickup.Gun3) = (guns[1], guns[2], guns[3]);
 
-        // --- Walker: AnimatedMesh playing an AnimatedMeshScriptableObject, chosen by MeshAnimationController. ---
+        // A walker: AnimatedMesh with Idle (2 meshes) and Walk (4 meshes) at 10 fps, chosen by MeshAnimationController.
         var clips = ScriptableObject.CreateInstance<AnimatedMeshScriptableObject>();
         clips.AnimationFPS = 10;
         clips.Animations.Add(Clip("Idle", 2));
         clips.Animations.Add(Clip("Walk", 4));
         var walker = new GameObject("Walker");
-        walker.AddComponent<MeshFilter>();
-        walker.AddComponent<AnimatedMesh>().AnimationSO = clips;
+        MeshFilter walkerMesh = walker.AddComponent<MeshFilter>();
+        AnimatedMesh anim = walker.AddComponent<AnimatedMesh>();
+        anim.AnimationSO = clips;
         walker.AddComponent<MeshAnimationController>();
-        MeshFilter walkerMesh = walker.GetComponent<MeshFilter>();
-        AnimatedMesh walkerAnim = walker.GetComponent<AnimatedMesh>();
 
-        // --- Frame loop ---
-        float walkerX = 0;
-        float doomedGone = -1, dissolveGone = -1;
-        int firstSpawnMove = -1;
-        var spawned = new List<PathFollower>();
-        for (int frame = 1; frame <= Frames; frame++)
+        Log($"DestroyinSeconds (Seconds 1.5) and DissolveText (Destroy after 2.5) start counting at their first Update, t={Dt:0.000}");
+        bool doomedGone = false, titleGone = false;
+        List<PathFollower> spawned = null;
+        for (int frame = 1; frame <= 6 * 64; frame++)
         {
-            // The walker's own motion (what a character controller would do): still, 1.5 m/s, 4 m/s, still.
-            float walkSpeed = frame <= F(1) ? 0 : frame <= F(3) ? 1.5f : frame <= F(4.5f) ? 4f : 0;
-            walkerX += walkSpeed * Dt;
-            walker.transform.position = new Vector3(walkerX, 0, -8);
-            if (frame == F(2)) flash.hurt = true;
-            if (frame == F(3))
-            {
-                pickupLog.Add($"t={Time.time:0.00}: before: spin yaw {pickup.transform.eulerAngles.y:0.0} deg " +
-                    $"(90 deg/s x {Time.time:0.00} s = {Mod360(90 * Time.time):0.0}); {GunState(rayGun, gun1, gun2, gun3)}; health set to 0");
-                pickup.health = 0;
-            }
-
+            // The walker's own motion: still for 1 s, 1.5 m/s until 3 s, 4 m/s until 4.5 s, then still.
+            float walk = frame <= 64 ? 0 : frame <= 192 ? 1.5f : frame <= 288 ? 4 : 0;
+            walker.transform.position += new Vector3(walk * Dt, 0, 0);
+            if (frame == 128) flash.hurt = true;
+            if (frame == 192) pickup.health = 0;
             EngineLoop.Frame(Dt);
-            float t = Time.time;
 
             if (frame == 1)
             {
-                PathReport(creator, holder, placer, follower);
-                spawned = UnityEngine.Object.FindObjectsOfType<PathFollower>()
-                    .Where(f => f != follower && f != followerPrefab).OrderBy(f => f.transform.position.z).ToList();
+                Log($"GeneratePathExample: closed path through 4 waypoints, length {path.path.length:0.000}");
+                Markers(placer);
+                placer.spacing = 2; // edited in the inspector; the editor calls TriggerUpdate
+                placer.TriggerUpdate();
+                Markers(placer);
+                spawned = UnityEngine.Object.FindObjectsOfType<PathFollower>().Where(f => f != follower).OrderBy(f => f.transform.position.z).ToList();
+                Log($"PathSpawner: {spawned.Count} followers on copies of the path at " + string.Join(", ", spawned.Select(f => Pos(f.pathCreator))));
             }
-            if (firstSpawnMove < 0 && spawned.Count > 0 && spawned[0].transform.position != Vector3.zero) firstSpawnMove = frame;
-            if (frame % F(0.5f) == 0)
-            {
-                SampleFollower(creator, follower, t);
-                SampleSpawned(spawned, t);
-                float angle = Mod360(Mathf.Atan2(-rotate.transform.forward.y, rotate.transform.forward.z) * Mathf.Rad2Deg);
-                rotateLog.Add($"t={t:0.00}: angle about local X {angle:0.0} deg (30 deg/s x {t:0.00} s = {Mod360(30 * t):0.0})");
-                if (dissolveObject != null)
-                {
-                    // After N frames the scale is 1 + rate*Dt*N(N+1)/2: speed = elapsed*rate is added every frame.
-                    float expect = 1 + 0.05f * Dt * frame * (frame + 1) / 2;
-                    dissolveLog.Add($"t={t:0.000}: fireball scale {fireball.transform.localScale.x:0.000} (expected {expect:0.000}); " +
-                        $"_time {TimeOf(dissolveObject.GetComponent<Renderer>())} / {TimeOf(letters2)} / {TimeOf(letters3)} " +
-                        $"(expected {t:0.000} / {Mathf.Max(0.5f - t, -0.2f):0.000} / {Mathf.Max(0.5f - t, -0.2f):0.000})");
-                }
-                string expectClip = walkSpeed > 0 ? $"Walk at clamp({walkSpeed:0.0}/2, 0.5, 5) = {Mathf.Clamp(walkSpeed / 2, 0.5f, 5f):0.00}" : "Idle at 0.50";
-                walkerLog.Add($"t={t:0.00}: moving {walkSpeed:0.0} m/s -> clip {Field(walkerAnim, "currentAnimation", "Name")}, " +
-                    $"speed {Field(walkerAnim, "animationSpeed"):0.00}, showing mesh {walkerMesh.sharedMesh?.name} (expected {expectClip})");
-            }
-            if (frame >= F(2) - 1 && frame <= F(2) + 4)
-            {
-                flashLog.Add($"frame {frame} (t={t:0.00}){(frame == F(2) ? ", hurt set" : "")}: Body [{Names(body)}], Visor [{Names(visor)}], hurt={flash.hurt}");
-            }
-            if (frame == F(3))
-            {
-                pickupLog.Add($"t={t:0.00}: after: pickup {(pickupObject == null ? "destroyed" : "still there")}; {GunState(rayGun, gun1, gun2, gun3)}; " +
-                    $"sparkle copies {UnityEngine.Object.FindObjectsOfType<Transform>().Count(x => x.name == "Sparkles(Clone)")} at {Position(UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(x => x.name == "Sparkles(Clone)"))}");
-            }
-            if (doomedGone < 0 && doomedObject == null) doomedGone = t;
-            if (dissolveGone < 0 && dissolveObject == null) dissolveGone = t;
-        }
+            if (frame >= 127 && frame <= 131)
+                Log($"Flash{(frame == 128 ? " (hurt set)" : "")}: Body [{Names(body)}], Visor [{Names(visor)}]");
+            if (frame == 191 || frame == 192)
+                Log($"WeaponPickup{(frame == 192 ? " (health set to 0)" : "")}: {(pickup == null ? "gone" : $"yaw {pickup.transform.eulerAngles.y:0.0} (90t)")}, " +
+                    $"showing {string.Join(", ", guns.Where(g => g.activeSelf).Select(g => g.name))}, " +
+                    $"sparkles at [{string.Join(" ", UnityEngine.Object.FindObjectsOfType<Transform>().Where(x => x.name == "Sparkles(Clone)").Select(Pos))}]");
+            if (!doomedGone && (doomedGone = GameObject.Find("Doomed") == null)) Log("DestroyinSeconds: object gone");
+            if (!titleGone && (titleGone = title == null)) Log($"DissolveText: title gone, fireball left at scale {dissolve.Fireball.transform.localScale.x:0.000}");
+            if (frame % 64 != 0) continue;
 
-        destroyLog.Add($"Seconds = 1.5: first Update at t={Dt:0.000}, so due at t={Dt + 1.5f:0.000}; gone after the frame at t={doomedGone:0.000}");
-        dissolveLog.Add($"Destroy(gameObject, 2.5) first called at t={Dt:0.000}, so due at t={Dt + 2.5f:0.000}; gone after the frame at t={dissolveGone:0.000}; " +
-            $"fireball left at scale {fireball.transform.localScale.x:0.000}");
-
-        Print("PathFollower (speed 5, Loop) on the generated closed path", followerLog);
-        Print($"PathSpawner (2 spawn points; followers at 2 m/s with Reverse; first moved in frame {firstSpawnMove})", spawnerLog);
-        Print("Rotate (speed 30)", rotateLog);
-        Print("DestroyinSeconds", destroyLog);
-        Print("DissolveText (rate 0.05)", dissolveLog);
-        Print($"Flash (hurt set at t=2.00; steps of 0.01 s, frames of {Dt:0.0000} s; Start read rend.materials, which makes '(Instance)' copies)", flashLog);
-        Print("WeaponPickup (powerUp 1, RotationSpeed 90)", pickupLog);
-        Print("MeshAnimationController + AnimatedMesh (Idle 2 frames, Walk 4 frames, 10 fps; maxWalkSpeed 2)", walkerLog);
-        return 0;
-    }
-
-    // What the generated path and the placer gave after the first frame; then the editor's spacing change.
-    static void PathReport(PathCreator creator, GameObject holder, PathPlacer placer, PathFollower follower)
-    {
-        VertexPath path = creator.path;
-        var lines = new List<string>
-        {
-            $"generated closed path through (4,0,0) (0,0,4) (-4,0,0) (0,0,-4): length {path.length:0.000}",
-            $"follower resynced to distance {path.GetClosestDistanceAlongPath(new Vector3(4, 0, 0)):0.000} (it stood on the first waypoint)"
-        };
-        lines.Add(PlacerLine(path, holder, 3));
-        placer.spacing = 2;
-        placer.TriggerUpdate(); // the editor, after the spacing is edited in the inspector
-        lines.Add(PlacerLine(path, holder, 2));
-        Print("GeneratePathExample + PathPlacer (TriggerUpdate on pathUpdated, as the editor does)", lines);
-    }
-
-    static string PlacerLine(VertexPath path, GameObject holder, float spacing)
-    {
-        int count = holder.transform.childCount;
-        var along = new List<float>();
-        var gaps = new List<float>();
-        for (int i = 0; i < count; i++)
-        {
-            along.Add(path.GetClosestDistanceAlongPath(holder.transform.GetChild(i).position));
-            if (i > 0) gaps.Add(Vector3.Distance(holder.transform.GetChild(i).position, holder.transform.GetChild(i - 1).position));
-        }
-        return $"spacing {spacing}: {count} markers under '{holder.name}' (ceil({path.length:0.000}/{spacing}) = {Mathf.CeilToInt(path.length / spacing)}); " +
-            $"at distances {string.Join(" ", along.Select(d => d.ToString("0.00")))}; straight-line gaps {gaps.Min():0.000}..{gaps.Max():0.000}";
-    }
-
-    static void SampleFollower(PathCreator creator, PathFollower follower, float t)
-    {
-        VertexPath path = creator.path;
-        float travelled = 5 * t;
-        float expect = travelled % path.length;
-        Vector3 p = follower.transform.position;
-        followerLog.Add($"t={t:0.00}: at {Position(follower.transform)}, yaw {follower.transform.eulerAngles.y:0.0}; " +
-            $"distance along path {path.GetClosestDistanceAlongPath(p):0.000} (5 x {t:0.00} = {travelled:0.00}, mod length = {expect:0.000})" +
-            (travelled >= path.length && 5 * (t - 0.5f) < path.length ? "  <- lap complete" : ""));
-    }
-
-    static void SampleSpawned(List<PathFollower> spawned, float t)
-    {
-        for (int i = 0; i < spawned.Count; i++)
-        {
-            PathFollower f = spawned[i];
-            VertexPath path = f.pathCreator.path;
-            spawnerLog.Add($"t={t:0.00}: follower {i} on path at {Position(f.pathCreator.transform)}: at {Position(f.transform)}, " +
-                $"distance along its path {path.GetClosestDistanceAlongPath(f.transform.position):0.000} of {path.length:0.000} " +
-                $"(2 x {t:0.00} = {2 * t:0.00}, ping-ponged = {PingPong(2 * t, path.length):0.000})");
+            float t = Time.time, loop = path.path.length, open = spawned[0].pathCreator.path.length;
+            Log($"PathFollower (5 m/s, Loop): {path.path.GetClosestDistanceAlongPath(follower.transform.position):0.000} along, at {Pos(follower)} " +
+                $"(5t mod {loop:0.000} = {Mathf.Repeat(5 * t, loop):0.000})");
+            Log($"PathSpawner followers: {string.Join(", ", spawned.Select(f => f.pathCreator.path.GetClosestDistanceAlongPath(f.transform.position).ToString("0.000")))} along " +
+                $"(2t ping-ponged on {open:0.000} = {Mathf.PingPong(2 * t, open):0.000})");
+            Log($"Rotate (30 deg/s): turned {Mathf.Repeat(Mathf.Atan2(-rotate.transform.forward.y, rotate.transform.forward.z) * Mathf.Rad2Deg, 360):0.0} deg about X (30t)");
+            if (title != null)
+                Log($"DissolveText: _time {ShaderTime(title.transform)} / {ShaderTime(dissolve.rend2)} / {ShaderTime(dissolve.rend3)} (t / max(0.5-t, -0.2) twice), " +
+                    $"fireball scale {dissolve.Fireball.transform.localScale.x:0.000} (1 + 0.05 Dt n(n+1)/2 = {1 + 0.05f * Dt * frame * (frame + 1) / 2:0.000})");
+            float speed = (float)typeof(AnimatedMesh).GetField("animationSpeed", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(anim);
+            Log($"MeshAnimationController: walker at {walk} m/s shows {walkerMesh.sharedMesh.name} at speed {speed:0.00} " +
+                $"({(walk > 0 ? $"Walk at {walk}/2" : "Idle at 0.5")})");
         }
     }
 
-    static Transform Waypoint(string name, float x, float y, float z)
+    static void Log(string line) => Console.WriteLine($"t={UnityEngine.Time.time:0.000}  {line}");
+
+    static void Markers(PathPlacer placer)
     {
-        var go = new GameObject(name);
+        Transform holder = placer.holder.transform;
+        var along = Enumerable.Range(0, holder.childCount).Select(i => placer.pathCreator.path.GetClosestDistanceAlongPath(holder.GetChild(i).position));
+        Log($"PathPlacer (spacing {placer.spacing}): {holder.childCount} markers at {string.Join(" ", along.Select(d => d.ToString("0.00")))} along the path");
+    }
+
+    static Transform Point(float x, float y, float z)
+    {
+        var go = new GameObject("Point");
         go.transform.position = new Vector3(x, y, z);
         return go.transform;
     }
 
-    static GameObject Gun(string name, bool active)
+    static Material Mat(string name) => new Material(Shader.Find("Standard")) { name = name };
+
+    static MeshRenderer Child(Transform parent, string name, params Material[] materials)
     {
-        var go = new GameObject(name);
-        go.tag = "Gun";
-        go.SetActive(active);
+        var r = new GameObject(name).AddComponent<MeshRenderer>();
+        r.transform.SetParent(parent, false);
+        r.sharedMaterials = materials;
+        return r;
+    }
+
+    static GameObject Gun(string name, bool shown)
+    {
+        var go = new GameObject(name) { tag = "Gun" };
+        go.SetActive(shown);
         return go;
     }
 
-    static Material NamedMaterial(string name)
-    {
-        return new Material(Shader.Find("Standard")) { name = name };
-    }
+    static AnimatedMeshScriptableObject.Animation Clip(string name, int frames) => new AnimatedMeshScriptableObject.Animation
+    { Name = name, Meshes = Enumerable.Range(0, frames).Select(i => new Mesh { name = name + i }).ToList() };
 
-    static AnimatedMeshScriptableObject.Animation Clip(string name, int frames)
-    {
-        var meshes = new List<Mesh>();
-        for (int i = 0; i < frames; i++) meshes.Add(new Mesh { name = name + i });
-        return new AnimatedMeshScriptableObject.Animation { Name = name, Meshes = meshes };
-    }
+    static string Names(Renderer r) => string.Join(", ", r.sharedMaterials.Select(m => m.name));
 
-    static string GunState(params GameObject[] guns)
-    {
-        return "active guns: " + string.Join(", ", guns.Where(g => g.activeSelf).Select(g => g.name));
-    }
+    static string ShaderTime(Component r) => r.GetComponent<Renderer>().material.GetFloat("_time").ToString("0.000");
 
-    static string TimeOf(Renderer r)
-    {
-        return r.material.GetFloat("_time").ToString("0.000");
-    }
-
-    static string Names(Renderer r)
-    {
-        return string.Join(", ", r.sharedMaterials.Select(m => m == null ? "null" : m.name));
-    }
-
-    static string Position(Component c)
-    {
-        if (c == null) return "-";
-        Vector3 p = c.transform.position;
-        return $"({p.x:0.00}, {p.y:0.00}, {p.z:0.00})";
-    }
-
-    static float PingPong(float d, float length)
-    {
-        d %= 2 * length;
-        return d > length ? 2 * length - d : d;
-    }
-
-    static float Mod360(float a)
-    {
-        a %= 360;
-        return a < 0 ? a + 360 : a;
-    }
-
-    // AnimatedMesh keeps its clip and speed private; the example reads them to print them.
-    static object Field(object target, string name, string member = null)
-    {
-        object value = target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-        return member == null ? value : value.GetType().GetField(member).GetValue(value);
-    }
-
-    static void Print(string title, List<string> lines)
-    {
-        Console.WriteLine("== " + title);
-        foreach (string line in lines) Console.WriteLine("   " + line);
-    }
+    static string Pos(Component c) => $"({c.transform.position.x:0.00}, {c.transform.position.y:0.00}, {c.transform.position.z:0.00})";
 }
