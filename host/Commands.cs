@@ -55,6 +55,7 @@ namespace VRShooter.Host
                     case "wait": EngineLoop.RunFor(Num(a[0]), Program.FramesPerSecond); break;
                     case "screen": Screen(); break;
                     case "state": State(); break;
+                    case "find": Find(rest); break;
                     case "quit": EngineLoop.Quit(); break;
                     default: _out.WriteLine("? unknown command: " + verb); break;
                 }
@@ -114,7 +115,7 @@ namespace VRShooter.Host
         }
 
         static bool Matches(Component widget, string label) =>
-            string.Equals(Label(widget).Trim(), label, StringComparison.OrdinalIgnoreCase)
+            string.Equals(Label(widget).Trim(' ', '>', '<'), label, StringComparison.OrdinalIgnoreCase)
             || string.Equals(widget.name, label, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
@@ -176,6 +177,16 @@ namespace VRShooter.Host
                     _out.WriteLine("  " + text.text.Replace("\n", "\n  "));
             }
             _out.WriteLine("---");
+        }
+
+        /// <summary>find TEXT: the active objects whose name holds TEXT, with where they stand (the editor's hierarchy search).</summary>
+        void Find(string text)
+        {
+            GameObject[] found = UnityEngine.Object.FindObjectsOfType<Transform>()
+                .Select(t => t.gameObject).Where(g => g.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
+            _out.WriteLine("find " + text + ": " + found.Length);
+            foreach (GameObject g in found.Take(50))
+                _out.WriteLine("  " + g.name + " at " + g.transform.position.ToString("0.0"));
         }
 
         void State()

@@ -44,12 +44,15 @@ namespace VRShooter.Host
             director.coinBonusPrefab = Prefabs.Bonus("Coin", PrimitiveType.Cylinder, new Color(1f, 0.84f, 0.2f));
             director.cherryBonusPrefab = Prefabs.Bonus("Cherry", PrimitiveType.Sphere, new Color(0.9f, 0.1f, 0.2f));
             director.uapPrefab = Prefabs.Bonus("UAP", PrimitiveType.Capsule, new Color(0.6f, 1f, 0.7f));
+            Prefabs.PowerUps();
 
             var field = new GameObject("MushroomField").AddComponent<MushroomField>();
             field.mushroomPrefab = Prefabs.Mushroom();
             var formation = new GameObject("EnemyFormation").AddComponent<EnemyFormation>();
 
             GameObject player = BuildPlayerRig();
+            // The HUD stands above the GameManager, so it has subscribed when the run's first state (the intro card) comes.
+            BuildHud();
 
             var gm = new GameObject("GameManager").AddComponent<GameManager>();
             gm.levels.Add(Asset<LevelDefinition>("Levels/Level01.json"));
@@ -63,7 +66,6 @@ namespace VRShooter.Host
             gm.formation = formation;
             gm.playerTransform = player.transform;
 
-            BuildHud();
             BuildTouchControls();
         }
 
@@ -147,6 +149,11 @@ namespace VRShooter.Host
             touch.jumpButton = Ui.Button(touch.root.transform, "JUMP", null);
             touch.crouchButton = Ui.Button(touch.root.transform, "CROUCH", null);
             touch.pauseButton = Ui.Button(touch.root.transform, "II", null, "PAUSE");
+            // Thumb buttons at the bottom right, pause at the top right; the left side is the stick's.
+            ((RectTransform)touch.fireButton.transform).anchoredPosition = new Vector2(800f, -380f);
+            ((RectTransform)touch.jumpButton.transform).anchoredPosition = new Vector2(600f, -380f);
+            ((RectTransform)touch.crouchButton.transform).anchoredPosition = new Vector2(400f, -380f);
+            ((RectTransform)touch.pauseButton.transform).anchoredPosition = new Vector2(850f, 450f);
         }
     }
 }

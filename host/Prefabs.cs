@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using VRShooter.Core;
 using VRShooter.Enemies;
+using VRShooter.Net;
 
 namespace VRShooter.Host
 {
@@ -24,7 +26,40 @@ namespace VRShooter.Host
             return go;
         }
 
+        // One template per name for the run, so the Game scene and the network prefab manifest hold the same objects.
+        static readonly Dictionary<string, GameObject> s_Made = new Dictionary<string, GameObject>();
+
+        static GameObject Once(string name, System.Func<GameObject> build)
+        {
+            if (!s_Made.TryGetValue(name, out GameObject go) || go == null) s_Made[name] = go = build();
+            return go;
+        }
+
+        /// <summary>What the host spawns on every client: a NetworkObject with EnemyNetworkSync, moved by the host.</summary>
+        static GameObject Networked(GameObject go)
+        {
+            go.AddComponent<EnemyNetworkSync>();
+            go.AddComponent<Unity.Netcode.Components.NetworkTransform>();
+            return go;
+        }
+
+        /// <summary>The enemies' and the boss's bolt, drawn on clients by its index in the network manifest.</summary>
+        public static GameObject EnemyShot() => Once("Enemy Shot", () =>
+        {
+            var go = new GameObject("Enemy Shot");
+            EngineLoop.MakePrefab(go);
+            go.tag = "ProjectileE";
+            go.AddComponent<EnemyProjectile>();
+            return go;
+        });
+
         public static GameObject Enemy(EnemyDefinition def)
+        {
+            if (def.projectilePrefab == null) def.projectilePrefab = EnemyShot();
+            return Once(def.displayName, () => Networked(EnemyTemplate(def)));
+        }
+
+        static GameObject EnemyTemplate(EnemyDefinition def)
         {
             GameObject go = Shape(def.displayName, def.isFlying ? PrimitiveType.Sphere : PrimitiveType.Cube,
                 EnemyPalette.ForArchetype(def.archetype));
@@ -33,10 +68,13 @@ namespace VRShooter.Host
             var head = new GameObject("Head");
             head.transform.SetParent(go.transform, false);
             head.transform.localPosition = new Vector3(0f, 0.3f, 0.5f);
+            go.AddComponent<EnemyBase>();
             return go;
         }
 
-        public static GameObject Boss()
+        public static GameObject Boss() => Once("Boss Stinger", () => Networked(BossTemplate()));
+
+        static GameObject BossTemplate()
         {
             GameObject go = Shape("Boss Stinger", PrimitiveType.Sphere, new Color(0.8f, 0.2f, 0.1f));
             go.transform.localScale = Vector3.one * 3f;
@@ -72,12 +110,23 @@ namespace VRShooter.Host
             }
             boss.muzzles = muzzles;
             boss.weakPoints = weak;
+            boss.projectilePrefab = EnemyShot();
             return go;
         }
 
         public static GameObject Bonus(string name, PrimitiveType type, Color color)
         {
-            return Shape(name, type, color);
+            return Once(name, () => Networked(Shape(name, type, color)));
+        }
+
+        /// <summary>The pickup models the drops load from Resources/PowerUps (the 1UP and the cursed skull).</summary>
+        public static void PowerUps()
+        {
+            if (Resources.Load<GameObject>("PowerUps/1UP") != null) return;
+            GameObject life = Shape("1UP", PrimitiveType.Cube, new Color(0.28f, 1f, 0.42f));
+            life.transform.localScale = new Vector3(1.1f, 0.55f, 0.3f);
+            Resources.Register("PowerUps/1UP", life);
+            Resources.Register("PowerUps/Skull", Shape("Skull", PrimitiveType.Sphere, new Color(0.45f, 1f, 0.35f)));
         }
 
         public static GameObject Mushroom()

@@ -47,6 +47,9 @@ namespace VRShooter.Host
             EngineLoop.SetDataPaths(persistent, dataPath);
 
             Scenes.Register();
+            NetScene.Register();
+            // Unity loads the game's scripts before the first scene; their [RuntimeInitializeOnLoadMethod]s are found there.
+            _ = typeof(VRShooter.Core.GameManager).Assembly;
             SceneManager.LoadScene(Scenes.MainMenu);
             EngineLoop.Frame(1f / FramesPerSecond);
         }

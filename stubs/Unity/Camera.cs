@@ -24,8 +24,6 @@ namespace UnityEngine
         public float fieldOfView { get { return m_FieldOfView; } set { m_FieldOfView = Math.Clamp(value, 1e-5f, 179f); } }
         public float nearClipPlane { get { return m_NearClipPlane; } set { m_NearClipPlane = value; } }
         public float farClipPlane { get { return m_FarClipPlane; } set { m_FarClipPlane = value; } }
-        public bool orthographic { get { return m_Orthographic; } set { m_Orthographic = value; } }
-        public float orthographicSize { get { return m_OrthographicSize; } set { m_OrthographicSize = value; } }
         public float depth { get { return m_Depth; } set { m_Depth = value; } }
         public int cullingMask { get { return m_CullingMask; } set { m_CullingMask = value; } }
         public CameraClearFlags clearFlags { get { return m_ClearFlags; } set { m_ClearFlags = value; } }
@@ -60,9 +58,6 @@ namespace UnityEngine
             }
         }
 
-        public int pixelWidth { get { return (int)Math.Round(pixelRect.width); } }
-        public int pixelHeight { get { return (int)Math.Round(pixelRect.height); } }
-
         /// <summary>Width over height of the viewport unless set explicitly (ResetAspect goes back).</summary>
         public float aspect
         {
@@ -74,8 +69,6 @@ namespace UnityEngine
             }
             set { m_Aspect = value; }
         }
-
-        public void ResetAspect() { m_Aspect = -1f; }
 
         public static Camera main
         {
@@ -172,11 +165,6 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             return ViewportToScreenPoint(WorldToViewportPoint(position));
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            return ViewportToWorldPoint(ScreenToViewportPoint(position));
         }
 
         /// <summary>From the near plane, away from the camera through the viewport point.</summary>

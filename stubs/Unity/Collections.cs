@@ -55,32 +55,11 @@ namespace Unity.Collections
             utf8LengthInBytes = (ushort)FixedStringUtf8.Write(source, span.Slice(0, UTF8MaxLengthInBytes));
         }
 
-        public int Capacity => UTF8MaxLengthInBytes;
-        public int Length => utf8LengthInBytes;
-        public bool IsEmpty => utf8LengthInBytes == 0;
-
-        /// <summary>Byte at index (UTF-8), as Unity's indexer gives.</summary>
-        public byte this[int index]
-        {
-            get
-            {
-                if ((uint)index >= utf8LengthInBytes) throw new IndexOutOfRangeException();
-                ReadOnlySpan<byte> span = bytes;
-                return span[index];
-            }
-        }
-
         public override string ToString()
         {
             ReadOnlySpan<byte> span = bytes;
             return Encoding.UTF8.GetString(span.Slice(0, utf8LengthInBytes));
         }
-
-        public string Value => ToString();
-
-        public void Clear() => this = default;
-
-        public void CopyFrom(string source) => this = new FixedString32Bytes(source);
 
         public bool Equals(FixedString32Bytes other)
         {
@@ -109,11 +88,6 @@ namespace Unity.Collections
             ReadOnlySpan<byte> b = other.bytes;
             return a.Slice(0, utf8LengthInBytes).SequenceCompareTo(b.Slice(0, other.utf8LengthInBytes));
         }
-
-        public static bool operator ==(FixedString32Bytes a, FixedString32Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString32Bytes a, FixedString32Bytes b) => !a.Equals(b);
-
-        public static implicit operator FixedString32Bytes(string b) => new FixedString32Bytes(b);
     }
 
     [Serializable]
@@ -132,31 +106,11 @@ namespace Unity.Collections
             utf8LengthInBytes = (ushort)FixedStringUtf8.Write(source, span.Slice(0, UTF8MaxLengthInBytes));
         }
 
-        public int Capacity => UTF8MaxLengthInBytes;
-        public int Length => utf8LengthInBytes;
-        public bool IsEmpty => utf8LengthInBytes == 0;
-
-        public byte this[int index]
-        {
-            get
-            {
-                if ((uint)index >= utf8LengthInBytes) throw new IndexOutOfRangeException();
-                ReadOnlySpan<byte> span = bytes;
-                return span[index];
-            }
-        }
-
         public override string ToString()
         {
             ReadOnlySpan<byte> span = bytes;
             return Encoding.UTF8.GetString(span.Slice(0, utf8LengthInBytes));
         }
-
-        public string Value => ToString();
-
-        public void Clear() => this = default;
-
-        public void CopyFrom(string source) => this = new FixedString64Bytes(source);
 
         public bool Equals(FixedString64Bytes other)
         {
@@ -185,11 +139,5 @@ namespace Unity.Collections
             ReadOnlySpan<byte> b = other.bytes;
             return a.Slice(0, utf8LengthInBytes).SequenceCompareTo(b.Slice(0, other.utf8LengthInBytes));
         }
-
-        public static bool operator ==(FixedString64Bytes a, FixedString64Bytes b) => a.Equals(b);
-        public static bool operator !=(FixedString64Bytes a, FixedString64Bytes b) => !a.Equals(b);
-
-        public static implicit operator FixedString64Bytes(string b) => new FixedString64Bytes(b);
-        public static implicit operator FixedString64Bytes(FixedString32Bytes fs) => new FixedString64Bytes(fs.ToString());
     }
 }

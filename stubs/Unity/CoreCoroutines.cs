@@ -56,14 +56,12 @@ namespace UnityEngine
     public sealed class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => !m_Predicate();
     }
 
     public sealed class WaitWhile : CustomYieldInstruction
     {
         readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
         public override bool keepWaiting => m_Predicate();
     }
 
@@ -71,14 +69,6 @@ namespace UnityEngine
     {
         internal bool m_IsDone = true;
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_IsDone) value?.Invoke(this); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
         Action<AsyncOperation> m_Completed;
 
         internal void Complete()
@@ -96,7 +86,6 @@ namespace UnityEngine
 
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Root;
-        internal string m_MethodName;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal bool m_Running;

@@ -35,8 +35,6 @@ namespace UnityEngine
             public bool Cancelled;
         }
 
-        public static int FrameCount => Time.s_FrameCount;
-
         /// <summary>Set by Application.Quit (after OnApplicationQuit ran): the host stops.</summary>
         public static bool QuitRequested { get; set; }
 
@@ -144,18 +142,6 @@ namespace UnityEngine
 
         static bool IsPrefabPart(GameObject g) => g.m_Transform.root.m_GameObject.m_IsPrefabAsset;
 
-        internal static int RootSiblingIndex(Transform t)
-        {
-            int i = 0;
-            foreach (var g in s_GameObjects)
-            {
-                if (g.m_Transform.m_Parent != null || g.m_SceneHandle != t.m_GameObject.m_SceneHandle) continue;
-                if (ReferenceEquals(g.m_Transform, t)) return i;
-                i++;
-            }
-            return 0;
-        }
-
         internal static List<GameObject> RootsOfScene(int handle)
         {
             var list = new List<GameObject>();
@@ -198,25 +184,6 @@ namespace UnityEngine
             foreach (var e in s_PendingDestroy)
                 if (ReferenceEquals(e.obj, obj) && e.due <= Time.s_Time + t) return;
             s_PendingDestroy.Add((obj, Time.s_Time + Math.Max(0f, t)));
-        }
-
-        internal static void AddInvoke(MonoBehaviour target, string method, float time, float repeat)
-        {
-            s_Invokes.Add(new InvokeEntry { Target = target, Method = method, Due = Time.s_Time + Math.Max(0f, time), Repeat = repeat });
-        }
-
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-        {
-            foreach (var e in s_Invokes)
-                if (ReferenceEquals(e.Target, target) && (method == null || e.Method == method)) e.Cancelled = true;
-            s_Invokes.RemoveAll(e => e.Cancelled);
-        }
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-        {
-            foreach (var e in s_Invokes)
-                if (!e.Cancelled && ReferenceEquals(e.Target, target) && (method == null || e.Method == method)) return true;
-            return false;
         }
 
         static MonoBehaviour[] Behaviours()
@@ -533,32 +500,10 @@ namespace UnityEngine
             Application.RaiseQuitting();
             PlayerPrefs.Save();
             QuitRequested = true;
+            // Then the player unloads everything, so OnDisable/OnDestroy run as at a scene change.
+            foreach (var g in s_GameObjects.ToArray())
+                if (!g.m_Destroyed && g.m_Transform.m_Parent == null) Object.DestroyNow(g);
         }
-
-        /// <summary>Sends OnApplicationPause(paused) to every behaviour (host: app sent to background).</summary>
-        public static void SendApplicationPause(bool paused)
-        {
-            foreach (var mb in Behaviours())
-            {
-                if (mb.m_Destroyed || !mb.m_Awoken) continue;
-                var m = mb.Msgs.OnApplicationPause;
-                if (m != null) Messages.Call(mb, m, paused, true);
-            }
-        }
-
-        /// <summary>Sends OnApplicationFocus(focus) to every behaviour.</summary>
-        public static void SendApplicationFocus(bool focus)
-        {
-            foreach (var mb in Behaviours())
-            {
-                if (mb.m_Destroyed || !mb.m_Awoken) continue;
-                var m = mb.Msgs.OnApplicationFocus;
-                if (m != null) Messages.Call(mb, m, focus, true);
-            }
-        }
-
-        /// <summary>Raises Application.lowMemory.</summary>
-        public static void SendLowMemory() => Application.RaiseLowMemory();
 
         public static void SetDataPaths(string persistentDataPath, string dataPath)
         {

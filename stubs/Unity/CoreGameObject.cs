@@ -85,8 +85,6 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => m_Tag == tag;
 
-        public Scene scene => new Scene(m_IsPrefabAsset ? 0 : m_SceneHandle);
-
         public bool isStatic { get; set; }
 
         public bool activeSelf => m_ActiveSelf;
@@ -352,25 +350,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (var c in m_Components)
-                if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -383,14 +362,6 @@ namespace UnityEngine
             results.Clear();
             foreach (var c in m_Components)
                 if (!c.m_Destroyed && c is T t) results.Add(t);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (var c in m_Components)
-                if (Matches(c, type)) list.Add(c);
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -410,33 +381,12 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            if (!includeInactive && !activeInHierarchy) return null;
-            var own = GetComponent(type);
-            if (own != null) return own;
-            foreach (var ch in m_Transform.m_Children)
-            {
-                var g = ch.m_GameObject;
-                if (!includeInactive && !g.m_ActiveSelf) continue;
-                var r = g.GetComponentInChildren(type, includeInactive);
-                if (r != null) return r;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
@@ -457,12 +407,6 @@ namespace UnityEngine
             }
         }
 
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var all = GetComponentsInChildren<Component>(includeInactive);
-            return Array.FindAll(all, c => type.IsInstanceOfType(c));
-        }
-
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
@@ -477,70 +421,12 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-            {
-                var g = t.m_GameObject;
-                if (!includeInactive && !g.activeInHierarchy) continue;
-                var r = g.GetComponent(type);
-                if (r != null) return r;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<T>();
-            GetComponentsInParent(includeInactive, list);
-            return list.ToArray();
-        }
-
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-            {
-                var g = t.m_GameObject;
-                if (!includeInactive && !g.activeInHierarchy) continue;
-                foreach (var c in g.m_Components)
-                    if (!c.m_Destroyed && c is T x) results.Add(x);
-            }
-        }
-
         // ---- messages ----
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
 
         public void SendMessage(string methodName, object value, SendMessageOptions options)
         {
             if (!Messages.Send(this, methodName, value) && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!", this);
-        }
-
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool any = false;
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-                any |= Messages.Send(t.m_GameObject, methodName, value);
-            if (!any && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!", this);
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            var all = new List<GameObject>();
-            CollectHierarchy(all);
-            bool any = false;
-            foreach (var g in all) if (g.activeInHierarchy) any |= Messages.Send(g, methodName, parameter);
-            if (!any && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("BroadcastMessage " + methodName + " has no receiver!", this);
         }
 
         // ---- find ----
@@ -573,14 +459,6 @@ namespace UnityEngine
             foreach (var g in EngineLoop.AllGameObjects())
                 if (g.m_Tag == tag && g.activeInHierarchy) return g;
             return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (var g in EngineLoop.AllGameObjects())
-                if (g.m_Tag == tag && g.activeInHierarchy) list.Add(g);
-            return list.ToArray();
         }
 
         // ---- primitives ----

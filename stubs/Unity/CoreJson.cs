@@ -12,8 +12,6 @@ namespace UnityEngine
 {
     public static class JsonUtility
     {
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return "";
@@ -317,20 +315,9 @@ namespace UnityEngine
             }
         }
 
-        public static void SetInt(string key, int value) { Values[key] = value; s_Dirty = true; }
-        public static void SetFloat(string key, float value) { Values[key] = value; s_Dirty = true; }
         public static void SetString(string key, string value) { Values[key] = value ?? ""; s_Dirty = true; }
 
-        public static int GetInt(string key) => GetInt(key, 0);
-        public static int GetInt(string key, int defaultValue) => Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-        public static float GetFloat(string key, float defaultValue) => Values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) => Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) { if (Values.Remove(key)) s_Dirty = true; }
-        public static void DeleteAll() { Values.Clear(); s_Dirty = true; }
 
         public static void Save()
         {

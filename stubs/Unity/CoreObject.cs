@@ -141,21 +141,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)CloneUtility.Instantiate(original, parent, false, true, position, rotation);
 
-        public static Object Instantiate(Object original)
-            => CloneUtility.Instantiate(original, null, false, false, default, default);
-
-        public static Object Instantiate(Object original, Transform parent)
-            => CloneUtility.Instantiate(original, parent, false, false, default, default);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-            => CloneUtility.Instantiate(original, parent, instantiateInWorldSpace, false, default, default);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-            => CloneUtility.Instantiate(original, null, false, true, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-            => CloneUtility.Instantiate(original, parent, false, true, position, rotation);
-
         // ---- find ----
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
@@ -163,14 +148,6 @@ namespace UnityEngine
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
             foreach (var o in EngineLoop.FindObjects(typeof(T), includeInactive)) return (T)o;
-            return null;
-        }
-
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
-
-        public static Object FindObjectOfType(Type type, bool includeInactive)
-        {
-            foreach (var o in EngineLoop.FindObjects(type, includeInactive)) return o;
             return null;
         }
 
@@ -182,18 +159,6 @@ namespace UnityEngine
             foreach (var o in EngineLoop.FindObjects(typeof(T), includeInactive)) list.Add((T)o);
             return list.ToArray();
         }
-
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-        {
-            var list = new List<Object>();
-            foreach (var o in EngineLoop.FindObjects(type, includeInactive)) list.Add(o);
-            return list.ToArray();
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
 
         /// <summary>Stand-in only: every live component of type T (active and inactive, prefab assets included).</summary>
         internal static IEnumerable<T> LiveComponents<T>() where T : Component => EngineLoop.LiveComponents<T>();
@@ -280,36 +245,13 @@ namespace UnityEngine
         // ---- component queries ----
 
         public T GetComponent<T>() => m_GameObject != null ? m_GameObject.GetComponent<T>() : default;
-        public Component GetComponent(Type type) => m_GameObject?.GetComponent(type);
-        public Component GetComponent(string type) => m_GameObject?.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && !(component is Object o && o == null); }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => m_GameObject != null ? m_GameObject.GetComponents<T>() : new T[0];
-        public void GetComponents<T>(List<T> results) => m_GameObject?.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GameObject?.GetComponents(type);
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject != null ? m_GameObject.GetComponentInChildren<T>(includeInactive) : default;
-        public Component GetComponentInChildren(Type t) => m_GameObject?.GetComponentInChildren(t, false);
-        public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject?.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject != null ? m_GameObject.GetComponentsInChildren<T>(includeInactive) : new T[0];
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject?.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_GameObject?.GetComponentsInChildren(includeInactive, result);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => m_GameObject?.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_GameObject != null ? m_GameObject.GetComponentInParent<T>(includeInactive) : default;
-        public Component GetComponentInParent(Type t) => m_GameObject?.GetComponentInParent(t, false);
-        public Component GetComponentInParent(Type t, bool includeInactive) => m_GameObject?.GetComponentInParent(t, includeInactive);
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject != null ? m_GameObject.GetComponentsInParent<T>(includeInactive) : new T[0];
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_GameObject?.GetComponentsInParent(includeInactive, results);
-
-        public void SendMessage(string methodName) => m_GameObject?.SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => m_GameObject?.SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => m_GameObject?.SendMessage(methodName, null, options);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_GameObject?.SendMessage(methodName, value, options);
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject?.SendMessageUpwards(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject?.BroadcastMessage(methodName, parameter, options);
     }
 
     public class Behaviour : Component
@@ -343,8 +285,6 @@ namespace UnityEngine
 
         internal MessageSet Msgs => m_Messages ?? (m_Messages = Messages.Get(GetType()));
 
-        public bool useGUILayout { get; set; } = true;
-
         internal void ScheduleStart()
         {
             if (m_Started || m_StartScheduled) return;
@@ -363,39 +303,11 @@ namespace UnityEngine
             return CoroutineRunner.Start(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo mi = Messages.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-            if (mi == null || !typeof(IEnumerator).IsAssignableFrom(mi.ReturnType))
-            {
-                Debug.LogError("Coroutine '" + methodName + "' couldn't be started!", this);
-                return null;
-            }
-            var routine = (IEnumerator)mi.Invoke(this, value == null ? null : new[] { value });
-            return StartCoroutine(routine);
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine == null) return;
             if (routine.m_Owner != this) return;
             CoroutineRunner.Stop(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            if (routine == null || m_Coroutines == null) return;
-            foreach (var c in m_Coroutines.ToArray())
-                if (ReferenceEquals(c.m_Root, routine)) CoroutineRunner.Stop(c);
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            if (methodName == null || m_Coroutines == null) return;
-            foreach (var c in m_Coroutines.ToArray())
-                if (c.m_MethodName == methodName) CoroutineRunner.Stop(c);
         }
 
         public void StopAllCoroutines()
@@ -404,15 +316,6 @@ namespace UnityEngine
             foreach (var c in m_Coroutines.ToArray()) CoroutineRunner.Stop(c);
             m_Coroutines.Clear();
         }
-
-        public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => EngineLoop.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => EngineLoop.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
-        public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -431,22 +334,6 @@ namespace UnityEngine
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.InternalAwake();
             return so;
-        }
-
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                foreach (var t in SafeTypes(asm))
-                    if ((t.Name == className || t.FullName == className) && typeof(ScriptableObject).IsAssignableFrom(t))
-                        return CreateInstance(t);
-            }
-            return null;
-        }
-
-        static Type[] SafeTypes(Assembly a)
-        {
-            try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return Array.FindAll(e.Types, t => t != null); }
         }
 
         internal void InternalAwake()

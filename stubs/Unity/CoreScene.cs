@@ -11,42 +11,19 @@ namespace UnityEngine.SceneManagement
         Additive = 1,
     }
 
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; }
-    }
-
     public struct Scene : IEquatable<Scene>
     {
         readonly int m_Handle;
 
         internal Scene(int handle) { m_Handle = handle; }
 
-        public int handle => m_Handle;
-
         internal SceneManager.SceneData Data => SceneManager.GetData(m_Handle);
 
         public string name => Data?.Name;
-        public string path => Data != null ? "Assets/Scenes/" + Data.Name + ".unity" : null;
-        public int buildIndex => Data != null ? Data.BuildIndex : -1;
-        public bool isLoaded => Data != null && Data.Loaded;
-        public int rootCount => Data != null ? EngineLoop.RootsOfScene(m_Handle).Count : 0;
-        public bool IsValid() => Data != null;
-
-        public GameObject[] GetRootGameObjects() => Data != null ? EngineLoop.RootsOfScene(m_Handle).ToArray() : new GameObject[0];
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            if (Data != null) rootGameObjects.AddRange(EngineLoop.RootsOfScene(m_Handle));
-        }
 
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
     }
 
     public static class SceneManager
@@ -110,60 +87,9 @@ namespace UnityEngine.SceneManagement
             s_Builders.Add((name, build));
         }
 
-        public static int sceneCount
-        {
-            get
-            {
-                int n = 0;
-                foreach (var s in s_Scenes.Values) if (s.Loaded && s.Handle != DontDestroyOnLoadHandle) n++;
-                return n;
-            }
-        }
-
-        public static int sceneCountInBuildSettings => s_Builders.Count;
-
         public static Scene GetActiveScene() => new Scene(s_ActiveHandle);
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid() || !scene.isLoaded) return false;
-            var old = GetActiveScene();
-            s_ActiveHandle = scene.handle;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (var s in s_Scenes.Values)
-                if (s.Loaded && s.Name == name && s.Handle != DontDestroyOnLoadHandle) return new Scene(s.Handle);
-            return default;
-        }
-
-        public static Scene GetSceneAt(int index)
-        {
-            int i = 0;
-            foreach (var s in s_Scenes.Values)
-            {
-                if (!s.Loaded || s.Handle == DontDestroyOnLoadHandle) continue;
-                if (i++ == index) return new Scene(s.Handle);
-            }
-            return default;
-        }
-
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
-
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode)
-        {
-            if (sceneBuildIndex < 0 || sceneBuildIndex >= s_Builders.Count)
-            {
-                Debug.LogError("Scene with build index: " + sceneBuildIndex + " couldn't be loaded because it has not been added to the build settings.");
-                return;
-            }
-            LoadScene(s_Builders[sceneBuildIndex].name, mode);
-        }
 
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
@@ -177,30 +103,6 @@ namespace UnityEngine.SceneManagement
             // Outside a frame (host start-up) the load happens right away; inside one, at the end of the frame.
             if (!EngineLoop.InFrame && !s_Loading)
                 while (s_PendingLoad != null) ProcessPendingLoad();
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-        {
-            if (BuilderIndex(sceneName) < 0)
-            {
-                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
-                return null;
-            }
-            var op = new AsyncOperation { m_IsDone = false };
-            s_PendingLoad = sceneName;
-            s_PendingMode = mode;
-            s_PendingOp = op;
-            if (!EngineLoop.InFrame && !s_Loading)
-                while (s_PendingLoad != null) ProcessPendingLoad();
-            return op;
-        }
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            if (sceneBuildIndex < 0 || sceneBuildIndex >= s_Builders.Count) return null;
-            return LoadSceneAsync(s_Builders[sceneBuildIndex].name, mode);
         }
 
         static int BuilderIndex(string name)
@@ -291,28 +193,5 @@ namespace UnityEngine.SceneManagement
         }
 
         internal static bool s_Building;
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName)
-        {
-            var s = GetSceneByName(sceneName);
-            if (s.IsValid())
-            {
-                foreach (var root in EngineLoop.RootsOfScene(s.handle)) Object.DestroyNow(root);
-                s_Scenes.Remove(s.handle);
-                if (s_ActiveHandle == s.handle)
-                {
-                    foreach (var d in s_Scenes.Values)
-                        if (d.Loaded && d.Handle != DontDestroyOnLoadHandle) { s_ActiveHandle = d.Handle; break; }
-                }
-                try { sceneUnloaded?.Invoke(s); } catch (Exception e) { Debug.LogException(e); }
-            }
-            return new AsyncOperation();
-        }
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go == null || !scene.IsValid() || go.transform.parent != null) return;
-            go.SetSceneRecursive(scene.handle);
-        }
     }
 }

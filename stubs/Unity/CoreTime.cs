@@ -32,20 +32,11 @@ namespace UnityEngine
         }
 
         public static float time => s_InFixedStep ? (float)s_FixedTime : (float)s_Time;
-        public static double timeAsDouble => s_InFixedStep ? s_FixedTime : s_Time;
         public static float deltaTime => s_InFixedStep ? s_FixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => (float)s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
-        public static float fixedUnscaledDeltaTime => s_TimeScale > 0f ? s_FixedDeltaTime / s_TimeScale : s_FixedDeltaTime;
-        public static float smoothDeltaTime => s_SmoothDeltaTime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
         public static float realtimeSinceStartup => (float)s_RealTime;
-        public static double realtimeSinceStartupAsDouble => s_RealTime;
         public static int frameCount => s_FrameCount;
-        public static bool inFixedTimeStep => s_InFixedStep;
 
         public static float fixedDeltaTime
         {
@@ -73,18 +64,10 @@ namespace UnityEngine
             set => s_MaximumDeltaTime = value < s_FixedDeltaTime ? s_FixedDeltaTime : value;
         }
 
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
-
         public static int captureFramerate
         {
             get => s_CaptureFramerate;
             set => s_CaptureFramerate = value < 0 ? 0 : value;
-        }
-
-        public static float captureDeltaTime
-        {
-            get => s_CaptureFramerate > 0 ? 1f / s_CaptureFramerate : 0f;
-            set => s_CaptureFramerate = value > 0f ? (int)System.Math.Round(1f / value) : 0;
         }
     }
 }

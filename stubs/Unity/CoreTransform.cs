@@ -97,18 +97,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
-        }
-
         public Vector3 forward
         {
             get => rotation * Vector3.forward;
@@ -158,8 +146,6 @@ namespace UnityEngine
             return m_Parent == null ? p : m_Parent.TransformPoint(p);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             var p = m_Parent == null ? position : m_Parent.InverseTransformPoint(position);
@@ -167,50 +153,10 @@ namespace UnityEngine
             return new Vector3(p.x * Inv(m_LocalScale.x), p.y * Inv(m_LocalScale.y), p.z * Inv(m_LocalScale.z));
         }
 
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
-
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            var v = m_LocalRotation * Vector3.Scale(vector, m_LocalScale);
-            return m_Parent == null ? v : m_Parent.TransformVector(v);
-        }
-
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
-
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            var v = m_Parent == null ? vector : m_Parent.InverseTransformVector(vector);
-            v = Quaternion.Inverse(m_LocalRotation) * v;
-            return new Vector3(v.x * Inv(m_LocalScale.x), v.y * Inv(m_LocalScale.y), v.z * Inv(m_LocalScale.z));
-        }
-
-        public Vector3 InverseTransformVector(float x, float y, float z) => InverseTransformVector(new Vector3(x, y, z));
 
         // ---- motion ----
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            if (relativeTo == Space.World) position += translation;
-            else position += TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-
-        public void Translate(Vector3 translation, Transform relativeTo)
-        {
-            if (relativeTo != null) position += relativeTo.TransformDirection(translation);
-            else position += translation;
-        }
-
-        public void Translate(float x, float y, float z, Transform relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
 
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
 
@@ -224,30 +170,10 @@ namespace UnityEngine
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
 
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-
         public void Rotate(Vector3 axis, float angle, Space relativeTo)
         {
             if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void LookAt(Transform target) { if (target != null) LookAt(target.position, Vector3.up); }
-        public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var dir = worldPosition - position;
-            if (dir.sqrMagnitude < 1e-12f) return;
-            rotation = Quaternion.LookRotation(dir, worldUp);
         }
 
         // ---- hierarchy ----
@@ -257,8 +183,6 @@ namespace UnityEngine
             get => m_Parent;
             set => SetParent(value, true);
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -351,8 +275,6 @@ namespace UnityEngine
             return t;
         }
 
-        public Transform FindChild(string n) => Find(n);
-
         public bool IsChildOf(Transform parent)
         {
             if (parent is null) return false;
@@ -360,8 +282,6 @@ namespace UnityEngine
                 if (ReferenceEquals(t, parent)) return true;
             return false;
         }
-
-        public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : EngineLoop.RootSiblingIndex(this);
 
         public void SetSiblingIndex(int index)
         {
@@ -374,21 +294,12 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (var ch in m_Children.ToArray()) ch.SetParent(null, true);
-        }
 
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
     }
 
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-
         internal Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
         internal Vector2 m_AnchorMax = new Vector2(0.5f, 0.5f);
         internal Vector2 m_AnchoredPosition = new Vector2(0f, 0f);
@@ -427,12 +338,6 @@ namespace UnityEngine
         public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
         public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z);
-            set { m_AnchoredPosition = new Vector2(value.x, value.y); m_LocalPosition.z = value.z; }
-        }
 
         Vector2 Size()
         {
@@ -475,78 +380,11 @@ namespace UnityEngine
                 m_AnchoredPosition = new Vector2(m_AnchoredPosition.x + dx * m_Pivot.x, m_AnchoredPosition.y + dy * m_Pivot.y);
             }
         }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var pr = ParentRect;
-            Rect r = pr != null ? pr.rect : new Rect(0f, 0f, 0f, 0f);
-            if (axis == Axis.Horizontal)
-                m_SizeDelta = new Vector2(size - r.width * (m_AnchorMax.x - m_AnchorMin.x), m_SizeDelta.y);
-            else
-                m_SizeDelta = new Vector2(m_SizeDelta.x, size - r.height * (m_AnchorMax.y - m_AnchorMin.y));
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = (edge == Edge.Top || edge == Edge.Bottom) ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            if (axis == 0)
-            {
-                m_AnchorMin = new Vector2(anchor, m_AnchorMin.y);
-                m_AnchorMax = new Vector2(anchor, m_AnchorMax.y);
-                m_SizeDelta = new Vector2(size, m_SizeDelta.y);
-                m_AnchoredPosition = new Vector2(end ? -inset - size * (1f - m_Pivot.x) : inset + size * m_Pivot.x, m_AnchoredPosition.y);
-            }
-            else
-            {
-                m_AnchorMin = new Vector2(m_AnchorMin.x, anchor);
-                m_AnchorMax = new Vector2(m_AnchorMax.x, anchor);
-                m_SizeDelta = new Vector2(m_SizeDelta.x, size);
-                m_AnchoredPosition = new Vector2(m_AnchoredPosition.x, end ? -inset - size * (1f - m_Pivot.y) : inset + size * m_Pivot.y);
-            }
-        }
-
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            if (fourCornersArray == null || fourCornersArray.Length < 4)
-            {
-                Debug.LogError("Calling GetLocalCorners with an array that is null or has less than 4 elements.");
-                return;
-            }
-            Rect r = rect;
-            fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
-            fourCornersArray[1] = new Vector3(r.xMin, r.yMax, 0f);
-            fourCornersArray[2] = new Vector3(r.xMax, r.yMax, 0f);
-            fourCornersArray[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
-
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            GetLocalCorners(fourCornersArray);
-            if (fourCornersArray == null || fourCornersArray.Length < 4) return;
-            for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
-        }
-
-        public void ForceUpdateRectTransforms() { }
     }
 
     public class UnityException : Exception
     {
         public UnityException() { }
         public UnityException(string message) : base(message) { }
-        public UnityException(string message, Exception inner) : base(message, inner) { }
-    }
-
-    public class MissingReferenceException : Exception
-    {
-        public MissingReferenceException() { }
-        public MissingReferenceException(string message) : base(message) { }
-    }
-
-    public class MissingComponentException : Exception
-    {
-        public MissingComponentException() { }
-        public MissingComponentException(string message) : base(message) { }
     }
 }

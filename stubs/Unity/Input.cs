@@ -346,30 +346,17 @@ namespace UnityEngine
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 rawPosition { get; set; }
         public Vector2 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
-        public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
         public TouchType type { get; set; }
-        public float pressure { get; set; }
-        public float maximumPossiblePressure { get; set; }
-        public float radius { get; set; }
-        public float radiusVariance { get; set; }
     }
 
     public class Gyroscope
     {
         internal Quaternion m_Attitude = Quaternion.identity;
-        internal Vector3 m_RotationRate;
 
         public bool enabled { get; set; }
         public Quaternion attitude { get { return m_Attitude; } }
-        public Vector3 rotationRate { get { return m_RotationRate; } }
-        public Vector3 rotationRateUnbiased { get { return m_RotationRate; } }
-        public Vector3 gravity { get { return new Vector3(0f, -1f, 0f); } }
-        public Vector3 userAcceleration { get { return Vector3.zero; } }
-        public float updateInterval { get; set; }
     }
 
     public static class Input
@@ -414,7 +401,6 @@ namespace UnityEngine
         }
 
         static readonly Dictionary<string, Axis> s_Axes = BuildAxes();
-        internal static readonly HashSet<string> s_AnalogNames = new HashSet<string>();
 
         static Axis Keys(string name, KeyCode[] neg, KeyCode[] pos, float gravity, float sensitivity, bool snap, params string[] analog)
         {
@@ -525,8 +511,6 @@ namespace UnityEngine
 
         public static bool GetButtonDown(string buttonName) { Axis a = FindButton(buttonName); return a.held && !a.prevHeld; }
 
-        public static bool GetButtonUp(string buttonName) { Axis a = FindButton(buttonName); return !a.held && a.prevHeld; }
-
         // ---------------- Keys and mouse buttons
 
         static int Index(KeyCode key)
@@ -553,23 +537,15 @@ namespace UnityEngine
 
         public static bool GetMouseButtonUp(int button) { return GetKeyUp(MouseKey(button)); }
 
-        public static bool anyKey { get { return s_AnyKey; } }
-
-        public static bool anyKeyDown { get { return s_AnyKeyDown; } }
-
         public static Vector3 mousePosition { get { return s_MousePosition; } }
 
         public static Vector2 mouseScrollDelta { get { return s_Scroll; } }
-
-        public static bool mousePresent { get { return true; } }
 
         public static string inputString { get { return s_InputString; } }
 
         public static string[] GetJoystickNames() { return (string[])s_JoystickNames.Clone(); }
 
         // ---------------- Touch and sensors
-
-        public static Touch[] touches { get { return (Touch[])s_Touches.Clone(); } }
 
         public static int touchCount { get { return s_Touches.Length; } }
 
@@ -582,8 +558,6 @@ namespace UnityEngine
         public static bool touchSupported { get; internal set; }
 
         public static bool multiTouchEnabled { get; set; } = true;
-
-        public static bool simulateMouseWithTouches { get; set; } = true;
 
         public static Gyroscope gyro { get { return s_Gyro; } }
 
@@ -711,8 +685,6 @@ namespace UnityEngine
         /// <summary>Raw mouse motion in pixels (Mouse X/Y = motion * 0.1) without moving the pointer, as with a locked cursor.</summary>
         public static void MoveMouse(Vector2 delta) { Input.s_PendingMouseDelta += delta; }
 
-        public static void MouseScroll(Vector2 delta) { Input.s_PendingScroll += delta; }
-
         /// <summary>
         /// A joystick axis, -1..1: "J1Horizontal".."J4Horizontal", "J{n}Vertical", "J{n}RightStickX/Y" for pad n,
         /// or the shared "Horizontal", "Vertical", "RightStickX", "RightStickY". The shared axes read every pad.
@@ -723,16 +695,10 @@ namespace UnityEngine
             Input.s_Analog[name] = value;
         }
 
-        public static void SetJoystickNames(params string[] names) { Input.s_JoystickNames = names ?? new string[0]; }
-
         /// <summary>The touches of the next frame; left alone they turn Stationary and ended ones disappear.</summary>
         public static void SetTouches(params Touch[] touches) { Input.s_PendingTouches = touches ?? new Touch[0]; }
 
-        public static void SetTouchSupported(bool supported) { Input.touchSupported = supported; }
-
         /// <summary>Text for Input.inputString, seen for one frame.</summary>
         public static void TypeText(string text) { Input.s_PendingInput += text ?? ""; }
-
-        public static void SetGyro(Quaternion attitude) { Input.gyro.m_Attitude = attitude; }
     }
 }

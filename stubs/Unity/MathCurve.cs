@@ -14,14 +14,6 @@ namespace UnityEngine
         Clamp = 1
     }
 
-    public enum WeightedMode
-    {
-        None = 0,
-        In = 1,
-        Out = 2,
-        Both = 3
-    }
-
     [Serializable]
     public struct Keyframe
     {
@@ -40,27 +32,10 @@ namespace UnityEngine
             m_WeightedMode = 0; m_InWeight = 0f; m_OutWeight = 0f;
         }
 
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            m_Time = time; m_Value = value;
-            m_InTangent = inTangent; m_OutTangent = outTangent;
-            m_WeightedMode = 0; m_InWeight = 0f; m_OutWeight = 0f;
-        }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight)
-        {
-            m_Time = time; m_Value = value;
-            m_InTangent = inTangent; m_OutTangent = outTangent;
-            m_WeightedMode = 0; m_InWeight = inWeight; m_OutWeight = outWeight;
-        }
-
         public float time { get => m_Time; set => m_Time = value; }
         public float value { get => m_Value; set => m_Value = value; }
         public float inTangent { get => m_InTangent; set => m_InTangent = value; }
         public float outTangent { get => m_OutTangent; set => m_OutTangent = value; }
-        public float inWeight { get => m_InWeight; set => m_InWeight = value; }
-        public float outWeight { get => m_OutWeight; set => m_OutWeight = value; }
-        public WeightedMode weightedMode { get => (WeightedMode)m_WeightedMode; set => m_WeightedMode = (int)value; }
     }
 
     // Keys are kept sorted by time; Evaluate is cubic Hermite with the keys' tangents (weights are not used),
@@ -91,13 +66,6 @@ namespace UnityEngine
                 m_Curve = sorted;
             }
         }
-
-        public Keyframe this[int index] => m_Curve[index];
-
-        public int length => m_Curve.Length;
-
-        public WrapMode preWrapMode { get => m_PreInfinity; set => m_PreInfinity = value; }
-        public WrapMode postWrapMode { get => m_PostInfinity; set => m_PostInfinity = value; }
 
         public float Evaluate(float time)
         {
@@ -143,80 +111,6 @@ namespace UnityEngine
             float h01 = -2f * s3 + 3f * s2;
             float h11 = s3 - s2;
             return h00 * k0.value + h10 * m0 + h01 * k1.value + h11 * m1;
-        }
-
-        public int AddKey(float time, float value)
-        {
-            int index = AddKey(new Keyframe(time, value));
-            if (index >= 0) SmoothTangents(index, 0f);
-            return index;
-        }
-
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_Curve.Length; i++)
-                if (m_Curve[i].time == key.time) return -1;
-            var list = new List<Keyframe>(m_Curve);
-            int index = 0;
-            while (index < list.Count && list[index].time < key.time) index++;
-            list.Insert(index, key);
-            m_Curve = list.ToArray();
-            return index;
-        }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            if (index < 0 || index >= m_Curve.Length) throw new ArgumentException("Index out of bounds.");
-            var list = new List<Keyframe>(m_Curve);
-            list.RemoveAt(index);
-            int at = 0;
-            while (at < list.Count && list[at].time < key.time) at++;
-            list.Insert(at, key);
-            m_Curve = list.ToArray();
-            return at;
-        }
-
-        public void RemoveKey(int index)
-        {
-            if (index < 0 || index >= m_Curve.Length) throw new ArgumentException("Index out of bounds.");
-            var list = new List<Keyframe>(m_Curve);
-            list.RemoveAt(index);
-            m_Curve = list.ToArray();
-        }
-
-        public void ClearKeys() { m_Curve = new Keyframe[0]; }
-
-        public void SmoothTangents(int index, float weight)
-        {
-            if (index < 0 || index >= m_Curve.Length) return;
-            int n = m_Curve.Length;
-            float slope = 0f;
-            if (n > 1)
-            {
-                Keyframe prev = m_Curve[Math.Max(0, index - 1)], next = m_Curve[Math.Min(n - 1, index + 1)];
-                float dt = next.time - prev.time;
-                slope = dt > 0f ? (next.value - prev.value) / dt : 0f;
-            }
-            Keyframe k = m_Curve[index];
-            k.inTangent = slope;
-            k.outTangent = slope;
-            m_Curve[index] = k;
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
-            Linear(timeStart, value, timeEnd, value);
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
 
         public bool Equals(AnimationCurve other)

@@ -7,17 +7,14 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI * 2f / 360f;
         public const float Rad2Deg = 1f / Deg2Rad;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
         public static float Asin(float f) => (float)Math.Asin(f);
         public static float Acos(float f) => (float)Math.Acos(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
@@ -27,7 +24,6 @@ namespace UnityEngine
         public static float Log(float f, float p) => (float)Math.Log(f, p);
         public static float Log(float f) => (float)Math.Log(f);
         public static float Log10(float f) => (float)Math.Log10(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Floor(float f) => (float)Math.Floor(f);
         public static float Round(float f) => (float)Math.Round(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -38,44 +34,8 @@ namespace UnityEngine
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
 
-        public static float Min(params float[] values)
-        {
-            int len = values.Length;
-            if (len == 0) return 0f;
-            float m = values[0];
-            for (int i = 1; i < len; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
-
-        public static int Min(params int[] values)
-        {
-            int len = values.Length;
-            if (len == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < len; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
-
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-
-        public static float Max(params float[] values)
-        {
-            int len = values.Length;
-            if (len == 0) return 0f;
-            float m = values[0];
-            for (int i = 1; i < len; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
-
-        public static int Max(params int[] values)
-        {
-            int len = values.Length;
-            if (len == 0) return 0;
-            int m = values[0];
-            for (int i = 1; i < len; i++) if (values[i] > m) m = values[i];
-            return m;
-        }
 
         public static float Clamp(float value, float min, float max)
         {
@@ -99,7 +59,6 @@ namespace UnityEngine
         }
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
 
         public static float LerpAngle(float a, float b, float t)
         {
@@ -114,14 +73,6 @@ namespace UnityEngine
             return current + Sign(target - current) * maxDelta;
         }
 
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float deltaAngle = DeltaAngle(current, target);
-            if (-maxDelta < deltaAngle && deltaAngle < maxDelta) return target;
-            target = current + deltaAngle;
-            return MoveTowards(current, target, maxDelta);
-        }
-
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
@@ -129,58 +80,8 @@ namespace UnityEngine
             return to * t + from * (1f - t);
         }
 
-        public static float Gamma(float value, float absmax, float gamma)
-        {
-            bool negative = value < 0f;
-            float absval = Math.Abs(value);
-            if (absval > absmax) return negative ? -absval : absval;
-            float result = (float)Math.Pow(absval / absmax, gamma) * absmax;
-            return negative ? -result : result;
-        }
-
         public static bool Approximately(float a, float b) =>
             Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            // critically damped spring, Game Programming Gems 4 approximation of exp
-            smoothTime = Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime;
-            float x = omega * deltaTime;
-            float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float change = current - target;
-            float originalTo = target;
-            float maxChange = maxSpeed * smoothTime;
-            change = Clamp(change, -maxChange, maxChange);
-            target = current - change;
-            float temp = (currentVelocity + omega * change) * deltaTime;
-            currentVelocity = (currentVelocity - omega * temp) * exp;
-            float output = target + (change + temp) * exp;
-            if (originalTo - current > 0f == output > originalTo)
-            {
-                output = originalTo;
-                currentVelocity = 0f;
-            }
-            return output;
-        }
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime) =>
-            SmoothDampAngle(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
-            SmoothDampAngle(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
-        {
-            target = current + DeltaAngle(current, target);
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, deltaTime);
-        }
 
         public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
 
@@ -201,40 +102,6 @@ namespace UnityEngine
             float delta = Repeat(target - current, 360f);
             if (delta > 180f) delta -= 360f;
             return delta;
-        }
-
-        public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-
-        public static int NextPowerOfTwo(int value)
-        {
-            if (value <= 0) return 0;
-            value--;
-            value |= value >> 1; value |= value >> 2; value |= value >> 4; value |= value >> 8; value |= value >> 16;
-            return value + 1;
-        }
-
-        public static int ClosestPowerOfTwo(int value)
-        {
-            if (value <= 0) return 0;
-            int next = NextPowerOfTwo(value);
-            int prev = next >> 1;
-            if (prev == 0) return next;
-            return next - value <= value - prev ? next : prev;
-        }
-
-        public static float GammaToLinearSpace(float value)
-        {
-            if (value <= 0.04045f) return value / 12.92f;
-            if (value < 1f) return (float)Math.Pow((value + 0.055) / 1.055, 2.4);
-            return (float)Math.Pow(value, 2.2);
-        }
-
-        public static float LinearToGammaSpace(float value)
-        {
-            if (value <= 0f) return 0f;
-            if (value <= 0.0031308f) return 12.92f * value;
-            if (value < 1f) return 1.055f * (float)Math.Pow(value, 0.4166667) - 0.055f;
-            return (float)Math.Pow(value, 0.45454545);
         }
 
         // Gradient (Perlin) noise on a 2D lattice, mapped to about [0, 1].
@@ -286,8 +153,6 @@ namespace UnityEngine
             double n = LerpD(x1, x2, v);
             return (float)(n * 0.5 + 0.5);
         }
-
-        public static float PerlinNoise1D(float x) => PerlinNoise(x, 0f);
 
         static double LerpD(double a, double b, double t) => a + (b - a) * t;
     }

@@ -16,39 +16,7 @@ namespace UnityEngine
 
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    case 2: return z;
-                    case 3: return w;
-                    default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    case 2: z = value; break;
-                    case 3: w = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-                }
-            }
-        }
-
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
-
-        public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
-
-        public Quaternion normalized => Normalize(this);
-
-        public void Normalize() { this = Normalize(this); }
 
         public static Quaternion Normalize(Quaternion q)
         {
@@ -77,15 +45,6 @@ namespace UnityEngine
             double half = angle * Mathf.Deg2Rad * 0.5;
             float s = (float)Math.Sin(half);
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
-        }
-
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this);
-            if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-            angle = 2f * (float)Math.Acos(Math.Min(1f, q.w)) * Mathf.Rad2Deg;
-            float s = (float)Math.Sqrt(Math.Max(0f, 1f - q.w * q.w));
-            axis = s > 1e-4f ? new Vector3(q.x / s, q.y / s, q.z / s) : new Vector3(1f, 0f, 0f);
         }
 
         // Unity's convention: rotation about Z, then X, then Y (extrinsic), i.e. q = qY * qX * qZ.
@@ -204,9 +163,6 @@ namespace UnityEngine
             return Normalize(new Quaternion((float)qx, (float)qy, (float)qz, (float)qw));
         }
 
-        public void SetLookRotation(Vector3 view) { this = LookRotation(view); }
-        public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
-
         public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
         {
             float fm = fromDirection.magnitude, tm = toDirection.magnitude;
@@ -223,8 +179,6 @@ namespace UnityEngine
             axis = Vector3.Cross(a, b);
             return AngleAxis((float)Math.Acos(dot) * Mathf.Rad2Deg, axis);
         }
-
-        public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
 
@@ -248,15 +202,6 @@ namespace UnityEngine
             }
             return Normalize(new Quaternion((float)(a.x * wa + bx * wb), (float)(a.y * wa + by * wb),
                 (float)(a.z * wa + bz * wb), (float)(a.w * wa + bw * wb)));
-        }
-
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-
-        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            float s = Dot(a, b) < 0f ? -1f : 1f;
-            float u = 1f - t;
-            return Normalize(new Quaternion(a.x * u + b.x * s * t, a.y * u + b.y * s * t, a.z * u + b.z * s * t, a.w * u + b.w * s * t));
         }
 
         public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
@@ -284,15 +229,11 @@ namespace UnityEngine
                 (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
         }
 
-        public static bool operator ==(Quaternion lhs, Quaternion rhs) => IsEqualUsingDot(Dot(lhs, rhs));
-        public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
-
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F5";
@@ -310,14 +251,6 @@ namespace UnityEngine
         public float m01, m11, m21, m31;
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
-
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-        }
 
         public float this[int row, int column]
         {
@@ -364,57 +297,6 @@ namespace UnityEngine
         }
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w;
-        }
-
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-
-        public bool isIdentity => this == identity;
-
-        public Quaternion rotation
-        {
-            get
-            {
-                Vector3 c0 = new Vector3(m00, m10, m20).normalized;
-                Vector3 c1 = new Vector3(m01, m11, m21).normalized;
-                Vector3 c2 = new Vector3(m02, m12, m22).normalized;
-                if (Vector3.Dot(Vector3.Cross(c0, c1), c2) < 0f) c0 = -c0;
-                return Quaternion.FromBasis(c0, c1, c2);
-            }
-        }
-
-        public Vector3 lossyScale
-        {
-            get
-            {
-                float sx = new Vector3(m00, m10, m20).magnitude;
-                float sy = new Vector3(m01, m11, m21).magnitude;
-                float sz = new Vector3(m02, m12, m22).magnitude;
-                if (determinant3x3 < 0f) sx = -sx;
-                return new Vector3(sx, sy, sz);
-            }
-        }
-
-        float determinant3x3 =>
-            m00 * (m11 * m22 - m12 * m21) - m01 * (m10 * m22 - m12 * m20) + m02 * (m10 * m21 - m11 * m20);
-
-        public float determinant => Determinant(this);
-
-        public static float Determinant(Matrix4x4 m)
-        {
-            double[] a = m.ToArray();
-            double[] inv = CofactorInverse(a, out double det);
-            return (float)det;
-        }
 
         double[] ToArray()
         {
@@ -462,17 +344,6 @@ namespace UnityEngine
             return r;
         }
 
-        public Matrix4x4 transpose => Transpose(this);
-
-        public static Matrix4x4 Transpose(Matrix4x4 m)
-        {
-            Matrix4x4 r = new Matrix4x4();
-            for (int row = 0; row < 4; row++)
-                for (int c = 0; c < 4; c++)
-                    r[row, c] = m[c, row];
-            return r;
-        }
-
         public static Matrix4x4 Translate(Vector3 vector)
         {
             Matrix4x4 m = identity;
@@ -502,48 +373,6 @@ namespace UnityEngine
             return m;
         }
 
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-
-        public bool ValidTRS() => m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f && Math.Abs(determinant3x3) > 1e-12f;
-
-        // OpenGL-style projection as Unity returns it (view space looks down -Z).
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
-        {
-            float f = 1f / (float)Math.Tan(fov * Mathf.Deg2Rad * 0.5f);
-            Matrix4x4 m = new Matrix4x4();
-            m.m00 = f / aspect;
-            m.m11 = f;
-            m.m22 = (zFar + zNear) / (zNear - zFar);
-            m.m23 = 2f * zFar * zNear / (zNear - zFar);
-            m.m32 = -1f;
-            return m;
-        }
-
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = 2f / (right - left);
-            m.m11 = 2f / (top - bottom);
-            m.m22 = -2f / (zFar - zNear);
-            m.m03 = -(right + left) / (right - left);
-            m.m13 = -(top + bottom) / (top - bottom);
-            m.m23 = -(zFar + zNear) / (zFar - zNear);
-            return m;
-        }
-
-        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) =>
-            TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            w = 1f / w;
-            return new Vector3(x * w, y * w, z * w);
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
@@ -563,18 +392,6 @@ namespace UnityEngine
             return r;
         }
 
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
-            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
-        public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) =>
-            lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) &&
-            lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-
-        public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
-
         public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
 
         public bool Equals(Matrix4x4 other)
@@ -588,7 +405,6 @@ namespace UnityEngine
             GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
 
         public override string ToString() => ToString(null, null);
-        public string ToString(string format) => ToString(format, null);
         public string ToString(string format, IFormatProvider formatProvider)
         {
             if (string.IsNullOrEmpty(format)) format = "F5";

@@ -86,49 +86,5 @@ namespace UnityEngine
                 return dir * radius;
             }
         }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float phi = NextFloat() * 2f * Mathf.PI;
-                float radius = (float)Math.Sqrt(NextFloat());
-                return new Vector2(radius * (float)Math.Cos(phi), radius * (float)Math.Sin(phi));
-            }
-        }
-
-        public static Quaternion rotation => rotationUniform;
-
-        public static Quaternion rotationUniform
-        {
-            get
-            {
-                // uniform random unit quaternion (Shoemake)
-                double u1 = NextFloat(), u2 = NextFloat() * 2.0 * Math.PI, u3 = NextFloat() * 2.0 * Math.PI;
-                double a = Math.Sqrt(1.0 - u1), b = Math.Sqrt(u1);
-                return new Quaternion((float)(a * Math.Sin(u2)), (float)(a * Math.Cos(u2)), (float)(b * Math.Sin(u3)),
-                    (float)(b * Math.Cos(u3)));
-            }
-        }
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
-
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) =>
-            ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);
-
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) =>
-            ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
-
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin,
-            float valueMax, float alphaMin, float alphaMax)
-        {
-            float h = Mathf.Lerp(hueMin, hueMax, NextFloat());
-            float s = Mathf.Lerp(saturationMin, saturationMax, NextFloat());
-            float v = Mathf.Lerp(valueMin, valueMax, NextFloat());
-            Color c = Color.HSVToColor(h, s, v, true);
-            c.a = Mathf.Lerp(alphaMin, alphaMax, NextFloat());
-            return c;
-        }
     }
 }

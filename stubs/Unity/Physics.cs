@@ -19,10 +19,7 @@ namespace UnityEngine
 
         public Collider collider { get { return m_Collider; } }
         public Vector3 point { get { return m_Point; } set { m_Point = value; } }
-        public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
         public float distance { get { return m_Distance; } set { m_Distance = value; } }
-        public Transform transform { get { return m_Collider != null ? m_Collider.transform : null; } }
-        public Rigidbody rigidbody { get { return m_Collider != null ? m_Collider.attachedRigidbody : null; } }
     }
 
     public struct ContactPoint
@@ -40,9 +37,6 @@ namespace UnityEngine
 
         public Vector3 point { get { return m_Point; } }
         public Vector3 normal { get { return m_Normal; } }
-        public Collider thisCollider { get { return m_This; } }
-        public Collider otherCollider { get { return m_Other; } }
-        public float separation { get { return m_Separation; } }
     }
 
     /// <summary>What OnCollisionEnter/Stay/Exit receive: the other collider and the contacts.</summary>
@@ -51,28 +45,12 @@ namespace UnityEngine
         internal Collider m_Collider;
         internal Rigidbody m_Rigidbody;
         internal Vector3 m_RelativeVelocity;
-        internal Vector3 m_Impulse;
         internal ContactPoint[] m_Contacts = new ContactPoint[0];
 
         public Collider collider { get { return m_Collider; } }
-        public Rigidbody rigidbody { get { return m_Rigidbody; } }
         public GameObject gameObject { get { return m_Collider != null ? m_Collider.gameObject : null; } }
-        public Transform transform
-        {
-            get { return m_Rigidbody != null ? m_Rigidbody.transform : (m_Collider != null ? m_Collider.transform : null); }
-        }
-        public Vector3 relativeVelocity { get { return m_RelativeVelocity; } }
-        public Vector3 impulse { get { return m_Impulse; } }
         public int contactCount { get { return m_Contacts.Length; } }
-        public ContactPoint[] contacts { get { return (ContactPoint[])m_Contacts.Clone(); } }
         public ContactPoint GetContact(int index) { return m_Contacts[index]; }
-
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
     }
 
     public static class Physics
@@ -85,7 +63,6 @@ namespace UnityEngine
 
         public static Vector3 gravity = DefaultGravity;
         public static bool queriesHitTriggers = true;
-        public static bool queriesHitBackfaces;
         public static bool autoSyncTransforms;
 
         // ---------------- Query scene (world shapes of the live colliders, rebuilt when stale)
@@ -183,32 +160,6 @@ namespace UnityEngine
             return RayQuery(origin, direction, maxDistance, layerMask, queryTriggerInteraction, Hits) > 0;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Hits;
-            RayQuery(origin, direction, maxDistance, layerMask, queryTriggerInteraction, hits);
-            return hits.ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         /// <summary>Hits in no particular order, at most results.Length of them.</summary>
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -253,24 +204,6 @@ namespace UnityEngine
             List<Collider> cols = Cols;
             SphereQuery(position, radius, layerMask, queryTriggerInteraction, cols);
             return cols.ToArray();
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<Collider> cols = Cols;
-            SphereQuery(position, radius, layerMask, queryTriggerInteraction, cols);
-            int n = Math.Min(cols.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = cols[i];
-            return n;
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<Collider> cols = Cols;
-            SphereQuery(position, radius, layerMask, queryTriggerInteraction, cols);
-            return cols.Count > 0;
         }
 
         /// <summary>

@@ -17,8 +17,6 @@ namespace UnityEngine
         FreezeAll = 126
     }
 
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
     public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
 
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
@@ -45,41 +43,6 @@ namespace UnityEngine
         }
 
         public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
-
-        public Bounds bounds
-        {
-            get
-            {
-                WorldShape s;
-                if (!TryGetShape(out s)) return new Bounds(transform.position, Vector3.zero);
-                return s.Bounds;
-            }
-        }
-
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            WorldShape s;
-            if (!TryGetShape(out s)) return position;
-            return s.ClosestPoint(position);
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            Vector3 mn = b.min, mx = b.max;
-            return new Vector3(Math.Clamp(position.x, mn.x, mx.x), Math.Clamp(position.y, mn.y, mx.y), Math.Clamp(position.z, mn.z, mx.z));
-        }
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default(RaycastHit);
-            WorldShape s;
-            if (!TryGetShape(out s)) return false;
-            Vector3 dir = ray.direction.normalized;
-            if (!s.Raycast(ray.origin, dir, maxDistance, out float t, out Vector3 n)) return false;
-            hitInfo = new RaycastHit(this, ray.origin + dir * t, n, t);
-            return true;
-        }
 
         /// <summary>Live in the physics scene: not destroyed, enabled, on an active object.</summary>
         internal bool IsLive
@@ -125,9 +88,6 @@ namespace UnityEngine
     {
         [SerializeField] Vector3 m_Center = Vector3.zero;
         [SerializeField] Vector3 m_Size = Vector3.one;
-
-        public Vector3 center { get { return m_Center; } set { m_Center = value; Physics.MarkDirty(); } }
-        public Vector3 size { get { return m_Size; } set { m_Size = value; Physics.MarkDirty(); } }
 
         internal override void OnInternalCreate()
         {
@@ -180,8 +140,6 @@ namespace UnityEngine
         public Vector3 center { get { return m_Center; } set { m_Center = value; Physics.MarkDirty(); } }
         public float radius { get { return m_Radius; } set { m_Radius = value; Physics.MarkDirty(); } }
         public float height { get { return m_Height; } set { m_Height = value; Physics.MarkDirty(); } }
-        /// <summary>0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction { get { return m_Direction; } set { m_Direction = value; Physics.MarkDirty(); } }
 
         internal override void OnInternalCreate()
         {
@@ -224,9 +182,6 @@ namespace UnityEngine
         [SerializeField] Mesh m_Mesh;
         [SerializeField] bool m_Convex;
 
-        public Mesh sharedMesh { get { return m_Mesh; } set { m_Mesh = value; Physics.MarkDirty(); } }
-        public bool convex { get { return m_Convex; } set { m_Convex = value; } }
-
         internal override bool TryGetShape(Vector3 pos, Quaternion rot, Vector3 scale, out WorldShape shape)
         {
             shape = default(WorldShape);
@@ -265,9 +220,6 @@ namespace UnityEngine
         // Displacement of the last fixed step, for continuous collision detection.
         [NonSerialized] internal Vector3 stepDelta;
 
-        public float mass { get { return m_Mass; } set { m_Mass = Math.Max(1e-7f, value); } }
-        public float drag { get { return m_Drag; } set { m_Drag = value; } }
-        public float angularDrag { get { return m_AngularDrag; } set { m_AngularDrag = value; } }
         public bool useGravity { get { return m_UseGravity; } set { m_UseGravity = value; } }
         public bool isKinematic { get { return m_IsKinematic; } set { m_IsKinematic = value; Physics.MarkDirty(); } }
         public RigidbodyConstraints constraints { get { return m_Constraints; } set { m_Constraints = value; } }
@@ -276,7 +228,6 @@ namespace UnityEngine
         public bool detectCollisions { get { return m_DetectCollisions; } set { m_DetectCollisions = value; } }
 
         public Vector3 velocity { get { return _velocity; } set { _velocity = value; _sleeping = false; } }
-        public Vector3 angularVelocity { get { return _angularVelocity; } set { _angularVelocity = value; _sleeping = false; } }
 
         public Vector3 position
         {
@@ -284,39 +235,8 @@ namespace UnityEngine
             set { _hasMovePos = false; transform.position = value; }
         }
 
-        public Quaternion rotation
-        {
-            get { return _hasMoveRot ? _moveRot : transform.rotation; }
-            set { _hasMoveRot = false; transform.rotation = value; }
-        }
-
-        public Vector3 worldCenterOfMass { get { return transform.position; } }
-
         /// <summary>The body moves there in the next fixed step.</summary>
         public void MovePosition(Vector3 position) { _movePos = position; _hasMovePos = true; }
-
-        public void MoveRotation(Quaternion rot) { _moveRot = rot; _hasMoveRot = true; }
-
-        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
-
-        public void AddForce(float x, float y, float z) { AddForce(new Vector3(x, y, z), ForceMode.Force); }
-
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            if (m_IsKinematic) return;
-            _sleeping = false;
-            switch (mode)
-            {
-                case ForceMode.Force: _force += force / m_Mass; break;
-                case ForceMode.Acceleration: _force += force; break;
-                case ForceMode.Impulse: _velocity += force / m_Mass; break;
-                case ForceMode.VelocityChange: _velocity += force; break;
-            }
-        }
-
-        public void Sleep() { _sleeping = true; _velocity = Vector3.zero; _angularVelocity = Vector3.zero; }
-        public void WakeUp() { _sleeping = false; }
-        public bool IsSleeping() { return _sleeping; }
 
         internal bool IsDynamic { get { return !m_IsKinematic; } }
 

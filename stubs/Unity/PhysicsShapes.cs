@@ -70,11 +70,6 @@ namespace UnityEngine
             get { return kind == ShapeKind.Box ? Math.Min(half.x, Math.Min(half.y, half.z)) : radius; }
         }
 
-        public Bounds Bounds
-        {
-            get { return new Bounds((min + max) * 0.5f, max - min); }
-        }
-
         public bool AabbOverlaps(Vector3 omin, Vector3 omax)
         {
             return min.x <= omax.x && max.x >= omin.x && min.y <= omax.y && max.y >= omin.y &&

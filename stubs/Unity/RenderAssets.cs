@@ -66,19 +66,6 @@ namespace UnityEngine.Rendering
         Back = 2
     }
 
-    public enum CompareFunction
-    {
-        Disabled = 0,
-        Never = 1,
-        Less = 2,
-        Equal = 3,
-        LessEqual = 4,
-        Greater = 5,
-        NotEqual = 6,
-        GreaterEqual = 7,
-        Always = 8
-    }
-
     public enum IndexFormat
     {
         UInt16 = 0,
@@ -92,13 +79,6 @@ namespace UnityEngine.Rendering
         DontResetBoneBounds = 2,
         DontNotifyMeshUsers = 4,
         DontRecalculateBounds = 8
-    }
-
-    public enum ShadowSamplingMode
-    {
-        CompareDepths = 0,
-        RawDepth = 1,
-        None = 2
     }
 }
 
@@ -153,24 +133,6 @@ namespace UnityEngine
         MirrorOnce = 3
     }
 
-    public enum RenderTextureFormat
-    {
-        ARGB32 = 0,
-        Depth = 1,
-        ARGBHalf = 2,
-        Default = 7,
-        ARGBFloat = 11,
-        RGHalf = 13,
-        DefaultHDR = 9
-    }
-
-    public enum RenderTextureReadWrite
-    {
-        Default = 0,
-        Linear = 1,
-        sRGB = 2
-    }
-
     public enum SpriteMeshType
     {
         FullRect = 0,
@@ -195,8 +157,6 @@ namespace UnityEngine
         static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>(StringComparer.Ordinal);
         static readonly Dictionary<string, int> s_PropertyIds = new Dictionary<string, int>(StringComparer.Ordinal);
         static readonly List<string> s_PropertyNames = new List<string>();
-        static readonly Dictionary<int, object> s_Globals = new Dictionary<int, object>();
-        static readonly HashSet<string> s_GlobalKeywords = new HashSet<string>(StringComparer.Ordinal);
 
         // Properties the shaders named in src declare (the ones their callers probe with HasProperty).
         static readonly Dictionary<string, string[]> s_DeclaredProperties = new Dictionary<string, string[]>(StringComparer.Ordinal)
@@ -237,10 +197,6 @@ namespace UnityEngine
         }
 
         public int renderQueue { get; private set; } = (int)RenderQueue.Geometry;
-        public bool isSupported => true;
-        public int maximumLOD { get; set; } = -1;
-        public static int globalMaximumLOD { get; set; } = -1;
-        public int passCount => 1;
 
         public static Shader Find(string name)
         {
@@ -264,31 +220,7 @@ namespace UnityEngine
             }
         }
 
-        internal static string PropertyName(int id)
-        {
-            lock (s_PropertyIds) return id >= 1 && id <= s_PropertyNames.Count ? s_PropertyNames[id - 1] : null;
-        }
-
         internal bool Declares(int id) => m_Declared != null && m_Declared.Contains(id);
-
-        public int GetPropertyCount() => m_Declared == null ? 0 : m_Declared.Count;
-        public int FindPropertyIndex(string propertyName) => Declares(PropertyToID(propertyName)) ? 0 : -1;
-
-        public static void SetGlobalFloat(string name, float value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int nameID, float value) => s_Globals[nameID] = value;
-        public static void SetGlobalInt(string name, int value) => s_Globals[PropertyToID(name)] = (float)value;
-        public static void SetGlobalColor(string name, Color value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalColor(int nameID, Color value) => s_Globals[nameID] = value;
-        public static void SetGlobalVector(string name, Vector4 value) => s_Globals[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals[nameID] = value;
-        public static void SetGlobalTexture(string name, Texture value) => s_Globals[PropertyToID(name)] = value;
-        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is float f ? f : 0f;
-        public static Color GetGlobalColor(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is Color c ? c : default;
-        public static Vector4 GetGlobalVector(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is Vector4 c ? c : default;
-        public static void EnableKeyword(string keyword) => s_GlobalKeywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => s_GlobalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_GlobalKeywords.Contains(keyword);
-        public static void WarmupAllShaders() { }
     }
 
     // ------------------------------------------------------------------
@@ -331,12 +263,6 @@ namespace UnityEngine
             globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
-        public Shader shader
-        {
-            get => m_Shader;
-            set => m_Shader = value;
-        }
-
         // Like Unity's [MainColor] / [MainTexture]: URP shaders expose _BaseColor / _BaseMap, older ones _Color / _MainTex.
         int ColorId => m_Shader != null && m_Shader.Declares(Ids.BaseColor) ? Ids.BaseColor : Ids.Color;
         int MainTexId => m_Shader != null && m_Shader.Declares(Ids.BaseMap) ? Ids.BaseMap : Ids.MainTex;
@@ -353,36 +279,10 @@ namespace UnityEngine
             set => SetTexture(MainTexId, value);
         }
 
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale(MainTexId);
-            set => SetTextureScale(MainTexId, value);
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get => GetTextureOffset(MainTexId);
-            set => SetTextureOffset(MainTexId, value);
-        }
-
         public int renderQueue
         {
             get => m_CustomRenderQueue >= 0 ? m_CustomRenderQueue : (m_Shader != null ? m_Shader.renderQueue : (int)RenderQueue.Geometry);
             set => m_CustomRenderQueue = value;
-        }
-
-        public int rawRenderQueue => m_CustomRenderQueue;
-
-        public int passCount => 1;
-
-        public string[] shaderKeywords
-        {
-            get => m_Keywords.ToArray();
-            set
-            {
-                m_Keywords.Clear();
-                if (value != null) foreach (var k in value) if (!m_Keywords.Contains(k)) m_Keywords.Add(k);
-            }
         }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
@@ -394,26 +294,12 @@ namespace UnityEngine
                    || m_Textures.ContainsKey(nameID) || m_Matrices.ContainsKey(nameID);
         }
 
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasInt(string name) => HasProperty(name);
-        public bool HasInteger(string name) => HasProperty(name);
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasVector(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
-
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public void SetFloat(int nameID, float value) => m_Floats[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_Floats.TryGetValue(nameID, out float v) ? v : 0f;
 
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public void SetInteger(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInteger(string name) => (int)GetFloat(name);
-        public int GetInteger(int nameID) => (int)GetFloat(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Colors[nameID] = value;
@@ -429,18 +315,6 @@ namespace UnityEngine
 
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetVector(int nameID, Vector4 value) => m_Vectors[nameID] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-
-        public Vector4 GetVector(int nameID)
-        {
-            if (m_Vectors.TryGetValue(nameID, out var v)) return v;
-            if (m_Colors.TryGetValue(nameID, out var c)) return new Vector4(c.r, c.g, c.b, c.a);
-            return Vector4.zero;
-        }
-
-        public void SetMatrix(string name, Matrix4x4 value) => m_Matrices[Shader.PropertyToID(name)] = value;
-        public void SetMatrix(int nameID, Matrix4x4 value) => m_Matrices[nameID] = value;
-        public Matrix4x4 GetMatrix(string name) => m_Matrices.TryGetValue(Shader.PropertyToID(name), out var m) ? m : Matrix4x4.identity;
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Textures[nameID] = value;
@@ -449,36 +323,11 @@ namespace UnityEngine
 
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
         public void SetTextureScale(int nameID, Vector2 value) => m_TextureScales[nameID] = value;
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
-        public Vector2 GetTextureScale(int nameID) => m_TextureScales.TryGetValue(nameID, out var v) ? v : Vector2.one;
-
-        public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
-        public void SetTextureOffset(int nameID, Vector2 value) => m_TextureOffsets[nameID] = value;
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
-        public Vector2 GetTextureOffset(int nameID) => m_TextureOffsets.TryGetValue(nameID, out var v) ? v : Vector2.zero;
-
-        public string[] GetTexturePropertyNames()
-        {
-            var list = new List<string>();
-            foreach (var id in m_Textures.Keys) list.Add(Shader.PropertyName(id));
-            return list.ToArray();
-        }
 
         public void EnableKeyword(string keyword)
         {
             if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword);
         }
-
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-
-        public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
-
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
-        public bool GetShaderPassEnabled(string passName) => true;
-        public bool SetPass(int pass) => true;
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
@@ -492,14 +341,6 @@ namespace UnityEngine
             m_Matrices = new Dictionary<int, Matrix4x4>(mat.m_Matrices);
             m_Keywords = new List<string>(mat.m_Keywords);
             m_Tags = new Dictionary<string, string>(mat.m_Tags);
-        }
-
-        public void Lerp(Material start, Material end, float t)
-        {
-            foreach (var kv in start.m_Floats)
-                if (end.m_Floats.TryGetValue(kv.Key, out float e)) m_Floats[kv.Key] = Mathf.Lerp(kv.Value, e, t);
-            foreach (var kv in start.m_Colors)
-                if (end.m_Colors.TryGetValue(kv.Key, out Color e)) m_Colors[kv.Key] = Color.Lerp(kv.Value, e, t);
         }
 
         internal static class Ids
@@ -526,57 +367,9 @@ namespace UnityEngine
             foreach (var kv in other.m_Values) m_Values[kv.Key] = kv.Value;
         }
 
-        public bool HasProperty(string name) => m_Values.ContainsKey(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => m_Values.ContainsKey(nameID);
-        public bool HasFloat(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float;
-        public bool HasColor(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Color;
-        public bool HasVector(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4;
-        public bool HasTexture(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Texture;
-
         public void SetFloat(string name, float value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int nameID, float value) => m_Values[nameID] = value;
-        public void SetInt(string name, int value) => m_Values[Shader.PropertyToID(name)] = (float)value;
-        public void SetInt(int nameID, int value) => m_Values[nameID] = (float)value;
-        public void SetInteger(string name, int value) => m_Values[Shader.PropertyToID(name)] = (float)value;
-        public void SetInteger(int nameID, int value) => m_Values[nameID] = (float)value;
         public void SetColor(string name, Color value) => m_Values[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => m_Values[nameID] = value;
-        public void SetVector(string name, Vector4 value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => m_Values[nameID] = value;
-        public void SetTexture(string name, Texture value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => m_Values[nameID] = value;
-        public void SetMatrix(string name, Matrix4x4 value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetMatrix(int nameID, Matrix4x4 value) => m_Values[nameID] = value;
-        public void SetFloatArray(string name, float[] values) => m_Values[Shader.PropertyToID(name)] = values?.Clone();
-        public void SetVectorArray(string name, Vector4[] values) => m_Values[Shader.PropertyToID(name)] = values?.Clone();
-
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-
-        public Color GetColor(int nameID)
-        {
-            if (!m_Values.TryGetValue(nameID, out var v)) return new Color(0f, 0f, 0f, 0f);
-            if (v is Color c) return c;
-            if (v is Vector4 q) return new Color(q.x, q.y, q.z, q.w);
-            return new Color(0f, 0f, 0f, 0f);
-        }
-
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-
-        public Vector4 GetVector(int nameID)
-        {
-            if (!m_Values.TryGetValue(nameID, out var v)) return Vector4.zero;
-            if (v is Vector4 q) return q;
-            if (v is Color c) return new Vector4(c.r, c.g, c.b, c.a);
-            return Vector4.zero;
-        }
-
-        public Texture GetTexture(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
-        public Texture GetTexture(int nameID) => m_Values.TryGetValue(nameID, out var v) ? v as Texture : null;
-        public Matrix4x4 GetMatrix(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Matrix4x4 m ? m : Matrix4x4.identity;
     }
 
     // ------------------------------------------------------------------
@@ -587,9 +380,6 @@ namespace UnityEngine
     {
         [SerializeField] internal int m_Width;
         [SerializeField] internal int m_Height;
-
-        public static int masterTextureLimit { get; set; }
-        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
 
         public virtual int width
         {
@@ -604,8 +394,6 @@ namespace UnityEngine
         }
 
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
 
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
@@ -618,18 +406,7 @@ namespace UnityEngine
         }
 
         public virtual bool isReadable => false;
-        public virtual int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
         public uint updateCount { get; internal set; }
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
-        public void IncrementUpdateCount() => updateCount++;
-    }
-
-    public enum AnisotropicFiltering
-    {
-        Disable = 0,
-        Enable = 1,
-        ForceEnable = 2
     }
 
     public sealed class Texture2D : Texture
@@ -641,8 +418,6 @@ namespace UnityEngine
         [SerializeField] private bool m_Readable = true;
 
         static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
@@ -659,27 +434,7 @@ namespace UnityEngine
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color32(255, 255, 255, 255);
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
-            : this(width, height, textureFormat, mipCount != 1, linear) { }
-
-        public TextureFormat format => m_Format;
         public override bool isReadable => m_Readable;
-        public override int mipmapCount => m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(m_Width, m_Height), 2)) : 1;
-        public bool alphaIsTransparency { get; set; }
-        public bool isLinear => m_Linear;
-
-        public static Texture2D whiteTexture => s_White != null ? s_White : s_White = Solid("UnityWhite", new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => s_Black != null ? s_Black : s_Black = Solid("UnityBlack", new Color32(0, 0, 0, 0));
-        public static Texture2D grayTexture => s_Gray != null ? s_Gray : s_Gray = Solid("UnityGrey", new Color32(128, 128, 128, 255));
-        public static Texture2D normalTexture => s_Normal != null ? s_Normal : s_Normal = Solid("UnityNormalMap", new Color32(128, 128, 255, 255));
-        public static Texture2D redTexture => s_Red != null ? s_Red : s_Red = Solid("UnityRed", new Color32(255, 0, 0, 255));
-
-        static Texture2D Solid(string n, Color32 c)
-        {
-            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = n };
-            for (int i = 0; i < t.m_Pixels.Length; i++) t.m_Pixels[i] = c;
-            return t;
-        }
 
         void CheckReadable()
         {
@@ -711,14 +466,6 @@ namespace UnityEngine
 
         Color32 Texel(int x, int y) => m_Pixels[Wrap(y, m_Height, wrapModeV) * m_Width + Wrap(x, m_Width, wrapModeU)];
 
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return Texel(x, y);
-        }
-
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-
         /// <summary>Bilinear sample at normalised coordinates (texel centres at (i + 0.5) / size), honouring the wrap mode.</summary>
         public Color GetPixelBilinear(float u, float v)
         {
@@ -733,57 +480,6 @@ namespace UnityEngine
             return Color.LerpUnclamped(a, b, fy);
         }
 
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = color;
-        }
-
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
-
-        public Color[] GetPixels() => GetPixels(0, 0, m_Width, m_Height);
-        public Color[] GetPixels(int miplevel) => GetPixels();
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            CheckBlock(x, y, blockWidth, blockHeight);
-            var result = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    result[j * blockWidth + i] = m_Pixels[(y + j) * m_Width + x + i];
-            return result;
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
-
-        public void SetPixels(Color[] colors) => SetPixels(0, 0, m_Width, m_Height, colors);
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            CheckReadable();
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            CheckBlock(x, y, blockWidth, blockHeight);
-            if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    m_Pixels[(y + j) * m_Width + x + i] = colors[j * blockWidth + i];
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
-
-        public Color32[] GetPixels32() => GetPixels32(0);
-
-        public Color32[] GetPixels32(int miplevel)
-        {
-            CheckReadable();
-            return (Color32[])m_Pixels.Clone();
-        }
-
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
 
         public void SetPixels32(Color32[] colors, int miplevel)
@@ -794,65 +490,11 @@ namespace UnityEngine
             Array.Copy(colors, m_Pixels, m_Pixels.Length);
         }
 
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
-        {
-            CheckReadable();
-            CheckBlock(x, y, blockWidth, blockHeight);
-            for (int j = 0; j < blockHeight; j++)
-                Array.Copy(colors, j * blockWidth, m_Pixels, (y + j) * m_Width + x, blockWidth);
-        }
-
-        void CheckBlock(int x, int y, int w, int h)
-        {
-            if (x < 0 || y < 0 || w < 0 || h < 0 || x + w > m_Width || y + h > m_Height)
-                throw new ArgumentException("Texture rectangle is out of bounds (" + x + "+" + w + "," + y + "+" + h + " vs " + m_Width + "x" + m_Height + ")");
-        }
-
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
-
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
             updateCount++;
             if (makeNoLongerReadable) m_Readable = false;
-        }
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, m_Format, m_MipChain);
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            CheckReadable();
-            m_Width = width;
-            m_Height = height;
-            m_Format = format;
-            m_MipChain = hasMipMap;
-            m_Pixels = new Color32[width * height];
-            return true;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-
-        public byte[] GetRawTextureData()
-        {
-            CheckReadable();
-            var bytes = new byte[m_Pixels.Length * 4];
-            for (int i = 0; i < m_Pixels.Length; i++)
-            {
-                bytes[i * 4] = m_Pixels[i].r;
-                bytes[i * 4 + 1] = m_Pixels[i].g;
-                bytes[i * 4 + 2] = m_Pixels[i].b;
-                bytes[i * 4 + 3] = m_Pixels[i].a;
-            }
-            return bytes;
-        }
-
-        public void LoadRawTextureData(byte[] data)
-        {
-            CheckReadable();
-            if (data == null || data.Length < m_Pixels.Length * 4) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
-            for (int i = 0; i < m_Pixels.Length; i++)
-                m_Pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
 
         /// <summary>Top-down RGBA rows (Unity stores row 0 at the bottom; image files start at the top).</summary>
@@ -876,10 +518,6 @@ namespace UnityEngine
             return bytes;
         }
 
-        bool HasAlpha => m_Format != TextureFormat.RGB24 && m_Format != TextureFormat.RGB565 && m_Format != TextureFormat.DXT1;
-
-        public byte[] EncodeToJPG() => EncodeToJPG(75);
-
         public byte[] EncodeToJPG(int quality)
         {
             CheckReadable();
@@ -891,84 +529,19 @@ namespace UnityEngine
                 return ms.ToArray();
             }
         }
-
-        public byte[] EncodeToPNG()
-        {
-            CheckReadable();
-            using (var ms = new MemoryStream())
-            {
-                var writer = new StbImageWriteSharp.ImageWriter();
-                bool alpha = HasAlpha;
-                writer.WritePng(TopDownBytes(alpha), m_Width, m_Height,
-                    alpha ? StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha : StbImageWriteSharp.ColorComponents.RedGreenBlue, ms);
-                return ms.ToArray();
-            }
-        }
-
-        public byte[] EncodeToTGA()
-        {
-            CheckReadable();
-            using (var ms = new MemoryStream())
-            {
-                new StbImageWriteSharp.ImageWriter().WriteTga(TopDownBytes(true), m_Width, m_Height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
-                return ms.ToArray();
-            }
-        }
-    }
-
-    public static class ImageConversion
-    {
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => tex.EncodeToJPG(quality);
-        public static byte[] EncodeToJPG(this Texture2D tex) => tex.EncodeToJPG();
-        public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
     }
 
     public class RenderTexture : Texture
     {
-        public static RenderTexture active { get; set; }
-
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            m_Width = width;
-            m_Height = height;
-            this.depth = depth;
-            this.format = format;
-        }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
-            : this(width, height, depth, format) { }
-
         public override int width { get => m_Width; set => m_Width = value; }
         public override int height { get => m_Height; set => m_Height = value; }
         public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public bool IsCreated() => m_Created;
         private bool m_Created;
-        public bool Create() { m_Created = true; return true; }
         public void Release() => m_Created = false;
-        public void DiscardContents() { }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
-            => new RenderTexture(width, height, depthBuffer, format);
-
-        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
     public static class ScreenCapture
     {
-        public enum StereoScreenCaptureMode
-        {
-            LeftEye = 1,
-            RightEye = 2,
-            BothEyes = 3
-        }
-
         /// <summary>No renderer: a blank (opaque black) RGBA32 texture of the screen size.</summary>
         public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
 
@@ -980,17 +553,6 @@ namespace UnityEngine
             for (int i = 0; i < black.Length; i++) black[i] = new Color32(0, 0, 0, 255);
             tex.SetPixels32(black);
             return tex;
-        }
-
-        public static Texture2D CaptureScreenshotAsTexture(StereoScreenCaptureMode stereoCaptureMode) => CaptureScreenshotAsTexture(1);
-
-        /// <summary>Writes the blank frame as a PNG file (relative paths under the working directory, as on desktop).</summary>
-        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
-
-        public static void CaptureScreenshot(string filename, int superSize)
-        {
-            var tex = CaptureScreenshotAsTexture(superSize);
-            File.WriteAllBytes(filename, tex.EncodeToPNG());
         }
     }
 
@@ -1014,12 +576,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
 
@@ -1039,15 +595,6 @@ namespace UnityEngine
                 m_Border = border
             };
         }
-
-        public Texture2D texture => m_Texture;
-        public Rect rect => m_Rect;
-        public Rect textureRect => m_Rect;
-        public Vector2 textureRectOffset => Vector2.zero;
-        public Vector2 pivot => new Vector2(m_Pivot.x * m_Rect.width, m_Pivot.y * m_Rect.height);
-        public float pixelsPerUnit => m_PixelsPerUnit;
-        public Vector4 border => m_Border;
-        public bool packed => false;
 
         public Bounds bounds
         {

@@ -37,32 +37,10 @@ namespace UnityEngine
 
         internal override bool IsSelfEnabled => m_Enabled;
 
-        /// <summary>No cameras render here: a renderer counts as visible while it is enabled and its object active.</summary>
-        public bool isVisible => m_Enabled && gameObject != null && gameObject.activeInHierarchy && !m_Destroyed;
-
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
         public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
         public LightProbeUsage lightProbeUsage { get => m_LightProbeUsage; set => m_LightProbeUsage = value; }
         public ReflectionProbeUsage reflectionProbeUsage { get => m_ReflectionProbeUsage; set => m_ReflectionProbeUsage = value; }
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
-        public int rendererPriority { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public Vector4 lightmapScaleOffset { get; set; } = new Vector4(1f, 1f, 0f, 0f);
-        public Transform probeAnchor { get => m_ProbeAnchor; set => m_ProbeAnchor = value; }
-        public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
-        public int sortingLayerID { get => m_SortingLayerID; set => m_SortingLayerID = value; }
-
-        public string sortingLayerName
-        {
-            get => m_SortingLayerID == 0 ? "Default" : "Layer" + m_SortingLayerID;
-            set => m_SortingLayerID = value == "Default" || string.IsNullOrEmpty(value) ? 0 : m_SortingLayerID;
-        }
-
-        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material sharedMaterial
         {
@@ -80,14 +58,6 @@ namespace UnityEngine
             get => (Material[])m_Materials.Clone();
             set => m_Materials = value != null ? (Material[])value.Clone() : new Material[0];
         }
-
-        public void GetSharedMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(m_Materials);
-        }
-
-        public void SetSharedMaterials(List<Material> materials) => sharedMaterials = materials.ToArray();
 
         Material Instanced(int index)
         {
@@ -133,12 +103,6 @@ namespace UnityEngine
             }
         }
 
-        public void GetMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
-        }
-
         public bool HasPropertyBlock() => m_PropertyBlock != null && !m_PropertyBlock.isEmpty;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -152,15 +116,11 @@ namespace UnityEngine
             m_PropertyBlock.CopyFrom(properties);
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
-
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) throw new ArgumentNullException(nameof(properties));
             properties.CopyFrom(m_PropertyBlock);
         }
-
-        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => GetPropertyBlock(properties);
 
         /// <summary>The bounds in local space (the mesh's own, or a point).</summary>
         internal virtual Bounds LocalBoundsInternal()
@@ -186,9 +146,6 @@ namespace UnityEngine
         }
 
         [NonSerialized] internal Bounds? m_WorldBoundsOverride;
-
-        public void ResetBounds() { m_WorldBoundsOverride = null; m_LocalBoundsOverride = null; }
-        public void ResetLocalBounds() => m_LocalBoundsOverride = null;
 
         internal static Bounds TransformBounds(Bounds local, Matrix4x4 m)
         {
@@ -218,49 +175,19 @@ namespace UnityEngine
         }
     }
 
-    public enum MotionVectorGenerationMode
-    {
-        Camera = 0,
-        Object = 1,
-        ForceNoMotion = 2
-    }
-
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex => 0;
     }
 
     [DisallowMultipleComponent]
     public sealed class MeshFilter : Component
     {
         [SerializeField] private Mesh m_Mesh;
-        [NonSerialized] private Mesh m_OwnedMesh;
 
         public Mesh sharedMesh
         {
             get => m_Mesh;
             set => m_Mesh = value;
-        }
-
-        /// <summary>This filter's own copy of its mesh, made on first access (Unity's instancing).</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null) return m_Mesh = m_OwnedMesh = new Mesh();
-                if (m_OwnedMesh != null && ReferenceEquals(m_OwnedMesh, m_Mesh)) return m_Mesh;
-                var copy = new Mesh { name = m_Mesh.name + " Instance" };
-                copy.CopyFrom(m_Mesh);
-                copy.bindposes = m_Mesh.bindposes;
-                m_Mesh = m_OwnedMesh = copy;
-                return copy;
-            }
-            set
-            {
-                m_Mesh = value;
-                m_OwnedMesh = value;
-            }
         }
     }
 
@@ -289,21 +216,6 @@ namespace UnityEngine
             set => m_Bones = value != null ? (Transform[])value.Clone() : new Transform[0];
         }
 
-        public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
-        public SkinQuality quality { get => m_Quality; set => m_Quality = value; }
-        public bool updateWhenOffscreen { get => m_UpdateWhenOffscreen; set => m_UpdateWhenOffscreen = value; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        public bool forceMatrixRecalculationPerRender { get; set; }
-
-        public float GetBlendShapeWeight(int index) => index >= 0 && index < m_BlendShapeWeights.Count ? m_BlendShapeWeights[index] : 0f;
-
-        public void SetBlendShapeWeight(int index, float value)
-        {
-            if (index < 0) return;
-            while (m_BlendShapeWeights.Count <= index) m_BlendShapeWeights.Add(0f);
-            m_BlendShapeWeights[index] = value;
-        }
-
         internal override Bounds LocalBoundsInternal() => m_Mesh != null ? m_Mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
 
         public override Bounds bounds
@@ -316,8 +228,6 @@ namespace UnityEngine
             }
             set => base.bounds = value;
         }
-
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
         /// <summary>
         /// Skins the shared mesh with the current bone poses (linear blend of up to four weights) into the renderer's
@@ -394,19 +304,6 @@ namespace UnityEngine
         Tiled = 2
     }
 
-    public enum SpriteTileMode
-    {
-        Continuous = 0,
-        Adaptive = 1
-    }
-
-    public enum SpriteMaskInteraction
-    {
-        None = 0,
-        VisibleInsideMask = 1,
-        VisibleOutsideMask = 2
-    }
-
     public sealed class SpriteRenderer : Renderer
     {
         [SerializeField] private Sprite m_Sprite;
@@ -434,13 +331,6 @@ namespace UnityEngine
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Color color { get => m_Color; set => m_Color = value; }
-        public bool flipX { get => m_FlipX; set => m_FlipX = value; }
-        public bool flipY { get => m_FlipY; set => m_FlipY = value; }
-        public SpriteDrawMode drawMode { get => m_DrawMode; set => m_DrawMode = value; }
-        public Vector2 size { get => m_Size; set => m_Size = value; }
-        public SpriteTileMode tileMode { get; set; }
-        public float adaptiveModeThreshold { get; set; } = 0.5f;
-        public SpriteMaskInteraction maskInteraction { get; set; }
 
         internal override Bounds LocalBoundsInternal()
         {
@@ -494,12 +384,6 @@ namespace UnityEngine
             }
         }
 
-        public AnimationCurve widthCurve
-        {
-            get => m_WidthCurve;
-            set => m_WidthCurve = value ?? new AnimationCurve(new Keyframe(0f, 1f));
-        }
-
         public float widthMultiplier
         {
             get => m_WidthMultiplier;
@@ -528,12 +412,6 @@ namespace UnityEngine
                 : new AnimationCurve(new Keyframe(0f, start / m), new Keyframe(1f, end / m));
         }
 
-        public Gradient colorGradient
-        {
-            get => Grad;
-            set => m_ColorGradient = value;
-        }
-
         public Color startColor
         {
             get => Grad.Evaluate(0f);
@@ -556,21 +434,6 @@ namespace UnityEngine
         }
 
         public int numCapVertices { get => m_NumCapVertices; set => m_NumCapVertices = Math.Max(0, value); }
-        public int numCornerVertices { get => m_NumCornerVertices; set => m_NumCornerVertices = Math.Max(0, value); }
-        public LineAlignment alignment { get => m_Alignment; set => m_Alignment = value; }
-        public LineTextureMode textureMode { get => m_TextureMode; set => m_TextureMode = value; }
-        public bool generateLightingData { get => m_GenerateLightingData; set => m_GenerateLightingData = value; }
-        public float shadowBias { get => m_ShadowBias; set => m_ShadowBias = value; }
-
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= m_Positions.Count)
-            {
-                Debug.LogError("Index out of bounds");
-                return Vector3.zero;
-            }
-            return m_Positions[index];
-        }
 
         public void SetPosition(int index, Vector3 position)
         {
@@ -580,14 +443,6 @@ namespace UnityEngine
                 return;
             }
             m_Positions[index] = position;
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            if (positions == null) throw new ArgumentNullException(nameof(positions));
-            int n = Math.Min(positions.Length, m_Positions.Count);
-            for (int i = 0; i < n; i++) positions[i] = m_Positions[i];
-            return n;
         }
 
         protected virtual bool PositionsInWorldSpace => true;
@@ -638,7 +493,6 @@ namespace UnityEngine
         }
 
         public bool useWorldSpace { get => m_UseWorldSpace; set => m_UseWorldSpace = value; }
-        public bool loop { get => m_Loop; set => m_Loop = value; }
 
         protected override bool PositionsInWorldSpace => m_UseWorldSpace;
 
@@ -652,30 +506,6 @@ namespace UnityEngine
                 while (m_Positions.Count < value) m_Positions.Add(Vector3.zero);
             }
         }
-
-        [Obsolete("Use positionCount instead")]
-        public int numPositions { get => positionCount; set => positionCount = value; }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null) throw new ArgumentNullException(nameof(positions));
-            int n = Math.Min(positions.Length, m_Positions.Count);
-            for (int i = 0; i < n; i++) m_Positions[i] = positions[i];
-        }
-
-        public void SetWidth(float start, float end)
-        {
-            startWidth = start;
-            endWidth = end;
-        }
-
-        public void SetColors(Color start, Color end)
-        {
-            startColor = start;
-            endColor = end;
-        }
-
-        public void Simplify(float tolerance) { }
     }
 
     /// <summary>
@@ -691,26 +521,6 @@ namespace UnityEngine
 
         public float time { get => m_Time; set => m_Time = value; }
         public float minVertexDistance { get => m_MinVertexDistance; set => m_MinVertexDistance = value; }
-        public bool autodestruct { get => m_Autodestruct; set => m_Autodestruct = value; }
-        public bool emitting { get => m_Emitting; set => m_Emitting = value; }
-        public int positionCount => m_Positions.Count;
-
-        public void Clear() => m_Positions.Clear();
-
-        public void AddPosition(Vector3 position) => m_Positions.Add(position);
-
-        public void AddPositions(Vector3[] positions)
-        {
-            if (positions == null) throw new ArgumentNullException(nameof(positions));
-            m_Positions.AddRange(positions);
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null) throw new ArgumentNullException(nameof(positions));
-            int n = Math.Min(positions.Length, m_Positions.Count);
-            for (int i = 0; i < n; i++) m_Positions[i] = positions[i];
-        }
     }
 
     [RequireComponent(typeof(MeshRenderer))]
@@ -733,12 +543,9 @@ namespace UnityEngine
         public Font font { get => m_Font; set => m_Font = value; }
         public int fontSize { get => m_FontSize; set => m_FontSize = value; }
         public FontStyle fontStyle { get => m_FontStyle; set => m_FontStyle = value; }
-        public float offsetZ { get => m_OffsetZ; set => m_OffsetZ = value; }
         public TextAlignment alignment { get => m_Alignment; set => m_Alignment = value; }
         public TextAnchor anchor { get => m_Anchor; set => m_Anchor = value; }
         public float characterSize { get => m_CharacterSize; set => m_CharacterSize = value; }
-        public float lineSpacing { get => m_LineSpacing; set => m_LineSpacing = value; }
-        public float tabSize { get => m_TabSize; set => m_TabSize = value; }
         public bool richText { get => m_RichText; set => m_RichText = value; }
         public Color color { get => m_Color; set => m_Color = value; }
     }
@@ -771,13 +578,6 @@ namespace UnityEngine
         ForceVertex = 2
     }
 
-    public enum LightmapBakeType
-    {
-        Realtime = 4,
-        Baked = 2,
-        Mixed = 1
-    }
-
     public sealed class Light : Behaviour
     {
         [SerializeField] private LightType m_Type = LightType.Point;
@@ -799,24 +599,9 @@ namespace UnityEngine
         public Color color { get => m_Color; set => m_Color = value; }
         public float intensity { get => m_Intensity; set => m_Intensity = Mathf.Max(0f, value); }
         public float range { get => m_Range; set => m_Range = value; }
-        public float spotAngle { get => m_SpotAngle; set => m_SpotAngle = value; }
-        public float innerSpotAngle { get => m_InnerSpotAngle; set => m_InnerSpotAngle = value; }
         public LightShadows shadows { get => m_Shadows; set => m_Shadows = value; }
-        public float shadowStrength { get => m_ShadowStrength; set => m_ShadowStrength = value; }
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
         public LightRenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
-        public int cullingMask { get => m_CullingMask; set => m_CullingMask = value; }
-        public float bounceIntensity { get => m_BounceIntensity; set => m_BounceIntensity = value; }
-        public float colorTemperature { get => m_ColorTemperature; set => m_ColorTemperature = value; }
-        public bool useColorTemperature { get => m_UseColorTemperature; set => m_UseColorTemperature = value; }
-        public Texture cookie { get => m_Cookie; set => m_Cookie = value; }
-        public float cookieSize { get; set; } = 10f;
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
-        public Flare flare { get; set; }
     }
-
-    public sealed class Flare : Object { }
 
     // ------------------------------------------------------------------
     // Animator
@@ -860,11 +645,6 @@ namespace UnityEngine
 
     public class AnimationClip : Object
     {
-        public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
-        public WrapMode wrapMode { get; set; }
-        public bool legacy { get; set; }
-        public bool isLooping { get; set; }
     }
 
     /// <summary>
@@ -880,15 +660,8 @@ namespace UnityEngine
         public Dictionary<string, float> stateLengths = new Dictionary<string, float>();
     }
 
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-    }
-
     public class Avatar : Object
     {
-        public bool isValid => true;
-        public bool isHuman { get; set; }
     }
 
     public struct AnimatorStateInfo
@@ -901,29 +674,8 @@ namespace UnityEngine
         internal float m_Speed;
         internal bool m_Loop;
 
-        public int fullPathHash => m_FullPath;
         public int shortNameHash => m_Name;
-        public int nameHash => m_FullPath;
-        public int tagHash => m_Tag;
         public float normalizedTime => m_NormalizedTime;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public float speedMultiplier => 1f;
-        public bool loop => m_Loop;
-
-        public bool IsName(string name)
-        {
-            int h = Animator.StringToHash(name);
-            return h == m_Name || h == m_FullPath;
-        }
-
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == m_Tag;
-    }
-
-    public struct AnimatorClipInfo
-    {
-        public AnimationClip clip { get; internal set; }
-        public float weight { get; internal set; }
     }
 
     /// <summary>
@@ -943,7 +695,6 @@ namespace UnityEngine
         [NonSerialized] private Dictionary<int, int> m_Ints;
         [NonSerialized] private Dictionary<int, bool> m_Bools;
         [NonSerialized] private HashSet<int> m_Triggers;
-        [NonSerialized] private Dictionary<int, float> m_LayerWeights;
         [NonSerialized] private int m_StateHash;
         [NonSerialized] private float m_StateLength = 1f;
         [NonSerialized] private float m_StateStartNormalized;
@@ -987,27 +738,13 @@ namespace UnityEngine
             }
         }
 
-        public Avatar avatar { get => m_Avatar; set => m_Avatar = value; }
         public float speed { get => m_Speed; set { RebaseState(); m_Speed = value; } }
         public AnimatorUpdateMode updateMode { get => m_UpdateMode; set { RebaseState(); m_UpdateMode = value; } }
         public AnimatorCullingMode cullingMode { get => m_CullingMode; set => m_CullingMode = value; }
-        public bool applyRootMotion { get => m_ApplyRootMotion; set => m_ApplyRootMotion = value; }
-        public bool isInitialized => m_Controller != null;
-        public bool hasBoundPlayables => m_Controller != null;
-        public bool isHuman => m_Avatar != null && m_Avatar.isHuman;
         public bool keepAnimatorStateOnDisable { get; set; }
-        public bool logWarnings { get; set; } = true;
-        public bool fireEvents { get; set; } = true;
-        public int layerCount => m_Controller != null ? 1 : 0;
-        public bool stabilizeFeet { get; set; }
-        public float feetPivotActive { get; set; }
 
         public AnimatorControllerParameter[] parameters
             => m_Controller != null && m_Controller.parameters != null ? (AnimatorControllerParameter[])m_Controller.parameters.Clone() : new AnimatorControllerParameter[0];
-
-        public int parameterCount => parameters.Length;
-
-        public AnimatorControllerParameter GetParameter(int index) => parameters[index];
 
         double Now => m_UpdateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledTime : Time.time;
 
@@ -1024,10 +761,7 @@ namespace UnityEngine
             return m_StateStartNormalized + (float)(elapsed * m_Speed / Math.Max(1e-4f, m_StateLength));
         }
 
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => Floats[id] = value;
-
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
 
         /// <summary>Moves the parameter toward value with an exponential approach of time constant dampTime.</summary>
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
@@ -1038,28 +772,15 @@ namespace UnityEngine
             Floats[id] = current + (value - current) * k;
         }
 
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => Floats.TryGetValue(id, out var v) ? v : DefaultOf(id)?.defaultFloat ?? 0f;
 
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Bools[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => Bools.TryGetValue(id, out var v) ? v : Triggers.Contains(id) || (DefaultOf(id)?.defaultBool ?? false);
 
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => Ints[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => Ints.TryGetValue(id, out var v) ? v : DefaultOf(id)?.defaultInt ?? 0;
 
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => Triggers.Add(id);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => Triggers.Remove(id);
-
-        /// <summary>Stand-in only: whether a trigger is set and not yet consumed or reset.</summary>
-        public bool IsTriggerSet(string name) => Triggers.Contains(StringToHash(name));
-
-        public bool IsParameterControlledByCurve(string name) => false;
 
         AnimatorControllerParameter DefaultOf(int id)
         {
@@ -1077,12 +798,6 @@ namespace UnityEngine
             return 1f;
         }
 
-        public void Play(string stateName) => Play(StringToHash(stateName), -1, float.NegativeInfinity);
-        public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, float.NegativeInfinity);
-        public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
-        public void Play(int stateNameHash) => Play(stateNameHash, -1, float.NegativeInfinity);
-        public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, float.NegativeInfinity);
-
         /// <summary>Hash 0 means the current state; a negative-infinity time restarts it from 0.</summary>
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
@@ -1090,28 +805,6 @@ namespace UnityEngine
             m_StateLength = LengthOf(m_StateHash);
             m_StateStartNormalized = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
             m_StateStartTime = Now;
-        }
-
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity)
-        {
-            int h = StringToHash(stateName);
-            float len = LengthOf(h);
-            Play(h, layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / len);
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => Play(stateName);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => Play(stateName, layer);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset) => Play(stateName, layer, normalizedTimeOffset);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f) => Play(stateHashName, layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) => PlayInFixedTime(stateName, layer, fixedTimeOffset);
-
-        public bool HasState(int layerIndex, int stateID) => m_Controller != null && (m_Controller.stateLengths == null || m_Controller.stateLengths.Count == 0 || LengthOfKnown(stateID));
-
-        bool LengthOfKnown(int stateID)
-        {
-            foreach (var kv in m_Controller.stateLengths)
-                if (StringToHash(kv.Key) == stateID) return true;
-            return false;
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
@@ -1126,21 +819,6 @@ namespace UnityEngine
                 m_Loop = false
             };
         }
-
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
-        public bool IsInTransition(int layerIndex) => false;
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
-
-        public float GetLayerWeight(int layerIndex) => m_LayerWeights != null && m_LayerWeights.TryGetValue(layerIndex, out var w) ? w : (layerIndex == 0 ? 1f : 0f);
-
-        public void SetLayerWeight(int layerIndex, float weight)
-        {
-            if (m_LayerWeights == null) m_LayerWeights = new Dictionary<int, float>();
-            m_LayerWeights[layerIndex] = weight;
-        }
-
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "";
-        public int GetLayerIndex(string layerName) => layerName == "Base Layer" ? 0 : -1;
 
         /// <summary>Resets parameters to their defaults and the state to the start.</summary>
         public void Rebind()
@@ -1161,12 +839,6 @@ namespace UnityEngine
             m_StateStartTime -= deltaTime;
         }
 
-        public void WriteDefaultValues() { }
-        public void StopPlayback() { }
-        public void StartPlayback() { }
-
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
-
         internal override void OnInternalEnable()
         {
             m_StateStartTime = Now;
@@ -1181,31 +853,6 @@ namespace UnityEngine
         }
     }
 
-    public enum HumanBodyBones
-    {
-        Hips = 0,
-        LeftUpperLeg = 1,
-        RightUpperLeg = 2,
-        LeftLowerLeg = 3,
-        RightLowerLeg = 4,
-        LeftFoot = 5,
-        RightFoot = 6,
-        Spine = 7,
-        Chest = 8,
-        Neck = 9,
-        Head = 10,
-        LeftShoulder = 11,
-        RightShoulder = 12,
-        LeftUpperArm = 13,
-        RightUpperArm = 14,
-        LeftLowerArm = 15,
-        RightLowerArm = 16,
-        LeftHand = 17,
-        RightHand = 18,
-        UpperChest = 54,
-        LastBone = 55
-    }
-
     // ------------------------------------------------------------------
     // Gizmos (editor drawing: no-ops)
     // ------------------------------------------------------------------
@@ -1213,18 +860,7 @@ namespace UnityEngine
     public static class Gizmos
     {
         public static Color color { get; set; } = Color.white;
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        public static void DrawLine(Vector3 from, Vector3 to) { }
-        public static void DrawRay(Vector3 from, Vector3 direction) { }
-        public static void DrawRay(Ray r) { }
-        public static void DrawSphere(Vector3 center, float radius) { }
-        public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
         public static void DrawWireCube(Vector3 center, Vector3 size) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
-        public static void DrawWireMesh(Mesh mesh, Vector3 position, Quaternion rotation, Vector3 scale) { }
-        public static void DrawIcon(Vector3 center, string name) { }
-        public static void DrawFrustum(Vector3 center, float fov, float maxRange, float minRange, float aspect) { }
     }
 }

@@ -103,11 +103,6 @@ namespace UnityEngine
         [SerializeField] private float m_ScaleFactor = 1f;
         [SerializeField] private AdditionalCanvasShaderChannels m_AdditionalShaderChannelsFlag;
 
-        public static event WillRenderCanvases preWillRenderCanvases;
-        public static event WillRenderCanvases willRenderCanvases;
-
-        public delegate void WillRenderCanvases();
-
         public RenderMode renderMode
         {
             get => m_RenderMode;
@@ -124,19 +119,6 @@ namespace UnityEngine
             set => m_Camera = value;
         }
 
-        public float planeDistance { get => m_PlaneDistance; set => m_PlaneDistance = value; }
-        public bool pixelPerfect { get => m_PixelPerfect; set => m_PixelPerfect = value; }
-        public int targetDisplay { get => m_TargetDisplay; set => m_TargetDisplay = value; }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get => m_AdditionalShaderChannelsFlag; set => m_AdditionalShaderChannelsFlag = value; }
-
-        /// <summary>A root canvas always sorts by its own order; a nested one only when overrideSorting is on.</summary>
-        public bool overrideSorting
-        {
-            get => m_OverrideSorting;
-            set => m_OverrideSorting = value;
-        }
-
         public int sortingOrder
         {
             get => m_SortingOrder;
@@ -148,14 +130,6 @@ namespace UnityEngine
             get => m_SortingLayerID;
             set => m_SortingLayerID = value;
         }
-
-        public string sortingLayerName
-        {
-            get => m_SortingLayerID == 0 ? "Default" : "Layer" + m_SortingLayerID;
-            set => m_SortingLayerID = value == "Default" || string.IsNullOrEmpty(value) ? 0 : m_SortingLayerID;
-        }
-
-        public int renderOrder => 0;
 
         public bool isRootCanvas => ParentCanvas() == null;
 
@@ -184,15 +158,6 @@ namespace UnityEngine
             set => m_ScaleFactor = Mathf.Max(0.0001f, value);
         }
 
-        public Rect pixelRect
-        {
-            get
-            {
-                var cam = IsScreenSpace && m_RenderMode == RenderMode.ScreenSpaceCamera ? m_Camera : null;
-                return cam != null ? cam.pixelRect : new Rect(0f, 0f, Screen.width, Screen.height);
-            }
-        }
-
         bool IsScreenSpace => m_RenderMode == RenderMode.ScreenSpaceOverlay
                               || (m_RenderMode == RenderMode.ScreenSpaceCamera && m_Camera == null);
 
@@ -206,17 +171,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static void ForceUpdateCanvases()
-        {
-            preWillRenderCanvases?.Invoke();
-            foreach (var c in Object.LiveComponents<Canvas>())
-                if (c != null && c.isActiveAndEnabled && c.isRootCanvas) RefreshLayout(c);
-            willRenderCanvases?.Invoke();
-        }
-
-        public static Material GetDefaultCanvasMaterial() => Graphic.defaultGraphicMaterial;
-        public static Material GetETC1SupportedCanvasMaterial() => Graphic.defaultGraphicMaterial;
 
         internal override void OnInternalEnable()
         {
@@ -279,42 +233,14 @@ namespace UnityEngine
             get => m_IgnoreParentGroups;
             set => m_IgnoreParentGroups = value;
         }
-
-        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => m_BlocksRaycasts;
     }
 
     [DisallowMultipleComponent]
     public sealed class CanvasRenderer : Component
     {
         [NonSerialized] private Color m_Color = Color.white;
-        [NonSerialized] private Material m_Material;
-        [NonSerialized] private Texture m_Texture;
 
-        public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public bool hasPopInstruction { get; set; }
-        public int materialCount { get; set; }
-        public int absoluteDepth => 0;
-
-        public void SetColor(Color color) => m_Color = color;
-        public Color GetColor() => m_Color;
         public void SetAlpha(float alpha) => m_Color.a = alpha;
-        public float GetAlpha() => m_Color.a;
-        public float GetInheritedAlpha()
-        {
-            float a = m_Color.a;
-            for (Transform t = transform; t != null; t = t.parent)
-                foreach (var g in t.GetComponents<CanvasGroup>())
-                    if (g.enabled) a *= g.alpha;
-            return a;
-        }
-
-        public void SetMaterial(Material material, int index) => m_Material = material;
-        public void SetMaterial(Material material, Texture texture) { m_Material = material; m_Texture = texture; }
-        public Material GetMaterial() => m_Material;
-        public Material GetMaterial(int index) => m_Material;
-        public void SetTexture(Texture texture) => m_Texture = texture;
-        public void Clear() { }
     }
 
     public sealed class Font : Object
@@ -323,14 +249,7 @@ namespace UnityEngine
         [SerializeField] private string[] m_FontNames = new string[0];
         [SerializeField] private int m_FontSize = 16;
 
-        public static event Action<Font> textureRebuilt;
-
         public Font() { }
-
-        public Font(string name)
-        {
-            this.name = name;
-        }
 
         public Material material
         {
@@ -341,31 +260,6 @@ namespace UnityEngine
             }
             set => m_Material = value;
         }
-
-        public string[] fontNames
-        {
-            get => m_FontNames;
-            set => m_FontNames = value ?? new string[0];
-        }
-
-        public bool dynamic => true;
-        public int fontSize => m_FontSize;
-        public int ascent => (int)(m_FontSize * 0.8f);
-        public int lineHeight => (int)(m_FontSize * 1.15f);
-
-        public bool HasCharacter(char c) => true;
-
-        public void RequestCharactersInTexture(string characters) { }
-        public void RequestCharactersInTexture(string characters, int size) { }
-        public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size)
-            => new Font(fontname) { m_FontNames = new[] { fontname }, m_FontSize = size };
-
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
-            => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "") { m_FontNames = fontnames ?? new string[0], m_FontSize = size };
-
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial", "Liberation Sans", "DejaVu Sans" };
     }
 
     public static class RectTransformUtility
@@ -416,44 +310,6 @@ namespace UnityEngine
             if (!ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local)) return false;
             return rect.rect.Contains(local);
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam, Vector4 offset)
-        {
-            if (rect == null) return false;
-            if (!ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local)) return false;
-            Rect r = rect.rect;
-            r.xMin -= offset.x;
-            r.yMin -= offset.y;
-            r.xMax += offset.z;
-            r.yMax += offset.w;
-            return r.Contains(local);
-        }
-
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
-        {
-            if (cam == null) return new Vector2(worldPoint.x, worldPoint.y);
-            return cam.WorldToScreenPoint(worldPoint);
-        }
-
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
-
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform != null ? rectTransform.rect : default;
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
-        {
-            var rt = child as RectTransform;
-            if (root == null || rt == null) return new Bounds(Vector3.zero, Vector3.zero);
-            var corners = new Vector3[4];
-            rt.GetWorldCorners(corners);
-            var b = new Bounds(root.InverseTransformPoint(corners[0]), Vector3.zero);
-            for (int i = 1; i < 4; i++) b.Encapsulate(root.InverseTransformPoint(corners[i]));
-            return b;
-        }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
-
-        public static void FlipLayoutOnAxis(RectTransform rect, int axis, bool keepPositioning, bool recursive) { }
-        public static void FlipLayoutAxes(RectTransform rect, bool keepPositioning, bool recursive) { }
 
         static void RefreshCanvasOf(Transform t)
         {

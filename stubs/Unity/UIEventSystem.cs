@@ -3,7 +3,8 @@
 //
 // StandaloneInputModule drives the UI from the stand-in's legacy Input each frame: the mouse (or the first touch)
 // is ray-cast against the Graphics of enabled canvases that carry a GraphicRaycaster (see GraphicRaycaster.Raycast),
-// and pointer enter/exit/down/up/click are sent with ExecuteEvents; the Submit / Cancel buttons go to the selected object.
+// and pointer enter/exit/down/up/click are sent with ExecuteEvents; the Submit / Cancel buttons and arrow-key / stick Move
+// events (automatic navigation, see Selectable.FindSelectable) go to the selected object.
 // Tests may also call ExecuteEvents.Execute directly, e.g. ExecuteEvents.Execute(button.gameObject,
 // new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler).
 using System;
@@ -22,12 +23,6 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDestroy() { }
 
         public virtual bool IsActive() => isActiveAndEnabled;
-
-        public bool IsDestroyed() => this == null;
-
-        protected virtual void OnRectTransformDimensionsChange() { }
-        protected virtual void OnTransformParentChanged() { }
-        protected virtual void OnCanvasGroupChanged() { }
     }
 
     // ------------------------------------------------------------------
@@ -37,7 +32,6 @@ namespace UnityEngine.EventSystems
     public abstract class AbstractEventData
     {
         protected bool m_Used;
-        public virtual void Reset() { m_Used = false; }
         public virtual void Use() { m_Used = true; }
         public virtual bool used => m_Used;
     }
@@ -50,8 +44,6 @@ namespace UnityEngine.EventSystems
         {
             m_EventSystem = eventSystem;
         }
-
-        public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
 
         public GameObject selectedObject
         {
@@ -102,13 +94,6 @@ namespace UnityEngine.EventSystems
         public Vector2 screenPosition;
         public int displayIndex;
 
-        public bool isValid => module != null && gameObject != null;
-
-        public void Clear()
-        {
-            this = default;
-        }
-
         public override string ToString() => gameObject != null ? "Name: " + gameObject.name : "Name: (null)";
     }
 
@@ -119,14 +104,6 @@ namespace UnityEngine.EventSystems
             Left = 0,
             Right = 1,
             Middle = 2
-        }
-
-        public enum FramePressState
-        {
-            Pressed,
-            Released,
-            PressedAndReleased,
-            NotChanged
         }
 
         public GameObject pointerEnter { get; set; }
@@ -172,9 +149,6 @@ namespace UnityEngine.EventSystems
 
         public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
         public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
-
-        public Camera enterEventCamera => pointerCurrentRaycast.module == null ? null : pointerCurrentRaycast.module.eventCamera;
-        public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
     }
 
     public enum EventTriggerType
@@ -203,7 +177,6 @@ namespace UnityEngine.EventSystems
     // ------------------------------------------------------------------
 
     public interface IEventSystemHandler { }
-    public interface IPointerMoveHandler : IEventSystemHandler { void OnPointerMove(PointerEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
@@ -236,7 +209,6 @@ namespace UnityEngine.EventSystems
             return t;
         }
 
-        public static EventFunction<IPointerMoveHandler> pointerMoveHandler { get; } = (h, d) => h.OnPointerMove(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerEnterHandler> pointerEnterHandler { get; } = (h, d) => h.OnPointerEnter(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerExitHandler> pointerExitHandler { get; } = (h, d) => h.OnPointerExit(ValidateEventData<PointerEventData>(d));
         public static EventFunction<IPointerDownHandler> pointerDownHandler { get; } = (h, d) => h.OnPointerDown(ValidateEventData<PointerEventData>(d));
@@ -353,20 +325,7 @@ namespace UnityEngine.EventSystems
             set => m_DragThreshold = value;
         }
 
-        public BaseInputModule currentInputModule => m_CurrentInputModule;
-
-        public GameObject firstSelectedGameObject
-        {
-            get => m_FirstSelected;
-            set => m_FirstSelected = value;
-        }
-
         public GameObject currentSelectedGameObject => m_CurrentSelected;
-
-        [Obsolete("lastSelectedGameObject is no longer supported")]
-        public GameObject lastSelectedGameObject => null;
-
-        public bool isFocused => m_HasFocus;
 
         public bool alreadySelecting => m_SelectionGuard;
 
@@ -391,15 +350,6 @@ namespace UnityEngine.EventSystems
             {
                 m_SelectionGuard = false;
             }
-        }
-
-        /// <summary>True when the pointer is over a UI Graphic that receives raycasts.</summary>
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-
-        public bool IsPointerOverGameObject(int pointerId)
-        {
-            var module = m_CurrentInputModule as PointerInputModule;
-            return module != null && module.IsPointerOverGameObject(pointerId);
         }
 
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
@@ -487,9 +437,6 @@ namespace UnityEngine.EventSystems
     {
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
         public abstract Camera eventCamera { get; }
-        public virtual int sortOrderPriority => int.MinValue;
-        public virtual int renderOrderPriority => int.MinValue;
-        public BaseRaycaster rootRaycaster => this;
     }
 
     [RequireComponent(typeof(EventSystem))]
@@ -510,11 +457,8 @@ namespace UnityEngine.EventSystems
 
         public abstract void Process();
         public virtual bool IsModuleSupported() => true;
-        public virtual bool ShouldActivateModule() => enabled && gameObject.activeInHierarchy;
         public virtual void ActivateModule() { }
         public virtual void DeactivateModule() { }
-        public virtual void UpdateModule() { }
-        public virtual bool IsPointerOverGameObject(int pointerId) => false;
 
         protected static RaycastResult FindFirstRaycast(List<RaycastResult> candidates)
         {
@@ -576,9 +520,6 @@ namespace UnityEngine.EventSystems
     public abstract class PointerInputModule : BaseInputModule
     {
         public const int kMouseLeftId = -1;
-        public const int kMouseRightId = -2;
-        public const int kMouseMiddleId = -3;
-        public const int kFakeTouchesId = -4;
 
         [NonSerialized] protected Dictionary<int, PointerEventData> m_PointerData = new Dictionary<int, PointerEventData>();
 
@@ -591,12 +532,6 @@ namespace UnityEngine.EventSystems
                 return true;
             }
             return false;
-        }
-
-        public override bool IsPointerOverGameObject(int pointerId)
-        {
-            if (pointerId < 0) pointerId = kMouseLeftId;
-            return m_PointerData.TryGetValue(pointerId, out var data) && data.pointerEnter != null;
         }
 
         /// <summary>Press / release handling for one pointer, as Unity's module does it.</summary>
@@ -712,17 +647,9 @@ namespace UnityEngine.EventSystems
         [NonSerialized] private bool m_HaveMouse;
         [NonSerialized] private bool m_TouchDown;
 
-        public string horizontalAxis { get => m_HorizontalAxis; set => m_HorizontalAxis = value; }
-        public string verticalAxis { get => m_VerticalAxis; set => m_VerticalAxis = value; }
-        public string submitButton { get => m_SubmitButton; set => m_SubmitButton = value; }
-        public string cancelButton { get => m_CancelButton; set => m_CancelButton = value; }
-        public float inputActionsPerSecond { get => m_InputActionsPerSecond; set => m_InputActionsPerSecond = value; }
-        public float repeatDelay { get => m_RepeatDelay; set => m_RepeatDelay = value; }
-        public bool forceModuleActive { get => m_ForceModuleActive; set => m_ForceModuleActive = value; }
-
         public override void Process()
         {
-            SendSubmitEventToSelectedObject();
+            if (!SendMoveEventToSelectedObject()) SendSubmitEventToSelectedObject();
             if (Input.touchCount > 0 || m_TouchDown) ProcessTouch();
             else ProcessMouse();
         }
@@ -732,6 +659,37 @@ namespace UnityEngine.EventSystems
             // Unknown buttons are skipped instead of logging every frame.
             try { return Input.GetButtonDown(name); }
             catch (ArgumentException) { return false; }
+        }
+
+        [NonSerialized] private int m_ConsecutiveMoveCount;
+        [NonSerialized] private Vector2 m_LastMoveVector;
+        [NonSerialized] private float m_PrevActionTime;
+
+        float RawAxis(string name)
+        {
+            try { return Input.GetAxisRaw(name); }
+            catch (ArgumentException) { return 0f; }
+        }
+
+        /// <summary>Arrow keys / stick: a Move event to the selected object, repeating while held as Unity's module does.</summary>
+        bool SendMoveEventToSelectedObject()
+        {
+            if (eventSystem.currentSelectedGameObject == null || !eventSystem.sendNavigationEvents) return false;
+            var move = new Vector2(RawAxis(m_HorizontalAxis), RawAxis(m_VerticalAxis));
+            if (Mathf.Approximately(move.x, 0f) && Mathf.Approximately(move.y, 0f)) { m_ConsecutiveMoveCount = 0; return false; }
+            bool similar = Vector2.Dot(move, m_LastMoveVector) > 0f;
+            float time = Time.unscaledTime;
+            if (similar && m_ConsecutiveMoveCount == 1) { if (time <= m_PrevActionTime + m_RepeatDelay) return false; }
+            else if (time <= m_PrevActionTime + 1f / m_InputActionsPerSecond) return false;
+            var data = new AxisEventData(eventSystem) { moveVector = move };
+            data.moveDir = Mathf.Abs(move.x) > Mathf.Abs(move.y) ? (move.x > 0f ? MoveDirection.Right : MoveDirection.Left)
+                : (move.y > 0f ? MoveDirection.Up : MoveDirection.Down);
+            ExecuteEvents.Execute(eventSystem.currentSelectedGameObject, data, ExecuteEvents.moveHandler);
+            if (!similar) m_ConsecutiveMoveCount = 0;
+            m_ConsecutiveMoveCount++;
+            m_PrevActionTime = time;
+            m_LastMoveVector = move;
+            return data.used;
         }
 
         void SendSubmitEventToSelectedObject()

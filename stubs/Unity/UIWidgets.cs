@@ -15,21 +15,10 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
-        static Material s_DefaultUI;
-
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
         [SerializeField] private Vector4 m_RaycastPadding;
-
-        public static Material defaultGraphicMaterial
-        {
-            get
-            {
-                if (s_DefaultUI == null) s_DefaultUI = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
-                return s_DefaultUI;
-            }
-        }
 
         public virtual Color color
         {
@@ -42,24 +31,6 @@ namespace UnityEngine.UI
             get => m_RaycastTarget;
             set => m_RaycastTarget = value;
         }
-
-        public Vector4 raycastPadding
-        {
-            get => m_RaycastPadding;
-            set => m_RaycastPadding = value;
-        }
-
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
-
-        public virtual Material material
-        {
-            get => m_Material != null ? m_Material : defaultMaterial;
-            set => m_Material = value;
-        }
-
-        public virtual Material materialForRendering => material;
-
-        public virtual Texture mainTexture => null;
 
         public RectTransform rectTransform
         {
@@ -111,23 +82,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void SetAllDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetNativeSize() { }
-        public virtual void Rebuild(CanvasUpdate update) { }
-
-        /// <summary>Unity tweens the CanvasRenderer colour; here the target is reached at once.</summary>
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
-            => canvasRenderer.SetColor(targetColor);
-
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
-            => canvasRenderer.SetColor(targetColor);
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
-            => canvasRenderer.SetAlpha(alpha);
-
         /// <summary>Whether a screen point hits this graphic (its rect, and every CanvasGroup above lets raycasts through).</summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
@@ -153,27 +107,9 @@ namespace UnityEngine.UI
         }
     }
 
-    public enum CanvasUpdate
-    {
-        Prelayout = 0,
-        Layout = 1,
-        PostLayout = 2,
-        PreRender = 3,
-        LatePreRender = 4,
-        MaxUpdateValue = 5
-    }
-
     public abstract class MaskableGraphic : Graphic
     {
         [SerializeField] private bool m_Maskable = true;
-
-        public bool maskable
-        {
-            get => m_Maskable;
-            set => m_Maskable = value;
-        }
-
-        public bool isMaskingGraphic { get; set; }
     }
 
     public class Text : MaskableGraphic
@@ -222,34 +158,10 @@ namespace UnityEngine.UI
             set => m_Alignment = value;
         }
 
-        public bool alignByGeometry
-        {
-            get => m_AlignByGeometry;
-            set => m_AlignByGeometry = value;
-        }
-
         public bool supportRichText
         {
             get => m_RichText;
             set => m_RichText = value;
-        }
-
-        public bool resizeTextForBestFit
-        {
-            get => m_BestFit;
-            set => m_BestFit = value;
-        }
-
-        public int resizeTextMinSize
-        {
-            get => m_MinSize;
-            set => m_MinSize = value;
-        }
-
-        public int resizeTextMaxSize
-        {
-            get => m_MaxSize;
-            set => m_MaxSize = value;
         }
 
         public HorizontalWrapMode horizontalOverflow
@@ -269,30 +181,6 @@ namespace UnityEngine.UI
             get => m_LineSpacing;
             set => m_LineSpacing = value;
         }
-
-        public override Texture mainTexture => m_Font != null && m_Font.material != null ? m_Font.material.mainTexture : null;
-
-        public float pixelsPerUnit
-        {
-            get
-            {
-                var c = canvas;
-                return c != null ? c.scaleFactor : 1f;
-            }
-        }
-
-        // Rough metrics (no font rasteriser): half an em per character, one line per '\n'.
-        public virtual float preferredWidth
-        {
-            get
-            {
-                float widest = 0f;
-                foreach (var line in (m_Text ?? "").Split('\n')) widest = Mathf.Max(widest, line.Length * m_FontSize * 0.5f);
-                return widest;
-            }
-        }
-
-        public virtual float preferredHeight => ((m_Text ?? "").Split('\n').Length) * m_FontSize * m_LineSpacing * 1.15f;
     }
 
     public class Image : MaskableGraphic
@@ -315,13 +203,8 @@ namespace UnityEngine.UI
         }
 
         public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
 
         [SerializeField] private Sprite m_Sprite;
-        [NonSerialized] private Sprite m_OverrideSprite;
         [SerializeField] private Type m_Type = Type.Simple;
         [SerializeField] private bool m_PreserveAspect;
         [SerializeField] private bool m_FillCenter = true;
@@ -339,28 +222,10 @@ namespace UnityEngine.UI
             set => m_Sprite = value;
         }
 
-        public Sprite overrideSprite
-        {
-            get => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
-            set => m_OverrideSprite = value;
-        }
-
         public Type type
         {
             get => m_Type;
             set => m_Type = value;
-        }
-
-        public bool preserveAspect
-        {
-            get => m_PreserveAspect;
-            set => m_PreserveAspect = value;
-        }
-
-        public bool fillCenter
-        {
-            get => m_FillCenter;
-            set => m_FillCenter = value;
         }
 
         public FillMethod fillMethod
@@ -375,66 +240,11 @@ namespace UnityEngine.UI
             set => m_FillAmount = Mathf.Clamp01(value);
         }
 
-        public bool fillClockwise
-        {
-            get => m_FillClockwise;
-            set => m_FillClockwise = value;
-        }
-
         public int fillOrigin
         {
             get => m_FillOrigin;
             set => m_FillOrigin = value;
         }
-
-        public float alphaHitTestMinimumThreshold
-        {
-            get => m_AlphaHitTestMinimumThreshold;
-            set => m_AlphaHitTestMinimumThreshold = value;
-        }
-
-        public bool useSpriteMesh
-        {
-            get => m_UseSpriteMesh;
-            set => m_UseSpriteMesh = value;
-        }
-
-        public float pixelsPerUnitMultiplier
-        {
-            get => m_PixelsPerUnitMultiplier;
-            set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value);
-        }
-
-        public bool hasBorder => overrideSprite != null && overrideSprite.border.sqrMagnitude > 0f;
-
-        public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
-
-        public override void SetNativeSize()
-        {
-            var s = overrideSprite;
-            if (s == null) return;
-            rectTransform.sizeDelta = new Vector2(s.rect.width, s.rect.height) / Mathf.Max(0.0001f, s.pixelsPerUnit) * 100f;
-        }
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        [SerializeField] private Texture m_Texture;
-        [SerializeField] private Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
-
-        public Texture texture
-        {
-            get => m_Texture;
-            set => m_Texture = value;
-        }
-
-        public Rect uvRect
-        {
-            get => m_UVRect;
-            set => m_UVRect = value;
-        }
-
-        public override Texture mainTexture => m_Texture;
     }
 
     // ------------------------------------------------------------------
@@ -444,7 +254,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract class BaseMeshEffect : UIBehaviour
     {
-        public Graphic graphic => GetComponent<Graphic>();
     }
 
     public class Shadow : BaseMeshEffect
@@ -468,19 +277,9 @@ namespace UnityEngine.UI
                 m_EffectDistance = new Vector2(Mathf.Clamp(value.x, -600f, 600f), Mathf.Clamp(value.y, -600f, 600f));
             }
         }
-
-        public bool useGraphicAlpha
-        {
-            get => m_UseGraphicAlpha;
-            set => m_UseGraphicAlpha = value;
-        }
     }
 
     public class Outline : Shadow
-    {
-    }
-
-    public class PositionAsUV1 : BaseMeshEffect
     {
     }
 
@@ -531,17 +330,11 @@ namespace UnityEngine.UI
 
         public override bool Equals(object obj) => obj is ColorBlock other && Equals(other);
         public override int GetHashCode() => normalColor.GetHashCode() ^ (pressedColor.GetHashCode() << 2);
-        public static bool operator ==(ColorBlock a, ColorBlock b) => a.Equals(b);
-        public static bool operator !=(ColorBlock a, ColorBlock b) => !a.Equals(b);
     }
 
     [Serializable]
     public struct SpriteState
     {
-        public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
     }
 
     [Serializable]
@@ -565,7 +358,6 @@ namespace UnityEngine.UI
         [SerializeField] private Selectable m_SelectOnRight;
 
         public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
         public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
         public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
         public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
@@ -590,15 +382,6 @@ namespace UnityEngine.UI
             Animation
         }
 
-        protected enum SelectionState
-        {
-            Normal,
-            Highlighted,
-            Pressed,
-            Selected,
-            Disabled
-        }
-
         private static readonly List<Selectable> s_Selectables = new List<Selectable>();
 
         [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
@@ -621,30 +404,16 @@ namespace UnityEngine.UI
             }
         }
 
-        public static int allSelectableCount => allSelectablesArray.Length;
-
         public Navigation navigation
         {
             get => m_Navigation;
             set => m_Navigation = value;
         }
 
-        public Transition transition
-        {
-            get => m_Transition;
-            set => m_Transition = value;
-        }
-
         public ColorBlock colors
         {
             get => m_Colors;
             set => m_Colors = value;
-        }
-
-        public SpriteState spriteState
-        {
-            get => m_SpriteState;
-            set => m_SpriteState = value;
         }
 
         public Graphic targetGraphic
@@ -663,26 +432,6 @@ namespace UnityEngine.UI
                 if (!m_Interactable && EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject
                     && !EventSystem.current.alreadySelecting)
                     EventSystem.current.SetSelectedGameObject(null);
-            }
-        }
-
-        public Image image
-        {
-            get => m_TargetGraphic as Image;
-            set => m_TargetGraphic = value;
-        }
-
-        public Animator animator => GetComponent<Animator>();
-
-        protected SelectionState currentSelectionState
-        {
-            get
-            {
-                if (!IsInteractable()) return SelectionState.Disabled;
-                if (isPointerDown) return SelectionState.Pressed;
-                if (hasSelection) return SelectionState.Selected;
-                if (isPointerInside) return SelectionState.Highlighted;
-                return SelectionState.Normal;
             }
         }
 
@@ -727,19 +476,35 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
-        public virtual void Select()
+        public virtual Selectable FindSelectableOnLeft() => Find(m_Navigation.selectOnLeft, Navigation.Mode.Horizontal, Vector3.left);
+        public virtual Selectable FindSelectableOnRight() => Find(m_Navigation.selectOnRight, Navigation.Mode.Horizontal, Vector3.right);
+        public virtual Selectable FindSelectableOnUp() => Find(m_Navigation.selectOnUp, Navigation.Mode.Vertical, Vector3.up);
+        public virtual Selectable FindSelectableOnDown() => Find(m_Navigation.selectOnDown, Navigation.Mode.Vertical, Vector3.down);
+
+        Selectable Find(Selectable explicitTarget, Navigation.Mode axis, Vector3 dir)
         {
-            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
-            EventSystem.current.SetSelectedGameObject(gameObject);
+            if (m_Navigation.mode == Navigation.Mode.Explicit) return explicitTarget;
+            return (m_Navigation.mode & axis) != 0 ? FindSelectable(transform.rotation * dir) : null;
         }
 
-        public bool IsHighlighted() => IsActive() && IsInteractable() && isPointerInside && !isPointerDown && !hasSelection;
-        public bool IsPressed() => IsActive() && IsInteractable() && isPointerDown;
-
-        public virtual Selectable FindSelectableOnLeft() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnLeft : null;
-        public virtual Selectable FindSelectableOnRight() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnRight : null;
-        public virtual Selectable FindSelectableOnUp() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnUp : null;
-        public virtual Selectable FindSelectableOnDown() => m_Navigation.mode == Navigation.Mode.Explicit ? m_Navigation.selectOnDown : null;
+        /// <summary>Automatic navigation as Unity scores it: the nearest interactable selectable lying in that direction.</summary>
+        public Selectable FindSelectable(Vector3 dir)
+        {
+            dir = dir.normalized;
+            Vector3 from = transform.position;
+            Selectable best = null;
+            float bestScore = float.NegativeInfinity;
+            foreach (Selectable sel in allSelectablesArray)
+            {
+                if (sel == this || !sel.IsInteractable() || !sel.IsActive() || sel.navigation.mode == Navigation.Mode.None) continue;
+                Vector3 to = sel.transform.position - from;
+                float dot = Vector3.Dot(dir, to);
+                if (dot <= 0f) continue;
+                float score = dot / to.sqrMagnitude;
+                if (score > bestScore) { bestScore = score; best = sel; }
+            }
+            return best;
+        }
 
         public virtual void OnMove(AxisEventData eventData)
         {
@@ -835,10 +600,6 @@ namespace UnityEngine.UI
         [SerializeField] protected float m_Value;
         [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public RectTransform fillRect { get => m_FillRect; set => m_FillRect = value; }
-        public RectTransform handleRect { get => m_HandleRect; set => m_HandleRect = value; }
-        public Direction direction { get => m_Direction; set => m_Direction = value; }
-
         public float minValue
         {
             get => m_MinValue;
@@ -878,12 +639,6 @@ namespace UnityEngine.UI
             set => Set(value);
         }
 
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, value);
-            set => this.value = Mathf.Lerp(minValue, maxValue, value);
-        }
-
         public SliderEvent onValueChanged
         {
             get
@@ -893,8 +648,6 @@ namespace UnityEngine.UI
             }
             set => m_OnValueChanged = value;
         }
-
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         float ClampValue(float input)
         {
@@ -932,21 +685,6 @@ namespace UnityEngine.UI
         [SerializeField] private ToggleGroup m_Group;
         [SerializeField] private bool m_IsOn;
         public ToggleEvent onValueChanged = new ToggleEvent();
-
-        public ToggleGroup group
-        {
-            get => m_Group;
-            set
-            {
-                if (m_Group != null) m_Group.UnregisterToggle(this);
-                m_Group = value;
-                if (m_Group != null && IsActive())
-                {
-                    m_Group.RegisterToggle(this);
-                    if (m_IsOn) m_Group.NotifyToggleOn(this);
-                }
-            }
-        }
 
         public bool isOn
         {
@@ -1038,22 +776,6 @@ namespace UnityEngine.UI
         }
 
         public bool AnyTogglesOn() => Toggles.Exists(t => t != null && t.isOn);
-
-        public IEnumerable<Toggle> ActiveToggles() => Toggles.FindAll(t => t != null && t.isOn);
-
-        public Toggle GetFirstActiveToggle() => Toggles.Find(t => t != null && t.isOn);
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = m_AllowSwitchOff;
-            m_AllowSwitchOff = true;
-            foreach (var t in Toggles.ToArray())
-            {
-                if (sendCallback) t.isOn = false;
-                else t.SetIsOnWithoutNotify(false);
-            }
-            m_AllowSwitchOff = old;
-        }
     }
 
     /// <summary>
@@ -1105,9 +827,6 @@ namespace UnityEngine.UI
 
         [Serializable]
         public class SubmitEvent : UnityEvent<string> { }
-
-        [Serializable]
-        public class EndEditEvent : UnityEvent<string> { }
 
         [Serializable]
         public class OnChangeEvent : UnityEvent<string> { }
@@ -1168,8 +887,6 @@ namespace UnityEngine.UI
             set => SetText(value, true);
         }
 
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
-
         public bool isFocused => m_AllowInput;
 
         public int characterLimit
@@ -1181,51 +898,6 @@ namespace UnityEngine.UI
                 if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit) SetText(m_Text, true);
             }
         }
-
-        public ContentType contentType
-        {
-            get => m_ContentType;
-            set
-            {
-                m_ContentType = value;
-                switch (value)
-                {
-                    case ContentType.Standard: m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.None; break;
-                    case ContentType.Autocorrected: m_InputType = InputType.AutoCorrect; m_CharacterValidation = CharacterValidation.None; break;
-                    case ContentType.IntegerNumber: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Integer; break;
-                    case ContentType.DecimalNumber: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Decimal; break;
-                    case ContentType.Alphanumeric: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Alphanumeric; break;
-                    case ContentType.Name: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.Name; break;
-                    case ContentType.EmailAddress: m_LineType = LineType.SingleLine; m_InputType = InputType.Standard; m_CharacterValidation = CharacterValidation.EmailAddress; break;
-                    case ContentType.Password: m_LineType = LineType.SingleLine; m_InputType = InputType.Password; m_CharacterValidation = CharacterValidation.None; break;
-                    case ContentType.Pin: m_LineType = LineType.SingleLine; m_InputType = InputType.Password; m_CharacterValidation = CharacterValidation.Integer; break;
-                }
-            }
-        }
-
-        public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public InputType inputType { get => m_InputType; set => m_InputType = value; }
-        public TouchScreenKeyboardType keyboardType { get => m_KeyboardType; set => m_KeyboardType = value; }
-        public CharacterValidation characterValidation { get => m_CharacterValidation; set => m_CharacterValidation = value; }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
-        public bool multiLine => m_LineType == LineType.MultiLineNewline || m_LineType == LineType.MultiLineSubmit;
-        public char asteriskChar { get => m_AsteriskChar; set => m_AsteriskChar = value; }
-        public bool shouldHideMobileInput { get => m_HideMobileInput; set => m_HideMobileInput = value; }
-        public Color caretColor { get => m_CaretColor; set => m_CaretColor = value; }
-        public bool customCaretColor { get => m_CustomCaretColor; set => m_CustomCaretColor = value; }
-        public Color selectionColor { get => m_SelectionColor; set => m_SelectionColor = value; }
-        public float caretBlinkRate { get => m_CaretBlinkRate; set => m_CaretBlinkRate = value; }
-        public int caretWidth { get => m_CaretWidth; set => m_CaretWidth = value; }
-        public bool wasCanceled => m_WasCanceled;
-
-        public int caretPosition
-        {
-            get => m_CaretSelectPosition;
-            set { m_CaretPosition = m_CaretSelectPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-        }
-
-        public int selectionAnchorPosition { get => m_CaretPosition; set => m_CaretPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int selectionFocusPosition { get => m_CaretSelectPosition; set => m_CaretSelectPosition = Mathf.Clamp(value, 0, m_Text.Length); }
 
         public SubmitEvent onEndEdit
         {
@@ -1359,10 +1031,6 @@ namespace UnityEngine.UI
             UpdateLabel();
             onEndEdit.Invoke(m_Text);
         }
-
-        public void MoveTextEnd(bool shift) => m_CaretPosition = m_CaretSelectPosition = m_Text.Length;
-        public void MoveTextStart(bool shift) => m_CaretPosition = m_CaretSelectPosition = 0;
-        public void ForceLabelUpdate() => UpdateLabel();
 
         protected override void OnEnable()
         {
@@ -1500,8 +1168,6 @@ namespace UnityEngine.UI
         [SerializeField] protected float m_DynamicPixelsPerUnit = 1f;
 
         public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
         public Vector2 referenceResolution
         {
             get => m_ReferenceResolution;
@@ -1511,12 +1177,7 @@ namespace UnityEngine.UI
                 m_ReferenceResolution = new Vector2(Mathf.Max(value.x, 0.00001f), Mathf.Max(value.y, 0.00001f));
             }
         }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
         public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
-        public Unit physicalUnit { get => m_PhysicalUnit; set => m_PhysicalUnit = value; }
-        public float fallbackScreenDPI { get => m_FallbackScreenDPI; set => m_FallbackScreenDPI = value; }
-        public float defaultSpriteDPI { get => m_DefaultSpriteDPI; set => m_DefaultSpriteDPI = Mathf.Max(1f, value); }
-        public float dynamicPixelsPerUnit { get => m_DynamicPixelsPerUnit; set => m_DynamicPixelsPerUnit = value; }
 
         /// <summary>The canvas scale this scaler asks for at the current Screen size.</summary>
         internal float ComputeScaleFactor()
@@ -1564,20 +1225,7 @@ namespace UnityEngine.UI
         [SerializeField] private BlockingObjects m_BlockingObjects = BlockingObjects.None;
         [SerializeField] protected LayerMask m_BlockingMask = -1;
 
-        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
-        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
-        public LayerMask blockingMask { get => m_BlockingMask; set => m_BlockingMask = value; }
-
         Canvas canvas => GetComponent<Canvas>();
-
-        public override int sortOrderPriority
-        {
-            get
-            {
-                var c = canvas;
-                return c != null && c.renderMode == RenderMode.ScreenSpaceOverlay ? c.sortingOrder : base.sortOrderPriority;
-            }
-        }
 
         public override Camera eventCamera
         {
@@ -1621,167 +1269,5 @@ namespace UnityEngine.UI
                 });
             }
         }
-    }
-
-    public abstract class LayoutGroup : UIBehaviour
-    {
-        [SerializeField] protected RectOffset m_Padding = new RectOffset();
-        [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
-
-        public RectOffset padding { get => m_Padding; set => m_Padding = value; }
-        public TextAnchor childAlignment { get => m_ChildAlignment; set => m_ChildAlignment = value; }
-    }
-
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing { get; set; }
-        public bool childForceExpandWidth { get; set; } = true;
-        public bool childForceExpandHeight { get; set; } = true;
-        public bool childControlWidth { get; set; } = true;
-        public bool childControlHeight { get; set; } = true;
-        public bool childScaleWidth { get; set; }
-        public bool childScaleHeight { get; set; }
-        public bool reverseArrangement { get; set; }
-    }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
-    public class GridLayoutGroup : LayoutGroup
-    {
-        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
-        public enum Axis { Horizontal, Vertical }
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
-
-        public Corner startCorner { get; set; }
-        public Axis startAxis { get; set; }
-        public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
-        public Vector2 spacing { get; set; }
-        public Constraint constraint { get; set; }
-        public int constraintCount { get; set; } = 2;
-    }
-
-    [Serializable]
-    public class RectOffset
-    {
-        public int left;
-        public int right;
-        public int top;
-        public int bottom;
-
-        public RectOffset() { }
-
-        public RectOffset(int left, int right, int top, int bottom)
-        {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
-        }
-
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
-    }
-
-    public class ContentSizeFitter : UIBehaviour
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-
-        public FitMode horizontalFit { get; set; }
-        public FitMode verticalFit { get; set; }
-    }
-
-    public class LayoutElement : UIBehaviour
-    {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
-    }
-
-    public class AspectRatioFitter : UIBehaviour
-    {
-        public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
-
-        public AspectMode aspectMode { get; set; }
-        public float aspectRatio { get; set; } = 1f;
-    }
-
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
-        public Graphic graphic => GetComponent<Graphic>();
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
-    }
-
-    public class RectMask2D : UIBehaviour
-    {
-        public Vector4 padding { get; set; }
-        public RectTransform rectTransform => transform as RectTransform;
-    }
-
-    public class ScrollRect : UIBehaviour
-    {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
-
-        [Serializable]
-        public class ScrollRectEvent : UnityEvent<Vector2> { }
-
-        [SerializeField] private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
-
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public float elasticity { get; set; } = 0.1f;
-        public bool inertia { get; set; } = true;
-        public float decelerationRate { get; set; } = 0.135f;
-        public float scrollSensitivity { get; set; } = 1f;
-        public Vector2 velocity { get; set; }
-
-        public ScrollRectEvent onValueChanged
-        {
-            get
-            {
-                if (m_OnValueChanged == null) m_OnValueChanged = new ScrollRectEvent();
-                return m_OnValueChanged;
-            }
-            set => m_OnValueChanged = value;
-        }
-
-        private Vector2 m_NormalizedPosition;
-
-        public Vector2 normalizedPosition
-        {
-            get => m_NormalizedPosition;
-            set
-            {
-                var v = new Vector2(Mathf.Clamp01(value.x), Mathf.Clamp01(value.y));
-                if (v == m_NormalizedPosition) return;
-                m_NormalizedPosition = v;
-                onValueChanged.Invoke(v);
-            }
-        }
-
-        public float horizontalNormalizedPosition
-        {
-            get => m_NormalizedPosition.x;
-            set => normalizedPosition = new Vector2(value, m_NormalizedPosition.y);
-        }
-
-        public float verticalNormalizedPosition
-        {
-            get => m_NormalizedPosition.y;
-            set => normalizedPosition = new Vector2(m_NormalizedPosition.x, value);
-        }
-
-        public void StopMovement() => velocity = Vector2.zero;
     }
 }

@@ -643,6 +643,7 @@ namespace VRShooter.Core
             AbortBonusStage();
             if (waveDirector != null) waveDirector.Abort();
             yield return new WaitForSeconds(gameOverDelay);
+            if (State != GameState.GameOver) yield break;
             SubmitFinalScore();
         }
 
@@ -735,6 +736,7 @@ namespace VRShooter.Core
                     extraLifeFirstScore, extraLifeRepeatScore);
                 for (int s = 0; s < seats; s++) _seats.EnsureSeat(s);
                 _seats.EnsureSeat(LocalSeat);
+                _runFiled = false;
                 RaiseLives(); BreakCombo();
                 RevivePlayer();
             }

@@ -85,7 +85,7 @@ namespace VRShooter.Net
                 {
                     // Connecting a UDP socket sends nothing. It only makes the OS pick the
                     // outgoing interface, whose address is then read back.
-                    socket.Connect(new IPEndPoint(IPAddress.Parse("8.8.8.8"), 65530));
+                    socket.Connect(new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("VRSHOOTER_ROUTE_PROBE") ?? "8.8.8.8"), 65530));
                     IPEndPoint endpoint = socket.LocalEndPoint as IPEndPoint;
                     if (endpoint != null && !IPAddress.IsLoopback(endpoint.Address))
                     {

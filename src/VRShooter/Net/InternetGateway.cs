@@ -287,7 +287,7 @@ namespace VRShooter.Net
                 // This is shorter than the 1.5 s window, so a silent network gives up on this
                 // round after one timeout rather than spinning.
                 socket.ReceiveTimeout = 1200;
-                IPEndPoint group = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+                IPEndPoint group = IPEndPoint.Parse(Environment.GetEnvironmentVariable("VRSHOOTER_SSDP") ?? "239.255.255.250:1900");
 
                 // Routers drop a packet now and then - send it a few times.
                 for (int attempt = 0; attempt < 3; attempt++)
@@ -498,7 +498,7 @@ namespace VRShooter.Net
 
         // A few public servers, tried in order - any one of them reached is
         // enough.
-        private static readonly string[] StunServers = new string[]
+        private static readonly string[] StunServers = Environment.GetEnvironmentVariable("VRSHOOTER_STUN")?.Split(',') ?? new string[]
         {
             "stun.l.google.com:19302",
             "stun1.l.google.com:19302",

@@ -220,9 +220,11 @@ namespace VRShooter.Player
         static InputService AttachInput(GameObject host, InputBinding binding, string objectName)
         {
             var child = new GameObject(objectName);
+            child.SetActive(false);
             child.transform.SetParent(host.transform, false);
             var service = child.AddComponent<InputService>();
             service.binding = binding;
+            child.SetActive(true);
             service.scheme = ControlScheme.Auto;
             // Every seat starts with the same saved look sensitivity and invert-Y setting.
             var save = SaveSystem.Data;

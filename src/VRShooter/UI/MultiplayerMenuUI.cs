@@ -42,6 +42,7 @@ namespace VRShooter.UI
         Text _startLabel;
         bool _launching;
         int _lastSeenPlayers = -1;
+        string _lastSeenNames = "";
         int _localPlayers = 2;
 
         // Which of the host's addresses is displayed. A machine on more than one network, or on a
@@ -794,10 +795,14 @@ namespace VRShooter.UI
                 RefreshAddresses(session);
             }
 
-            if (!force && count == _lastSeenPlayers)
+            // A name reaches the table a moment after its player, so a change of names refreshes the roster too.
+            var table = NetworkGameState.Instance;
+            string directory = table != null ? string.Join("\n", table.Standings().ConvertAll(s => s.Name.ToString())) : "";
+            if (!force && count == _lastSeenPlayers && directory == _lastSeenNames)
             {
                 return;
             }
+            _lastSeenNames = directory;
 
             // A rise in the count only counts as a join once a count has already been seen. After
             // ClearBody resets _lastSeenPlayers to -1, the first refresh of a page never plays the

@@ -1,0 +1,70 @@
+using System.IO;
+using Unity.Netcode;
+using UnityEngine;
+using VRShooter.Enemies;
+using VRShooter.Net;
+using VRShooter.Player;
+
+namespace VRShooter.Host
+{
+    /// <summary>
+    /// What a co-op session needs in the project, in its plainest form: the network prefabs and the
+    /// NetworkPrefabManifest at Resources "Net/NetworkPrefabManifest" that NetworkGameSession registers
+    /// (NetworkGameSession brings up the NetworkManager with its UnityTransport itself). The enemy, boss,
+    /// bonus and shot prefabs are the Game scene's own (Prefabs keeps one of each).
+    /// </summary>
+    public static class NetScene
+    {
+        public static void Register()
+        {
+            var manifest = ScriptableObject.CreateInstance<NetworkPrefabManifest>();
+            manifest.name = "NetworkPrefabManifest";
+            manifest.prefabs.Add(PlayerPrefab());
+            manifest.prefabs.Add(StatePrefab());
+            foreach (string file in Directory.GetFiles(Path.Combine(System.AppContext.BaseDirectory, "Data", "Enemies"), "*.json"))
+                manifest.prefabs.Add(Prefabs.Enemy(Scenes.Asset<EnemyDefinition>(Path.Combine("Enemies", Path.GetFileName(file)))));
+            manifest.prefabs.Add(Prefabs.Boss());
+            manifest.prefabs.Add(Prefabs.Bonus("Coin", PrimitiveType.Cylinder, new Color(1f, 0.84f, 0.2f)));
+            manifest.prefabs.Add(Prefabs.Bonus("Cherry", PrimitiveType.Sphere, new Color(0.9f, 0.1f, 0.2f)));
+            manifest.prefabs.Add(Prefabs.Bonus("UAP", PrimitiveType.Capsule, new Color(0.6f, 1f, 0.7f)));
+            manifest.shotPrefabs.Add(Prefabs.EnemyShot());
+            Resources.Register("Net/NetworkPrefabManifest", manifest);
+            if (Resources.Load<GameObject>("AstroDude/PlayerAvatar") == null) Resources.Register("AstroDude/PlayerAvatar", Avatar());
+        }
+
+        /// <summary>The body each player's rig wears (PlayerAvatarRig), seen by the others and in the kill cam.</summary>
+        static GameObject Avatar()
+        {
+            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            go.name = "PlayerAvatar";
+            EngineLoop.MakePrefab(go);
+            Object.DestroyImmediate(go.GetComponent<Collider>());
+            go.AddComponent<PlayerAvatarAnimator>();
+            return go;
+        }
+
+        /// <summary>Each player's body as the others see it: NetworkObject, NetworkPlayer, an owner-driven transform, PlayerHealth.</summary>
+        static GameObject PlayerPrefab()
+        {
+            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            go.name = "Network Player";
+            EngineLoop.MakePrefab(go);
+            go.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<NetworkPlayer>();
+            go.AddComponent<ClientNetworkTransform>();
+            go.AddComponent<PlayerHealth>();
+            return go;
+        }
+
+        /// <summary>The shared scores, lives and round state the host spawns.</summary>
+        static GameObject StatePrefab()
+        {
+            var go = new GameObject("Network Game State");
+            EngineLoop.MakePrefab(go);
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<NetworkGameState>();
+            return go;
+        }
+    }
+}
