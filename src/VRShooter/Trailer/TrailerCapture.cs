@@ -128,6 +128,7 @@ namespace VRShooter.Trailer
             Time.captureFramerate = _config.fps;
 
             // Wait for the run to exist.
+            if (!_config.captureMenu && SceneManager.GetActiveScene().name != "Game") SceneManager.LoadScene("Game");
             float wait = 0f;
             // The 10 s limit counts game time, so at 30 fps it is 300 frames.
             while (GameManager.Instance == null && wait < 10f) { wait += Time.deltaTime; yield return null; }
