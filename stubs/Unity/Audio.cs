@@ -13,7 +13,6 @@ namespace UnityEngine.Audio
     public class AudioMixer : Object
     {
         [SerializeField] private Dictionary<string, float> m_Values = new Dictionary<string, float>();
-        [SerializeField] private List<AudioMixerGroup> m_Groups = new List<AudioMixerGroup>();
 
         public AudioMixer() { }
 
@@ -32,21 +31,12 @@ namespace UnityEngine.Audio
 
     public class AudioMixerGroup : Object
     {
-        [SerializeField] internal AudioMixer m_Mixer;
-
         public AudioMixerGroup() { }
     }
 }
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode
-    {
-        Logarithmic = 0,
-        Linear = 1,
-        Custom = 2
-    }
-
     public sealed class AudioClip : Object
     {
         public delegate void PCMReaderCallback(float[] data);
@@ -56,10 +46,6 @@ namespace UnityEngine
         [SerializeField] private int m_Samples;
         [SerializeField] private int m_Channels = 1;
         [SerializeField] private int m_Frequency = 44100;
-        [SerializeField] private bool m_Stream;
-
-        [NonSerialized] private PCMReaderCallback m_Reader;
-        [NonSerialized] private PCMSetPositionCallback m_SetPosition;
 
         public AudioClip() { }
 
@@ -79,10 +65,7 @@ namespace UnityEngine
                 m_Samples = lengthSamples,
                 m_Channels = channels,
                 m_Frequency = frequency,
-                m_Stream = stream,
-                m_Data = new float[(long)lengthSamples * channels],
-                m_Reader = pcmreadercallback,
-                m_SetPosition = pcmsetpositioncallback
+                m_Data = new float[(long)lengthSamples * channels]
             };
             if (pcmreadercallback != null && !stream)
             {
@@ -142,29 +125,14 @@ namespace UnityEngine
         [SerializeField] private float m_Pitch = 1f;
         [SerializeField] private bool m_Loop;
         [SerializeField] private bool m_PlayOnAwake = true;
-        [SerializeField] private bool m_Mute;
-        [SerializeField] private int m_Priority = 128;
         [SerializeField] private float m_SpatialBlend;
-        [SerializeField] private float m_PanStereo;
-        [SerializeField] private float m_ReverbZoneMix = 1f;
-        [SerializeField] private float m_DopplerLevel = 1f;
-        [SerializeField] private float m_Spread;
-        [SerializeField] private float m_MinDistance = 1f;
-        [SerializeField] private float m_MaxDistance = 500f;
-        [SerializeField] private AudioRolloffMode m_RolloffMode = AudioRolloffMode.Logarithmic;
-        [SerializeField] private bool m_BypassEffects;
-        [SerializeField] private bool m_BypassListenerEffects;
-        [SerializeField] private bool m_BypassReverbZones;
-        [SerializeField] private bool m_IgnoreListenerVolume;
         [SerializeField] private bool m_IgnoreListenerPause;
-        [SerializeField] private bool m_Spatialize;
 
         // Runtime playback state: the play head is position + (clock - since) * pitch while running.
         [NonSerialized] private bool m_Playing;
         [NonSerialized] private bool m_Paused;
         [NonSerialized] private double m_Since;
         [NonSerialized] private double m_Position;
-        [NonSerialized] private double m_ScheduledStart;
         [NonSerialized] private double m_OneShotEnd = double.NegativeInfinity;
 
         static double Clock => Time.unscaledTime;
@@ -262,7 +230,6 @@ namespace UnityEngine
             m_Paused = false;
             m_Position = position;
             m_Since = start;
-            m_ScheduledStart = start;
         }
 
         public void Stop()

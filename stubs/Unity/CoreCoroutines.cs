@@ -85,7 +85,6 @@ namespace UnityEngine
         internal enum Wait { None, NextFrame, Seconds, FixedUpdate, EndOfFrame, Coroutine, AsyncOp }
 
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Root;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal bool m_Running;
@@ -105,7 +104,7 @@ namespace UnityEngine
 
         public static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var c = new Coroutine { m_Owner = owner, m_Root = routine };
+            var c = new Coroutine { m_Owner = owner };
             c.m_Stack.Push(routine);
             if (owner.m_Coroutines == null) owner.m_Coroutines = new List<Coroutine>();
             owner.m_Coroutines.Add(c);

@@ -480,7 +480,6 @@ namespace UnityEngine
             Resources.ResetState();
             PlayerPrefs.ResetState();
             Screen.ResetState();
-            QualitySettings.ResetState();
             Application.ResetState();
             QuitRequested = false;
             s_InitializersRun = false;

@@ -166,7 +166,6 @@ namespace UnityEngine.SceneManagement
             s_Scenes[data.Handle] = data;
             var previous = s_ActiveHandle;
             if (mode == LoadSceneMode.Single || GetData(s_ActiveHandle) == null) s_ActiveHandle = data.Handle;
-            Time.s_LevelLoadTime = Time.s_Time;
 
             // The builder's objects are created in the new scene (Awake/OnEnable as they are made, Start next frame).
             int saved = s_ActiveHandle;

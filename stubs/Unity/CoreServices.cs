@@ -119,17 +119,11 @@ namespace UnityEngine
     public static class QualitySettings
     {
         static readonly string[] s_Names = { "Low", "Medium", "High" };
-        static int s_Level = 2;
 
         public static string[] names => (string[])s_Names.Clone();
 
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
-        {
-            if (index < 0 || index >= s_Names.Length) return;
-            s_Level = index;
-        }
-
-        internal static void ResetState() { s_Level = 2; }
+        // Nothing in the stand-in depends on the level.
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) { }
     }
 
     public static class SystemInfo

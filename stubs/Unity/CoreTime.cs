@@ -8,7 +8,6 @@ namespace UnityEngine
         internal static double s_RealTime;
         internal static double s_FixedTime;
         internal static double s_FixedUnscaledTime;
-        internal static double s_LevelLoadTime;
         internal static float s_DeltaTime;
         internal static float s_UnscaledDeltaTime;
         internal static float s_SmoothDeltaTime;
@@ -21,7 +20,7 @@ namespace UnityEngine
 
         internal static void ResetState()
         {
-            s_Time = s_UnscaledTime = s_RealTime = s_FixedTime = s_FixedUnscaledTime = s_LevelLoadTime = 0;
+            s_Time = s_UnscaledTime = s_RealTime = s_FixedTime = s_FixedUnscaledTime = 0;
             s_DeltaTime = s_UnscaledDeltaTime = s_SmoothDeltaTime = 0f;
             s_FixedDeltaTime = 0.02f;
             s_TimeScale = 1f;

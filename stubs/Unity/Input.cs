@@ -340,15 +340,12 @@ namespace UnityEngine
 
     public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
 
-    public enum TouchType { Direct = 0, Indirect = 1, Stylus = 2 }
-
     public struct Touch
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 deltaPosition { get; set; }
         public TouchPhase phase { get; set; }
-        public TouchType type { get; set; }
     }
 
     public class Gyroscope
@@ -372,7 +369,6 @@ namespace UnityEngine
         internal static readonly bool[] s_Tapped = new bool[KeyCount];
         static readonly bool[] s_Now = new bool[KeyCount];
         static readonly bool[] s_Prev = new bool[KeyCount];
-        static bool s_AnyKey, s_AnyKeyDown;
 
         internal static Vector3 s_MousePosition;
         internal static Vector2 s_PendingMouseDelta, s_PendingScroll;
@@ -580,11 +576,6 @@ namespace UnityEngine
                 for (int j = 0; j < Joysticks; j++) any |= s_Now[FirstJoystickButton + j * ButtonsPerJoystick + b];
                 s_Now[AnyJoystickButton + b] = any;
             }
-            s_AnyKey = false; s_AnyKeyDown = false;
-            for (int k = 1; k < KeyCount; k++)
-            {
-                if (s_Now[k]) { s_AnyKey = true; if (!s_Prev[k]) { s_AnyKeyDown = true; break; } }
-            }
 
             s_MouseDelta = s_PendingMouseDelta; s_PendingMouseDelta = Vector2.zero;
             s_Scroll = s_PendingScroll; s_PendingScroll = Vector2.zero;
@@ -631,7 +622,6 @@ namespace UnityEngine
             Array.Clear(s_Tapped, 0, KeyCount);
             Array.Clear(s_Now, 0, KeyCount);
             Array.Clear(s_Prev, 0, KeyCount);
-            s_AnyKey = s_AnyKeyDown = false;
             s_MousePosition = Vector3.zero;
             s_PendingMouseDelta = s_MouseDelta = Vector2.zero;
             s_PendingScroll = s_Scroll = Vector2.zero;

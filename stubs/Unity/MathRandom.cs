@@ -28,12 +28,6 @@ namespace UnityEngine
 
         public static void InitState(int seed) { s_State = Seeded(seed); }
 
-        public static State state
-        {
-            get => s_State;
-            set => s_State = value;
-        }
-
         static uint NextUInt()
         {
             uint t = s_State.s0;

@@ -1,4 +1,4 @@
-// Stand-in of the Unity engine (plain, no renderer): math value types - Bounds, Rect, Ray, Plane.
+// Stand-in of the Unity engine (plain, no renderer): math value types - Bounds, Rect, Ray.
 using System;
 using System.Globalization;
 
@@ -138,21 +138,6 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(format)) format = "F2";
             return "Origin: " + m_Origin.ToString(format, formatProvider) + ", Dir: " + m_Direction.ToString(format, formatProvider);
-        }
-    }
-
-    [Serializable]
-    public struct Plane : IFormattable
-    {
-        [SerializeField] Vector3 m_Normal;
-        [SerializeField] float m_Distance;
-
-        public override string ToString() => ToString(null, null);
-        public string ToString(string format, IFormatProvider formatProvider)
-        {
-            if (string.IsNullOrEmpty(format)) format = "F2";
-            if (formatProvider == null) formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            return "(normal:" + m_Normal.ToString(format, formatProvider) + ", distance:" + m_Distance.ToString(format, formatProvider) + ")";
         }
     }
 }

@@ -43,8 +43,6 @@ namespace UnityEngine
     public class Collision
     {
         internal Collider m_Collider;
-        internal Rigidbody m_Rigidbody;
-        internal Vector3 m_RelativeVelocity;
         internal ContactPoint[] m_Contacts = new ContactPoint[0];
 
         public Collider collider { get { return m_Collider; } }
@@ -388,19 +386,17 @@ namespace UnityEngine
                 if (dynA && dynB) { moveA = n * (push * 0.5f); moveB = -n * (push * 0.5f); }
                 else if (dynA) moveA = n * push;
                 else moveB = -n * push;
-                Vector3 vA = A.rb != null ? A.rb.velocity : Vector3.zero;
-                Vector3 vB = B.rb != null ? B.rb.velocity : Vector3.zero;
                 if (dynA) { A.rb.ResolveContact(n, moveA.magnitude); MoveBodies(A.rb, moveA); }
                 if (dynB) { B.rb.ResolveContact(-n, moveB.magnitude); MoveBodies(B.rb, moveB); }
 
                 pair.forA = new Collision
                 {
-                    m_Collider = B.col, m_Rigidbody = B.rb, m_RelativeVelocity = vB - vA,
+                    m_Collider = B.col,
                     m_Contacts = new[] { new ContactPoint(point, n, A.col, B.col, -depth) }
                 };
                 pair.forB = new Collision
                 {
-                    m_Collider = A.col, m_Rigidbody = A.rb, m_RelativeVelocity = vA - vB,
+                    m_Collider = A.col,
                     m_Contacts = new[] { new ContactPoint(point, -n, B.col, A.col, -depth) }
                 };
             }

@@ -180,7 +180,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         [SerializeField] Mesh m_Mesh;
-        [SerializeField] bool m_Convex;
 
         internal override bool TryGetShape(Vector3 pos, Quaternion rot, Vector3 scale, out WorldShape shape)
         {
@@ -200,7 +199,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        [SerializeField] float m_Mass = 1f;
         [SerializeField] float m_Drag;
         [SerializeField] float m_AngularDrag = 0.05f;
         [SerializeField] bool m_UseGravity = true;

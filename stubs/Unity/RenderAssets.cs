@@ -412,9 +412,6 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         [SerializeField] private Color32[] m_Pixels;
-        [SerializeField] private TextureFormat m_Format;
-        [SerializeField] private bool m_MipChain;
-        [SerializeField] private bool m_Linear;
         [SerializeField] private bool m_Readable = true;
 
         static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red;
@@ -426,9 +423,6 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive.");
             m_Width = width;
             m_Height = height;
-            m_Format = textureFormat;
-            m_MipChain = mipChain;
-            m_Linear = linear;
             m_Pixels = new Color32[width * height];
             // A fresh Unity texture reads back grey-ish white; the stand-in starts at opaque white.
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color32(255, 255, 255, 255);
@@ -535,9 +529,7 @@ namespace UnityEngine
     {
         public override int width { get => m_Width; set => m_Width = value; }
         public override int height { get => m_Height; set => m_Height = value; }
-        public int depth { get; set; }
-        private bool m_Created;
-        public void Release() => m_Created = false;
+        public void Release() { }
     }
 
     public static class ScreenCapture
@@ -562,11 +554,9 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        [SerializeField] private Texture2D m_Texture;
         [SerializeField] private Rect m_Rect;
         [SerializeField] private Vector2 m_Pivot;
         [SerializeField] private float m_PixelsPerUnit = 100f;
-        [SerializeField] private Vector4 m_Border;
 
         public Sprite() { }
 
@@ -588,11 +578,9 @@ namespace UnityEngine
             if (pixelsPerUnit <= 0f) throw new ArgumentException("Sprite pixelsPerUnit must be greater than 0.");
             return new Sprite
             {
-                m_Texture = texture,
                 m_Rect = rect,
                 m_Pivot = pivot,
-                m_PixelsPerUnit = pixelsPerUnit,
-                m_Border = border
+                m_PixelsPerUnit = pixelsPerUnit
             };
         }
 

@@ -16,9 +16,6 @@ namespace UnityEngine
         [SerializeField] private bool m_ReceiveShadows = true;
         [SerializeField] private LightProbeUsage m_LightProbeUsage = LightProbeUsage.BlendProbes;
         [SerializeField] private ReflectionProbeUsage m_ReflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-        [SerializeField] private int m_SortingOrder;
-        [SerializeField] private int m_SortingLayerID;
-        [SerializeField] private Transform m_ProbeAnchor;
 
         // Runtime-only state: the property block and which material copies belong to this renderer.
         [NonSerialized] private MaterialPropertyBlock m_PropertyBlock;
@@ -191,22 +188,11 @@ namespace UnityEngine
         }
     }
 
-    public enum SkinQuality
-    {
-        Auto = 0,
-        Bone1 = 1,
-        Bone2 = 2,
-        Bone4 = 4
-    }
-
     public class SkinnedMeshRenderer : Renderer
     {
         [SerializeField] private Mesh m_Mesh;
         [SerializeField] private Transform[] m_Bones = new Transform[0];
         [SerializeField] private Transform m_RootBone;
-        [SerializeField] private SkinQuality m_Quality = SkinQuality.Auto;
-        [SerializeField] private bool m_UpdateWhenOffscreen;
-        [SerializeField] private List<float> m_BlendShapeWeights = new List<float>();
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
 
@@ -308,8 +294,6 @@ namespace UnityEngine
     {
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private bool m_FlipX;
-        [SerializeField] private bool m_FlipY;
         [SerializeField] private SpriteDrawMode m_DrawMode;
         [SerializeField] private Vector2 m_Size = Vector2.one;
 
@@ -340,21 +324,6 @@ namespace UnityEngine
         }
     }
 
-    public enum LineAlignment
-    {
-        View = 0,
-        TransformZ = 1
-    }
-
-    public enum LineTextureMode
-    {
-        Stretch = 0,
-        Tile = 1,
-        DistributePerSegment = 2,
-        RepeatPerSegment = 3,
-        Static = 4
-    }
-
     /// <summary>Shared width / colour settings of LineRenderer and TrailRenderer.</summary>
     public abstract class LineLikeRenderer : Renderer
     {
@@ -362,11 +331,6 @@ namespace UnityEngine
         [SerializeField] private float m_WidthMultiplier = 1f;
         [SerializeField] private Gradient m_ColorGradient;
         [SerializeField] private int m_NumCapVertices;
-        [SerializeField] private int m_NumCornerVertices;
-        [SerializeField] private LineAlignment m_Alignment = LineAlignment.View;
-        [SerializeField] private LineTextureMode m_TextureMode = LineTextureMode.Stretch;
-        [SerializeField] private bool m_GenerateLightingData;
-        [SerializeField] private float m_ShadowBias = 0.5f;
         [SerializeField] protected List<Vector3> m_Positions = new List<Vector3>();
 
         Gradient Grad
@@ -476,7 +440,6 @@ namespace UnityEngine
     public sealed class LineRenderer : LineLikeRenderer
     {
         [SerializeField] private bool m_UseWorldSpace = true;
-        [SerializeField] private bool m_Loop;
 
         [SerializeField] private bool m_Initialized;
 
@@ -516,8 +479,6 @@ namespace UnityEngine
     {
         [SerializeField] private float m_Time = 5f;
         [SerializeField] private float m_MinVertexDistance = 0.1f;
-        [SerializeField] private bool m_Autodestruct;
-        [SerializeField] private bool m_Emitting = true;
 
         public float time { get => m_Time; set => m_Time = value; }
         public float minVertexDistance { get => m_MinVertexDistance; set => m_MinVertexDistance = value; }
@@ -530,12 +491,9 @@ namespace UnityEngine
         [SerializeField] private Font m_Font;
         [SerializeField] private int m_FontSize;
         [SerializeField] private FontStyle m_FontStyle = FontStyle.Normal;
-        [SerializeField] private float m_OffsetZ;
         [SerializeField] private TextAlignment m_Alignment = TextAlignment.Left;
         [SerializeField] private TextAnchor m_Anchor = TextAnchor.UpperLeft;
         [SerializeField] private float m_CharacterSize = 1f;
-        [SerializeField] private float m_LineSpacing = 1f;
-        [SerializeField] private float m_TabSize = 4f;
         [SerializeField] private bool m_RichText = true;
         [SerializeField] private Color m_Color = Color.white;
 
@@ -584,16 +542,8 @@ namespace UnityEngine
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private float m_Intensity = 1f;
         [SerializeField] private float m_Range = 10f;
-        [SerializeField] private float m_SpotAngle = 30f;
-        [SerializeField] private float m_InnerSpotAngle = 21.8f;
         [SerializeField] private LightShadows m_Shadows = LightShadows.None;
-        [SerializeField] private float m_ShadowStrength = 1f;
         [SerializeField] private LightRenderMode m_RenderMode = LightRenderMode.Auto;
-        [SerializeField] private int m_CullingMask = -1;
-        [SerializeField] private float m_BounceIntensity = 1f;
-        [SerializeField] private float m_ColorTemperature = 6570f;
-        [SerializeField] private bool m_UseColorTemperature;
-        [SerializeField] private Texture m_Cookie;
 
         public LightType type { get => m_Type; set => m_Type = value; }
         public Color color { get => m_Color; set => m_Color = value; }
@@ -643,10 +593,6 @@ namespace UnityEngine
         public override int GetHashCode() => (name ?? "").GetHashCode();
     }
 
-    public class AnimationClip : Object
-    {
-    }
-
     /// <summary>
     /// A controller asset. Stand-in only: the host lists the parameters and states it declares (parameters,
     /// states with clip lengths); there is no state machine.
@@ -654,14 +600,9 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
-        public AnimationClip[] animationClips = new AnimationClip[0];
 
         /// <summary>Stand-in only: state name to clip length in seconds (1 s when absent).</summary>
         public Dictionary<string, float> stateLengths = new Dictionary<string, float>();
-    }
-
-    public class Avatar : Object
-    {
     }
 
     public struct AnimatorStateInfo
@@ -685,11 +626,9 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         [SerializeField] private RuntimeAnimatorController m_Controller;
-        [SerializeField] private Avatar m_Avatar;
         [SerializeField] private float m_Speed = 1f;
         [SerializeField] private AnimatorUpdateMode m_UpdateMode = AnimatorUpdateMode.Normal;
         [SerializeField] private AnimatorCullingMode m_CullingMode = AnimatorCullingMode.AlwaysAnimate;
-        [SerializeField] private bool m_ApplyRootMotion;
 
         [NonSerialized] private Dictionary<int, float> m_Floats;
         [NonSerialized] private Dictionary<int, int> m_Ints;

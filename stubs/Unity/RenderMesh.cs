@@ -139,18 +139,6 @@ namespace UnityEngine
             set { var v = value ?? new Vector3[0]; if (CheckAttributeLength(v.Length, "normals")) m_Normals = (Vector3[])v.Clone(); }
         }
 
-        public Vector4[] tangents
-        {
-            get { CheckReadable(); return (Vector4[])m_Tangents.Clone(); }
-            set { var v = value ?? new Vector4[0]; if (CheckAttributeLength(v.Length, "tangents")) m_Tangents = (Vector4[])v.Clone(); }
-        }
-
-        public Color[] colors
-        {
-            get { CheckReadable(); return (Color[])m_Colors.Clone(); }
-            set { var v = value ?? new Color[0]; if (CheckAttributeLength(v.Length, "colors")) m_Colors = (Color[])v.Clone(); }
-        }
-
         public Color32[] colors32
         {
             get
@@ -199,29 +187,6 @@ namespace UnityEngine
             int n = 0;
             foreach (var s in m_SubMeshes) n += s.Length;
             return n;
-        }
-
-        public int[] triangles
-        {
-            get
-            {
-                CheckReadable();
-                var all = new List<int>();
-                for (int i = 0; i < m_SubMeshes.Count; i++)
-                    if (m_Topologies[i] == MeshTopology.Triangles) all.AddRange(m_SubMeshes[i]);
-                return all.ToArray();
-            }
-            set
-            {
-                CheckReadable();
-                var t = value ?? new int[0];
-                if (!ValidIndices(t, 3, "triangles")) return;
-                m_SubMeshes.Clear();
-                m_Topologies.Clear();
-                m_SubMeshes.Add((int[])t.Clone());
-                m_Topologies.Add(MeshTopology.Triangles);
-                RecalculateBounds();
-            }
         }
 
         bool ValidIndices(int[] indices, int multiple, string what)
@@ -317,6 +282,23 @@ namespace UnityEngine
             m_Normals = n;
         }
 
+        public void RecalculateTangents() => RecalculateTangents(MeshUpdateFlags.Default);
+
+        public void RecalculateTangents(MeshUpdateFlags flags)
+        {
+            var tan = new Vector4[m_Vertices.Length];
+            var uv0 = m_UVs[0];
+            for (int i = 0; i < tan.Length; i++)
+            {
+                Vector3 normal = i < m_Normals.Length ? m_Normals[i] : Vector3.up;
+                Vector3 t = Vector3.Cross(normal, Vector3.up);
+                if (t.sqrMagnitude < 1e-6f) t = Vector3.Cross(normal, Vector3.forward);
+                t.Normalize();
+                tan[i] = new Vector4(t.x, t.y, t.z, uv0.Length == tan.Length ? 1f : 1f);
+            }
+            m_Tangents = tan;
+        }
+
         public void Clear() => Clear(true);
 
         public void Clear(bool keepVertexLayout)
@@ -363,7 +345,265 @@ namespace UnityEngine
         // Built-in primitives
         // ------------------------------------------------------------------
 
+        static readonly Dictionary<PrimitiveType, Mesh> s_Primitives = new Dictionary<PrimitiveType, Mesh>();
+
+        /// <summary>
+        /// The shared built-in mesh of a primitive, with Unity's dimensions: cube 1x1x1, sphere diameter 1,
+        /// capsule height 2 / diameter 1, cylinder height 2 / diameter 1, plane 10x10 (XZ, facing up), quad 1x1 (XY, facing -Z).
+        /// </summary>
+        public static Mesh CreatePrimitiveMesh(PrimitiveType type)
+        {
+            if (s_Primitives.TryGetValue(type, out var m) && m != null) return m;
+            switch (type)
+            {
+                case PrimitiveType.Sphere: m = BuildSphere(); break;
+                case PrimitiveType.Capsule: m = BuildCapsule(); break;
+                case PrimitiveType.Cylinder: m = BuildCylinder(); break;
+                case PrimitiveType.Plane: m = BuildPlane(); break;
+                case PrimitiveType.Quad: m = BuildQuad(); break;
+                default: m = BuildCube(); break;
+            }
+            m.name = type == PrimitiveType.Cube ? "Cube" : type == PrimitiveType.Sphere ? "Sphere" : type == PrimitiveType.Capsule ? "Capsule"
+                : type == PrimitiveType.Cylinder ? "Cylinder" : type == PrimitiveType.Plane ? "Plane" : "Quad";
+            s_Primitives[type] = m;
+            return m;
+        }
+
+        static Material s_DefaultMaterial;
+
+        /// <summary>The material built-in primitives start with.</summary>
+        internal static Material DefaultMaterial
+        {
+            get
+            {
+                if (s_DefaultMaterial == null) s_DefaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
+                return s_DefaultMaterial;
+            }
+        }
+
 #pragma warning disable CA2255 // runs when the engine assembly loads, before any CreatePrimitive
+        [ModuleInitializer]
+        internal static void InstallPrimitiveHook()
+        {
+            // GameObject.CreatePrimitive adds a MeshFilter and a MeshRenderer; this gives them the mesh and material.
+            GameObject.PrimitiveHook = (go, type) =>
+            {
+                var mf = go.GetComponent<MeshFilter>();
+                if (mf != null) mf.sharedMesh = CreatePrimitiveMesh(type);
+                var mr = go.GetComponent<MeshRenderer>();
+                if (mr != null && mr.sharedMaterial == null) mr.sharedMaterial = DefaultMaterial;
+            };
+        }
 #pragma warning restore CA2255
+
+        static Mesh Build(List<Vector3> v, List<Vector3> n, List<Vector2> uv, List<int> t)
+        {
+            var m = new Mesh();
+            m.m_Vertices = v.ToArray();
+            m.m_Normals = n.ToArray();
+            m.m_UVs[0] = uv.ToArray();
+            m.m_SubMeshes[0] = t.ToArray();
+            m.RecalculateBounds();
+            m.RecalculateTangents();
+            return m;
+        }
+
+        static Mesh BuildCube()
+        {
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            Vector3[] normals = { Vector3.forward, Vector3.back, Vector3.up, Vector3.down, Vector3.right, Vector3.left };
+            foreach (var normal in normals)
+            {
+                // Two axes spanning the face.
+                Vector3 u = Mathf.Abs(normal.y) > 0.5f ? Vector3.right : Vector3.Cross(Vector3.up, normal);
+                Vector3 w = Vector3.Cross(normal, u);
+                int start = v.Count;
+                Vector3 c = normal * 0.5f;
+                v.Add(c - u * 0.5f - w * 0.5f); uv.Add(new Vector2(0f, 0f));
+                v.Add(c + u * 0.5f - w * 0.5f); uv.Add(new Vector2(1f, 0f));
+                v.Add(c + u * 0.5f + w * 0.5f); uv.Add(new Vector2(1f, 1f));
+                v.Add(c - u * 0.5f + w * 0.5f); uv.Add(new Vector2(0f, 1f));
+                for (int i = 0; i < 4; i++) n.Add(normal);
+                AddQuad(t, start, v, normal);
+            }
+            return Build(v, n, uv, t);
+        }
+
+        /// <summary>
+        /// Adds the quad start..start+3 with Unity's winding: clockwise seen from the side the normal faces, which
+        /// numerically means cross(b - a, c - a) points along the normal (as in Unity's own quad, 0-3-1).
+        /// </summary>
+        static void AddQuad(List<int> t, int start, List<Vector3> v, Vector3 normal)
+        {
+            Vector3 face = Vector3.Cross(v[start + 1] - v[start], v[start + 2] - v[start]);
+            if (Vector3.Dot(face, normal) > 0f)
+            {
+                t.Add(start); t.Add(start + 1); t.Add(start + 2);
+                t.Add(start); t.Add(start + 2); t.Add(start + 3);
+            }
+            else
+            {
+                t.Add(start); t.Add(start + 2); t.Add(start + 1);
+                t.Add(start); t.Add(start + 3); t.Add(start + 2);
+            }
+        }
+
+        static void AddGridTriangles(List<int> t, int start, int cols, int rows, List<Vector3> v, List<Vector3> n)
+        {
+            for (int r = 0; r < rows; r++)
+            {
+                for (int c = 0; c < cols; c++)
+                {
+                    int a = start + r * (cols + 1) + c;
+                    int b = a + 1;
+                    int d = a + cols + 1;
+                    int e = d + 1;
+                    // Each triangle is wound like Unity's front faces, seen from the side its normals face.
+                    AddTri(t, a, d, b, v, n);
+                    AddTri(t, b, d, e, v, n);
+                }
+            }
+        }
+
+        static void AddTri(List<int> t, int a, int b, int c, List<Vector3> v, List<Vector3> n)
+        {
+            Vector3 face = Vector3.Cross(v[b] - v[a], v[c] - v[a]);
+            Vector3 avg = n[a] + n[b] + n[c];
+            if (face.sqrMagnitude < 1e-14f) { t.Add(a); t.Add(b); t.Add(c); return; }
+            if (Vector3.Dot(face, avg) > 0f) { t.Add(a); t.Add(b); t.Add(c); }
+            else { t.Add(a); t.Add(c); t.Add(b); }
+        }
+
+        static Mesh BuildSphere()
+        {
+            const int lon = 24, lat = 16;
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            for (int r = 0; r <= lat; r++)
+            {
+                float theta = Mathf.PI * r / lat;
+                for (int c = 0; c <= lon; c++)
+                {
+                    float phi = 2f * Mathf.PI * c / lon;
+                    var dir = new Vector3(Mathf.Sin(theta) * Mathf.Cos(phi), -Mathf.Cos(theta), Mathf.Sin(theta) * Mathf.Sin(phi));
+                    v.Add(dir * 0.5f);
+                    n.Add(dir);
+                    uv.Add(new Vector2((float)c / lon, (float)r / lat));
+                }
+            }
+            AddGridTriangles(t, 0, lon, lat, v, n);
+            return Build(v, n, uv, t);
+        }
+
+        static Mesh BuildCapsule()
+        {
+            // Radius 0.5, total height 2: hemispheres centred at y = +-0.5 joined by a cylinder.
+            const int lon = 24, capRings = 8;
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            int rows = capRings * 2 + 1;
+            for (int r = 0; r <= rows; r++)
+            {
+                float theta;
+                float yOffset;
+                if (r <= capRings)
+                {
+                    theta = Mathf.PI * 0.5f * r / capRings;
+                    yOffset = -0.5f;
+                }
+                else
+                {
+                    theta = Mathf.PI * 0.5f + Mathf.PI * 0.5f * (r - capRings - 1) / capRings;
+                    yOffset = 0.5f;
+                }
+                for (int c = 0; c <= lon; c++)
+                {
+                    float phi = 2f * Mathf.PI * c / lon;
+                    var dir = new Vector3(Mathf.Sin(theta) * Mathf.Cos(phi), -Mathf.Cos(theta), Mathf.Sin(theta) * Mathf.Sin(phi));
+                    var p = dir * 0.5f + new Vector3(0f, yOffset, 0f);
+                    v.Add(p);
+                    n.Add(dir);
+                    uv.Add(new Vector2((float)c / lon, (p.y + 1f) * 0.5f));
+                }
+            }
+            AddGridTriangles(t, 0, lon, rows, v, n);
+            return Build(v, n, uv, t);
+        }
+
+        static Mesh BuildCylinder()
+        {
+            // Radius 0.5, height 2 (y from -1 to 1), with capped ends.
+            const int seg = 24;
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            for (int r = 0; r <= 1; r++)
+            {
+                float y = r == 0 ? -1f : 1f;
+                for (int c = 0; c <= seg; c++)
+                {
+                    float phi = 2f * Mathf.PI * c / seg;
+                    var dir = new Vector3(Mathf.Cos(phi), 0f, Mathf.Sin(phi));
+                    v.Add(dir * 0.5f + new Vector3(0f, y, 0f));
+                    n.Add(dir);
+                    uv.Add(new Vector2((float)c / seg, r));
+                }
+            }
+            AddGridTriangles(t, 0, seg, 1, v, n);
+            foreach (float y in new[] { -1f, 1f })
+            {
+                var normal = new Vector3(0f, y, 0f);
+                int centre = v.Count;
+                v.Add(new Vector3(0f, y, 0f)); n.Add(normal); uv.Add(new Vector2(0.5f, 0.5f));
+                for (int c = 0; c <= seg; c++)
+                {
+                    float phi = 2f * Mathf.PI * c / seg;
+                    v.Add(new Vector3(Mathf.Cos(phi) * 0.5f, y, Mathf.Sin(phi) * 0.5f));
+                    n.Add(normal);
+                    uv.Add(new Vector2(Mathf.Cos(phi) * 0.5f + 0.5f, Mathf.Sin(phi) * 0.5f + 0.5f));
+                }
+                for (int c = 0; c < seg; c++) AddTri(t, centre, centre + 1 + c, centre + 2 + c, v, n);
+            }
+            return Build(v, n, uv, t);
+        }
+
+        static Mesh BuildPlane()
+        {
+            // 10x10 units in XZ, 10x10 quads, facing +Y.
+            const int cells = 10;
+            var v = new List<Vector3>();
+            var n = new List<Vector3>();
+            var uv = new List<Vector2>();
+            var t = new List<int>();
+            for (int r = 0; r <= cells; r++)
+            {
+                for (int c = 0; c <= cells; c++)
+                {
+                    v.Add(new Vector3(5f - c, 0f, 5f - r));
+                    n.Add(Vector3.up);
+                    uv.Add(new Vector2((float)c / cells, (float)r / cells));
+                }
+            }
+            AddGridTriangles(t, 0, cells, cells, v, n);
+            return Build(v, n, uv, t);
+        }
+
+        static Mesh BuildQuad()
+        {
+            // 1x1 in XY, visible from -Z (normals point at -Z).
+            var v = new List<Vector3> { new Vector3(-0.5f, -0.5f, 0f), new Vector3(0.5f, -0.5f, 0f), new Vector3(-0.5f, 0.5f, 0f), new Vector3(0.5f, 0.5f, 0f) };
+            var n = new List<Vector3> { Vector3.back, Vector3.back, Vector3.back, Vector3.back };
+            var uv = new List<Vector2> { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f) };
+            var t = new List<int> { 0, 3, 1, 3, 0, 2 };
+            return Build(v, n, uv, t);
+        }
     }
 }

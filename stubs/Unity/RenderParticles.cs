@@ -265,13 +265,6 @@ namespace UnityEngine
         }
 
         [Serializable]
-        internal class ColorData
-        {
-            public bool enabled;
-            public MinMaxGradient color = Color.white;
-        }
-
-        [Serializable]
         internal class CollisionData
         {
             public bool enabled;
@@ -307,14 +300,10 @@ namespace UnityEngine
         [SerializeField] internal MainData m_Main = new MainData();
         [SerializeField] internal EmissionData m_Emission = new EmissionData();
         [SerializeField] internal ShapeData m_Shape = new ShapeData();
-        [SerializeField] internal AxesData m_Velocity = new AxesData();
-        [SerializeField] internal ColorData m_ColorOverLifetime = new ColorData();
         [SerializeField] internal AxesData m_SizeOverLifetime = new AxesData { x = 1f, y = 1f, z = 1f };
         [SerializeField] internal AxesData m_RotationOverLifetime = new AxesData { z = 45f * Mathf.Deg2Rad };
         [SerializeField] internal CollisionData m_Collision = new CollisionData();
         [SerializeField] internal LimitVelocityData m_LimitVelocity = new LimitVelocityData();
-        [SerializeField] private bool m_AutoRandomSeed = true;
-        [SerializeField] private uint m_RandomSeed;
 
         // ---- runtime state ----
 
@@ -537,7 +526,6 @@ namespace UnityEngine
 
             public bool enabled { get => D.enabled; set => D.enabled = value; }
             public MinMaxCurve size { get => D.x; set => D.x = value; }
-            public MinMaxCurve x { get => D.x; set => D.x = value; }
         }
 
         public struct RotationOverLifetimeModule
@@ -591,7 +579,6 @@ namespace UnityEngine
         [SerializeField] private Mesh m_Mesh;
         [SerializeField] private ParticleSystemRenderSpace m_Alignment = ParticleSystemRenderSpace.View;
         [SerializeField] private ParticleSystemSortMode m_SortMode = ParticleSystemSortMode.None;
-        [SerializeField] private Material m_TrailMaterial;
 
         public ParticleSystemRenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
         public Mesh mesh { get => m_Mesh; set => m_Mesh = value; }

@@ -19,17 +19,6 @@ namespace UnityEngine
         WorldSpace = 2
     }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels
-    {
-        None = 0,
-        TexCoord1 = 1,
-        TexCoord2 = 2,
-        TexCoord3 = 4,
-        Normal = 8,
-        Tangent = 16
-    }
-
     public enum FontStyle
     {
         Normal = 0,
@@ -70,38 +59,15 @@ namespace UnityEngine
         Overflow = 1
     }
 
-    public enum TouchScreenKeyboardType
-    {
-        Default = 0,
-        ASCIICapable = 1,
-        NumbersAndPunctuation = 2,
-        URL = 3,
-        NumberPad = 4,
-        PhonePad = 5,
-        NamePhonePad = 6,
-        EmailAddress = 7,
-        NintendoNetworkAccount = 8,
-        Social = 9,
-        Search = 10,
-        DecimalPad = 11,
-        OneTimeCode = 12
-    }
-
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         [SerializeField] private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
         [SerializeField] private Camera m_Camera;
-        [SerializeField] private float m_PlaneDistance = 100f;
-        [SerializeField] private bool m_PixelPerfect;
-        [SerializeField] private bool m_OverrideSorting;
         [SerializeField] private int m_SortingOrder;
         [SerializeField] private int m_SortingLayerID;
-        [SerializeField] private int m_TargetDisplay;
-        [SerializeField] private float m_ReferencePixelsPerUnit = 100f;
         [SerializeField] private float m_ScaleFactor = 1f;
-        [SerializeField] private AdditionalCanvasShaderChannels m_AdditionalShaderChannelsFlag;
 
         public RenderMode renderMode
         {
@@ -246,8 +212,6 @@ namespace UnityEngine
     public sealed class Font : Object
     {
         [SerializeField] private Material m_Material;
-        [SerializeField] private string[] m_FontNames = new string[0];
-        [SerializeField] private int m_FontSize = 16;
 
         public Font() { }
 

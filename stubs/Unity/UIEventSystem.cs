@@ -292,7 +292,6 @@ namespace UnityEngine.EventSystems
         [NonSerialized] private GameObject m_CurrentSelected;
         [NonSerialized] private bool m_SelectionGuard;
         [NonSerialized] private BaseInputModule m_CurrentInputModule;
-        [NonSerialized] private bool m_HasFocus = true;
 
         public static EventSystem current
         {
@@ -419,11 +418,6 @@ namespace UnityEngine.EventSystems
             if (m_CurrentSelected != null)
                 ExecuteEvents.Execute(m_CurrentSelected, new BaseEventData(this), ExecuteEvents.updateSelectedHandler);
             m_CurrentInputModule.Process();
-        }
-
-        protected virtual void OnApplicationFocus(bool hasFocus)
-        {
-            m_HasFocus = hasFocus;
         }
 
         public override string ToString() => "<b>Selected:</b>" + currentSelectedGameObject;
@@ -641,7 +635,6 @@ namespace UnityEngine.EventSystems
         [SerializeField] private string m_CancelButton = "Cancel";
         [SerializeField] private float m_InputActionsPerSecond = 10;
         [SerializeField] private float m_RepeatDelay = 0.5f;
-        [SerializeField] private bool m_ForceModuleActive;
 
         [NonSerialized] private Vector2 m_LastMousePosition;
         [NonSerialized] private bool m_HaveMouse;

@@ -15,10 +15,8 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
-        [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
-        [SerializeField] private Vector4 m_RaycastPadding;
 
         public virtual Color color
         {
@@ -53,22 +51,6 @@ namespace UnityEngine.UI
                     if (c != null && c.isActiveAndEnabled) return c;
                 }
                 return null;
-            }
-        }
-
-        public int depth
-        {
-            get
-            {
-                var c = canvas;
-                if (c == null) return -1;
-                int i = 0;
-                foreach (var g in c.GetComponentsInChildren<Graphic>())
-                {
-                    if (g == this) return i;
-                    i++;
-                }
-                return -1;
             }
         }
 
@@ -109,7 +91,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        [SerializeField] private bool m_Maskable = true;
     }
 
     public class Text : MaskableGraphic
@@ -117,11 +98,7 @@ namespace UnityEngine.UI
         [SerializeField] private Font m_Font;
         [SerializeField] private int m_FontSize = 14;
         [SerializeField] private FontStyle m_FontStyle = FontStyle.Normal;
-        [SerializeField] private bool m_BestFit;
-        [SerializeField] private int m_MinSize = 10;
-        [SerializeField] private int m_MaxSize = 40;
         [SerializeField] private TextAnchor m_Alignment = TextAnchor.UpperLeft;
-        [SerializeField] private bool m_AlignByGeometry;
         [SerializeField] private bool m_RichText = true;
         [SerializeField] private HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
         [SerializeField] private VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
@@ -206,15 +183,9 @@ namespace UnityEngine.UI
 
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;
-        [SerializeField] private bool m_PreserveAspect;
-        [SerializeField] private bool m_FillCenter = true;
         [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] private float m_FillAmount = 1f;
-        [SerializeField] private bool m_FillClockwise = true;
         [SerializeField] private int m_FillOrigin;
-        [SerializeField] private float m_AlphaHitTestMinimumThreshold;
-        [SerializeField] private bool m_UseSpriteMesh;
-        [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite
         {
@@ -260,7 +231,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] private Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
         [SerializeField] private Vector2 m_EffectDistance = new Vector2(1f, -1f);
-        [SerializeField] private bool m_UseGraphicAlpha = true;
 
         public Color effectColor
         {
@@ -333,11 +303,6 @@ namespace UnityEngine.UI
     }
 
     [Serializable]
-    public struct SpriteState
-    {
-    }
-
-    [Serializable]
     public struct Navigation : IEquatable<Navigation>
     {
         [Flags]
@@ -374,26 +339,12 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour,
         IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition
-        {
-            None,
-            ColorTint,
-            SpriteSwap,
-            Animation
-        }
-
         private static readonly List<Selectable> s_Selectables = new List<Selectable>();
 
         [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
-        [SerializeField] private SpriteState m_SpriteState;
         [SerializeField] private bool m_Interactable = true;
         [SerializeField] private Graphic m_TargetGraphic;
-
-        [NonSerialized] private bool isPointerInside;
-        [NonSerialized] private bool isPointerDown;
-        [NonSerialized] private bool hasSelection;
 
         public static Selectable[] allSelectablesArray
         {
@@ -463,16 +414,11 @@ namespace UnityEngine.UI
         {
             base.OnEnable();
             if (!s_Selectables.Contains(this)) s_Selectables.Add(this);
-            if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject) hasSelection = true;
-            isPointerDown = false;
         }
 
         protected override void OnDisable()
         {
             s_Selectables.Remove(this);
-            isPointerInside = false;
-            isPointerDown = false;
-            hasSelection = false;
             base.OnDisable();
         }
 
@@ -528,19 +474,14 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left) return;
             if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
-            isPointerDown = true;
         }
 
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            isPointerDown = false;
-        }
+        public virtual void OnPointerUp(PointerEventData eventData) { }
 
-        public virtual void OnPointerEnter(PointerEventData eventData) => isPointerInside = true;
-        public virtual void OnPointerExit(PointerEventData eventData) => isPointerInside = false;
-        public virtual void OnSelect(BaseEventData eventData) => hasSelection = true;
-        public virtual void OnDeselect(BaseEventData eventData) => hasSelection = false;
+        public virtual void OnPointerEnter(PointerEventData eventData) { }
+        public virtual void OnPointerExit(PointerEventData eventData) { }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
@@ -580,20 +521,9 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
     {
-        public enum Direction
-        {
-            LeftToRight,
-            RightToLeft,
-            BottomToTop,
-            TopToBottom
-        }
-
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
 
-        [SerializeField] private RectTransform m_FillRect;
-        [SerializeField] private RectTransform m_HandleRect;
-        [SerializeField] private Direction m_Direction = Direction.LeftToRight;
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] private bool m_WholeNumbers;
@@ -670,16 +600,9 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
-        public enum ToggleTransition
-        {
-            None,
-            Fade
-        }
-
         [Serializable]
         public class ToggleEvent : UnityEvent<bool> { }
 
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
         public Graphic graphic;
 
         [SerializeField] private ToggleGroup m_Group;
@@ -785,20 +708,6 @@ namespace UnityEngine.UI
     /// </summary>
     public class InputField : Selectable, IUpdateSelectedHandler, IPointerClickHandler, ISubmitHandler
     {
-        public enum ContentType
-        {
-            Standard,
-            Autocorrected,
-            IntegerNumber,
-            DecimalNumber,
-            Alphanumeric,
-            Name,
-            EmailAddress,
-            Password,
-            Pin,
-            Custom
-        }
-
         public enum InputType
         {
             Standard,
@@ -833,23 +742,15 @@ namespace UnityEngine.UI
 
         [SerializeField] protected Text m_TextComponent;
         [SerializeField] protected Graphic m_Placeholder;
-        [SerializeField] private ContentType m_ContentType = ContentType.Standard;
         [SerializeField] private InputType m_InputType = InputType.Standard;
         [SerializeField] private char m_AsteriskChar = '*';
-        [SerializeField] private TouchScreenKeyboardType m_KeyboardType = TouchScreenKeyboardType.Default;
         [SerializeField] private LineType m_LineType = LineType.SingleLine;
-        [SerializeField] private bool m_HideMobileInput;
         [SerializeField] private CharacterValidation m_CharacterValidation = CharacterValidation.None;
         [SerializeField] private int m_CharacterLimit;
         [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
         [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        [SerializeField] private Color m_CaretColor = new Color(50f / 255f, 50f / 255f, 50f / 255f, 1f);
-        [SerializeField] private bool m_CustomCaretColor;
-        [SerializeField] private Color m_SelectionColor = new Color(168f / 255f, 206f / 255f, 255f / 255f, 192f / 255f);
         [SerializeField] protected string m_Text = string.Empty;
-        [SerializeField] private float m_CaretBlinkRate = 0.85f;
-        [SerializeField] private int m_CaretWidth = 1;
         [SerializeField] private bool m_ReadOnly;
 
         [NonSerialized] private bool m_AllowInput;
@@ -1147,25 +1048,11 @@ namespace UnityEngine.UI
             Shrink = 2
         }
 
-        public enum Unit
-        {
-            Centimeters,
-            Millimeters,
-            Inches,
-            Points,
-            Picas
-        }
-
         [SerializeField] private ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
-        [SerializeField] protected float m_ReferencePixelsPerUnit = 100f;
         [SerializeField] protected float m_ScaleFactor = 1f;
         [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
         [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         [SerializeField] protected float m_MatchWidthOrHeight;
-        [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
-        [SerializeField] protected float m_FallbackScreenDPI = 96f;
-        [SerializeField] protected float m_DefaultSpriteDPI = 96f;
-        [SerializeField] protected float m_DynamicPixelsPerUnit = 1f;
 
         public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
         public Vector2 referenceResolution
@@ -1213,18 +1100,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects
-        {
-            None = 0,
-            TwoD = 1,
-            ThreeD = 2,
-            All = 3
-        }
-
-        [SerializeField] private bool m_IgnoreReversedGraphics = true;
-        [SerializeField] private BlockingObjects m_BlockingObjects = BlockingObjects.None;
-        [SerializeField] protected LayerMask m_BlockingMask = -1;
-
         Canvas canvas => GetComponent<Canvas>();
 
         public override Camera eventCamera
