@@ -391,7 +391,7 @@ namespace VRShooter.Tests
                 Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<NetworkPlayer>().Length);
                 Assert.Contains("scene=MainMenu", gameGuest.Run("press Escape", "click QUIT TO MAIN MENU", "wait 0.5"));
                 Until(() => NetworkManager.Singleton.ConnectedClientsIds.Count == 1, gameHost, gameGuest, "the host sees the guest gone");
-                gameHost.Run("wait 0.2");
+                Assert.Contains("PLAYER LEFT", gameHost.Run("wait 0.2", "screen"));
                 Assert.Single(UnityEngine.Object.FindObjectsOfType<NetworkPlayer>());
                 Assert.Equal(1, NetworkGameState.Instance.PlayerCount);
             }

@@ -3,7 +3,7 @@
 //
 // AudioSource plays on a clock of unscaled Time (audio is not slowed by Time.timeScale): after Play it is playing
 // until the clip's length has passed at its pitch (looping sources until Stop). Paused time does not count;
-// AudioListener.pause pauses every source except those with ignoreListenerPause.
+// AudioListener.pause pauses every source.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
@@ -126,23 +126,21 @@ namespace UnityEngine
         [SerializeField] private bool m_Loop;
         [SerializeField] private bool m_PlayOnAwake = true;
         [SerializeField] private float m_SpatialBlend;
-        [SerializeField] private bool m_IgnoreListenerPause;
 
         // Runtime playback state: the play head is position + (clock - since) * pitch while running.
         [NonSerialized] private bool m_Playing;
         [NonSerialized] private bool m_Paused;
         [NonSerialized] private double m_Since;
         [NonSerialized] private double m_Position;
-        [NonSerialized] private double m_OneShotEnd = double.NegativeInfinity;
 
         static double Clock => Time.unscaledTime;
 
-        bool ListenerPaused => AudioListener.pause && !m_IgnoreListenerPause;
+        bool ListenerPaused => AudioListener.pause;
         bool Running => m_Playing && !m_Paused && !ListenerPaused;
 
         internal void ListenerPauseChanging(bool pausing)
         {
-            if (m_IgnoreListenerPause || !m_Playing || m_Paused) return;
+            if (!m_Playing || m_Paused) return;
             if (pausing) Freeze();
             else m_Since = Clock;
         }
@@ -206,14 +204,13 @@ namespace UnityEngine
         public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
 
-        /// <summary>Playing (not paused) and not yet past the clip's end; PlayOneShot sounds count too.</summary>
+        /// <summary>Playing (not paused) and not yet past the clip's end.</summary>
         public bool isPlaying
         {
             get
             {
                 Settle();
-                if (Running) return true;
-                return !m_Paused && !ListenerPaused && Clock < m_OneShotEnd;
+                return Running;
             }
         }
 
@@ -237,12 +234,11 @@ namespace UnityEngine
             m_Playing = false;
             m_Paused = false;
             m_Position = 0;
-            m_OneShotEnd = double.NegativeInfinity;
         }
 
         public void Pause()
         {
-            if (!m_Playing && Clock >= m_OneShotEnd) return;
+            if (!m_Playing) return;
             if (Running) Freeze();
             m_Paused = true;
         }
@@ -259,7 +255,6 @@ namespace UnityEngine
             m_Playing = false;
             m_Paused = false;
             m_Position = 0;
-            m_OneShotEnd = double.NegativeInfinity;
         }
     }
 }

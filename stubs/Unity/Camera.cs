@@ -58,7 +58,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Width over height of the viewport unless set explicitly (ResetAspect goes back).</summary>
+        /// <summary>Width over height of the viewport unless set explicitly.</summary>
         public float aspect
         {
             get

@@ -22,18 +22,8 @@ namespace UnityEngine
         // ---- frame state ----
         static readonly List<MonoBehaviour> s_PendingStart = new List<MonoBehaviour>();
         static readonly List<(Object obj, double due)> s_PendingDestroy = new List<(Object, double)>();
-        static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
         static bool s_InFrame;
         static bool s_InitializersRun;
-
-        sealed class InvokeEntry
-        {
-            public MonoBehaviour Target;
-            public string Method;
-            public double Due;
-            public float Repeat;
-            public bool Cancelled;
-        }
 
         /// <summary>Set by Application.Quit (after OnApplicationQuit ran): the host stops.</summary>
         public static bool QuitRequested { get; set; }
@@ -306,9 +296,6 @@ namespace UnityEngine
                 if (m != null) Messages.Call(mb, m);
             }
 
-            // --- Invoke / InvokeRepeating ---
-            RunInvokes();
-
             // --- coroutines (null, WaitForSeconds, custom yields...) ---
             CoroutineRunner.RunFramePhase();
 
@@ -324,30 +311,6 @@ namespace UnityEngine
             CoroutineRunner.RunEndOfFramePhase();
             RunPendingDestroys();
             SceneManager.ProcessPendingLoad();
-        }
-
-        static void RunInvokes()
-        {
-            if (s_Invokes.Count == 0) return;
-            foreach (var e in s_Invokes.ToArray())
-            {
-                if (e.Cancelled) continue;
-                if (e.Target == null) { e.Cancelled = true; continue; }
-                if (Time.s_Time < e.Due - 1e-9) continue;
-                if (!e.Target.m_IsEnabledActive && e.Repeat >= 0f)
-                {
-                    // InvokeRepeating skips calls while the behaviour is disabled.
-                }
-                else
-                {
-                    var mi = Messages.FindMethod(e.Target.GetType(), e.Method, 0);
-                    if (mi == null) Debug.LogError("Trying to Invoke method: " + e.Target.GetType().Name + "." + e.Method + " couldn't be called.");
-                    else Messages.Call(e.Target, mi);
-                }
-                if (e.Repeat > 0f) e.Due += e.Repeat;
-                else e.Cancelled = true;
-            }
-            s_Invokes.RemoveAll(x => x.Cancelled);
         }
 
         static void RunPendingDestroys()
@@ -471,7 +434,6 @@ namespace UnityEngine
             s_Version++;
             s_PendingStart.Clear();
             s_PendingDestroy.Clear();
-            s_Invokes.Clear();
             CoroutineRunner.Clear();
             SceneManager.ResetState();
             Time.ResetState();

@@ -471,10 +471,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>
-    /// Keeps the points it is given (AddPosition / SetPositions); no frame-by-frame recording of movement, as there is
-    /// no renderer update loop in the stand-in.
-    /// </summary>
+    /// <summary>Keeps its settings; no frame-by-frame recording of movement, as there is no renderer update loop in the stand-in.</summary>
     public sealed class TrailRenderer : LineLikeRenderer
     {
         [SerializeField] private float m_Time = 5f;

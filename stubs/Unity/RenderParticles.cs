@@ -3,8 +3,7 @@
 //
 // Particles exist only as a count with ages: Emit adds particles (up to main.maxParticles), each living its start
 // lifetime on the system's clock (scaled or unscaled Time, times simulationSpeed, paused while paused). Continuous
-// emission (rateOverTime) and bursts are kept as settings and not simulated; positions move ballistically with
-// gravityModifier only when read through GetParticles.
+// emission (rateOverTime) and bursts are kept as settings and not simulated.
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,6 @@
 // Stand-in of the Unity engine (plain, no renderer): UnityEngine.Events (UnityEvent, UnityAction and their generic forms).
 //
-// Only runtime listeners exist (AddListener / RemoveListener / RemoveAllListeners / Invoke). There are no
+// Only runtime listeners exist (AddListener / RemoveAllListeners / Invoke). There are no
 // persistent (inspector-wired) listeners: GetPersistentEventCount is 0 and SetPersistentListenerState has nothing to switch.
 // The runtime listener list is [System.NonSerialized]: Object.Instantiate of a component holding a UnityEvent
 // (for example a Button's onClick) gives the copy an empty listener list, as Unity does for runtime listeners.

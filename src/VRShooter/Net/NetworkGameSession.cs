@@ -359,13 +359,20 @@ namespace VRShooter.Net
         {
             var manager = NetworkManager.Singleton;
             if (Role == NetRole.Offline || manager == null) return;
-            if (Role == NetRole.Host && clientId != manager.LocalClientId) return;
+            // During a run the banner tells this side that the other one has gone.
+            bool inRun = VRShooter.Core.GameManager.Instance != null;
+            if (Role == NetRole.Host && clientId != manager.LocalClientId)
+            {
+                if (inRun) UI.ArcadeFeedbackUI.ShowWeapon("PLAYER LEFT", "A GUEST LEFT THE SESSION", new Color(1f, 0.84f, 0.2f));
+                return;
+            }
 
             if (!string.IsNullOrEmpty(manager.DisconnectReason)) LastError = manager.DisconnectReason;
             else if (Role == NetRole.Host) LastError = "The session stopped.";
             else if (_joined) LastError = "Lost the connection to the host.";
             Role = NetRole.Offline;
             _joined = false;
+            if (inRun) UI.ArcadeFeedbackUI.ShowWeapon("SESSION ENDED", LastError.ToUpperInvariant(), new Color(1f, 0.42f, 0.34f));
         }
     }
 }
