@@ -1,5 +1,5 @@
 // Stand-in of Unity.Collections: FixedString32Bytes / FixedString64Bytes - unmanaged, fixed-size UTF-8 strings
-// (a ushort length and the bytes inline: 29 / 61 bytes of text), with string round-trip, equality and ToString.
+// (a ushort length and the bytes inline: 29 / 61 bytes of text), with string round-trip and ToString (equality on the 32).
 // A string longer than the capacity is cut at the last whole UTF-8 character that fits (Unity's release behaviour;
 // the editor throws).
 using System;
@@ -40,7 +40,7 @@ namespace Unity.Collections
     }
 
     [Serializable]
-    public struct FixedString32Bytes : IEquatable<FixedString32Bytes>, IComparable<FixedString32Bytes>, IEquatable<string>
+    public struct FixedString32Bytes : IEquatable<FixedString32Bytes>, IEquatable<string>
     {
         public const int UTF8MaxLengthInBytes = 29;
 
@@ -81,17 +81,10 @@ namespace Unity.Collections
             h.AddBytes(span.Slice(0, utf8LengthInBytes));
             return h.ToHashCode();
         }
-
-        public int CompareTo(FixedString32Bytes other)
-        {
-            ReadOnlySpan<byte> a = bytes;
-            ReadOnlySpan<byte> b = other.bytes;
-            return a.Slice(0, utf8LengthInBytes).SequenceCompareTo(b.Slice(0, other.utf8LengthInBytes));
-        }
     }
 
     [Serializable]
-    public struct FixedString64Bytes : IEquatable<FixedString64Bytes>, IComparable<FixedString64Bytes>, IEquatable<string>
+    public struct FixedString64Bytes
     {
         public const int UTF8MaxLengthInBytes = 61;
 
@@ -110,34 +103,6 @@ namespace Unity.Collections
         {
             ReadOnlySpan<byte> span = bytes;
             return Encoding.UTF8.GetString(span.Slice(0, utf8LengthInBytes));
-        }
-
-        public bool Equals(FixedString64Bytes other)
-        {
-            if (utf8LengthInBytes != other.utf8LengthInBytes) return false;
-            ReadOnlySpan<byte> a = bytes;
-            ReadOnlySpan<byte> b = other.bytes;
-            return a.Slice(0, utf8LengthInBytes).SequenceEqual(b.Slice(0, utf8LengthInBytes));
-        }
-
-        public bool Equals(string other) => ToString() == (other ?? "");
-
-        public override bool Equals(object obj)
-            => obj is FixedString64Bytes f ? Equals(f) : obj is string s && Equals(s);
-
-        public override int GetHashCode()
-        {
-            ReadOnlySpan<byte> span = bytes;
-            var h = new HashCode();
-            h.AddBytes(span.Slice(0, utf8LengthInBytes));
-            return h.ToHashCode();
-        }
-
-        public int CompareTo(FixedString64Bytes other)
-        {
-            ReadOnlySpan<byte> a = bytes;
-            ReadOnlySpan<byte> b = other.bytes;
-            return a.Slice(0, utf8LengthInBytes).SequenceCompareTo(b.Slice(0, other.utf8LengthInBytes));
         }
     }
 }
