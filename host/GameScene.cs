@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -17,7 +18,7 @@ namespace VRShooter.Host
     /// </summary>
     public static partial class Scenes
     {
-        static string DataFolder => Path.Combine(System.AppContext.BaseDirectory, "Data");
+        internal static string DataFolder => Path.Combine(System.AppContext.BaseDirectory, "Data");
 
         /// <summary>A data asset of the game's own design, read as the editor would load it.</summary>
         public static T Asset<T>(string relativePath) where T : ScriptableObject
@@ -28,22 +29,29 @@ namespace VRShooter.Host
             return asset;
         }
 
+        /// <summary>The enemy catalogue: one definition a file in Data/Enemies, each with its prefab.</summary>
+        public static IEnumerable<EnemyDefinition> Enemies()
+        {
+            foreach (string file in Directory.GetFiles(Path.Combine(DataFolder, "Enemies"), "*.json"))
+            {
+                var def = Asset<EnemyDefinition>(Path.Combine("Enemies", Path.GetFileName(file)));
+                def.prefab = Prefabs.Enemy(def);
+                yield return def;
+            }
+        }
+
         static void BuildGame()
         {
             Basics(withCamera: false);
             Ui.EventSystem();
 
             var director = new GameObject("WaveDirector").AddComponent<WaveDirector>();
-            foreach (string file in Directory.GetFiles(Path.Combine(DataFolder, "Enemies"), "*.json"))
-            {
-                var def = Asset<EnemyDefinition>(Path.Combine("Enemies", Path.GetFileName(file)));
-                def.prefab = Prefabs.Enemy(def);
-                director.enemyCatalogue.Add(def);
-            }
+            director.enemyCatalogue.AddRange(Enemies());
             director.bossPrefab = Prefabs.Boss();
-            director.coinBonusPrefab = Prefabs.Bonus("Coin", PrimitiveType.Cylinder, new Color(1f, 0.84f, 0.2f));
-            director.cherryBonusPrefab = Prefabs.Bonus("Cherry", PrimitiveType.Sphere, new Color(0.9f, 0.1f, 0.2f));
-            director.uapPrefab = Prefabs.Bonus("UAP", PrimitiveType.Capsule, new Color(0.6f, 1f, 0.7f));
+            GameObject[] bonuses = Prefabs.Bonuses();
+            director.coinBonusPrefab = bonuses[0];
+            director.cherryBonusPrefab = bonuses[1];
+            director.uapPrefab = bonuses[2];
             Prefabs.PowerUps();
 
             var field = new GameObject("MushroomField").AddComponent<MushroomField>();
@@ -75,8 +83,10 @@ namespace VRShooter.Host
             player.transform.position = new Vector3(0f, 1f, 0f);
             var body = player.AddComponent<Rigidbody>();
             body.isKinematic = true;
+            // The body spans 1.7 either side of the pivot, down to the floor the boundary field marks
+            // (PlayerBoundaryField, GroundY - 1.7), as PlayerController's own span without a capsule.
             var capsule = player.AddComponent<CapsuleCollider>();
-            capsule.height = 1.8f;
+            capsule.height = 3.4f;
             capsule.radius = 0.4f;
             var controller = player.AddComponent<PlayerController>();
             player.AddComponent<PlayerHealth>();

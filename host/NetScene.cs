@@ -1,4 +1,3 @@
-using System.IO;
 using Unity.Netcode;
 using UnityEngine;
 using VRShooter.Enemies;
@@ -21,12 +20,9 @@ namespace VRShooter.Host
             manifest.name = "NetworkPrefabManifest";
             manifest.prefabs.Add(PlayerPrefab());
             manifest.prefabs.Add(StatePrefab());
-            foreach (string file in Directory.GetFiles(Path.Combine(System.AppContext.BaseDirectory, "Data", "Enemies"), "*.json"))
-                manifest.prefabs.Add(Prefabs.Enemy(Scenes.Asset<EnemyDefinition>(Path.Combine("Enemies", Path.GetFileName(file)))));
+            foreach (EnemyDefinition def in Scenes.Enemies()) manifest.prefabs.Add(def.prefab);
             manifest.prefabs.Add(Prefabs.Boss());
-            manifest.prefabs.Add(Prefabs.Bonus("Coin", PrimitiveType.Cylinder, new Color(1f, 0.84f, 0.2f)));
-            manifest.prefabs.Add(Prefabs.Bonus("Cherry", PrimitiveType.Sphere, new Color(0.9f, 0.1f, 0.2f)));
-            manifest.prefabs.Add(Prefabs.Bonus("UAP", PrimitiveType.Capsule, new Color(0.6f, 1f, 0.7f)));
+            manifest.prefabs.AddRange(Prefabs.Bonuses());
             manifest.shotPrefabs.Add(Prefabs.EnemyShot());
             Resources.Register("Net/NetworkPrefabManifest", manifest);
             if (Resources.Load<GameObject>("AstroDude/PlayerAvatar") == null) Resources.Register("AstroDude/PlayerAvatar", Avatar());

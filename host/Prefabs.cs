@@ -3,7 +3,9 @@ using System.IO;
 using UnityEngine;
 using VRShooter.Core;
 using VRShooter.Enemies;
+using VRShooter.Mushrooms;
 using VRShooter.Net;
+using VRShooter.Player;
 
 namespace VRShooter.Host
 {
@@ -68,6 +70,9 @@ namespace VRShooter.Host
             var head = new GameObject("Head");
             head.transform.SetParent(go.transform, false);
             head.transform.localPosition = new Vector3(0f, 0.3f, 0.5f);
+            // A trigger, as the game's raycasts and blasts expect (they collide with triggers): the
+            // player's kinematic body only hears a trigger's contact.
+            go.GetComponent<Collider>().isTrigger = true;
             go.AddComponent<EnemyBase>();
             return go;
         }
@@ -80,7 +85,7 @@ namespace VRShooter.Host
             go.transform.localScale = Vector3.one * 3f;
             go.tag = "Enemy";
             var boss = go.AddComponent<BossController>();
-            JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "Data", "Boss", "BossStinger.json")), boss);
+            JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Scenes.DataFolder, "Boss", "BossStinger.json")), boss);
 
             Transform[] muzzles = new Transform[2];
             BossWeakPoint[] weak = new BossWeakPoint[2];
@@ -114,7 +119,15 @@ namespace VRShooter.Host
             return go;
         }
 
-        public static GameObject Bonus(string name, PrimitiveType type, Color color)
+        /// <summary>The bonus targets WaveDirector flies over the field: the coin, the cherry and the UAP.</summary>
+        public static GameObject[] Bonuses() => new[]
+        {
+            Bonus("Coin", PrimitiveType.Cylinder, new Color(1f, 0.84f, 0.2f)),
+            Bonus("Cherry", PrimitiveType.Sphere, new Color(0.9f, 0.1f, 0.2f)),
+            Bonus("UAP", PrimitiveType.Capsule, new Color(0.6f, 1f, 0.7f))
+        };
+
+        static GameObject Bonus(string name, PrimitiveType type, Color color)
         {
             return Once(name, () => Networked(Shape(name, type, color)));
         }
@@ -125,14 +138,20 @@ namespace VRShooter.Host
             if (Resources.Load<GameObject>("PowerUps/1UP") != null) return;
             GameObject life = Shape("1UP", PrimitiveType.Cube, new Color(0.28f, 1f, 0.42f));
             life.transform.localScale = new Vector3(1.1f, 0.55f, 0.3f);
+            // Each carries its pickup, so one a mushroom drops is shot or claimed as the spawned ones are.
+            life.AddComponent<ExtraLifePickup>();
             Resources.Register("PowerUps/1UP", life);
-            Resources.Register("PowerUps/Skull", Shape("Skull", PrimitiveType.Sphere, new Color(0.45f, 1f, 0.35f)));
+            GameObject skull = Shape("Skull", PrimitiveType.Sphere, new Color(0.45f, 1f, 0.35f));
+            skull.AddComponent<SkullTrapPickup>();
+            Resources.Register("PowerUps/Skull", skull);
         }
 
         public static GameObject Mushroom()
         {
             GameObject go = Shape("Mushroom", PrimitiveType.Cylinder, new Color(0.9f, 0.3f, 0.5f));
             go.layer = LayerMask.NameToLayer("Mushroom");
+            // What a shot mushroom may drop: the pickup models the Game scene already holds.
+            go.AddComponent<Mushroom>().dropPrefabs = new[] { Resources.Load<GameObject>("PowerUps/1UP"), Resources.Load<GameObject>("PowerUps/Skull") };
             go.transform.localScale = new Vector3(1.2f, 0.6f, 1.2f);
             return go;
         }

@@ -43,6 +43,10 @@ namespace VRShooter.Host
             MainMenuUI menu = canvas.gameObject.AddComponent<MainMenuUI>();
             Transform root = canvas.transform;
             Ui.Label(root, "Title", GameFlavor.ProductName, 72);
+            // The logo and its baked halo are missing art: blank placeholders under the names the code looks for.
+            menu.logoImage = Ui.Node(root, "Logo").AddComponent<Image>();
+            menu.logoImage.sprite = new Sprite { name = "Logo_Infest" };
+            Resources.Register("UI/Logo_Infest_Glow", new Texture2D(4, 4, TextureFormat.RGBA32, false));
 
             GameObject main = Ui.Node(root, "Main Panel");
             Ui.Button(main.transform, "START", menu.OnStartPressed);

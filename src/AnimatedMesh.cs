@@ -68,8 +68,6 @@ public class AnimatedMesh : MonoBehaviour
 
     private void ShowFrame()
     {
-        if (meshFilter == null) meshFilter = GetComponent<MeshFilter>();
-        if (meshFilter == null) return;
         Mesh mesh = currentAnimation.Meshes[frame];
         if (mesh != null) meshFilter.sharedMesh = mesh;
     }

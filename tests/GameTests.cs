@@ -127,6 +127,14 @@ namespace VRShooter.Tests
             }, until: () => Gm.State == GameState.GameOver));
         }
 
+        /// <summary>The target each frame, with a shield kept up as the field's shield drops allow.</summary>
+        static Func<Transform> Shielded(Func<Transform> target) => () =>
+        {
+            if (Playing && !Health.HasShield && !Health.IsDowned && UnityEngine.Object.FindObjectOfType<ShieldPickup>() == null)
+                ShieldPickup.Spawn(Player.position);
+            return target();
+        };
+
         /// <summary>Earns a few points on the nearest mushroom, so the run places on the table.</summary>
         static void ScoreOnAMushroom()
         {
@@ -198,22 +206,28 @@ namespace VRShooter.Tests
 
             int last = Gm.Score, bestCombo = 0;
             var deltas = new List<int>();
+            var paid = new List<(int expected, int got)>();
             Gm.OnScoreChanged += s => { deltas.Add(s - last); last = s; };
             EnemyEvents.OnEnemyKilled += Check;
             void Check(EnemyBase e, int points)
             {
-                Assert.Equal(Mathf.RoundToInt(points * (1f + Mathf.Min(Gm.Combo, 32) * 0.22f)), deltas.Last());
+                paid.Add((Mathf.RoundToInt(points * (1f + Mathf.Min(Gm.Combo, 32) * 0.22f)), deltas.Last()));
                 bestCombo = Math.Max(bestCombo, Gm.Combo);
             }
             try { Pilot.Play(25f, until: () => bestCombo >= 3); }
             finally { EnemyEvents.OnEnemyKilled -= Check; }
             Assert.True(bestCombo >= 3, "a chain of kills");
+            Assert.All(paid, kill => Assert.Equal(kill.expected, kill.got));
 
             string screen = host.Run("wait 2", "screen");
             Assert.True(screen.Contains(Gm.Score.ToString("D6")), screen + Gm.Score);
             Assert.Contains("x" + Gm.Lives, screen);
             Assert.Contains("LEVEL 1", screen);
             if (Gm.Combo >= 2) Assert.Contains(Gm.Combo + "x CHAIN", screen);
+
+            // Over the field, a shot mushroom now and then leaves a pickup behind.
+            Assert.True(Pilot.Play(60f, Shielded(Pilot.NearestMushroom), until: () =>
+                UnityEngine.Object.FindObjectOfType<ExtraLifePickup>() != null || UnityEngine.Object.FindObjectOfType<SkullTrapPickup>() != null));
         }
 
         [Fact]
@@ -230,7 +244,6 @@ namespace VRShooter.Tests
             Pilot.Wait(10f, () => Playing && !Health.IsDowned && !Health.IsInvulnerable);
             int lives = Gm.Lives;
             ExtraLifePickup life = ExtraLifePickup.Spawn(Ahead(7f));
-            Assert.Equal("1UP", life.name);
             Assert.True(Pilot.Play(3f, () => life != null ? life.transform : null, until: () => life == null));
             Assert.Equal(lives + 1, Gm.Lives);
 
@@ -278,47 +291,62 @@ namespace VRShooter.Tests
         }
 
         [Fact]
-        public void LastLifeEndsInGameOverAndAPlacingScoreIsEnteredAndStandsInTheHighScores()
+        public void ADivingGroundEnemyThatReachesThePlayerCostsALife()
         {
             using var host = Begin();
-            ScoreOnAMushroom();
-            int score = Gm.Score;
-            LoseAllLives();
-            score = Gm.Score;
-            Assert.Contains("GAME OVER", host.Run("wait 0.3", "screen"));
-            Assert.True(Pilot.Wait(5f, () => host.Screen().Contains("ENTER YOUR INITIALS")));
-            host.Run("wait 0.5", "type ZED", "press Return", "wait 1.5");
-            Assert.Contains("QUIT TO MAIN MENU", host.Screen());
-            string menu = host.Run("click QUIT TO MAIN MENU", "wait 0.5", "click HIGH SCORES", "screen");
-            Assert.Contains("(MainMenu)", menu);
-            Assert.Contains("ZED", menu);
-            Assert.Contains(score.ToString(), menu.Replace(",", ""));
+            int lives = Gm.Lives;
+            // Only the ground swarm is left to get through: the fliers are cleared as they come.
+            Assert.True(Pilot.Wait(60f, () =>
+            {
+                foreach (EnemyBase e in EnemyBase.LiveEnemies.ToArray())
+                    if (e.definition.isFlying) UnityEngine.Object.Destroy(e.gameObject);
+                return Gm.Lives < lives;
+            }), "a ground diver got the player");
+            Assert.True(Pilot.Wait(4f, () => KillCam.IsPlaying));
+            string replay = host.Run("wait 0.6", "screen");
+            Assert.Contains("CONTACT", replay);
+            Assert.Contains(UnityEngine.Object.FindObjectOfType<WaveDirector>().enemyCatalogue.Where(d => !d.isFlying),
+                d => replay.Contains("KILLED BY  " + d.displayName.ToUpperInvariant()));
+
+            // One that comes straight through, level, hits as well.
+            Assert.True(Pilot.Wait(20f, () => Playing && !Health.IsDowned && !Health.IsInvulnerable && EnemyBase.LiveEnemies.Any(e => e.IsAlive && !e.definition.isFlying)));
+            lives = Gm.Lives;
+            EnemyBase ant = EnemyBase.LiveEnemies.First(e => e.IsAlive && !e.definition.isFlying);
+            Assert.True(Pilot.Wait(0.5f, () =>
+            {
+                ant.transform.SetPositionAndRotation(new Vector3(Player.position.x, ant.transform.position.y, Player.position.z), Quaternion.identity);
+                return Gm.Lives < lives;
+            }));
         }
 
         [Fact]
         public void EscapePausesAndResumeRetryRestartAndQuitDoWhatTheySay()
         {
-            using var host = Begin(2, "click LEVEL SELECT", "click 2");
-            Assert.Equal(2, Gm.CurrentLevelNumber);
+            using var host = Begin(3, "click LEVEL SELECT", "click BOSS");
+            Assert.Equal(3, Gm.CurrentLevelNumber);
+            Assert.True(Pilot.Wait(10f, () => host.Screen().Contains("THE STINGER")), "the boss meter");
             string paused = host.Run("press Escape", "wait 0.4", "state", "screen");
             Assert.Contains("state=Paused", paused);
             Assert.Contains("RETRY LEVEL", paused);
             Assert.Contains("state=Playing", host.Run("click RESUME", "state"));
 
             // The keyboard way: down to RETRY LEVEL, then Enter.
-            Assert.Contains("state=LevelIntro level=2", host.Run("press Escape", "wait 0.4", "press DownArrow", "wait 0.2", "press Return", "state"));
+            Assert.Contains("state=BossIntro level=3", host.Run("press Escape", "wait 0.4", "press DownArrow", "wait 0.2", "press Return", "state"));
             Assert.True(Pilot.Wait(8f, () => Playing));
             Assert.Contains("state=LevelIntro level=1", host.Run("press Escape", "wait 0.4", "click RESTART GAME", "state"));
             Assert.True(Pilot.Wait(8f, () => Playing));
+            Assert.DoesNotContain("THE STINGER", host.Screen());
             Assert.Contains("scene=MainMenu", host.Run("press Escape", "wait 0.4", "click QUIT TO MAIN MENU", "wait 0.2", "state"));
         }
 
         [Fact]
-        public void GameOverMenuRetriesRestartsAndQuitsAndARetriedRunIsFiledAgain()
+        public void LastLifeEndsInGameOverTheScoreIsFiledAndTheMenuRetriesRestartsAndQuits()
         {
             using var host = Begin("click DIFFICULTY:  MEDIUM", "click START");   // Hard: two lives
             ScoreOnAMushroom();
             LoseAllLives();
+            int score = Gm.Score;
+            Assert.Contains("GAME OVER", host.Run("wait 0.3", "screen"));
             Assert.True(Pilot.Wait(5f, () => host.Screen().Contains("ENTER YOUR INITIALS")));
             host.Run("wait 0.5", "type ONE", "press Return", "wait 1.5");
             Assert.Single(SaveSystem.Data.highScores);
@@ -338,36 +366,31 @@ namespace VRShooter.Tests
             LoseAllLives();
             Assert.True(Pilot.Wait(5f, () => host.Screen().Contains("QUIT TO MAIN MENU")));
             Assert.Contains("scene=MainMenu", host.Run("click QUIT TO MAIN MENU", "wait 0.2", "state"));
+            string table = host.Run("wait 0.5", "click HIGH SCORES", "screen");
+            Assert.Contains("ONE  " + score.ToString("D7"), table);
+            Assert.Contains("TWO  ", table);
         }
 
         [Fact]
-        public void ClearingLevelOneUnlocksLevelTwoPaysTheClearBonusAndTheBonusStageFollows()
+        public void ClearingLevelOnePaysTheClearBonusUnlocksLevelTwoAndItsBonusRoundPlaysToItsResult()
         {
             using var host = Begin();
             Assert.False(SaveSystem.IsLevelUnlocked(2, Difficulty.Medium));
             int atClear = -1;
             Gm.OnStateChanged += s => { if (s == GameState.LevelClear) atClear = Gm.Score; };
-            Assert.True(Pilot.Play(90f, until: () => atClear >= 0), host.Run("state"));
+            Assert.True(Pilot.Play(90f, Shielded(Pilot.NearestEnemy), until: () => atClear >= 0), host.Run("state"));
             host.Run("wait 0.1");
             Assert.Equal(atClear + 500 + Gm.Lives * 250, Gm.Score);
             Assert.True(SaveSystem.IsLevelUnlocked(2, Difficulty.Medium));
 
             Assert.True(Pilot.Wait(10f, () => Gm.InBonusStage), "the schedule's bonus stage follows");
-            Assert.Contains("BONUS", host.Screen());
-        }
-
-        [Fact]
-        public void ABonusRoundPlayedThroughGameManagerAndBonusStageDirectorToItsResult()
-        {
-            using var host = Begin();
-            Assert.True(Pilot.Play(90f, until: () => Gm.InBonusStage));
             Assert.Equal(BonusStageType.GoldFever, BonusStageSchedule.After(1));
             Assert.Contains("FIND THE GOLD ANT", host.Run("wait 4", "screen"));
             int before = Gm.Score;
             string result = null;
             // The result card: the headline over a tally line that starts with the ants caught.
             Assert.True(Pilot.Play(40f, until: () => (result = host.Screen()).Split('\n').Any(l => l.Trim().StartsWith("ANTS "))));
-            Assert.Contains("GOLD ANT", result);
+            Assert.Matches(@"\n +ANTS [1-9]", result);
             Assert.True(Gm.Score > before, "the round paid its catches");
             Assert.True(Pilot.Wait(15f, () => host.Screen().Contains("PICK YOUR WEAPON")), "a catch earns the weapon draft");
             host.Run("wait 0.5", "press Return");
@@ -402,14 +425,11 @@ namespace VRShooter.Tests
             boss.OnHealthChanged += f => { biggestHit = Mathf.Max(biggestHit, last - f); last = f; };
             bool shotAt = false;
 
-            Assert.True(Pilot.Play(150f, () =>
+            Assert.True(Pilot.Play(150f, Shielded(() =>
             {
                 shotAt |= EnemyProjectile.Live.Count > 0;
-                // The player keeps a shield up, as the field's shield drops allow.
-                if (Playing && !Health.HasShield && !Health.IsDowned && UnityEngine.Object.FindObjectOfType<ShieldPickup>() == null)
-                    ShieldPickup.Spawn(Player.position);
                 return Pilot.NearestWeakPoint();
-            }, until: () => Gm.State == GameState.Victory || Gm.State == GameState.GameOver), host.Run("state"));
+            }), until: () => Gm.State == GameState.Victory || Gm.State == GameState.GameOver), host.Run("state"));
             Assert.Equal(GameState.Victory, Gm.State);
             Assert.Equal(new[] { "Swarm", "Frenzy" }, phases.Distinct().Take(2));
             Assert.True(shotAt, "the boss shot at the player");

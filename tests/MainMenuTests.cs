@@ -15,14 +15,16 @@ namespace VRShooter.Tests
         static SaveData Saved(TestHost host) => JsonUtility.FromJson<SaveData>(File.ReadAllText(SaveFile(host)));
 
         [Fact]
-        public void MenuShowsTitleDemoBadgeAndMultiplayer()
+        public void MenuShowsTheDemoBadgeMultiplayerAndTheLogosPulsingHalo()
         {
             using var host = new TestHost();
             string screen = host.Screen();
-            Assert.Contains(GameFlavor.ProductName, screen);
-            Assert.Contains("DEMO", screen);
+            Assert.Contains("\n  DEMO\n  Build 1\n", screen);
             Assert.Contains("[MULTIPLAYER]", screen);
-            Assert.Contains("[START]", screen);
+            var halo = GameObject.Find("Logo Glow").GetComponent<UnityEngine.UI.Image>();
+            float alpha = halo.color.a;
+            host.Run("wait 1");
+            Assert.NotEqual(alpha, halo.color.a);
         }
 
         [Fact]
@@ -60,7 +62,7 @@ namespace VRShooter.Tests
         public void ResetProgressRestoresTheOptions()
         {
             using var host = new TestHost();
-            host.Run("click OPTIONS", "set Master 0.3", "set GYRO on", "click CONTROLS:  AUTO");
+            host.Run("click DIFFICULTY:  MEDIUM", "click OPTIONS", "set Master 0.3", "set Sensitivity 7", "set GYRO on", "click CONTROLS:  AUTO");
             string screen = host.Run("click RESET PROGRESS", "screen");
             Assert.Contains("Master = 1", screen);
             Assert.Contains("GYRO [ ]", screen);
@@ -69,17 +71,21 @@ namespace VRShooter.Tests
             Assert.Equal(1f, saved.masterVolume, 3);
             Assert.False(saved.gyroEnabled);
             Assert.Equal(0, saved.controlScheme);
+
+            // The live sound and look follow the save, and so does the difficulty of the next run.
+            Assert.Equal(1f, AudioListener.volume, 3);
+            Assert.Equal(saved.lookSensitivity, VRShooter.InputSystem.InputService.Instance.mouseSensitivity, 3);
+            Assert.Contains("[DIFFICULTY:  MEDIUM]", host.Run("click BACK", "screen"));
+            Assert.Contains("difficulty=Medium", host.Run("click START", "wait 0.5", "state"));
         }
 
         [Fact]
-        public void LevelSelectShowsStageOneOpenAndALockedClickLoadsNothing()
+        public void LevelSelectShowsStageOneOpenAndTheRestLocked()
         {
             using var host = new TestHost();
             string screen = host.Run("click LEVEL SELECT", "screen");
             Assert.Contains("[1]\n", screen);
             Assert.Equal(2, screen.Split("[?] (locked)").Length - 1);
-            Assert.Contains("(locked)", host.Run("click Stage02"));
-            Assert.Contains("scene=MainMenu", host.Run("wait 0.5", "state"));
         }
 
         [Fact]

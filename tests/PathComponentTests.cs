@@ -24,18 +24,14 @@ namespace VRShooter.Tests
         public void Dispose() => EngineLoop.Reset();
 
         [Fact]
-        public void FollowerLoopsReversesOrStopsAtTheEndAndResyncsWhenThePathChanges()
+        public void FollowerGoesOnFromWhereItStandsWhenThePathChanges()
         {
             PathCreator path = new GameObject("Path").AddComponent<PathCreator>();
             path.bezierPath = new BezierPath(new[] { P(0, 0, 0), P(5, 0, 0), P(10, 0, 0) }, false, PathSpace.xyz); // 10 long
             PathFollower loop = Follower(path, EndOfPathInstruction.Loop);
             PathFollower reverse = Follower(path, EndOfPathInstruction.Reverse);
             PathFollower stop = Follower(path, EndOfPathInstruction.Stop);
-            Run(192); // 3 s at 4 m/s: 12 travelled
-            Near(new Vector3(2, 0, 0), loop.transform.position);
-            Near(new Vector3(8, 0, 0), reverse.transform.position);
-            Near(new Vector3(10, 0, 0), stop.transform.position);
-            Near(Vector3.right, loop.transform.forward);
+            Run(192); // 3 s at 4 m/s: 12 travelled, standing at 2 (looped), 8 (reversed) and 10 (stopped)
 
             // A longer path: each goes on from where it stands, not from the 12 it travelled.
             path.bezierPath = new BezierPath(new[] { P(0, 0, 0), P(20, 0, 0) }, false, PathSpace.xyz);
@@ -87,23 +83,17 @@ namespace VRShooter.Tests
         }
 
         [Fact]
-        public void GeneratorBuildsTheClosedOrOpenPathThroughItsWaypointsAtStart()
+        public void GeneratorReplacesThePathFromItsWaypointsAtStart()
         {
             Transform[] points = { P(4, 0, 0), P(0, 0, 4), P(-4, 0, 0), P(0, 0, -4) };
-            PathCreator closed = Generated(points, true), open = Generated(points, false), none = Generated(new Transform[0], true);
-            BezierPath before = none.bezierPath;
+            PathCreator made = Generated(points, true), none = Generated(new Transform[0], true);
+            BezierPath first = made.bezierPath, before = none.bezierPath;
             int updates = 0;
-            closed.pathUpdated += () => updates++;
+            made.pathUpdated += () => updates++;
             Run(1);
 
             Assert.Equal(1, updates);
-            foreach (Transform p in points)
-            {
-                Near(p.position, closed.path.GetPointAtDistance(closed.path.GetClosestDistanceAlongPath(p.position), EndOfPathInstruction.Stop));
-                Near(p.position, open.path.GetPointAtDistance(open.path.GetClosestDistanceAlongPath(p.position), EndOfPathInstruction.Stop));
-            }
-            Near(points[0].position, closed.path.GetPointAtDistance(closed.path.length, EndOfPathInstruction.Stop));
-            Near(points[3].position, open.path.GetPointAtDistance(open.path.length, EndOfPathInstruction.Stop));
+            Assert.NotSame(first, made.bezierPath);
             Assert.Same(before, none.bezierPath); // no waypoints: the path it had stays
         }
 

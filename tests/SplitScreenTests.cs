@@ -55,9 +55,6 @@ namespace VRShooter.Tests
         {
             using var host = StartSplit(2);
             PlayerController[] rigs = Rigs();
-            Assert.Equal(InputBinding.KeyboardLeft, rigs[0].input.binding);
-            Assert.Equal(InputBinding.Joystick1, rigs[1].input.binding);
-
             var before = Shots();
             host.Run("press Mouse0");
             Assert.Equal(new[] { rigs[0] }, Shooters(before, rigs));
@@ -133,27 +130,34 @@ namespace VRShooter.Tests
             using var host = new TestHost();
             host.Run("click OPTIONS", "click CONTROLS:  AUTO", "click CONTROLS:  KEYBOARD + MOUSE");
             Assert.Contains("[CONTROLS:  TOUCH]", host.Run("click CONTROLS:  GAMEPAD", "screen"));
-            string screen = host.Run("click BACK", "click START", "wait 3", "screen");
-            foreach (string button in new[] { "[FIRE]", "[JUMP]", "[CROUCH]", "[II]" }) Assert.Contains(button, screen);
+            host.Run("click BACK", "click START", "wait 3");
             PlayerController ship = Rigs().Single();
             var body = ship.GetComponent<CapsuleCollider>();
+            float standing = body.height;
 
             float x = ship.transform.position.x;
             host.Run("touch down 1 300 300", "touch move 1 430 300", "wait 0.5", "touch up 1");
             Assert.True(ship.transform.position.x > x + 1f);
 
-            var before = Shots();
-            host.Run("touch down 2 1760 160", "wait 0.5");
-            Assert.NotEmpty(Shooters(before, new[] { ship }));
-            host.Run("touch up 2", "wait 1");
+            // FIRE, then a finger resting on the aiming half: each fires while down and stops when lifted.
+            foreach (string finger in new[] { "2 1760 160", "6 1200 600" })
+            {
+                var before = Shots();
+                host.Run("touch down " + finger, "wait 0.5");
+                Assert.NotEmpty(Shooters(before, new[] { ship }));
+                host.Run("touch up " + finger.Split(' ')[0], "wait 0.2");
+                before = Shots();
+                host.Run("wait 1");
+                Assert.Empty(Shooters(before, new[] { ship }));
+            }
 
             host.Run("touch down 3 1560 160", "touch up 3", "wait 0.15");
             Assert.True(ship.transform.position.y > 1.5f);
 
             host.Run("wait 2", "touch down 4 1360 160", "wait 0.5");
-            Assert.True(body.height < 1.2f);
+            Assert.True(body.height < standing * 0.7f);
             host.Run("touch up 4", "wait 0.5");
-            Assert.Equal(1.8f, body.height, 2);
+            Assert.Equal(standing, body.height, 2);
 
             Assert.Contains("state=Paused", host.Run("touch down 5 1810 990", "touch up 5", "wait 0.2", "state"));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -22,7 +23,12 @@ namespace VRShooter.Tests
         {
             using var host = StartWithConfig("{\"enabled\": true, \"seconds\": 3, \"fps\": 10, \"outDir\": \"OUT\"}");
             Screen.SetResolution(320, 180, false); // a small screen keeps the 30 real JPEG encodes quick
-            string state = host.Run("wait 4", "state");
+            // The rig's own input strafes and walks the player while it records.
+            var at = new System.Collections.Generic.List<Vector3>();
+            Pilot.Wait(4f, () => { at.AddRange(UnityEngine.Object.FindObjectsOfType<VRShooter.Player.PlayerController>().Select(p => p.transform.position)); return false; });
+            Assert.True(at.Max(p => p.x) - at.Min(p => p.x) > 1f, "strafed");
+            Assert.True(at.Max(p => p.z) - at.Min(p => p.z) > 1f, "moved in depth");
+            string state = host.Run("state");
             Assert.Contains("scene=Game state=Playing level=1 ", state);
             Assert.True(int.Parse(Regex.Match(state, @"score=(\d+)").Groups[1].Value) > 0, state);
             Assert.Equal(10, Time.captureFramerate);

@@ -454,7 +454,7 @@ namespace VRShooter.Core
                 // credits its own client id, or 0 when no NetworkManager exists.
                 ulong who = ShotCredit.Active ? ShotCredit.ClientId
                             : (nm != null ? nm.LocalClientId : 0UL);
-                mirror.CreditPoints(who, amount, ShotCredit.Active ? null : PlayerIdentity.Name);
+                mirror.CreditPoints(who, amount, null);
             }
             else if (seat == LocalSeat)
             {

@@ -20,8 +20,8 @@ namespace VRShooter.Core
         const int MaxPoints = 16;
 
         /// <summary>
-        /// Shared by every arc; the tint rides on the line's vertex colours, so no arc owns a
-        /// material and nothing is left to free.
+        /// Shared by every arc and thunder bolt; the tint rides on the line's vertex colours, so
+        /// none owns a material and nothing is left to free.
         /// </summary>
         static Material _material;
 
@@ -43,19 +43,20 @@ namespace VRShooter.Core
             arc._color = color;
             // Point count grows with length, so a long jump is as kinked as a short one.
             int points = Mathf.Clamp(Mathf.RoundToInt(Vector3.Distance(from, to) * PointsPerUnit) + 2, MinPoints, MaxPoints);
-            arc._glow = arc.BuildLine("Arc Glow", points, 0.26f);
-            arc._core = arc.BuildLine("Arc Core", points, 0.07f);
+            arc._glow = BuildLine(go.transform, "Arc Glow", points, 0.26f, true);
+            arc._core = BuildLine(go.transform, "Arc Core", points, 0.07f, true);
             arc.Crackle();
             arc.ApplyColors(1f);
             return arc;
         }
 
-        LineRenderer BuildLine(string name, int points, float width)
+        /// <summary>One crackling line under <paramref name="parent"/>, on the shared material, tinted by its vertex colours.</summary>
+        internal static LineRenderer BuildLine(Transform parent, string name, int points, float width, bool worldSpace)
         {
             var go = new GameObject(name);
-            go.transform.SetParent(transform, false);
+            go.transform.SetParent(parent, false);
             var line = go.AddComponent<LineRenderer>();
-            line.useWorldSpace = true;
+            line.useWorldSpace = worldSpace;
             line.positionCount = points;
             line.widthMultiplier = width;
             line.numCapVertices = 2;

@@ -38,7 +38,7 @@ namespace VRShooter.Core
             else if (evt == AudioEvent.PlayerHit || evt == AudioEvent.ShieldBroken) { start = 150f; end = 55f; duration = .27f; noise = .48f; }
             else if (evt == AudioEvent.PlayerDeath || evt == AudioEvent.GameOver) { start = 300f; end = 42f; duration = .62f; noise = .22f; }
             else if (evt == AudioEvent.PowerUpCollect || evt == AudioEvent.ExtraLife || evt == AudioEvent.CoinCollect) { start = 480f; end = 1320f; duration = .3f; noise = .02f; }
-            else if (evt == AudioEvent.LevelClear || evt == AudioEvent.Victory || evt == AudioEvent.HighScore) { start = 520f; end = 1560f; duration = .55f; noise = 0f; }
+            else if (evt == AudioEvent.LevelClear || evt == AudioEvent.Victory) { start = 520f; end = 1560f; duration = .55f; noise = 0f; }
             else if (evt == AudioEvent.RocketLaunch) { start = 260f; end = 620f; duration = .42f; noise = .62f; }
             else if (evt == AudioEvent.RocketExplode) { start = 190f; end = 38f; duration = .78f; noise = .72f; }
             else if (evt == AudioEvent.ThunderShot) { start = 1650f; end = 420f; duration = .16f; noise = .58f; }

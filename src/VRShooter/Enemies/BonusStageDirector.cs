@@ -51,7 +51,6 @@ namespace VRShooter.Enemies
         /// frame, which is how Abort ends a Run hosted on GameManager's coroutine.
         /// </summary>
         int _token;
-        bool _running;
         bool _spawnDone;
 
         BonusStageType _type;
@@ -80,8 +79,6 @@ namespace VRShooter.Enemies
 
         BonusStageUI _ui;
         BonusPowerUpChoiceUI _draft;
-
-        public bool IsRunning => _running;
 
         public static BonusStageDirector Ensure()
         {
@@ -117,7 +114,6 @@ namespace VRShooter.Enemies
             DifficultyProfile difficulty, int afterLevel)
         {
             int token = Begin(type, round, bounds, player, difficulty, afterLevel);
-            _running = true;
             _ui = BonusStageUI.Ensure();
 
             float intro = _ui.ShowIntro(type, Mathf.Max(1, round), Mathf.Max(1, BonusStageSchedule.Count));
@@ -173,7 +169,6 @@ namespace VRShooter.Enemies
                 GiveWeapon(_draft.Chosen);
             }
 
-            _running = false;
             DestroyTemplates();
         }
 
@@ -181,7 +176,6 @@ namespace VRShooter.Enemies
         public void Abort()
         {
             _token++;
-            _running = false;
             StopAllCoroutines();
             ClearFlyers();
             DestroyTemplates();
@@ -684,7 +678,6 @@ namespace VRShooter.Enemies
             Abort();
             _type = type;
             _round = Mathf.Max(1, roundNumber);
-            _running = true;
             _ui = BonusStageUI.Ensure();
             StartCoroutine(GuestClock(type, _ui.ShowIntro(type, _round, Mathf.Max(1, BonusStageSchedule.Count)), _token));
         }
@@ -707,7 +700,6 @@ namespace VRShooter.Enemies
         {
             _token++;
             StopAllCoroutines();
-            _running = false;
             int token = _token;
             if (_ui == null) _ui = BonusStageUI.Ensure();
             float card = _ui.ShowResult(headline, detail, perfect);

@@ -2294,9 +2294,10 @@ namespace VRShooter.Enemies
             LiveEnemies.Remove(this);
             // Slots are released again here, in case the object is deactivated by something other
             // than Die, Escape or Despawn. Both release methods do nothing if no slot is held.
-            if (_state == EnemyState.Diving) ActiveDiverCount = Mathf.Max(0, ActiveDiverCount - 1);
             ReleaseAttackSlot();
             ReleaseCircleSlot();
+            // A diver gives back its count the same way.
+            if (_state == EnemyState.Diving) ActiveDiverCount = Mathf.Max(0, ActiveDiverCount - 1);
             // A hit flash cut short here would otherwise hold a coroutine handle that no longer
             // runs.
             if (_flashRoutine != null)

@@ -183,7 +183,7 @@ namespace VRShooter.InputSystem
         void Update()
         {
             // One-frame presses and per-frame axes are reset before reading; FireHeld is left
-            // alone because every reader assigns it, except touch, which only ever sets it.
+            // alone because every reader assigns it.
             FirePressed = false;
             JumpPressed = false;
             CrouchHeld = false;
@@ -481,6 +481,7 @@ namespace VRShooter.InputSystem
         private void ReadTouch(bool useGyro)
         {
             StickActive = false;
+            FireHeld = false;
 
             // With the default 0.42 on a 1920-pixel-wide screen, only touches starting left of x =
             // 806.4 can claim the stick.

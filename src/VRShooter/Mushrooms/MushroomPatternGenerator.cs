@@ -30,7 +30,7 @@ namespace VRShooter.Mushrooms
             // Negative counts are treated as zero, which yields an empty list, since no perimeter
             // is reserved below 20.
             count = Mathf.Max(0, count);
-            // None picks a pattern from the seed, so the same seed always gives the same shape.
+            // Random picks a pattern from the seed, so the same seed always gives the same shape.
             // Abs keeps the index non-negative; int.MinValue would still overflow Abs.
             if (type == MushroomPatternType.Random) type = All[Mathf.Abs(seed) % All.Length];
 

@@ -121,36 +121,13 @@ namespace VRShooter.Net
         }
 
         /// <summary>Books a relay, then hosts through it. The outcome is in <see cref="Relay"/>.</summary>
-        public IEnumerator HostViaRelay(int maxPlayers)
-        {
-            Leave();
-            LastError = string.Empty;
-            int attempt = _attempt;
-
-            var manager = Prepare();
-            yield return _relay.Host(Transport(manager), maxPlayers);
-            if (attempt != _attempt) yield break;
-
-            if (_relay.State != RelayLink.Status.Ready)
-            {
-                LastError = _relay.Detail;
-                yield break;
-            }
-
-            _viaRelay = true;
-            StartHost(manager, "Could not start hosting through the relay.");
-        }
+        public IEnumerator HostViaRelay(int maxPlayers) =>
+            ViaRelay(transport => _relay.Host(transport, maxPlayers), manager => StartHost(manager, "Could not start hosting through the relay."));
 
         /// <summary>Joins the host a friend code points at.</summary>
         public bool JoinWithFriendCode(string code)
         {
-            string address;
-            ushort port;
-            if (!FriendCode.TryDecode(code, out address, out port))
-            {
-                LastError = "That code is not valid. Check for a mistyped character.";
-                return false;
-            }
+            FriendCode.TryDecode(code, out string address, out ushort port);
             return JoinWifi(address, port);
         }
 
@@ -176,14 +153,17 @@ namespace VRShooter.Net
         }
 
         /// <summary>Resolves a relay join code, then connects through the relay.</summary>
-        public IEnumerator JoinViaRelay(string code)
+        public IEnumerator JoinViaRelay(string code) => ViaRelay(transport => _relay.Join(transport, code), StartClient);
+
+        /// <summary>Books or resolves the relay with <paramref name="book"/>, then starts through it unless Leave came first.</summary>
+        IEnumerator ViaRelay(System.Func<UnityTransport, IEnumerator> book, System.Func<NetworkManager, bool> start)
         {
             Leave();
             LastError = string.Empty;
             int attempt = _attempt;
 
             var manager = Prepare();
-            yield return _relay.Join(Transport(manager), code);
+            yield return book(Transport(manager));
             if (attempt != _attempt) yield break;
 
             if (_relay.State != RelayLink.Status.Ready)
@@ -193,7 +173,7 @@ namespace VRShooter.Net
             }
 
             _viaRelay = true;
-            StartClient(manager);
+            start(manager);
         }
 
         /// <summary>
@@ -359,20 +339,13 @@ namespace VRShooter.Net
         {
             var manager = NetworkManager.Singleton;
             if (Role == NetRole.Offline || manager == null) return;
-            // During a run the banner tells this side that the other one has gone.
-            bool inRun = VRShooter.Core.GameManager.Instance != null;
-            if (Role == NetRole.Host && clientId != manager.LocalClientId)
-            {
-                if (inRun) UI.ArcadeFeedbackUI.ShowWeapon("PLAYER LEFT", "A GUEST LEFT THE SESSION", new Color(1f, 0.84f, 0.2f));
-                return;
-            }
+            if (Role == NetRole.Host && clientId != manager.LocalClientId) return;
 
             if (!string.IsNullOrEmpty(manager.DisconnectReason)) LastError = manager.DisconnectReason;
             else if (Role == NetRole.Host) LastError = "The session stopped.";
             else if (_joined) LastError = "Lost the connection to the host.";
             Role = NetRole.Offline;
             _joined = false;
-            if (inRun) UI.ArcadeFeedbackUI.ShowWeapon("SESSION ENDED", LastError.ToUpperInvariant(), new Color(1f, 0.42f, 0.34f));
         }
     }
 }

@@ -75,7 +75,7 @@ namespace VRShooter.Paths
         /// settles in the play space — waves and shoals each get a distinct formation spot.</summary>
         public static FlightPath Build(PathShape shape, PlayfieldBounds b, Vector2 endPoint, bool mirrored)
         {
-            // None means pick any shape at random.
+            // Random means pick any shape at random.
             if (shape == PathShape.Random) shape = RandomShape();
             List<Vector2> points = Generate(shape, b, endPoint);
 

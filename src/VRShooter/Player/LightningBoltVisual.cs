@@ -6,7 +6,7 @@ namespace VRShooter.Player
     /// The look of a thunder round: a jagged bolt trailing back from the round's head along its
     /// local -Z, drawn as two local-space LineRenderers (a hot core inside a soft glow). The
     /// zig-zag re-rolls every few frames so it crackles in flight. It lives and dies with the
-    /// round it is parented to and frees its own material.
+    /// round it is parented to.
     /// </summary>
     [DisallowMultipleComponent]
     public sealed class LightningBoltVisual : MonoBehaviour
@@ -17,7 +17,6 @@ namespace VRShooter.Player
 
         LineRenderer _core;
         LineRenderer _glow;
-        Material _material;
         Color _color = new Color(0.08f, 0.72f, 1f);
         float _length = 1.9f;
         float _nextCrackle;
@@ -29,9 +28,10 @@ namespace VRShooter.Player
             _length = Mathf.Max(0.1f, length);
             if (_core == null)
             {
-                _material = CreateMaterial();
-                _glow = BuildLine("Bolt Glow", 0.2f);
-                _core = BuildLine("Bolt Core", 0.055f);
+                // Local space, so the bolt rides along with the round without being rewritten each
+                // frame.
+                _glow = Core.MobileLightningArc.BuildLine(transform, "Bolt Glow", Points, 0.2f, false);
+                _core = Core.MobileLightningArc.BuildLine(transform, "Bolt Core", Points, 0.055f, false);
             }
             Color hot = Color.Lerp(_color, Color.white, 0.55f);
             _core.startColor = hot;
@@ -41,26 +41,8 @@ namespace VRShooter.Player
             Crackle();
         }
 
-        LineRenderer BuildLine(string name, float width)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(transform, false);
-            var line = go.AddComponent<LineRenderer>();
-            // Local space, so the bolt rides along with the round without being rewritten each
-            // frame.
-            line.useWorldSpace = false;
-            line.positionCount = Points;
-            line.widthMultiplier = width;
-            line.numCapVertices = 2;
-            line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            line.receiveShadows = false;
-            line.sharedMaterial = _material;
-            return line;
-        }
-
         void Update()
         {
-            if (_core == null) return;
             _nextCrackle -= Time.deltaTime;
             if (_nextCrackle <= 0f) Crackle();
         }
@@ -82,23 +64,6 @@ namespace VRShooter.Player
                 _core.SetPosition(i, p);
                 _glow.SetPosition(i, p);
             }
-        }
-
-        static Material CreateMaterial()
-        {
-            Shader shader = Shader.Find("Universal Render Pipeline/Particles/Unlit");
-            // Falls back to Sprites/Default when the URP particle shader is not in the build.
-            if (shader == null) shader = Shader.Find("Sprites/Default");
-            Material material = new Material(shader) { name = "Lightning Bolt" };
-            // _Surface set to 1 makes the URP material transparent so the tail's alpha shows.
-            if (material.HasProperty("_Surface")) material.SetFloat("_Surface", 1f);
-            return material;
-        }
-
-        void OnDestroy()
-        {
-            // The material was made with new, so it is freed by hand with the bolt.
-            if (_material != null) Destroy(_material);
         }
     }
 }

@@ -23,7 +23,6 @@ namespace VRShooter.Weapons
         Color _color = Color.white;
         float _size = 1f;
         float _age;
-        bool _playing;
 
         /// <summary>
         /// Parents a new, idle flash to the muzzle at its tip. Call <see cref="Play"/> to fire it.
@@ -44,8 +43,6 @@ namespace VRShooter.Weapons
         /// <summary>Builds the flash in <paramref name="color"/> and starts it burning out.</summary>
         public void Play(Color color)
         {
-            if (_playing) return;
-            _playing = true;
             _age = 0f;
             _color = color;
             _material = MakeGlowMaterial(color);
@@ -70,12 +67,6 @@ namespace VRShooter.Weapons
         {
             // Unscaled, so a hit-stop landing on the same frame does not freeze the flash open.
             _age += Time.unscaledDeltaTime;
-            // A flash attached but never played still removes itself.
-            if (!_playing)
-            {
-                if (_age >= 1f) Destroy(gameObject);
-                return;
-            }
             if (_age >= Lifetime)
             {
                 Destroy(gameObject);

@@ -25,6 +25,8 @@ namespace VRShooter.Trailer
     /// Auto-installed through a RuntimeInitializeOnLoadMethod reading a tiny
     /// JSON file, so no scene wiring is needed.
     /// </summary>
+    // After InputService's Update, whose reset zeroes the stick values the rig sets.
+    [DefaultExecutionOrder(100)]
     public sealed class TrailerCapture : MonoBehaviour
     {
         /// <summary>
@@ -154,7 +156,7 @@ namespace VRShooter.Trailer
                 // Wait (bounded) for the run to reach its intro or live play,
                 // starting it while the state machine is still idle.
                 float guard = 0f;
-                // StartRun is called on every frame the state stays in Loading or Menu, and the
+                // StartRun is called on every frame the state stays in Boot or Menu, and the
                 // loop exits on its own after 15 s of game time.
                 while (guard < 15f)
                 {

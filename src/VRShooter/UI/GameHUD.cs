@@ -271,7 +271,7 @@ namespace VRShooter.UI
             // Polls every frame because the active boss can appear or change at any time; the
             // rebind only happens when the reference differs.
             BossController boss = BossController.Active;
-            if (boss == _boundBoss) return;
+            if (ReferenceEquals(boss, _boundBoss)) return;
 
             // Unsubscribes from the previous boss before taking a new one, so a replaced boss no
             // longer drives this meter.

@@ -320,10 +320,14 @@ namespace VRShooter.UI
         public void OnResetProgress()
         {
             SaveSystem.ResetProgress();
+            _difficulty = (Difficulty)Mathf.Clamp(SaveSystem.Data.difficulty, 0, 2);
+            RefreshDifficultyLabel();
             RefreshHighScores();
             RefreshLevelButtons();
             // The reset changes the option values too, so the widgets are refilled from the save.
             BindOptionWidgets();
+            ApplyAudio();
+            ApplyInput();
             RefreshControlSchemeLabel();
             AudioManager.PlaySfx(AudioEvent.UIBack);
         }

@@ -772,8 +772,8 @@ namespace VRShooter.UI
         /// joiner's status both need to react to something that can happen at any moment: another
         /// player connecting, or the host starting the level.
         ///
-        /// Only rebuilds the roster text when the count actually changes, which is cheap enough to
-        /// call every frame while this panel is open.
+        /// Only rebuilds the roster text when the count or the names change, which is cheap enough
+        /// to call every frame while this panel is open.
         /// </summary>
         void RefreshLobby(bool force)
         {
