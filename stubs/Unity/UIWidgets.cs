@@ -519,7 +519,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
+    public class Slider : Selectable
     {
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
@@ -593,9 +593,6 @@ namespace UnityEngine.UI
             m_Value = newValue;
             if (sendCallback) onValueChanged.Invoke(newValue);
         }
-
-        public virtual void OnDrag(PointerEventData eventData) { }
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
     }
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
