@@ -1,25 +1,22 @@
-// Stand-in of the Unity engine (plain, no renderer): Camera with Unity's projection (looks down local +Z,
+// Stand-in of the Unity engine (plain, no renderer): Camera with Unity's perspective projection (looks down local +Z,
 // viewport (0,0) bottom-left, z = distance along the view axis), viewport rects and the camera lists.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1 }
 
     public class Camera : Behaviour
     {
         [SerializeField] float m_FieldOfView = 60f;
         [SerializeField] float m_NearClipPlane = 0.3f;
         [SerializeField] float m_FarClipPlane = 1000f;
-        [SerializeField] bool m_Orthographic;
-        [SerializeField] float m_OrthographicSize = 5f;
         [SerializeField] float m_Depth;
         [SerializeField] int m_CullingMask = -1;
         [SerializeField] CameraClearFlags m_ClearFlags = CameraClearFlags.Skybox;
         [SerializeField] Color m_BackgroundColor = new Color(0.192f, 0.302f, 0.475f, 0f);
         [SerializeField] Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
-        [SerializeField] float m_Aspect = -1f;
 
         public float fieldOfView { get { return m_FieldOfView; } set { m_FieldOfView = Math.Clamp(value, 1e-5f, 179f); } }
         public float nearClipPlane { get { return m_NearClipPlane; } set { m_NearClipPlane = value; } }
@@ -51,23 +48,16 @@ namespace UnityEngine
                 float w = Screen.width, h = Screen.height;
                 return new Rect(m_Rect.x * w, m_Rect.y * h, m_Rect.width * w, m_Rect.height * h);
             }
-            set
-            {
-                float w = Screen.width, h = Screen.height;
-                rect = new Rect(value.x / w, value.y / h, value.width / w, value.height / h);
-            }
         }
 
-        /// <summary>Width over height of the viewport unless set explicitly.</summary>
+        /// <summary>Width over height of the viewport.</summary>
         public float aspect
         {
             get
             {
-                if (m_Aspect > 0f) return m_Aspect;
                 Rect p = pixelRect;
                 return p.height > 0f ? p.width / p.height : 1f;
             }
-            set { m_Aspect = value; }
         }
 
         public static Camera main
@@ -127,16 +117,12 @@ namespace UnityEngine
             return t.position + t.rotation * view;
         }
 
-        float HalfHeightAt(float z)
-        {
-            if (m_Orthographic) return m_OrthographicSize;
-            return z * (float)Math.Tan(m_FieldOfView * 0.5f * Math.PI / 180.0);
-        }
+        float HalfHeightAt(float z) => z * (float)Math.Tan(m_FieldOfView * 0.5f * Math.PI / 180.0);
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 v = ToView(position);
-            float hh = HalfHeightAt(m_Orthographic ? 1f : v.z);
+            float hh = HalfHeightAt(v.z);
             float hw = hh * aspect;
             return new Vector3(0.5f + 0.5f * v.x / hw, 0.5f + 0.5f * v.y / hh, v.z);
         }
@@ -171,7 +157,7 @@ namespace UnityEngine
         public Ray ViewportPointToRay(Vector3 position)
         {
             Vector3 origin = ViewportToWorldPoint(new Vector3(position.x, position.y, m_NearClipPlane));
-            Vector3 dir = m_Orthographic ? transform.forward : (origin - transform.position);
+            Vector3 dir = origin - transform.position;
             return new Ray(origin, dir.normalized);
         }
 

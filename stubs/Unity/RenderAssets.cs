@@ -1,9 +1,9 @@
 // Stand-in of the Unity engine (plain, no renderer): rendering assets - Shader, Material, MaterialPropertyBlock,
-// Texture, Texture2D (real pixels; PNG/JPG encoding through StbImageWriteSharp), Sprite, ScreenCapture, RenderTexture,
+// Texture, Texture2D (real pixels, bilinear reads, JPEG encoding through StbImageWriteSharp), Sprite, ScreenCapture,
 // and the UnityEngine.Rendering enums.
 //
 // Shader.Find returns a named Shader for any name (no renderer to compile it). Material.HasProperty answers from a small
-// table of the properties each shader named in src declares, plus every property set on the material since.
+// table of the properties the game names for the shaders it finds, plus every property set on the material since.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,56 +13,35 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode
     {
         Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        On = 1
     }
 
     public enum LightProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes = 1
     }
 
     public enum ReflectionProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
-        Simple = 3
+        BlendProbes = 1
     }
 
     public enum BlendMode
     {
-        Zero = 0,
         One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
-        SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
-        OneMinusSrcAlpha = 10
+        SrcAlpha = 5
     }
 
     public enum RenderQueue
     {
-        Background = 1000,
-        Geometry = 2000,
-        AlphaTest = 2450,
-        GeometryLast = 2500,
-        Transparent = 3000,
-        Overlay = 4000
+        Transparent = 3000
     }
 
     public enum CullMode
     {
         Off = 0,
-        Front = 1,
         Back = 2
     }
 
@@ -71,81 +50,27 @@ namespace UnityEngine.Rendering
         UInt16 = 0,
         UInt32 = 1
     }
-
-    public enum MeshUpdateFlags
-    {
-        Default = 0,
-        DontValidateIndices = 1,
-        DontResetBoneBounds = 2,
-        DontNotifyMeshUsers = 4,
-        DontRecalculateBounds = 8
-    }
 }
 
 namespace UnityEngine
 {
     using UnityEngine.Rendering;
 
-    public enum MeshTopology
-    {
-        Triangles = 0,
-        Quads = 2,
-        Lines = 3,
-        LineStrip = 4,
-        Points = 5
-    }
-
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        ARGB4444 = 2,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5,
-        RGB565 = 7,
-        R16 = 9,
-        DXT1 = 10,
-        DXT5 = 12,
-        RGBA4444 = 13,
-        BGRA32 = 14,
-        RHalf = 15,
-        RGHalf = 16,
-        RGBAHalf = 17,
-        RFloat = 18,
-        RGFloat = 19,
-        RGBAFloat = 20,
-        R8 = 63,
-        RG16 = 62
+        RGBA32 = 4
     }
 
     public enum FilterMode
     {
         Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
-    }
-
-    public enum SpriteMeshType
-    {
-        FullRect = 0,
-        Tight = 1
-    }
-
-    public enum MaterialGlobalIlluminationFlags
-    {
-        None = 0,
-        RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3
+        Clamp = 1
     }
 
     // ------------------------------------------------------------------
@@ -156,47 +81,29 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>(StringComparer.Ordinal);
         static readonly Dictionary<string, int> s_PropertyIds = new Dictionary<string, int>(StringComparer.Ordinal);
-        static readonly List<string> s_PropertyNames = new List<string>();
 
-        // Properties the shaders named in src declare (the ones their callers probe with HasProperty).
+        // Properties of the shaders the game finds, as far as the game names them (it probes them with HasProperty).
         static readonly Dictionary<string, string[]> s_DeclaredProperties = new Dictionary<string, string[]>(StringComparer.Ordinal)
         {
-            ["Standard"] = new[] { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_Metallic", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" },
-            ["Universal Render Pipeline/Lit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Cutoff", "_Smoothness", "_Metallic", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_ReceiveShadows", "_QueueOffset" },
-            ["Universal Render Pipeline/Simple Lit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Cutoff", "_SpecColor", "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_QueueOffset" },
-            ["Universal Render Pipeline/Unlit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Cutoff", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_QueueOffset" },
-            ["Universal Render Pipeline/Particles/Unlit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Cutoff", "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_AlphaClip", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull", "_ColorMode", "_QueueOffset" },
-            ["Sprites/Default"] = new[] { "_MainTex", "_Color", "_RendererColor", "_Flip", "_AlphaTex", "_EnableExternalAlpha" },
+            ["Standard"] = new[] { "_Color", "_MainTex", "_EmissionColor", "_SrcBlend", "_DstBlend", "_ZWrite" },
+            ["Universal Render Pipeline/Lit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_EmissionColor", "_Surface", "_Blend", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" },
+            ["Universal Render Pipeline/Unlit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_Surface", "_Blend", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" },
+            ["Universal Render Pipeline/Particles/Unlit"] = new[] { "_BaseColor", "_BaseMap", "_Color", "_MainTex", "_EmissionColor", "_Surface", "_Blend", "_SrcBlend", "_DstBlend", "_ZWrite", "_Cull" },
+            ["Sprites/Default"] = new[] { "_MainTex", "_Color" },
             ["Unlit/Color"] = new[] { "_Color" },
-            ["Unlit/Texture"] = new[] { "_MainTex" },
-            ["UI/Default"] = new[] { "_MainTex", "_Color", "_StencilComp", "_Stencil", "_StencilOp", "_StencilWriteMask", "_StencilReadMask", "_ColorMask" },
             ["GUI/Text Shader"] = new[] { "_MainTex", "_Color" },
             ["VRShooter/ArcadeGlow"] = new[] { "_GlowColor", "_EdgeColor", "_Intensity", "_Alpha", "_Cull", "_SrcBlend", "_DstBlend", "_RimStrength", "_RimPower", "_ViewMask", "_ViewMaskInner", "_ViewMaskOuter", "_ViewMaskFloor", "_ScrollSpeed", "_PulseSpeed", "_PulseAmount", "_MainTex" },
             ["VRShooter/MobileFlashWhite"] = new[] { "_Color" },
         };
 
-        static readonly Dictionary<string, int> s_ShaderQueues = new Dictionary<string, int>(StringComparer.Ordinal)
-        {
-            ["Sprites/Default"] = 3000,
-            ["UI/Default"] = 3000,
-            ["GUI/Text Shader"] = 3000,
-            ["Universal Render Pipeline/Particles/Unlit"] = 3000,
-            ["VRShooter/ArcadeGlow"] = 3000,
-        };
-
         [NonSerialized] internal HashSet<int> m_Declared = new HashSet<int>();
-
-        public Shader() { }
 
         Shader(string shaderName)
         {
             name = shaderName;
             if (s_DeclaredProperties.TryGetValue(shaderName, out var props))
                 foreach (var p in props) m_Declared.Add(PropertyToID(p));
-            renderQueue = s_ShaderQueues.TryGetValue(shaderName, out int q) ? q : (int)RenderQueue.Geometry;
         }
-
-        public int renderQueue { get; private set; } = (int)RenderQueue.Geometry;
 
         public static Shader Find(string name)
         {
@@ -213,9 +120,8 @@ namespace UnityEngine
             lock (s_PropertyIds)
             {
                 if (s_PropertyIds.TryGetValue(name, out int id)) return id;
-                id = s_PropertyNames.Count + 1;
+                id = s_PropertyIds.Count + 1;
                 s_PropertyIds[name] = id;
-                s_PropertyNames.Add(name);
                 return id;
             }
         }
@@ -230,20 +136,10 @@ namespace UnityEngine
     public class Material : Object
     {
         [SerializeField] private Shader m_Shader;
-        [SerializeField] private int m_CustomRenderQueue = -1;
         [SerializeField] private Dictionary<int, float> m_Floats = new Dictionary<int, float>();
         [SerializeField] private Dictionary<int, Color> m_Colors = new Dictionary<int, Color>();
         [SerializeField] private Dictionary<int, Vector4> m_Vectors = new Dictionary<int, Vector4>();
         [SerializeField] private Dictionary<int, Texture> m_Textures = new Dictionary<int, Texture>();
-        [SerializeField] private Dictionary<int, Vector2> m_TextureScales = new Dictionary<int, Vector2>();
-        [SerializeField] private Dictionary<int, Vector2> m_TextureOffsets = new Dictionary<int, Vector2>();
-        [SerializeField] private Dictionary<int, Matrix4x4> m_Matrices = new Dictionary<int, Matrix4x4>();
-        [SerializeField] private List<string> m_Keywords = new List<string>();
-        [SerializeField] private Dictionary<string, string> m_Tags = new Dictionary<string, string>();
-
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
 
         public Material(Shader shader)
         {
@@ -256,11 +152,11 @@ namespace UnityEngine
             if (source == null) throw new ArgumentNullException(nameof(source));
             m_Shader = source.m_Shader;
             name = source.name;
-            CopyPropertiesFromMaterial(source);
-            m_CustomRenderQueue = source.m_CustomRenderQueue;
-            enableInstancing = source.enableInstancing;
-            doubleSidedGI = source.doubleSidedGI;
-            globalIlluminationFlags = source.globalIlluminationFlags;
+            m_Floats = new Dictionary<int, float>(source.m_Floats);
+            m_Colors = new Dictionary<int, Color>(source.m_Colors);
+            m_Vectors = new Dictionary<int, Vector4>(source.m_Vectors);
+            m_Textures = new Dictionary<int, Texture>(source.m_Textures);
+            renderQueue = source.renderQueue;
         }
 
         // Like Unity's [MainColor] / [MainTexture]: URP shaders expose _BaseColor / _BaseMap, older ones _Color / _MainTex.
@@ -279,25 +175,17 @@ namespace UnityEngine
             set => SetTexture(MainTexId, value);
         }
 
-        public int renderQueue
-        {
-            get => m_CustomRenderQueue >= 0 ? m_CustomRenderQueue : (m_Shader != null ? m_Shader.renderQueue : (int)RenderQueue.Geometry);
-            set => m_CustomRenderQueue = value;
-        }
+        public int renderQueue { get; set; }
 
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-
-        public bool HasProperty(int nameID)
+        public bool HasProperty(string name)
         {
+            int nameID = Shader.PropertyToID(name);
             if (m_Shader != null && m_Shader.Declares(nameID)) return true;
-            return m_Floats.ContainsKey(nameID) || m_Colors.ContainsKey(nameID) || m_Vectors.ContainsKey(nameID)
-                   || m_Textures.ContainsKey(nameID) || m_Matrices.ContainsKey(nameID);
+            return m_Floats.ContainsKey(nameID) || m_Colors.ContainsKey(nameID) || m_Vectors.ContainsKey(nameID) || m_Textures.ContainsKey(nameID);
         }
 
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetFloat(int nameID, float value) => m_Floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => m_Floats.TryGetValue(nameID, out float v) ? v : 0f;
+        public void SetFloat(string name, float value) => m_Floats[Shader.PropertyToID(name)] = value;
+        public float GetFloat(string name) => m_Floats.TryGetValue(Shader.PropertyToID(name), out float v) ? v : 0f;
 
         public void SetInt(string name, int value) => SetFloat(name, value);
 
@@ -313,35 +201,16 @@ namespace UnityEngine
             return m_Shader != null && m_Shader.Declares(nameID) ? Color.white : new Color(0f, 0f, 0f, 0f);
         }
 
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => m_Vectors[nameID] = value;
+        public void SetVector(string name, Vector4 value) => m_Vectors[Shader.PropertyToID(name)] = value;
 
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Textures[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_Textures.TryGetValue(nameID, out var t) ? t : null;
 
-        public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
-        public void SetTextureScale(int nameID, Vector2 value) => m_TextureScales[nameID] = value;
-
-        public void EnableKeyword(string keyword)
-        {
-            if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword);
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null) throw new ArgumentNullException(nameof(mat));
-            m_Floats = new Dictionary<int, float>(mat.m_Floats);
-            m_Colors = new Dictionary<int, Color>(mat.m_Colors);
-            m_Vectors = new Dictionary<int, Vector4>(mat.m_Vectors);
-            m_Textures = new Dictionary<int, Texture>(mat.m_Textures);
-            m_TextureScales = new Dictionary<int, Vector2>(mat.m_TextureScales);
-            m_TextureOffsets = new Dictionary<int, Vector2>(mat.m_TextureOffsets);
-            m_Matrices = new Dictionary<int, Matrix4x4>(mat.m_Matrices);
-            m_Keywords = new List<string>(mat.m_Keywords);
-            m_Tags = new Dictionary<string, string>(mat.m_Tags);
-        }
+        // Nothing reads texture scales or keywords back (no renderer), so these keep nothing.
+        public void SetTextureScale(string name, Vector2 value) { }
+        public void EnableKeyword(string keyword) { }
 
         internal static class Ids
         {
@@ -381,40 +250,17 @@ namespace UnityEngine
         [SerializeField] internal int m_Width;
         [SerializeField] internal int m_Height;
 
-        public virtual int width
-        {
-            get => m_Width;
-            set => throw new NotSupportedException("Can't set width of this texture type.");
-        }
-
-        public virtual int height
-        {
-            get => m_Height;
-            set => throw new NotSupportedException("Can't set height of this texture type.");
-        }
+        public int width => m_Width;
+        public int height => m_Height;
 
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-
-        public TextureWrapMode wrapModeU { get; set; }
-        public TextureWrapMode wrapModeV { get; set; }
-        public TextureWrapMode wrapModeW { get; set; }
-
-        public TextureWrapMode wrapMode
-        {
-            get => wrapModeU;
-            set { wrapModeU = value; wrapModeV = value; wrapModeW = value; }
-        }
-
-        public virtual bool isReadable => false;
-        public uint updateCount { get; internal set; }
+        public TextureWrapMode wrapMode { get; set; }
     }
 
     public sealed class Texture2D : Texture
     {
         [SerializeField] private Color32[] m_Pixels;
         [SerializeField] private bool m_Readable = true;
-
-        static Texture2D s_White, s_Black, s_Gray, s_Normal, s_Red;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
@@ -428,7 +274,7 @@ namespace UnityEngine
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color32(255, 255, 255, 255);
         }
 
-        public override bool isReadable => m_Readable;
+        public bool isReadable => m_Readable;
 
         void CheckReadable()
         {
@@ -436,29 +282,14 @@ namespace UnityEngine
                 throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings.");
         }
 
-        int Wrap(int v, int size, TextureWrapMode mode)
+        int Wrap(int v, int size)
         {
-            switch (mode)
-            {
-                case TextureWrapMode.Repeat:
-                    v %= size;
-                    return v < 0 ? v + size : v;
-                case TextureWrapMode.Mirror:
-                {
-                    int period = size * 2;
-                    v %= period;
-                    if (v < 0) v += period;
-                    return v < size ? v : period - 1 - v;
-                }
-                case TextureWrapMode.MirrorOnce:
-                    if (v < 0) v = -v - 1;
-                    return Math.Min(v, size - 1);
-                default:
-                    return Math.Clamp(v, 0, size - 1);
-            }
+            if (wrapMode == TextureWrapMode.Clamp) return Math.Clamp(v, 0, size - 1);
+            v %= size;
+            return v < 0 ? v + size : v;
         }
 
-        Color32 Texel(int x, int y) => m_Pixels[Wrap(y, m_Height, wrapModeV) * m_Width + Wrap(x, m_Width, wrapModeU)];
+        Color32 Texel(int x, int y) => m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
 
         /// <summary>Bilinear sample at normalised coordinates (texel centres at (i + 0.5) / size), honouring the wrap mode.</summary>
         public Color GetPixelBilinear(float u, float v)
@@ -474,9 +305,7 @@ namespace UnityEngine
             return Color.LerpUnclamped(a, b, fy);
         }
 
-        public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
-
-        public void SetPixels32(Color32[] colors, int miplevel)
+        public void SetPixels32(Color32[] colors)
         {
             CheckReadable();
             if (colors == null) throw new ArgumentNullException(nameof(colors));
@@ -487,15 +316,13 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             CheckReadable();
-            updateCount++;
             if (makeNoLongerReadable) m_Readable = false;
         }
 
-        /// <summary>Top-down RGBA rows (Unity stores row 0 at the bottom; image files start at the top).</summary>
-        byte[] TopDownBytes(bool withAlpha)
+        /// <summary>Top-down RGB rows (Unity stores row 0 at the bottom; image files start at the top).</summary>
+        byte[] TopDownBytes()
         {
-            int comps = withAlpha ? 4 : 3;
-            var bytes = new byte[m_Width * m_Height * comps];
+            var bytes = new byte[m_Width * m_Height * 3];
             int k = 0;
             for (int y = m_Height - 1; y >= 0; y--)
             {
@@ -506,7 +333,6 @@ namespace UnityEngine
                     bytes[k++] = p.r;
                     bytes[k++] = p.g;
                     bytes[k++] = p.b;
-                    if (withAlpha) bytes[k++] = p.a;
                 }
             }
             return bytes;
@@ -519,28 +345,18 @@ namespace UnityEngine
             using (var ms = new MemoryStream())
             {
                 var writer = new StbImageWriteSharp.ImageWriter();
-                writer.WriteJpg(TopDownBytes(false), m_Width, m_Height, StbImageWriteSharp.ColorComponents.RedGreenBlue, ms, quality);
+                writer.WriteJpg(TopDownBytes(), m_Width, m_Height, StbImageWriteSharp.ColorComponents.RedGreenBlue, ms, quality);
                 return ms.ToArray();
             }
         }
     }
 
-    public class RenderTexture : Texture
-    {
-        public override int width { get => m_Width; set => m_Width = value; }
-        public override int height { get => m_Height; set => m_Height = value; }
-        public void Release() { }
-    }
-
     public static class ScreenCapture
     {
         /// <summary>No renderer: a blank (opaque black) RGBA32 texture of the screen size.</summary>
-        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
-
-        public static Texture2D CaptureScreenshotAsTexture(int superSize)
+        public static Texture2D CaptureScreenshotAsTexture()
         {
-            int s = Math.Max(1, superSize);
-            var tex = new Texture2D(Math.Max(1, Screen.width) * s, Math.Max(1, Screen.height) * s, TextureFormat.RGBA32, false);
+            var tex = new Texture2D(Math.Max(1, Screen.width), Math.Max(1, Screen.height), TextureFormat.RGBA32, false);
             var black = new Color32[tex.width * tex.height];
             for (int i = 0; i < black.Length; i++) black[i] = new Color32(0, 0, 0, 255);
             tex.SetPixels32(black);
@@ -558,18 +374,9 @@ namespace UnityEngine
         [SerializeField] private Vector2 m_Pivot;
         [SerializeField] private float m_PixelsPerUnit = 100f;
 
-        public Sprite() { }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
-            => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
         {
             if (texture == null) return null;
             if (rect.xMin < 0f || rect.yMin < 0f || rect.xMax > texture.width || rect.yMax > texture.height)
