@@ -19,7 +19,6 @@ namespace Unity.Netcode
         Despawn,
         VariableDelta,
         Rpc,
-        Ownership,
         SceneLoad,
         SyncDone,
         ClientConnected,
@@ -34,14 +33,6 @@ namespace Unity.Netcode
         public NetworkTransport NetworkTransport;
     }
 
-    public enum SceneEventProgressStatus
-    {
-        None,
-        Started,
-        ServerOnlyAction,
-        InvalidSceneName
-    }
-
     public class NetworkSceneManager
     {
         readonly NetworkManager m_Manager;
@@ -49,22 +40,14 @@ namespace Unity.Netcode
         internal NetworkSceneManager(NetworkManager manager) { m_Manager = manager; }
 
         /// <summary>Server only: loads the scene here and on every connected client.</summary>
-        public SceneEventProgressStatus LoadScene(string sceneName, LoadSceneMode loadSceneMode)
+        public void LoadScene(string sceneName, LoadSceneMode loadSceneMode)
         {
-            if (!m_Manager.IsListening || !m_Manager.IsServer)
-            {
-                Debug.LogWarning("[Netcode] Only the server can start a scene event.");
-                return SceneEventProgressStatus.ServerOnlyAction;
-            }
-            if (string.IsNullOrEmpty(sceneName)) return SceneEventProgressStatus.InvalidSceneName;
-
             m_Manager.KeepSpawnedObjectsAcrossLoad();
             var w = NetworkManager.NewMessage(MessageType.SceneLoad);
             w.Put(sceneName);
             w.Put((byte)loadSceneMode);
             m_Manager.SendToAllClients(w, DeliveryMethod.ReliableOrdered);
             SceneManager.LoadScene(sceneName, loadSceneMode);
-            return SceneEventProgressStatus.Started;
         }
     }
 
@@ -80,8 +63,6 @@ namespace Unity.Netcode
         public NetworkSceneManager SceneManager { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public bool ShutdownInProgress { get; private set; }
@@ -92,7 +73,6 @@ namespace Unity.Netcode
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
-        public event Action OnServerStarted;
 
         [NonSerialized] readonly Dictionary<uint, GameObject> m_Prefabs = new Dictionary<uint, GameObject>();
         [NonSerialized] readonly SortedDictionary<ulong, NetworkObject> m_Spawned = new SortedDictionary<ulong, NetworkObject>();
@@ -168,11 +148,7 @@ namespace Unity.Netcode
         // Starting and stopping
         // ==================================================================
 
-        public bool StartHost() => StartAsServer(true);
-
-        public bool StartServer() => StartAsServer(false);
-
-        bool StartAsServer(bool withLocalClient)
+        public bool StartHost()
         {
             if (!CanStart()) return false;
             if (!m_Transport.StartServer(out var error))
@@ -184,20 +160,15 @@ namespace Unity.Netcode
             }
 
             IsServer = true;
-            IsClient = withLocalClient;
             IsListening = true;
             LocalClientId = ServerClientId;
             m_NextClientId = 1;
             MarkStarted();
 
-            if (withLocalClient)
-            {
-                IsConnectedClient = true;
-                m_ConnectedIds.Add(ServerClientId);
-                SpawnPlayerFor(ServerClientId);
-                OnClientConnectedCallback?.Invoke(ServerClientId);
-            }
-            OnServerStarted?.Invoke();
+            IsConnectedClient = true;
+            m_ConnectedIds.Add(ServerClientId);
+            SpawnPlayerFor(ServerClientId);
+            OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
 
@@ -212,7 +183,6 @@ namespace Unity.Netcode
                 return false;
             }
 
-            IsClient = true;
             IsListening = true;
             LocalClientId = ServerClientId;
             MarkStarted();
@@ -262,7 +232,7 @@ namespace Unity.Netcode
             m_Transport = null;
         }
 
-        public void Shutdown(bool discardMessageQueue = false)
+        public void Shutdown()
         {
             if (IsListening || m_Transport != null) ShutdownInternal();
         }
@@ -296,7 +266,6 @@ namespace Unity.Netcode
                 m_ServerPeer = -1;
                 m_WaitForSceneLoad = false;
                 IsServer = false;
-                IsClient = false;
                 IsConnectedClient = false;
                 IsListening = false;
                 LocalClientId = ServerClientId;
@@ -351,7 +320,7 @@ namespace Unity.Netcode
                 w.Put((ushort)v.m_Index);
                 v.WriteDelta(w);
                 v.ClearDelta();
-                if (IsServer) SendToAllClients(w, DeliveryMethod.ReliableOrdered, ulong.MaxValue, v.CanClientRead);
+                if (IsServer) SendToAllClients(w, DeliveryMethod.ReliableOrdered);
                 else SendToServer(w, DeliveryMethod.ReliableOrdered);
             }
         }
@@ -378,18 +347,18 @@ namespace Unity.Netcode
             if (m_ClientToPeer.TryGetValue(clientId, out int peer)) m_Transport.Send(peer, w, delivery);
         }
 
-        internal void SendToAllClients(NetDataWriter w, DeliveryMethod delivery, ulong except = ulong.MaxValue, Func<ulong, bool> filter = null)
+        internal void SendToAllClients(NetDataWriter w, DeliveryMethod delivery, ulong except = ulong.MaxValue)
         {
             if (!IsServer) return;
             foreach (ulong id in m_ConnectedIds)
-                if (id != except && (filter == null || filter(id))) SendToClient(id, w, delivery);
+                if (id != except) SendToClient(id, w, delivery);
         }
 
         // ==================================================================
         // Server: spawning
         // ==================================================================
 
-        internal void ServerSpawn(NetworkObject no, ulong owner, bool isPlayer, bool destroyWithScene)
+        internal void ServerSpawn(NetworkObject no, ulong owner, bool destroyWithScene)
         {
             if (no.GlobalObjectIdHash == 0) no.GlobalObjectIdHash = StableHash(BaseName(no.gameObject.name));
             if (!m_Prefabs.ContainsKey(no.GlobalObjectIdHash))
@@ -397,7 +366,6 @@ namespace Unity.Netcode
 
             no.NetworkObjectId = m_NextObjectId++;
             no.OwnerClientId = owner;
-            no.IsPlayerObject = isPlayer;
             no.DestroyWithScene = destroyWithScene;
             var behaviours = no.Behaviours;
             no.IsSpawned = true;
@@ -405,8 +373,7 @@ namespace Unity.Netcode
             no.InvokeSpawn();
             if (!no.IsSpawned) return;
 
-            foreach (ulong id in m_ConnectedIds)
-                if (id != LocalClientId) SendToClient(id, SpawnMessage(no, id), DeliveryMethod.ReliableOrdered);
+            SendToAllClients(SpawnMessage(no), DeliveryMethod.ReliableOrdered);
 
             // Every client that has it now got the current values in the spawn message.
             foreach (var b in behaviours)
@@ -417,13 +384,12 @@ namespace Unity.Netcode
             }
         }
 
-        NetDataWriter SpawnMessage(NetworkObject no, ulong forClient)
+        NetDataWriter SpawnMessage(NetworkObject no)
         {
             var w = NewMessage(MessageType.Spawn);
             w.Put(no.NetworkObjectId);
             w.Put(no.GlobalObjectIdHash);
             w.Put(no.OwnerClientId);
-            w.Put(no.IsPlayerObject);
             w.Put(no.DestroyWithScene);
             var t = no.transform;
             WireCodec.Write(w, t.position);
@@ -435,12 +401,7 @@ namespace Unity.Netcode
             {
                 var vars = b != null ? b.m_Variables : new NetworkVariableBase[0];
                 w.Put((ushort)vars.Length);
-                foreach (var v in vars)
-                {
-                    bool readable = v.CanClientRead(forClient);
-                    w.Put(readable);
-                    if (readable) v.WriteFull(w);
-                }
+                foreach (var v in vars) v.WriteFull(w);
             }
             return w;
         }
@@ -455,16 +416,6 @@ namespace Unity.Netcode
             w.Put(no.NetworkObjectId);
             SendToAllClients(w, DeliveryMethod.ReliableOrdered);
             if (destroy) Destroy(no.gameObject);
-        }
-
-        internal void ServerChangeOwnership(NetworkObject no, ulong owner)
-        {
-            if (no.OwnerClientId == owner) return;
-            no.OwnerClientId = owner;
-            var w = NewMessage(MessageType.Ownership);
-            w.Put(no.NetworkObjectId);
-            w.Put(owner);
-            SendToAllClients(w, DeliveryMethod.ReliableOrdered);
         }
 
         /// <summary>A spawned object was destroyed without Despawn (Destroy, scene unload).</summary>
@@ -493,7 +444,7 @@ namespace Unity.Netcode
                 Destroy(go);
                 return;
             }
-            no.SpawnAsPlayerObject(clientId);
+            ServerSpawn(no, clientId, false);
         }
 
         /// <summary>Objects spawned with destroyWithScene false survive a networked scene load, as in Netcode.</summary>
@@ -530,7 +481,7 @@ namespace Unity.Netcode
             m_Synced.Add(id);
             SendToClient(id, approved, DeliveryMethod.ReliableOrdered);
             foreach (var no in m_Spawned.Values)
-                if (no != null && no.IsSpawned) SendToClient(id, SpawnMessage(no, id), DeliveryMethod.ReliableOrdered);
+                if (no != null && no.IsSpawned) SendToClient(id, SpawnMessage(no), DeliveryMethod.ReliableOrdered);
             SendToClient(id, NewMessage(MessageType.SyncDone), DeliveryMethod.ReliableOrdered);
 
             var joined = NewMessage(MessageType.ClientConnected);
@@ -599,7 +550,7 @@ namespace Unity.Netcode
                         return;
                     }
                     v.ReadDelta(r);
-                    SendToAllClients(NetDataWriter.FromBytes(data, true), DeliveryMethod.ReliableOrdered, sender, v.CanClientRead);
+                    SendToAllClients(NetDataWriter.FromBytes(data, true), DeliveryMethod.ReliableOrdered, sender);
                     return;
                 }
                 case MessageType.Rpc:
@@ -704,13 +655,6 @@ namespace Unity.Netcode
                     Destroy(no.gameObject);
                     return;
                 }
-                case MessageType.Ownership:
-                {
-                    ulong id = r.GetULong();
-                    ulong owner = r.GetULong();
-                    if (m_Spawned.TryGetValue(id, out var no) && no != null) no.OwnerClientId = owner;
-                    return;
-                }
                 case MessageType.VariableDelta:
                 {
                     var v = FindVariable(r, out _);
@@ -753,7 +697,6 @@ namespace Unity.Netcode
             ulong id = r.GetULong();
             uint hash = r.GetUInt();
             ulong owner = r.GetULong();
-            bool isPlayer = r.GetBool();
             bool destroyWithScene = r.GetBool();
             var position = WireCodec.ReadVector3(r);
             var rotation = WireCodec.ReadQuaternion(r);
@@ -772,7 +715,6 @@ namespace Unity.Netcode
             no.GlobalObjectIdHash = hash;
             no.NetworkObjectId = id;
             no.OwnerClientId = owner;
-            no.IsPlayerObject = isPlayer;
             no.DestroyWithScene = destroyWithScene;
 
             var behaviours = no.Behaviours;
@@ -791,8 +733,7 @@ namespace Unity.Netcode
                         Debug.LogError("[Netcode] " + b.GetType().Name + " has a different set of NetworkVariables on the server.");
                         break;
                     }
-                    foreach (var v in b.m_Variables)
-                        if (r.GetBool()) v.ReadFull(r);
+                    foreach (var v in b.m_Variables) v.ReadFull(r);
                 }
             }
 

@@ -1,7 +1,6 @@
 // Stand-in of Netcode for GameObjects (working replacement over LiteNetLib): NetworkObject. The server's Spawn makes
 // the same registered prefab appear on every client with the same NetworkObjectId, owner and pose.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -17,21 +16,13 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; internal set; }
         public ulong OwnerClientId { get; internal set; }
         public bool IsSpawned { get; internal set; }
-        public bool IsPlayerObject { get; internal set; }
         public bool DestroyWithScene { get; set; }
 
         public NetworkManager NetworkManager => NetworkManager.Singleton;
 
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsLocalPlayer => IsPlayerObject && IsOwner;
 
-        public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false, destroyWithScene);
-
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, false, destroyWithScene);
-
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true, destroyWithScene);
-
-        void SpawnInternal(ulong owner, bool isPlayer, bool destroyWithScene)
+        public void Spawn(bool destroyWithScene = false)
         {
             var manager = NetworkManager;
             if (manager == null || !manager.IsListening)
@@ -40,7 +31,7 @@ namespace Unity.Netcode
                 throw new InvalidOperationException("Only server can spawn NetworkObjects");
             if (IsSpawned)
                 throw new InvalidOperationException("Object is already spawned");
-            manager.ServerSpawn(this, owner, isPlayer, destroyWithScene);
+            manager.ServerSpawn(this, NetworkManager.ServerClientId, destroyWithScene);
         }
 
         public void Despawn(bool destroy = true)
@@ -52,17 +43,6 @@ namespace Unity.Netcode
                 return;
             }
             manager.ServerDespawn(this, destroy);
-        }
-
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            var manager = NetworkManager;
-            if (!IsSpawned || manager == null || !manager.IsServer)
-            {
-                Debug.LogError("[Netcode] Only the server can change ownership of a spawned NetworkObject (" + name + ").");
-                return;
-            }
-            manager.ServerChangeOwnership(this, newOwnerClientId);
         }
 
         internal NetworkBehaviour[] Behaviours
@@ -87,7 +67,7 @@ namespace Unity.Netcode
             foreach (var b in Behaviours)
             {
                 if (b == null) continue;
-                try { b.InternalOnSpawn(); b.OnNetworkSpawn(); }
+                try { b.OnNetworkSpawn(); }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }

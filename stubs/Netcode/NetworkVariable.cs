@@ -2,7 +2,6 @@
 // The side allowed to write (server, or the owner for Owner write permission) sends changes; the NetworkManager
 // flushes them once a frame and late joiners get the current values in the spawn message.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using LiteNetLib.Utils;
 using UnityEngine;
@@ -11,8 +10,7 @@ namespace Unity.Netcode
 {
     public enum NetworkVariableReadPermission
     {
-        Everyone,
-        Owner
+        Everyone
     }
 
     public enum NetworkVariableWritePermission
@@ -21,18 +19,16 @@ namespace Unity.Netcode
         Owner
     }
 
-    public abstract class NetworkVariableBase : IDisposable
+    public abstract class NetworkVariableBase
     {
         internal NetworkBehaviour m_Behaviour;
         internal int m_Index;
         internal bool m_Dirty;
 
-        public readonly NetworkVariableReadPermission ReadPerm;
         public readonly NetworkVariableWritePermission WritePerm;
 
-        protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
+        protected NetworkVariableBase(NetworkVariableWritePermission writePerm)
         {
-            ReadPerm = readPerm;
             WritePerm = writePerm;
         }
 
@@ -50,11 +46,6 @@ namespace Unity.Netcode
                     ? manager.IsServer
                     : m_Behaviour.OwnerClientId == manager.LocalClientId;
             }
-        }
-
-        internal bool CanClientRead(ulong clientId)
-        {
-            return ReadPerm == NetworkVariableReadPermission.Everyone || m_Behaviour == null || m_Behaviour.OwnerClientId == clientId;
         }
 
         internal bool CheckWrite()
@@ -77,8 +68,6 @@ namespace Unity.Netcode
         internal abstract void WriteDelta(NetDataWriter writer);
         internal abstract void ReadDelta(NetDataReader reader);
         internal virtual void ClearDelta() { m_Dirty = false; }
-
-        public virtual void Dispose() { }
     }
 
     public class NetworkVariable<T> : NetworkVariableBase
@@ -92,7 +81,7 @@ namespace Unity.Netcode
         public NetworkVariable(T value = default,
             NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
             NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
-            : base(readPerm, writePerm)
+            : base(writePerm)
         {
             m_Value = value;
         }
@@ -128,21 +117,15 @@ namespace Unity.Netcode
         public enum EventType : byte
         {
             Add,
-            Insert,
-            Remove,
-            RemoveAt,
-            Value,
-            Clear,
-            Full
+            Value
         }
 
         public EventType Type;
         public T Value;
-        public T PreviousValue;
         public int Index;
     }
 
-    public class NetworkList<T> : NetworkVariableBase, IEnumerable<T> where T : IEquatable<T>
+    public class NetworkList<T> : NetworkVariableBase where T : IEquatable<T>
     {
         public delegate void OnListChangedDelegate(NetworkListEvent<T> changeEvent);
 
@@ -151,15 +134,7 @@ namespace Unity.Netcode
         readonly List<T> m_List = new List<T>();
         readonly List<NetworkListEvent<T>> m_Pending = new List<NetworkListEvent<T>>();
 
-        public NetworkList() : this(null) { }
-
-        public NetworkList(IEnumerable<T> values = default,
-            NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
-            NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
-            : base(readPerm, writePerm)
-        {
-            if (values != null) m_List.AddRange(values);
-        }
+        public NetworkList() : base(NetworkVariableWritePermission.Server) { }
 
         public int Count => m_List.Count;
 
@@ -172,7 +147,7 @@ namespace Unity.Netcode
                 T previous = m_List[index];
                 if (previous.Equals(value)) return;
                 m_List[index] = value;
-                Changed(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Value, Index = index, Value = value, PreviousValue = previous });
+                Changed(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Value, Index = index, Value = value });
             }
         }
 
@@ -182,9 +157,6 @@ namespace Unity.Netcode
             m_List.Add(item);
             Changed(new NetworkListEvent<T> { Type = NetworkListEvent<T>.EventType.Add, Index = m_List.Count - 1, Value = item });
         }
-
-        public IEnumerator<T> GetEnumerator() => m_List.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => m_List.GetEnumerator();
 
         void Changed(NetworkListEvent<T> change)
         {
@@ -239,7 +211,6 @@ namespace Unity.Netcode
                         break;
                     case NetworkListEvent<T>.EventType.Value:
                         if (change.Index < 0 || change.Index >= m_List.Count) continue;
-                        change.PreviousValue = m_List[change.Index];
                         m_List[change.Index] = change.Value;
                         break;
                 }

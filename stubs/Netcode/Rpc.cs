@@ -28,10 +28,6 @@ namespace Unity.Netcode
     {
     }
 
-    public struct ServerRpcSendParams
-    {
-    }
-
     public struct ServerRpcReceiveParams
     {
         public ulong SenderClientId;
@@ -39,7 +35,6 @@ namespace Unity.Netcode
 
     public struct ServerRpcParams
     {
-        public ServerRpcSendParams Send;
         public ServerRpcReceiveParams Receive;
     }
 
@@ -48,13 +43,8 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> TargetClientIds;
     }
 
-    public struct ClientRpcReceiveParams
-    {
-    }
-
     public struct ClientRpcParams
     {
         public ClientRpcSendParams Send;
-        public ClientRpcReceiveParams Receive;
     }
 }

@@ -151,11 +151,6 @@ namespace Unity.Netcode.Transports.UTP
                 peer.Send(message, delivery);
         }
 
-        internal void DisconnectPeer(int peerId)
-        {
-            if (m_Net != null && m_Peers.TryGetValue(peerId, out var peer)) m_Net.DisconnectPeer(peer);
-        }
-
         internal void Stop()
         {
             var net = m_Net;
@@ -213,7 +208,6 @@ namespace Unity.Netcode.Transports.UTP
                 case DisconnectReason.Timeout: return "The connection timed out.";
                 case DisconnectReason.RemoteConnectionClose: return "Disconnected by the other side.";
                 case DisconnectReason.ConnectionRejected: return "The server rejected the connection.";
-                case DisconnectReason.DisconnectPeerCalled: return "Disconnected.";
                 default: return "Disconnected (" + info.Reason + ").";
             }
         }

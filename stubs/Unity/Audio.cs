@@ -1,37 +1,21 @@
-// Stand-in of the Unity engine (plain, no sound device): AudioSource, AudioClip (real sample storage), AudioListener,
-// and UnityEngine.Audio's AudioMixer / AudioMixerGroup (kept parameter values).
+// Stand-in of the Unity engine (plain, no sound device): AudioSource, AudioClip (real sample storage), AudioListener's
+// volume, and UnityEngine.Audio's AudioMixer / AudioMixerGroup as the types the game's fields declare.
 //
 // AudioSource plays on a clock of unscaled Time (audio is not slowed by Time.timeScale): after Play it is playing
-// until the clip's length has passed at its pitch (looping sources until Stop). Paused time does not count;
-// AudioListener.pause pauses every source.
+// until the clip's length has passed at its pitch (looping sources until Stop).
 using System;
-using System.Collections.Generic;
 using UnityEngine.Audio;
 
 namespace UnityEngine.Audio
 {
     public class AudioMixer : Object
     {
-        [SerializeField] private Dictionary<string, float> m_Values = new Dictionary<string, float>();
-
-        public AudioMixer() { }
-
-        /// <summary>Stand-in only: the exposed parameters the host declares (SetFloat on others fails, as in Unity).</summary>
-        public HashSet<string> exposedParameters = new HashSet<string>();
-
-        bool Exposed(string name) => exposedParameters.Count == 0 || exposedParameters.Contains(name);
-
-        public bool SetFloat(string name, float value)
-        {
-            if (name == null || !Exposed(name)) return false;
-            m_Values[name] = value;
-            return true;
-        }
+        /// <summary>No parameter is exposed, so this sets nothing (as Unity answers for a name it does not expose).</summary>
+        public bool SetFloat(string name, float value) => false;
     }
 
     public class AudioMixerGroup : Object
     {
-        public AudioMixerGroup() { }
     }
 }
 
@@ -39,27 +23,18 @@ namespace UnityEngine
 {
     public sealed class AudioClip : Object
     {
-        public delegate void PCMReaderCallback(float[] data);
-        public delegate void PCMSetPositionCallback(int position);
-
         [SerializeField] private float[] m_Data = new float[0];
         [SerializeField] private int m_Samples;
         [SerializeField] private int m_Channels = 1;
         [SerializeField] private int m_Frequency = 44100;
 
-        public AudioClip() { }
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => Create(name, lengthSamples, channels, frequency, stream, null, null);
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream,
-            PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
         {
             if (name == null) throw new NullReferenceException();
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
             if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
-            var clip = new AudioClip
+            return new AudioClip
             {
                 name = name,
                 m_Samples = lengthSamples,
@@ -67,13 +42,6 @@ namespace UnityEngine
                 m_Frequency = frequency,
                 m_Data = new float[(long)lengthSamples * channels]
             };
-            if (pcmreadercallback != null && !stream)
-            {
-                // Non-streamed clips with a reader are filled once, up front.
-                pcmsetpositioncallback?.Invoke(0);
-                pcmreadercallback(clip.m_Data);
-            }
-            return clip;
         }
 
         /// <summary>Length in seconds.</summary>
@@ -95,25 +63,11 @@ namespace UnityEngine
     public sealed class AudioListener : Behaviour
     {
         static float s_Volume = 1f;
-        static bool s_Pause;
 
         public static float volume
         {
             get => s_Volume;
             set => s_Volume = Mathf.Clamp01(value);
-        }
-
-        public static bool pause
-        {
-            get => s_Pause;
-            set
-            {
-                if (s_Pause == value) return;
-                // Sources account for the listener pause on their own clocks.
-                foreach (var src in Object.LiveComponents<AudioSource>())
-                    if (src != null) src.ListenerPauseChanging(value);
-                s_Pause = value;
-            }
         }
     }
 
@@ -129,21 +83,10 @@ namespace UnityEngine
 
         // Runtime playback state: the play head is position + (clock - since) * pitch while running.
         [NonSerialized] private bool m_Playing;
-        [NonSerialized] private bool m_Paused;
         [NonSerialized] private double m_Since;
         [NonSerialized] private double m_Position;
 
         static double Clock => Time.unscaledTime;
-
-        bool ListenerPaused => AudioListener.pause;
-        bool Running => m_Playing && !m_Paused && !ListenerPaused;
-
-        internal void ListenerPauseChanging(bool pausing)
-        {
-            if (!m_Playing || m_Paused) return;
-            if (pausing) Freeze();
-            else m_Since = Clock;
-        }
 
         void Freeze()
         {
@@ -153,7 +96,7 @@ namespace UnityEngine
 
         double Head()
         {
-            if (!Running) return m_Position;
+            if (!m_Playing) return m_Position;
             double elapsed = Clock - m_Since;
             if (elapsed < 0) return m_Position;
             return m_Position + elapsed * Math.Abs(m_Pitch);
@@ -170,7 +113,6 @@ namespace UnityEngine
             if (Head() >= len)
             {
                 m_Playing = false;
-                m_Paused = false;
                 m_Position = 0;
             }
         }
@@ -195,7 +137,7 @@ namespace UnityEngine
             get => m_Pitch;
             set
             {
-                if (Running) Freeze();
+                if (m_Playing) Freeze();
                 m_Pitch = Mathf.Clamp(value, -3f, 3f);
             }
         }
@@ -204,13 +146,13 @@ namespace UnityEngine
         public bool playOnAwake { get => m_PlayOnAwake; set => m_PlayOnAwake = value; }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
 
-        /// <summary>Playing (not paused) and not yet past the clip's end.</summary>
+        /// <summary>Playing and not yet past the clip's end.</summary>
         public bool isPlaying
         {
             get
             {
                 Settle();
-                return Running;
+                return m_Playing;
             }
         }
 
@@ -224,7 +166,6 @@ namespace UnityEngine
                 return;
             }
             m_Playing = m_Clip != null;
-            m_Paused = false;
             m_Position = position;
             m_Since = start;
         }
@@ -232,28 +173,18 @@ namespace UnityEngine
         public void Stop()
         {
             m_Playing = false;
-            m_Paused = false;
             m_Position = 0;
-        }
-
-        public void Pause()
-        {
-            if (!m_Playing) return;
-            if (Running) Freeze();
-            m_Paused = true;
         }
 
         internal override void OnInternalEnable()
         {
             if (m_PlayOnAwake && m_Clip != null && !m_Playing) Play();
-            else if (m_Playing && !m_Paused) m_Since = Math.Max(m_Since, Clock);
         }
 
         internal override void OnInternalDisable()
         {
             // A disabled source stops (Unity does not resume it on enable unless playOnAwake).
             m_Playing = false;
-            m_Paused = false;
             m_Position = 0;
         }
     }

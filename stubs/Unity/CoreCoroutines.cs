@@ -28,7 +28,7 @@ namespace UnityEngine
         public abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
+        public void Reset() { }
     }
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
@@ -49,35 +49,14 @@ namespace UnityEngine
                 return wait;
             }
         }
-
-        public override void Reset() { m_WaitUntilTime = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public override bool keepWaiting => m_Predicate();
     }
 
     public class AsyncOperation : YieldInstruction
     {
         internal bool m_IsDone = true;
         public bool isDone => m_IsDone;
-        Action<AsyncOperation> m_Completed;
 
-        internal void Complete()
-        {
-            m_IsDone = true;
-            var c = m_Completed;
-            m_Completed = null;
-            c?.Invoke(this);
-        }
+        internal void Complete() { m_IsDone = true; }
     }
 
     public sealed class Coroutine : YieldInstruction

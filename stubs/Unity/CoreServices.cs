@@ -5,23 +5,11 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum LogType
-    {
-        Error = 0,
-        Assert = 1,
-        Warning = 2,
-        Log = 3,
-        Exception = 4,
-    }
-
     public static class Debug
     {
         static readonly object s_Lock = new object();
 
-        /// <summary>Stand-in only: every message also goes here (tests and the host may listen).</summary>
-        public static event Action<LogType, string> messageLogged;
-
-        static void Write(LogType type, string prefix, object message, Object context)
+        static void Write(string prefix, object message)
         {
             string text = message == null ? "Null" : message.ToString();
             lock (s_Lock)
@@ -29,19 +17,18 @@ namespace UnityEngine
                 Console.Out.WriteLine(prefix + text);
                 Console.Out.Flush();
             }
-            messageLogged?.Invoke(type, text);
         }
 
-        public static void Log(object message) => Write(LogType.Log, "[Log] ", message, null);
-        public static void LogWarning(object message) => Write(LogType.Warning, "[Warning] ", message, null);
-        public static void LogError(object message) => Write(LogType.Error, "[Error] ", message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, "[Error] ", message, context);
+        public static void Log(object message) => Write("[Log] ", message);
+        public static void LogWarning(object message) => Write("[Warning] ", message);
+        public static void LogError(object message) => Write("[Error] ", message);
+        public static void LogError(object message, Object context) => Write("[Error] ", message);
         public static void LogException(Exception exception) => LogException(exception, null);
 
         public static void LogException(Exception exception, Object context)
         {
             if (exception == null) return;
-            Write(LogType.Exception, "[Error] ", exception.GetType().FullName + ": " + exception.Message + "\n" + exception.StackTrace, context);
+            Write("[Error] ", exception.GetType().FullName + ": " + exception.Message + "\n" + exception.StackTrace);
         }
     }
 
@@ -54,7 +41,6 @@ namespace UnityEngine
 
         public static event LowMemoryCallback lowMemory;
         public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
 
         public static string persistentDataPath
         {
@@ -67,8 +53,8 @@ namespace UnityEngine
 
         public static string dataPath => s_DataPath;
         public static bool isPlaying => true;
-        public static string productName { get; set; } = "VRShooter";
-        public static string version { get; set; } = "1.0";
+        public static string productName { get; } = "VRShooter";
+        public static string version { get; } = "1.0";
         public static string cloudProjectId => Environment.GetEnvironmentVariable("UNITY_CLOUD_PROJECT_ID") ?? "";
 
         static int s_TargetFrameRate = -1;
@@ -82,7 +68,6 @@ namespace UnityEngine
 
         internal static void RaiseQuitting()
         {
-            var w = wantsToQuit;
             try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
         }
 
@@ -98,14 +83,12 @@ namespace UnityEngine
 
         public static int width => s_Width;
         public static int height => s_Height;
-        public static bool fullScreen { get; set; }
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
 
         public static void SetResolution(int width, int height, bool fullscreen)
         {
             s_Width = Math.Max(1, width);
             s_Height = Math.Max(1, height);
-            fullScreen = fullscreen;
         }
 
         internal static void ResetState()

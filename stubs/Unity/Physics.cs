@@ -9,30 +9,26 @@ namespace UnityEngine
     {
         Collider m_Collider;
         Vector3 m_Point;
-        Vector3 m_Normal;
         float m_Distance;
 
-        internal RaycastHit(Collider collider, Vector3 point, Vector3 normal, float distance)
+        internal RaycastHit(Collider collider, Vector3 point, float distance)
         {
-            m_Collider = collider; m_Point = point; m_Normal = normal; m_Distance = distance;
+            m_Collider = collider; m_Point = point; m_Distance = distance;
         }
 
         public Collider collider { get { return m_Collider; } }
-        public Vector3 point { get { return m_Point; } set { m_Point = value; } }
-        public float distance { get { return m_Distance; } set { m_Distance = value; } }
+        public Vector3 point { get { return m_Point; } }
+        public float distance { get { return m_Distance; } }
     }
 
     public struct ContactPoint
     {
         Vector3 m_Point;
         Vector3 m_Normal;
-        Collider m_This;
-        Collider m_Other;
-        float m_Separation;
 
-        internal ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider, Collider otherCollider, float separation)
+        internal ContactPoint(Vector3 point, Vector3 normal)
         {
-            m_Point = point; m_Normal = normal; m_This = thisCollider; m_Other = otherCollider; m_Separation = separation;
+            m_Point = point; m_Normal = normal;
         }
 
         public Vector3 point { get { return m_Point; } }
@@ -57,11 +53,7 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public const int AllLayers = ~0;
 
-        static readonly Vector3 DefaultGravity = new Vector3(0f, -9.81f, 0f);
-
-        public static Vector3 gravity = DefaultGravity;
-        public static bool queriesHitTriggers = true;
-        public static bool autoSyncTransforms;
+        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
         // ---------------- Query scene (world shapes of the live colliders, rebuilt when stale)
 
@@ -83,7 +75,7 @@ namespace UnityEngine
         static List<Entry> Entries()
         {
             int frame = Time.frameCount;
-            if (!s_Dirty && !autoSyncTransforms && frame == s_EntriesFrame) return s_Entries;
+            if (!s_Dirty && frame == s_EntriesFrame) return s_Entries;
             s_Dirty = false;
             s_EntriesFrame = frame;
             s_Entries.Clear();
@@ -99,12 +91,7 @@ namespace UnityEngine
         {
             if (!c.IsLive) return false;
             if ((layerMask & (1 << c.gameObject.layer)) == 0) return false;
-            if (c.isTrigger)
-            {
-                if (q == QueryTriggerInteraction.Ignore) return false;
-                if (q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers) return false;
-            }
-            return true;
+            return !c.isTrigger || q != QueryTriggerInteraction.Ignore;
         }
 
         static int RayQuery(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q,
@@ -123,8 +110,8 @@ namespace UnityEngine
                 Entry e = entries[i];
                 if (!e.shape.AabbOverlaps(rmin, rmax)) continue;
                 if (!Accept(e.col, layerMask, q)) continue;
-                if (e.shape.Raycast(origin, dir, maxDistance, out float t, out Vector3 n))
-                    results.Add(new RaycastHit(e.col, origin + dir * t, n, t));
+                if (e.shape.Raycast(origin, dir, maxDistance, out float t))
+                    results.Add(new RaycastHit(e.col, origin + dir * t, t));
             }
             return results.Count;
         }
@@ -159,20 +146,14 @@ namespace UnityEngine
         }
 
         /// <summary>Hits in no particular order, at most results.Length of them.</summary>
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Hits;
-            RayQuery(origin, direction, maxDistance, layerMask, queryTriggerInteraction, hits);
-            int n = Math.Min(hits.Count, results.Length);
-            for (int i = 0; i < n; i++) results[i] = hits[i];
-            return n;
-        }
-
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
+            List<RaycastHit> hits = Hits;
+            RayQuery(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, hits);
+            int n = Math.Min(hits.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = hits[i];
+            return n;
         }
 
         // ---------------- Overlaps
@@ -265,7 +246,6 @@ namespace UnityEngine
             {
                 if (!c.IsLive || !c.TryGetShape(out WorldShape s)) continue;
                 Rigidbody rb = c.attachedRigidbody;
-                if (rb != null && !rb.detectCollisions) continue;
                 var body = new Body { col = c, shape = s, rb = rb };
                 if (rb != null && rb.IsContinuous) body.sweep = rb.stepDelta;
                 s_Bodies.Add(body);
@@ -392,12 +372,12 @@ namespace UnityEngine
                 pair.forA = new Collision
                 {
                     m_Collider = B.col,
-                    m_Contacts = new[] { new ContactPoint(point, n, A.col, B.col, -depth) }
+                    m_Contacts = new[] { new ContactPoint(point, n) }
                 };
                 pair.forB = new Collision
                 {
                     m_Collider = A.col,
-                    m_Contacts = new[] { new ContactPoint(point, -n, B.col, A.col, -depth) }
+                    m_Contacts = new[] { new ContactPoint(point, -n) }
                 };
             }
             s_NextPairs[PairKey(A.col, B.col)] = pair;
@@ -446,9 +426,6 @@ namespace UnityEngine
 
         internal static void ResetState()
         {
-            gravity = DefaultGravity;
-            queriesHitTriggers = true;
-            autoSyncTransforms = false;
             s_Pairs.Clear();
             s_NextPairs.Clear();
             s_Bodies.Clear();

@@ -3,23 +3,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126
-    }
+    public enum RigidbodyConstraints { FreezeRotation = 112 }
 
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum CollisionDetectionMode { Discrete = 0, ContinuousDynamic = 2 }
 
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+    public enum RigidbodyInterpolation { Interpolate = 1 }
 
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
@@ -176,45 +164,17 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Collides as the box of its mesh's bounds.</summary>
-    public class MeshCollider : Collider
-    {
-        [SerializeField] Mesh m_Mesh;
-
-        internal override bool TryGetShape(Vector3 pos, Quaternion rot, Vector3 scale, out WorldShape shape)
-        {
-            shape = default(WorldShape);
-            Mesh mesh = m_Mesh;
-            if (mesh == null)
-            {
-                MeshFilter mf = GetComponent<MeshFilter>();
-                mesh = mf != null ? mf.sharedMesh : null;
-            }
-            if (mesh == null) return false;
-            Bounds b = mesh.bounds;
-            shape = WorldShape.Box(pos + rot * Mul(b.center, scale), rot, Abs(Mul(b.size, scale)) * 0.5f);
-            return true;
-        }
-    }
-
     public class Rigidbody : Component
     {
-        [SerializeField] float m_Drag;
-        [SerializeField] float m_AngularDrag = 0.05f;
         [SerializeField] bool m_UseGravity = true;
         [SerializeField] bool m_IsKinematic;
         [SerializeField] RigidbodyConstraints m_Constraints;
         [SerializeField] RigidbodyInterpolation m_Interpolation;
         [SerializeField] CollisionDetectionMode m_CollisionDetection;
-        [SerializeField] bool m_DetectCollisions = true;
 
         [NonSerialized] Vector3 _velocity;
-        [NonSerialized] Vector3 _angularVelocity;
-        [NonSerialized] Vector3 _force;
-        [NonSerialized] bool _hasMovePos, _hasMoveRot;
+        [NonSerialized] bool _hasMovePos;
         [NonSerialized] Vector3 _movePos;
-        [NonSerialized] Quaternion _moveRot;
-        [NonSerialized] bool _sleeping;
         // Displacement of the last fixed step, for continuous collision detection.
         [NonSerialized] internal Vector3 stepDelta;
 
@@ -223,9 +183,8 @@ namespace UnityEngine
         public RigidbodyConstraints constraints { get { return m_Constraints; } set { m_Constraints = value; } }
         public RigidbodyInterpolation interpolation { get { return m_Interpolation; } set { m_Interpolation = value; } }
         public CollisionDetectionMode collisionDetectionMode { get { return m_CollisionDetection; } set { m_CollisionDetection = value; } }
-        public bool detectCollisions { get { return m_DetectCollisions; } set { m_DetectCollisions = value; } }
 
-        public Vector3 velocity { get { return _velocity; } set { _velocity = value; _sleeping = false; } }
+        public Vector3 velocity { get { return _velocity; } set { _velocity = value; } }
 
         public Vector3 position
         {
@@ -240,7 +199,7 @@ namespace UnityEngine
 
         internal bool IsContinuous { get { return !m_IsKinematic && m_CollisionDetection != CollisionDetectionMode.Discrete; } }
 
-        /// <summary>One fixed step: queued moves, then forces, gravity, drag and velocity for dynamic bodies.</summary>
+        /// <summary>One fixed step: the queued move, then gravity and velocity for dynamic bodies.</summary>
         internal void Step(float dt)
         {
             Transform t = transform;
@@ -248,27 +207,11 @@ namespace UnityEngine
             Vector3 pos = start;
             bool moved = false;
             if (_hasMovePos) { pos = _movePos; _hasMovePos = false; moved = true; }
-            if (_hasMoveRot) { t.rotation = _moveRot; _hasMoveRot = false; }
-            if (!m_IsKinematic && !_sleeping)
+            if (!m_IsKinematic)
             {
                 if (m_UseGravity) _velocity += Physics.gravity * dt;
-                _velocity += _force * dt;
-                if (m_Drag > 0f) _velocity *= Math.Clamp(1f - m_Drag * dt, 0f, 1f);
-                RigidbodyConstraints c = m_Constraints;
-                if ((c & RigidbodyConstraints.FreezePositionX) != 0) _velocity.x = 0f;
-                if ((c & RigidbodyConstraints.FreezePositionY) != 0) _velocity.y = 0f;
-                if ((c & RigidbodyConstraints.FreezePositionZ) != 0) _velocity.z = 0f;
                 if (_velocity.sqrMagnitude > 0f) { pos += _velocity * dt; moved = true; }
-
-                if (m_AngularDrag > 0f) _angularVelocity *= Math.Clamp(1f - m_AngularDrag * dt, 0f, 1f);
-                if ((c & RigidbodyConstraints.FreezeRotationX) != 0) _angularVelocity.x = 0f;
-                if ((c & RigidbodyConstraints.FreezeRotationY) != 0) _angularVelocity.y = 0f;
-                if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) _angularVelocity.z = 0f;
-                float w = _angularVelocity.magnitude;
-                if (w > 1e-6f)
-                    t.rotation = Quaternion.AngleAxis(w * dt * (180f / (float)Math.PI), _angularVelocity / w) * t.rotation;
             }
-            _force = Vector3.zero;
             if (moved) t.position = pos;
             stepDelta = pos - start;
         }

@@ -109,10 +109,10 @@ namespace UnityEngine
         }
 
         /// <summary>Ray against the shape. Rays starting inside report no hit, as in Unity.</summary>
-        public bool Raycast(Vector3 o, Vector3 dir, float maxDist, out float t, out Vector3 normal)
+        public bool Raycast(Vector3 o, Vector3 dir, float maxDist, out float t)
         {
-            t = 0f; normal = Vector3.zero;
-            if (kind == ShapeKind.Box) return RaycastBox(o, dir, maxDist, out t, out normal);
+            t = 0f;
+            if (kind == ShapeKind.Box) return RaycastBox(o, dir, maxDist, out t);
             if ((Geometry.ClosestOnSegment(a, b, o) - o).sqrMagnitude < radius * radius) return false;
             float best = float.MaxValue;
             if (Geometry.RaySphere(o, dir, a, radius, out float t1) && t1 < best) best = t1;
@@ -123,20 +123,16 @@ namespace UnityEngine
             }
             if (best > maxDist) return false;
             t = best;
-            Vector3 p = o + dir * t;
-            Vector3 n = p - Geometry.ClosestOnSegment(a, b, p);
-            normal = n.sqrMagnitude > 1e-12f ? n.normalized : -dir;
             return true;
         }
 
-        bool RaycastBox(Vector3 o, Vector3 dir, float maxDist, out float t, out Vector3 normal)
+        bool RaycastBox(Vector3 o, Vector3 dir, float maxDist, out float t)
         {
-            t = 0f; normal = Vector3.zero;
+            t = 0f;
             Vector3 lo = ToLocal(o);
             Vector3 ld = new Vector3(Vector3.Dot(dir, ax), Vector3.Dot(dir, ay), Vector3.Dot(dir, az));
             if (Math.Abs(lo.x) <= half.x && Math.Abs(lo.y) <= half.y && Math.Abs(lo.z) <= half.z) return false;
             float tmin = 0f, tmax = maxDist;
-            int axis = -1; float sign = 0f;
             for (int i = 0; i < 3; i++)
             {
                 float oi = Geometry.Get(lo, i), di = Geometry.Get(ld, i), hi = Geometry.Get(half, i);
@@ -147,16 +143,13 @@ namespace UnityEngine
                 }
                 float inv = 1f / di;
                 float tn = (-hi - oi) * inv, tf = (hi - oi) * inv;
-                float s = -1f;
-                if (tn > tf) { float tmp = tn; tn = tf; tf = tmp; s = 1f; }
-                if (tn > tmin) { tmin = tn; axis = i; sign = s; }
+                if (tn > tf) { float tmp = tn; tn = tf; tf = tmp; }
+                if (tn > tmin) tmin = tn;
                 if (tf < tmax) tmax = tf;
                 if (tmin > tmax) return false;
             }
-            if (axis < 0) return false;
             t = tmin;
-            normal = (axis == 0 ? ax : axis == 1 ? ay : az) * sign;
-            return true;
+            return tmin > 0f;
         }
 
         /// <summary>
