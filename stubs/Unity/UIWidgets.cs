@@ -1,5 +1,6 @@
 // Stand-in of the Unity engine (plain, no renderer): UnityEngine.UI widgets as data with their events
-// (Graphic, Text, Image, Selectable, Button, Slider, Toggle, InputField, CanvasScaler, GraphicRaycaster, Shadow, Outline...).
+// (Graphic, Text, Image, Outline, Selectable with arrow-key navigation, Button, Slider, Toggle, InputField, CanvasScaler,
+// GraphicRaycaster).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -30,70 +31,11 @@ namespace UnityEngine.UI
             set => m_RaycastTarget = value;
         }
 
-        public RectTransform rectTransform
-        {
-            get
-            {
-                var t = transform as RectTransform;
-                if (t == null && gameObject != null) t = gameObject.AddComponent<RectTransform>();
-                return t;
-            }
-        }
-
-        public Canvas canvas
-        {
-            get
-            {
-                // The nearest enabled Canvas above (or on) this object.
-                for (Transform t = transform; t != null; t = t.parent)
-                {
-                    var c = t.GetComponent<Canvas>();
-                    if (c != null && c.isActiveAndEnabled) return c;
-                }
-                return null;
-            }
-        }
-
-        public CanvasRenderer canvasRenderer
-        {
-            get
-            {
-                var r = GetComponent<CanvasRenderer>();
-                if (r == null) r = gameObject.AddComponent<CanvasRenderer>();
-                return r;
-            }
-        }
-
-        /// <summary>Whether a screen point hits this graphic (its rect, and every CanvasGroup above lets raycasts through).</summary>
-        public virtual bool Raycast(Vector2 sp, Camera eventCamera)
-        {
-            if (!isActiveAndEnabled) return false;
-            bool ignoreParentGroups = false;
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                foreach (var g in t.GetComponents<CanvasGroup>())
-                {
-                    if (!g.enabled || ignoreParentGroups) continue;
-                    if (!g.blocksRaycasts) return false;
-                    if (g.ignoreParentGroups) ignoreParentGroups = true;
-                }
-            }
-            return true;
-        }
-
-        protected override void Awake()
-        {
-            base.Awake();
-            // Graphics need a RectTransform, as AddComponent does in Unity.
-            if (!(transform is RectTransform) && gameObject != null) gameObject.AddComponent<RectTransform>();
-        }
+        // AddComponent gives the object a RectTransform first (RequireComponent).
+        public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-    }
-
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         [SerializeField] private Font m_Font;
         [SerializeField] private int m_FontSize = 14;
@@ -160,30 +102,24 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public enum Type
         {
             Simple,
-            Sliced,
-            Tiled,
             Filled
         }
 
         public enum FillMethod
         {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
-            Radial360
+            Horizontal
         }
 
-        public enum OriginHorizontal { Left, Right }
+        public enum OriginHorizontal { Left }
 
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;
-        [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
+        [SerializeField] private FillMethod m_FillMethod;
         [SerializeField] private float m_FillAmount = 1f;
         [SerializeField] private int m_FillOrigin;
 
@@ -222,12 +158,7 @@ namespace UnityEngine.UI
     // Mesh effects
     // ------------------------------------------------------------------
 
-    [RequireComponent(typeof(RectTransform))]
-    public abstract class BaseMeshEffect : UIBehaviour
-    {
-    }
-
-    public class Shadow : BaseMeshEffect
+    public class Outline : UIBehaviour
     {
         [SerializeField] private Color m_EffectColor = new Color(0f, 0f, 0f, 0.5f);
         [SerializeField] private Vector2 m_EffectDistance = new Vector2(1f, -1f);
@@ -241,137 +172,31 @@ namespace UnityEngine.UI
         public Vector2 effectDistance
         {
             get => m_EffectDistance;
-            set
-            {
-                // Unity clamps each component to +-600.
-                m_EffectDistance = new Vector2(Mathf.Clamp(value.x, -600f, 600f), Mathf.Clamp(value.y, -600f, 600f));
-            }
+            set => m_EffectDistance = value;
         }
-    }
-
-    public class Outline : Shadow
-    {
     }
 
     // ------------------------------------------------------------------
     // Selectables
     // ------------------------------------------------------------------
 
-    [Serializable]
-    public struct ColorBlock : IEquatable<ColorBlock>
+    /// <summary>Tints a selectable is given (kept, not drawn).</summary>
+    public struct ColorBlock
     {
-        [SerializeField] private Color m_NormalColor;
-        [SerializeField] private Color m_HighlightedColor;
-        [SerializeField] private Color m_PressedColor;
-        [SerializeField] private Color m_SelectedColor;
-        [SerializeField] private Color m_DisabledColor;
-        [SerializeField] private float m_ColorMultiplier;
-        [SerializeField] private float m_FadeDuration;
-
-        public Color normalColor { get => m_NormalColor; set => m_NormalColor = value; }
-        public Color highlightedColor { get => m_HighlightedColor; set => m_HighlightedColor = value; }
-        public Color pressedColor { get => m_PressedColor; set => m_PressedColor = value; }
-        public Color selectedColor { get => m_SelectedColor; set => m_SelectedColor = value; }
-        public Color disabledColor { get => m_DisabledColor; set => m_DisabledColor = value; }
-        public float colorMultiplier { get => m_ColorMultiplier; set => m_ColorMultiplier = value; }
-        public float fadeDuration { get => m_FadeDuration; set => m_FadeDuration = value; }
-
-        public static ColorBlock defaultColorBlock
-        {
-            get
-            {
-                return new ColorBlock
-                {
-                    m_NormalColor = new Color32(255, 255, 255, 255),
-                    m_HighlightedColor = new Color32(245, 245, 245, 255),
-                    m_PressedColor = new Color32(200, 200, 200, 255),
-                    m_SelectedColor = new Color32(245, 245, 245, 255),
-                    m_DisabledColor = new Color32(200, 200, 200, 128),
-                    m_ColorMultiplier = 1f,
-                    m_FadeDuration = 0.1f
-                };
-            }
-        }
-
-        public bool Equals(ColorBlock other)
-            => normalColor == other.normalColor && highlightedColor == other.highlightedColor && pressedColor == other.pressedColor
-               && selectedColor == other.selectedColor && disabledColor == other.disabledColor
-               && colorMultiplier == other.colorMultiplier && fadeDuration == other.fadeDuration;
-
-        public override bool Equals(object obj) => obj is ColorBlock other && Equals(other);
-        public override int GetHashCode() => normalColor.GetHashCode() ^ (pressedColor.GetHashCode() << 2);
-    }
-
-    [Serializable]
-    public struct Navigation : IEquatable<Navigation>
-    {
-        [Flags]
-        public enum Mode
-        {
-            None = 0,
-            Horizontal = 1,
-            Vertical = 2,
-            Automatic = 3,
-            Explicit = 4
-        }
-
-        [SerializeField] private Mode m_Mode;
-        [SerializeField] private bool m_WrapAround;
-        [SerializeField] private Selectable m_SelectOnUp;
-        [SerializeField] private Selectable m_SelectOnDown;
-        [SerializeField] private Selectable m_SelectOnLeft;
-        [SerializeField] private Selectable m_SelectOnRight;
-
-        public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
-        public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
-        public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
-        public Selectable selectOnRight { get => m_SelectOnRight; set => m_SelectOnRight = value; }
-
-        public static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic, m_WrapAround = false };
-
-        public bool Equals(Navigation other)
-            => mode == other.mode && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown
-               && selectOnLeft == other.selectOnLeft && selectOnRight == other.selectOnRight;
+        public Color highlightedColor { get; set; }
+        public Color pressedColor { get; set; }
     }
 
     [DisallowMultipleComponent]
-    public class Selectable : UIBehaviour,
-        IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, ISelectHandler
     {
         private static readonly List<Selectable> s_Selectables = new List<Selectable>();
 
-        [SerializeField] private Navigation m_Navigation = Navigation.defaultNavigation;
-        [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] private bool m_Interactable = true;
-        [SerializeField] private Graphic m_TargetGraphic;
 
-        public static Selectable[] allSelectablesArray
-        {
-            get
-            {
-                s_Selectables.RemoveAll(s => s == null);
-                return s_Selectables.ToArray();
-            }
-        }
+        public ColorBlock colors { get; set; }
 
-        public Navigation navigation
-        {
-            get => m_Navigation;
-            set => m_Navigation = value;
-        }
-
-        public ColorBlock colors
-        {
-            get => m_Colors;
-            set => m_Colors = value;
-        }
-
-        public Graphic targetGraphic
-        {
-            get => m_TargetGraphic;
-            set => m_TargetGraphic = value;
-        }
+        public Graphic targetGraphic { get; set; }
 
         public bool interactable
         {
@@ -386,28 +211,14 @@ namespace UnityEngine.UI
             }
         }
 
-        /// <summary>Interactable, and no enabled CanvasGroup above says otherwise (until one that ignores its parents).</summary>
-        public virtual bool IsInteractable()
+        /// <summary>Interactable, and no enabled CanvasGroup on it or above says otherwise.</summary>
+        public bool IsInteractable()
         {
             if (!m_Interactable) return false;
             for (Transform t = transform; t != null; t = t.parent)
-            {
-                bool stop = false;
                 foreach (var g in t.GetComponents<CanvasGroup>())
-                {
-                    if (!g.enabled) continue;
-                    if (!g.interactable) return false;
-                    if (g.ignoreParentGroups) stop = true;
-                }
-                if (stop) break;
-            }
+                    if (g.enabled && !g.interactable) return false;
             return true;
-        }
-
-        protected override void Awake()
-        {
-            base.Awake();
-            if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>();
         }
 
         protected override void OnEnable()
@@ -422,66 +233,51 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
-        public virtual Selectable FindSelectableOnLeft() => Find(m_Navigation.selectOnLeft, Navigation.Mode.Horizontal, Vector3.left);
-        public virtual Selectable FindSelectableOnRight() => Find(m_Navigation.selectOnRight, Navigation.Mode.Horizontal, Vector3.right);
-        public virtual Selectable FindSelectableOnUp() => Find(m_Navigation.selectOnUp, Navigation.Mode.Vertical, Vector3.up);
-        public virtual Selectable FindSelectableOnDown() => Find(m_Navigation.selectOnDown, Navigation.Mode.Vertical, Vector3.down);
-
-        Selectable Find(Selectable explicitTarget, Navigation.Mode axis, Vector3 dir)
-        {
-            if (m_Navigation.mode == Navigation.Mode.Explicit) return explicitTarget;
-            return (m_Navigation.mode & axis) != 0 ? FindSelectable(transform.rotation * dir) : null;
-        }
-
-        /// <summary>Automatic navigation as Unity scores it: the nearest interactable selectable lying in that direction.</summary>
-        public Selectable FindSelectable(Vector3 dir)
+        /// <summary>
+        /// Where an arrow key leads: of the other active, interactable selectables lying ahead in that direction, the
+        /// one whose offset v gives the largest dot(dir, v) / |v|² (near and straight ahead beats far or off to a side).
+        /// </summary>
+        Selectable FindSelectable(Vector3 dir)
         {
             dir = dir.normalized;
-            Vector3 from = transform.position;
             Selectable best = null;
             float bestScore = float.NegativeInfinity;
-            foreach (Selectable sel in allSelectablesArray)
+            foreach (Selectable other in s_Selectables)
             {
-                if (sel == this || !sel.IsInteractable() || !sel.IsActive() || sel.navigation.mode == Navigation.Mode.None) continue;
-                Vector3 to = sel.transform.position - from;
-                float dot = Vector3.Dot(dir, to);
-                if (dot <= 0f) continue;
-                float score = dot / to.sqrMagnitude;
-                if (score > bestScore) { bestScore = score; best = sel; }
+                if (other == null || other == this || !other.IsInteractable() || !other.IsActive()) continue;
+                Vector3 offset = other.transform.position - transform.position;
+                float ahead = Vector3.Dot(dir, offset);
+                if (ahead <= 0f) continue;
+                float score = ahead / offset.sqrMagnitude;
+                if (score > bestScore) { bestScore = score; best = other; }
             }
             return best;
         }
 
-        public virtual void OnMove(AxisEventData eventData)
+        public void OnMove(AxisEventData eventData)
         {
-            Selectable next = null;
+            Vector3 dir;
             switch (eventData.moveDir)
             {
-                case MoveDirection.Left: next = FindSelectableOnLeft(); break;
-                case MoveDirection.Right: next = FindSelectableOnRight(); break;
-                case MoveDirection.Up: next = FindSelectableOnUp(); break;
-                case MoveDirection.Down: next = FindSelectableOnDown(); break;
+                case MoveDirection.Left: dir = Vector3.left; break;
+                case MoveDirection.Right: dir = Vector3.right; break;
+                case MoveDirection.Up: dir = Vector3.up; break;
+                case MoveDirection.Down: dir = Vector3.down; break;
+                default: return;
             }
-            if (next != null && next.IsActive())
-            {
-                eventData.selectedObject = next.gameObject;
-                eventData.Use();
-            }
+            Selectable next = FindSelectable(transform.rotation * dir);
+            if (next == null) return;
+            eventData.selectedObject = next.gameObject;
+            eventData.Use();
         }
 
-        public virtual void OnPointerDown(PointerEventData eventData)
+        public void OnPointerDown(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null)
+            if (IsInteractable() && EventSystem.current != null)
                 EventSystem.current.SetSelectedGameObject(gameObject, eventData);
         }
 
-        public virtual void OnPointerUp(PointerEventData eventData) { }
-
-        public virtual void OnPointerEnter(PointerEventData eventData) { }
-        public virtual void OnPointerExit(PointerEventData eventData) { }
         public virtual void OnSelect(BaseEventData eventData) { }
-        public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
     public class Button : Selectable, IPointerClickHandler, ISubmitHandler
@@ -507,35 +303,27 @@ namespace UnityEngine.UI
             onClick.Invoke();
         }
 
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            Press();
-        }
+        public void OnPointerClick(PointerEventData eventData) => Press();
 
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            Press();
-        }
+        public void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
+    public class Slider : Selectable
     {
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
 
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
-        [SerializeField] private bool m_WholeNumbers;
-        [SerializeField] protected float m_Value;
+        [SerializeField] private float m_Value;
         [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
 
+        // A new range clamps the value into it.
         public float minValue
         {
             get => m_MinValue;
             set
             {
-                if (m_MinValue == value) return;
                 m_MinValue = value;
                 Set(m_Value);
             }
@@ -546,56 +334,26 @@ namespace UnityEngine.UI
             get => m_MaxValue;
             set
             {
-                if (m_MaxValue == value) return;
                 m_MaxValue = value;
                 Set(m_Value);
             }
         }
 
-        public bool wholeNumbers
+        public float value
         {
-            get => m_WholeNumbers;
-            set
-            {
-                if (m_WholeNumbers == value) return;
-                m_WholeNumbers = value;
-                Set(m_Value);
-            }
-        }
-
-        public virtual float value
-        {
-            get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value;
+            get => m_Value;
             set => Set(value);
         }
 
-        public SliderEvent onValueChanged
-        {
-            get
-            {
-                if (m_OnValueChanged == null) m_OnValueChanged = new SliderEvent();
-                return m_OnValueChanged;
-            }
-            set => m_OnValueChanged = value;
-        }
+        public SliderEvent onValueChanged => m_OnValueChanged;
 
-        float ClampValue(float input)
+        void Set(float input)
         {
-            float newValue = Mathf.Clamp(input, minValue, maxValue);
-            if (wholeNumbers) newValue = Mathf.Round(newValue);
-            return newValue;
+            float clamped = Mathf.Clamp(input, m_MinValue, m_MaxValue);
+            if (m_Value == clamped) return;
+            m_Value = clamped;
+            onValueChanged.Invoke(clamped);
         }
-
-        protected virtual void Set(float input, bool sendCallback = true)
-        {
-            float newValue = ClampValue(input);
-            if (m_Value == newValue) return;
-            m_Value = newValue;
-            if (sendCallback) onValueChanged.Invoke(newValue);
-        }
-
-        public virtual void OnDrag(PointerEventData eventData) { }
-        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
     }
 
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
@@ -603,431 +361,114 @@ namespace UnityEngine.UI
         [Serializable]
         public class ToggleEvent : UnityEvent<bool> { }
 
-        public Graphic graphic;
-
-        [SerializeField] private ToggleGroup m_Group;
         [SerializeField] private bool m_IsOn;
         public ToggleEvent onValueChanged = new ToggleEvent();
 
         public bool isOn
         {
             get => m_IsOn;
-            set => Set(value);
-        }
-
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
-
-        void Set(bool value, bool sendCallback = true)
-        {
-            if (m_IsOn == value) return;
-            m_IsOn = value;
-            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive())
+            set
             {
-                if (m_IsOn || (!m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
-                {
-                    m_IsOn = true;
-                    m_Group.NotifyToggleOn(this, sendCallback);
-                }
-            }
-            if (graphic != null) graphic.canvasRenderer.SetAlpha(m_IsOn ? 1f : 0f);
-            if (sendCallback) onValueChanged?.Invoke(m_IsOn);
-        }
-
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            if (m_Group != null) m_Group.RegisterToggle(this);
-        }
-
-        protected override void OnDisable()
-        {
-            if (m_Group != null) m_Group.UnregisterToggle(this);
-            base.OnDisable();
-        }
-
-        void InternalToggle()
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            isOn = !isOn;
-        }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            InternalToggle();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData) => InternalToggle();
-    }
-
-    [DisallowMultipleComponent]
-    public class ToggleGroup : UIBehaviour
-    {
-        [SerializeField] private bool m_AllowSwitchOff;
-        [NonSerialized] protected List<Toggle> m_Toggles = new List<Toggle>();
-
-        public bool allowSwitchOff
-        {
-            get => m_AllowSwitchOff;
-            set => m_AllowSwitchOff = value;
-        }
-
-        List<Toggle> Toggles
-        {
-            get
-            {
-                if (m_Toggles == null) m_Toggles = new List<Toggle>();
-                return m_Toggles;
+                if (m_IsOn == value) return;
+                m_IsOn = value;
+                onValueChanged?.Invoke(m_IsOn);
             }
         }
 
-        public void RegisterToggle(Toggle toggle)
+        void Flip()
         {
-            if (!Toggles.Contains(toggle)) Toggles.Add(toggle);
+            if (IsActive() && IsInteractable()) isOn = !isOn;
         }
 
-        public void UnregisterToggle(Toggle toggle) => Toggles.Remove(toggle);
+        public void OnPointerClick(PointerEventData eventData) => Flip();
 
-        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
-        {
-            foreach (var t in Toggles.ToArray())
-            {
-                if (t == toggle) continue;
-                if (sendCallback) t.isOn = false;
-                else t.SetIsOnWithoutNotify(false);
-            }
-        }
-
-        public bool AnyTogglesOn() => Toggles.Exists(t => t != null && t.isOn);
+        public void OnSubmit(BaseEventData eventData) => Flip();
     }
 
     /// <summary>
-    /// The legacy text field. It takes keyboard text from Input.inputString while focused: the field is focused
-    /// (from the next frame) once selected, clicked or ActivateInputField is called; Backspace deletes, Return
-    /// (single line) or Escape ends the edit and fires onEndEdit (Escape restores the text the edit started with).
+    /// The legacy text field. Selecting, clicking or submitting on it starts an edit from the next frame; while it
+    /// lasts, the characters typed (Input.inputString) are added, up to characterLimit. Deselecting or disabling the
+    /// field ends the edit, and so does Escape, which puts back the text the edit began with; the end fires onEndEdit.
     /// </summary>
-    public class InputField : Selectable, IUpdateSelectedHandler, IPointerClickHandler, ISubmitHandler
+    public class InputField : Selectable, IDeselectHandler, IPointerClickHandler, ISubmitHandler
     {
-        public enum InputType
-        {
-            Standard,
-            AutoCorrect,
-            Password
-        }
-
-        public enum CharacterValidation
-        {
-            None,
-            Integer,
-            Decimal,
-            Alphanumeric,
-            Name,
-            EmailAddress
-        }
-
-        public enum LineType
-        {
-            SingleLine,
-            MultiLineSubmit,
-            MultiLineNewline
-        }
-
-        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
-
         [Serializable]
         public class SubmitEvent : UnityEvent<string> { }
 
-        [Serializable]
-        public class OnChangeEvent : UnityEvent<string> { }
+        private string m_Text = "";
+        [NonSerialized] private bool m_Editing;
+        [NonSerialized] private bool m_EditNextFrame;
+        [NonSerialized] private string m_TextBefore = "";
 
-        [SerializeField] protected Text m_TextComponent;
-        [SerializeField] protected Graphic m_Placeholder;
-        [SerializeField] private InputType m_InputType = InputType.Standard;
-        [SerializeField] private char m_AsteriskChar = '*';
-        [SerializeField] private LineType m_LineType = LineType.SingleLine;
-        [SerializeField] private CharacterValidation m_CharacterValidation = CharacterValidation.None;
-        [SerializeField] private int m_CharacterLimit;
-        [SerializeField] private SubmitEvent m_OnSubmit = new SubmitEvent();
-        [SerializeField] private SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        [SerializeField] protected string m_Text = string.Empty;
-        [SerializeField] private bool m_ReadOnly;
+        public Text textComponent { get; set; }
 
-        [NonSerialized] private bool m_AllowInput;
-        [NonSerialized] private bool m_ShouldActivateNextUpdate;
-        [NonSerialized] private string m_OriginalText = "";
-        [NonSerialized] private bool m_WasCanceled;
-        [NonSerialized] private int m_CaretPosition;
-        [NonSerialized] private int m_CaretSelectPosition;
+        public Graphic placeholder { get; set; }
 
-        public OnValidateInput onValidateInput { get; set; }
+        /// <summary>At most characterLimit characters when that is above 0.</summary>
+        public int characterLimit { get; set; }
 
-        public Text textComponent
-        {
-            get => m_TextComponent;
-            set
-            {
-                m_TextComponent = value;
-                UpdateLabel();
-            }
-        }
-
-        public Graphic placeholder
-        {
-            get => m_Placeholder;
-            set
-            {
-                m_Placeholder = value;
-                UpdateLabel();
-            }
-        }
+        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
 
         public string text
         {
             get => m_Text;
-            set => SetText(value, true);
-        }
-
-        public bool isFocused => m_AllowInput;
-
-        public int characterLimit
-        {
-            get => m_CharacterLimit;
             set
             {
-                m_CharacterLimit = Math.Max(0, value);
-                if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit) SetText(m_Text, true);
+                m_Text = value ?? "";
+                if (characterLimit > 0 && m_Text.Length > characterLimit) m_Text = m_Text.Substring(0, characterLimit);
             }
         }
 
-        public SubmitEvent onEndEdit
+        void EditNextFrame()
         {
-            get
-            {
-                if (m_OnEndEdit == null) m_OnEndEdit = new SubmitEvent();
-                return m_OnEndEdit;
-            }
-            set => m_OnEndEdit = value;
+            if (IsActive() && IsInteractable() && !m_Editing) m_EditNextFrame = true;
         }
 
-        public SubmitEvent onSubmit
+        void EndEdit(bool restore)
         {
-            get
-            {
-                if (m_OnSubmit == null) m_OnSubmit = new SubmitEvent();
-                return m_OnSubmit;
-            }
-            set => m_OnSubmit = value;
-        }
-
-        public OnChangeEvent onValueChanged
-        {
-            get
-            {
-                if (m_OnValueChanged == null) m_OnValueChanged = new OnChangeEvent();
-                return m_OnValueChanged;
-            }
-            set => m_OnValueChanged = value;
-        }
-
-        void SetText(string value, bool sendCallback)
-        {
-            if (m_Text == value) return;
-            if (value == null) value = "";
-            value = value.Replace("\0", string.Empty);
-            if (m_LineType == LineType.SingleLine) value = value.Replace("\n", "").Replace("\t", "");
-
-            string filtered;
-            if (onValidateInput != null || m_CharacterValidation != CharacterValidation.None)
-            {
-                var sb = new System.Text.StringBuilder();
-                for (int i = 0; i < value.Length; i++)
-                {
-                    char c = onValidateInput != null ? onValidateInput(sb.ToString(), sb.Length, value[i]) : Validate(sb.ToString(), sb.Length, value[i]);
-                    if (c != 0) sb.Append(c);
-                }
-                filtered = sb.ToString();
-            }
-            else
-            {
-                filtered = value;
-            }
-            if (m_CharacterLimit > 0 && filtered.Length > m_CharacterLimit) filtered = filtered.Substring(0, m_CharacterLimit);
-
-            if (m_Text == filtered) return;
-            m_Text = filtered;
-            if (m_CaretPosition > m_Text.Length) m_CaretPosition = m_Text.Length;
-            if (m_CaretSelectPosition > m_Text.Length) m_CaretSelectPosition = m_Text.Length;
-            if (sendCallback) onValueChanged.Invoke(m_Text);
-            UpdateLabel();
-        }
-
-        /// <summary>The character filter of the content type (a subset of Unity's rules).</summary>
-        protected char Validate(string text, int pos, char ch)
-        {
-            switch (m_CharacterValidation)
-            {
-                case CharacterValidation.None:
-                    return ch;
-                case CharacterValidation.Integer:
-                    if (ch >= '0' && ch <= '9') return ch;
-                    if (ch == '-' && pos == 0 && !text.Contains("-")) return ch;
-                    return '\0';
-                case CharacterValidation.Decimal:
-                    if (ch >= '0' && ch <= '9') return ch;
-                    if (ch == '-' && pos == 0 && !text.Contains("-")) return ch;
-                    if ((ch == '.' || ch == ',') && !text.Contains(".") && !text.Contains(",")) return ch;
-                    return '\0';
-                case CharacterValidation.Alphanumeric:
-                    return char.IsLetterOrDigit(ch) && ch < 128 ? ch : '\0';
-                case CharacterValidation.Name:
-                    if (char.IsLetter(ch))
-                    {
-                        bool startOfWord = pos == 0 || text[pos - 1] == ' ';
-                        return startOfWord ? char.ToUpperInvariant(ch) : char.ToLowerInvariant(ch);
-                    }
-                    if (ch == '\'' && !text.Contains("'")) return ch;
-                    if (ch == ' ' && pos > 0 && text[pos - 1] != ' ') return ch;
-                    return '\0';
-                case CharacterValidation.EmailAddress:
-                    if (char.IsLetterOrDigit(ch) && ch < 128) return ch;
-                    if (ch == '@' && !text.Contains("@")) return ch;
-                    if ("!#$%&'*+-/=?^_`{|}~.".IndexOf(ch) >= 0) return ch;
-                    return '\0';
-            }
-            return ch;
-        }
-
-        void UpdateLabel()
-        {
-            if (m_Placeholder != null) m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
-            if (m_TextComponent == null) return;
-            m_TextComponent.text = m_InputType == InputType.Password ? new string(m_AsteriskChar, m_Text.Length) : m_Text;
-        }
-
-        public void ActivateInputField()
-        {
-            if (m_TextComponent == null || !IsActive() || !IsInteractable()) return;
-            if (isFocused) return;
-            m_ShouldActivateNextUpdate = true;
-        }
-
-        void ActivateInputFieldInternal()
-        {
-            if (EventSystem.current == null) return;
-            if (EventSystem.current.currentSelectedGameObject != gameObject) EventSystem.current.SetSelectedGameObject(gameObject);
-            m_AllowInput = true;
-            m_OriginalText = m_Text;
-            m_WasCanceled = false;
-            m_CaretPosition = m_CaretSelectPosition = m_Text.Length;
-            UpdateLabel();
-        }
-
-        public void DeactivateInputField()
-        {
-            if (!m_AllowInput) return;
-            m_AllowInput = false;
-            if (m_WasCanceled) text = m_OriginalText;
-            m_CaretPosition = m_CaretSelectPosition = 0;
-            UpdateLabel();
+            if (!m_Editing) return;
+            m_Editing = false;
+            if (restore) text = m_TextBefore;
             onEndEdit.Invoke(m_Text);
-        }
-
-        protected override void OnEnable()
-        {
-            base.OnEnable();
-            UpdateLabel();
         }
 
         protected override void OnDisable()
         {
-            DeactivateInputField();
+            EndEdit(false);
             base.OnDisable();
         }
 
-        protected virtual void LateUpdate()
+        void LateUpdate()
         {
-            if (m_ShouldActivateNextUpdate)
+            if (m_EditNextFrame)
             {
-                if (!isFocused)
-                {
-                    ActivateInputFieldInternal();
-                    m_ShouldActivateNextUpdate = false;
-                    return;
-                }
-                m_ShouldActivateNextUpdate = false;
-            }
-            if (!isFocused || m_ReadOnly) return;
-
-            if (Input.GetKeyDown(KeyCode.Escape))
-            {
-                m_WasCanceled = true;
-                DeactivateInputField();
+                m_EditNextFrame = false;
+                m_Editing = true;
+                m_TextBefore = m_Text;
+                if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject);
                 return;
             }
-
-            string typed = Input.inputString;
-            if (string.IsNullOrEmpty(typed)) return;
-            foreach (char c in typed)
+            if (!m_Editing) return;
+            if (Input.GetKeyDown(KeyCode.Escape))
             {
-                if (c == '\b')
-                {
-                    if (m_Text.Length > 0) text = m_Text.Substring(0, m_Text.Length - 1);
-                    continue;
-                }
-                if (c == '\n' || c == '\r')
-                {
-                    if (m_LineType != LineType.MultiLineNewline)
-                    {
-                        DeactivateInputField();
-                        if (EventSystem.current != null && !m_WasCanceled) onSubmit.Invoke(m_Text);
-                        return;
-                    }
-                }
-                Append(c);
+                EndEdit(true);
+                return;
             }
+            foreach (char c in Input.inputString)
+                if (!char.IsControl(c) && (characterLimit <= 0 || m_Text.Length < characterLimit)) text = m_Text + c;
         }
 
-        protected virtual void Append(char input)
-        {
-            if (m_ReadOnly) return;
-            if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit) return;
-            if (char.IsControl(input) && input != '\n' && input != '\t') return;
-            char c = onValidateInput != null ? onValidateInput(m_Text, m_Text.Length, input) : Validate(m_Text, m_Text.Length, input);
-            if (c == 0) return;
-            text = m_Text + c;
-            m_CaretPosition = m_CaretSelectPosition = m_Text.Length;
-        }
+        public override void OnSelect(BaseEventData eventData) => EditNextFrame();
 
-        public virtual void OnUpdateSelected(BaseEventData eventData) { }
+        public void OnDeselect(BaseEventData eventData) => EndEdit(false);
 
-        public override void OnSelect(BaseEventData eventData)
-        {
-            base.OnSelect(eventData);
-            if (IsActive() && IsInteractable()) ActivateInputField();
-        }
+        public void OnPointerClick(PointerEventData eventData) => EditNextFrame();
 
-        public override void OnDeselect(BaseEventData eventData)
-        {
-            DeactivateInputField();
-            base.OnDeselect(eventData);
-        }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsActive() && IsInteractable()) ActivateInputField();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            if (!IsActive() || !IsInteractable()) return;
-            if (!isFocused) m_ShouldActivateNextUpdate = true;
-        }
+        public void OnSubmit(BaseEventData eventData) => EditNextFrame();
     }
 
     // ------------------------------------------------------------------
-    // Canvas helpers, layout and scroll components (data only)
+    // Canvas helpers
     // ------------------------------------------------------------------
 
     [RequireComponent(typeof(Canvas))]
@@ -1037,112 +478,63 @@ namespace UnityEngine.UI
         public enum ScaleMode
         {
             ConstantPixelSize,
-            ScaleWithScreenSize,
-            ConstantPhysicalSize
-        }
-
-        public enum ScreenMatchMode
-        {
-            MatchWidthOrHeight = 0,
-            Expand = 1,
-            Shrink = 2
+            ScaleWithScreenSize
         }
 
         [SerializeField] private ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
-        [SerializeField] protected float m_ScaleFactor = 1f;
-        [SerializeField] protected Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
-        [SerializeField] protected ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
-        [SerializeField] protected float m_MatchWidthOrHeight;
+        [SerializeField] private Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
+        [SerializeField] private float m_MatchWidthOrHeight;
 
         public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
-        public Vector2 referenceResolution
-        {
-            get => m_ReferenceResolution;
-            set
-            {
-                // Unity keeps each component at least 0.00001.
-                m_ReferenceResolution = new Vector2(Mathf.Max(value.x, 0.00001f), Mathf.Max(value.y, 0.00001f));
-            }
-        }
+        public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
         public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
 
-        /// <summary>The canvas scale this scaler asks for at the current Screen size.</summary>
-        internal float ComputeScaleFactor()
+        /// <summary>
+        /// The canvas scale at the current Screen size: 1 at constant pixel size; with the screen size, the screen's
+        /// width and height over the reference ones, weighed together as w^(1-m) * h^m for m = matchWidthOrHeight.
+        /// </summary>
+        internal float ScaleFactor()
         {
-            switch (m_UiScaleMode)
-            {
-                case ScaleMode.ScaleWithScreenSize:
-                {
-                    var screen = new Vector2(Screen.width, Screen.height);
-                    switch (m_ScreenMatchMode)
-                    {
-                        case ScreenMatchMode.Expand:
-                            return Mathf.Min(screen.x / m_ReferenceResolution.x, screen.y / m_ReferenceResolution.y);
-                        case ScreenMatchMode.Shrink:
-                            return Mathf.Max(screen.x / m_ReferenceResolution.x, screen.y / m_ReferenceResolution.y);
-                        default:
-                        {
-                            float logWidth = Mathf.Log(screen.x / m_ReferenceResolution.x, 2f);
-                            float logHeight = Mathf.Log(screen.y / m_ReferenceResolution.y, 2f);
-                            float logWeighted = Mathf.Lerp(logWidth, logHeight, m_MatchWidthOrHeight);
-                            return Mathf.Pow(2f, logWeighted);
-                        }
-                    }
-                }
-                case ScaleMode.ConstantPhysicalSize:
-                    return 1f;
-                default:
-                    return m_ScaleFactor;
-            }
+            if (m_UiScaleMode != ScaleMode.ScaleWithScreenSize) return 1f;
+            float w = Screen.width / m_ReferenceResolution.x, h = Screen.height / m_ReferenceResolution.y;
+            return Mathf.Pow(w, 1f - m_MatchWidthOrHeight) * Mathf.Pow(h, m_MatchWidthOrHeight);
         }
     }
 
+    /// <summary>Hits the graphics of its canvas under the pointer that take raycasts, ordered by the canvas's sorting order and their place in the hierarchy.</summary>
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        Canvas canvas => GetComponent<Canvas>();
-
-        public override Camera eventCamera
-        {
-            get
-            {
-                var c = canvas;
-                if (c == null || c.renderMode == RenderMode.ScreenSpaceOverlay
-                    || (c.renderMode == RenderMode.ScreenSpaceCamera && c.worldCamera == null)) return null;
-                return c.worldCamera != null ? c.worldCamera : Camera.main;
-            }
-        }
+        public override Camera eventCamera => null;
 
         public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
         {
-            var c = canvas;
-            if (c == null || !c.isActiveAndEnabled) return;
-            Canvas.RefreshLayout(c);
-            Camera cam = eventCamera;
-            var graphics = c.GetComponentsInChildren<Graphic>();
+            var canvas = GetComponent<Canvas>();
+            if (canvas == null || !canvas.isActiveAndEnabled) return;
+            Canvas.RefreshLayout(canvas);
+            var graphics = canvas.GetComponentsInChildren<Graphic>();
             for (int i = 0; i < graphics.Length; i++)
             {
                 var g = graphics[i];
-                if (g == null || !g.raycastTarget || !g.isActiveAndEnabled) continue;
-                // A graphic under a nested, disabled canvas is not drawn.
-                var owner = g.canvas;
-                if (owner == null) continue;
-                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position, cam)) continue;
-                if (!g.Raycast(eventData.position, cam)) continue;
+                if (!g.raycastTarget || !g.isActiveAndEnabled || GroupBlocks(g.transform)
+                    || !RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position)) continue;
                 resultAppendList.Add(new RaycastResult
                 {
                     gameObject = g.gameObject,
-                    module = this,
-                    distance = 0f,
                     index = resultAppendList.Count,
                     depth = i,
-                    sortingLayer = owner.sortingLayerID,
-                    sortingOrder = owner.rootCanvas.sortingOrder,
-                    screenPosition = eventData.position,
-                    worldPosition = g.transform.position,
-                    worldNormal = -g.transform.forward
+                    sortingOrder = canvas.rootCanvas.sortingOrder
                 });
             }
+        }
+
+        /// <summary>Whether an enabled CanvasGroup on t or above lets no raycasts through.</summary>
+        static bool GroupBlocks(Transform t)
+        {
+            for (; t != null; t = t.parent)
+                foreach (var g in t.GetComponents<CanvasGroup>())
+                    if (g.enabled && !g.blocksRaycasts) return true;
+            return false;
         }
     }
 }
