@@ -130,7 +130,7 @@ namespace VRShooter.Host
                 _out.WriteLine("? no button \"" + label + "\" to click" + (Visible<Button>().Any(b => Matches(b, label)) ? " (locked)" : ""));
                 return;
             }
-            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            var data = new PointerEventData(EventSystem.current);
             GameObject go = button.gameObject;
             foreach (var h in go.GetComponents<IPointerEnterHandler>()) h.OnPointerEnter(data);
             foreach (var h in go.GetComponents<IPointerDownHandler>()) h.OnPointerDown(data);

@@ -68,28 +68,13 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public BaseRaycaster module;
-        public float distance;
-        public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector3 worldNormal;
-        public Vector2 screenPosition;
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton
-        {
-            Left = 0,
-            Right = 1,
-            Middle = 2
-        }
-
         public Vector2 position { get; set; }
-        public InputButton button { get; set; }
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
@@ -112,7 +97,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IUpdateSelectedHandler : IEventSystemHandler { void OnUpdateSelected(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
     public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
@@ -193,8 +177,8 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        /// <summary>The topmost graphic at the pointer over every active raycaster: the higher sorting layer, then the
-        /// higher sorting order, then the one drawn later; null over nothing.</summary>
+        /// <summary>The topmost graphic at the pointer over every active raycaster: the higher sorting order, then the
+        /// one drawn later; null over nothing.</summary>
         internal GameObject GraphicAt(PointerEventData data)
         {
             var hits = new List<RaycastResult>();
@@ -203,7 +187,7 @@ namespace UnityEngine.EventSystems
             RaycastResult? top = null;
             foreach (var hit in hits)
             {
-                if (top is RaycastResult t && (hit.sortingLayer, hit.sortingOrder, hit.depth).CompareTo((t.sortingLayer, t.sortingOrder, t.depth)) <= 0)
+                if (top is RaycastResult t && (hit.sortingOrder, hit.depth).CompareTo((t.sortingOrder, t.depth)) <= 0)
                     continue;
                 top = hit;
             }
@@ -237,7 +221,6 @@ namespace UnityEngine.EventSystems
     public abstract class BaseRaycaster : UIBehaviour
     {
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
-        public abstract Camera eventCamera { get; }
     }
 
     [RequireComponent(typeof(EventSystem))]
@@ -298,7 +281,7 @@ namespace UnityEngine.EventSystems
         }
 
         static PointerEventData Data(EventSystem system, Pointer pointer) =>
-            new PointerEventData(system) { position = pointer.position, button = PointerEventData.InputButton.Left };
+            new PointerEventData(system) { position = pointer.position };
 
         /// <summary>Exit to the objects the pointer is no longer over, enter to the target and those of its parents it
         /// was not over yet.</summary>
