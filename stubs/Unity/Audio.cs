@@ -1,4 +1,4 @@
-// Stand-in of the Unity engine (plain, no sound device): AudioSource, AudioClip (real sample storage), AudioListener's
+// Stand-in of the Unity engine (plain, no sound device): AudioSource, AudioClip (its length only), AudioListener's
 // volume, and UnityEngine.Audio's AudioMixer / AudioMixerGroup as the types the game's fields declare.
 //
 // AudioSource plays on a clock of unscaled Time (audio is not slowed by Time.timeScale): after Play it is playing
@@ -21,42 +21,18 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
+    /// <summary>A clip is its length; its samples are taken and dropped, as nothing plays or reads them.</summary>
     public sealed class AudioClip : Object
     {
-        [SerializeField] private float[] m_Data = new float[0];
-        [SerializeField] private int m_Samples;
-        [SerializeField] private int m_Channels = 1;
-        [SerializeField] private int m_Frequency = 44100;
+        [SerializeField] private float m_Length;
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-        {
-            if (name == null) throw new NullReferenceException();
-            if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
-            if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
-            if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
-            return new AudioClip
-            {
-                name = name,
-                m_Samples = lengthSamples,
-                m_Channels = channels,
-                m_Frequency = frequency,
-                m_Data = new float[(long)lengthSamples * channels]
-            };
-        }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, m_Length = (float)lengthSamples / frequency };
 
         /// <summary>Length in seconds.</summary>
-        public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
+        public float length => m_Length;
 
-        /// <summary>Writes interleaved samples starting at a sample frame; data past the end wraps to the start, as in Unity.</summary>
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new NullReferenceException();
-            if (m_Data.Length == 0) return false;
-            if (offsetSamples < 0 || offsetSamples >= m_Samples) throw new ArgumentException("AudioClip.SetData failed; invalid offsetSamples");
-            long start = (long)offsetSamples * m_Channels;
-            for (long i = 0; i < data.Length; i++) m_Data[(start + i) % m_Data.Length] = data[i];
-            return true;
-        }
+        public bool SetData(float[] data, int offsetSamples) => true;
     }
 
     [DisallowMultipleComponent]
