@@ -15,10 +15,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction
     {
     }
@@ -51,17 +47,9 @@ namespace UnityEngine
         }
     }
 
-    public class AsyncOperation : YieldInstruction
-    {
-        internal bool m_IsDone = true;
-        public bool isDone => m_IsDone;
-
-        internal void Complete() { m_IsDone = true; }
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
-        internal enum Wait { None, NextFrame, Seconds, FixedUpdate, EndOfFrame, Coroutine, AsyncOp }
+        internal enum Wait { None, NextFrame, Seconds, EndOfFrame, Coroutine }
 
         internal MonoBehaviour m_Owner;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
@@ -71,7 +59,6 @@ namespace UnityEngine
         internal int m_WaitFrame;
         internal double m_WaitUntil;
         internal Coroutine m_WaitTarget;
-        internal AsyncOperation m_WaitOp;
         internal List<Coroutine> m_Waiters;
 
         internal Coroutine() { }
@@ -175,9 +162,6 @@ namespace UnityEngine
                             SetWait(c, Coroutine.Wait.Seconds);
                             c.m_WaitUntil = Time.s_Time + w.m_Seconds;
                             return;
-                        case WaitForFixedUpdate _:
-                            SetWait(c, Coroutine.Wait.FixedUpdate);
-                            return;
                         case WaitForEndOfFrame _:
                             SetWait(c, Coroutine.Wait.EndOfFrame);
                             return;
@@ -190,15 +174,6 @@ namespace UnityEngine
                             SetWait(c, Coroutine.Wait.Coroutine);
                             c.m_WaitTarget = other;
                             (other.m_Waiters ?? (other.m_Waiters = new List<Coroutine>())).Add(c);
-                            return;
-                        case AsyncOperation op:
-                            if (op.isDone)
-                            {
-                                SetWait(c, Coroutine.Wait.NextFrame);
-                                return;
-                            }
-                            SetWait(c, Coroutine.Wait.AsyncOp);
-                            c.m_WaitOp = op;
                             return;
                         case IEnumerator nested:
                             c.m_Stack.Push(nested);
@@ -220,10 +195,9 @@ namespace UnityEngine
             c.m_Wait = w;
             c.m_WaitFrame = Time.s_FrameCount;
             c.m_WaitTarget = null;
-            c.m_WaitOp = null;
         }
 
-        /// <summary>After Update: resumes coroutines waiting for a frame, for seconds, or on an operation.</summary>
+        /// <summary>After Update: resumes coroutines waiting for a frame or for seconds.</summary>
         public static void RunFramePhase()
         {
             if (s_All.Count == 0) return;
@@ -238,18 +212,8 @@ namespace UnityEngine
                     case Coroutine.Wait.Seconds:
                         if (Time.s_Time >= c.m_WaitUntil - 1e-7) Step(c);
                         break;
-                    case Coroutine.Wait.AsyncOp:
-                        if (c.m_WaitOp == null || c.m_WaitOp.isDone) Step(c);
-                        break;
                 }
             }
-        }
-
-        public static void RunFixedPhase()
-        {
-            if (s_All.Count == 0) return;
-            foreach (var c in s_All.ToArray())
-                if (!c.m_Done && c.m_Wait == Coroutine.Wait.FixedUpdate) Step(c);
         }
 
         public static void RunEndOfFramePhase()

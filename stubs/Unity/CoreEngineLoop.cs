@@ -277,7 +277,6 @@ namespace UnityEngine
                         if (m != null) Messages.Call(mb, m);
                     }
                     try { Physics.FixedStep((float)fdt); } catch (Exception e) { Debug.LogException(e); }
-                    CoroutineRunner.RunFixedPhase();
                 }
                 finally
                 {
@@ -448,7 +447,7 @@ namespace UnityEngine
             s_AfterSceneLoadRun = false;
         }
 
-        /// <summary>What Application.Quit does: OnApplicationQuit on every behaviour, Application.quitting, then QuitRequested.</summary>
+        /// <summary>What Application.Quit does: OnApplicationQuit on every behaviour, then QuitRequested.</summary>
         public static void Quit()
         {
             if (QuitRequested) return;
@@ -458,7 +457,6 @@ namespace UnityEngine
                 var m = mb.Msgs.OnApplicationQuit;
                 if (m != null) Messages.Call(mb, m);
             }
-            Application.RaiseQuitting();
             PlayerPrefs.Save();
             QuitRequested = true;
             // Then the player unloads everything, so OnDisable/OnDestroy run as at a scene change.

@@ -45,7 +45,6 @@ namespace UnityEngine.SceneManagement
         static int s_ActiveHandle;
         static string s_PendingLoad;
         static LoadSceneMode s_PendingMode;
-        static AsyncOperation s_PendingOp;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
@@ -70,7 +69,6 @@ namespace UnityEngine.SceneManagement
             s_Scenes[first.Handle] = first;
             s_ActiveHandle = first.Handle;
             s_PendingLoad = null;
-            s_PendingOp = null;
             s_Loading = false;
         }
 
@@ -122,11 +120,8 @@ namespace UnityEngine.SceneManagement
             if (s_PendingLoad == null) return;
             string n = s_PendingLoad;
             var mode = s_PendingMode;
-            var op = s_PendingOp;
             s_PendingLoad = null;
-            s_PendingOp = null;
             DoLoad(n, mode);
-            op?.Complete();
         }
 
         static bool s_Loading;

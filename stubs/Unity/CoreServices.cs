@@ -40,7 +40,6 @@ namespace UnityEngine
         public delegate void LowMemoryCallback();
 
         public static event LowMemoryCallback lowMemory;
-        public static event Action quitting;
 
         public static string persistentDataPath
         {
@@ -65,11 +64,6 @@ namespace UnityEngine
         }
 
         public static void Quit() => EngineLoop.Quit();
-
-        internal static void RaiseQuitting()
-        {
-            try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
-        }
 
         internal static void ResetState()
         {
@@ -212,11 +206,7 @@ namespace UnityEngine
             return made;
         }
 
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            GC.Collect();
-            return new AsyncOperation();
-        }
+        public static void UnloadUnusedAssets() => GC.Collect();
 
         internal static void ResetState()
         {
