@@ -105,29 +105,27 @@ namespace UnityEngine.EventSystems
     /// <summary>Sends an event to the enabled components of an active object that take it.</summary>
     static class Handlers
     {
-        public static bool Send<T>(GameObject target, Action<T> call) where T : class, IEventSystemHandler
+        static IEnumerable<T> Of<T>(GameObject go) where T : class, IEventSystemHandler
         {
-            bool taken = false;
-            if (target == null || !target.activeInHierarchy) return false;
-            foreach (T handler in target.GetComponents<T>())
+            if (go == null || !go.activeInHierarchy) yield break;
+            foreach (T handler in go.GetComponents<T>())
+                if (!(handler is Behaviour b) || b.isActiveAndEnabled) yield return handler;
+        }
+
+        public static void Send<T>(GameObject target, Action<T> call) where T : class, IEventSystemHandler
+        {
+            foreach (T handler in Of<T>(target))
             {
-                if (handler is Behaviour b && !b.isActiveAndEnabled) continue;
-                taken = true;
                 try { call(handler); }
                 catch (Exception e) { Debug.LogException(e); }
             }
-            return taken;
         }
 
         /// <summary>The object itself or its nearest parent with an enabled component that takes T.</summary>
         public static GameObject Owner<T>(GameObject target) where T : class, IEventSystemHandler
         {
             for (Transform t = target != null ? target.transform : null; t != null; t = t.parent)
-            {
-                if (!t.gameObject.activeInHierarchy) continue;
-                foreach (T handler in t.GetComponents<T>())
-                    if (!(handler is Behaviour b) || b.isActiveAndEnabled) return t.gameObject;
-            }
+                foreach (T _ in Of<T>(t.gameObject)) return t.gameObject;
             return null;
         }
     }
