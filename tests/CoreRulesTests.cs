@@ -26,6 +26,9 @@ namespace VRShooter.Tests
             Assert.Equal(4, seats.Get(1));
             seats.AddScore(1, 400, 9);           // the 2500 threshold moved on although the cap held it back
             Assert.Equal(5, seats.Get(1));
+            seats.ApplyReplicated(2, 3, false);  // seated first by the host's state
+            seats.AddScore(2, 100, 9);
+            Assert.Equal(3, seats.Get(2));
         }
 
         [Fact]

@@ -372,6 +372,25 @@ namespace VRShooter.Tests
         }
 
         [Fact]
+        public void ALastLifeLostInTheClearDelayEndsTheRunThere()
+        {
+            using var host = Begin("click DIFFICULTY:  MEDIUM", "click START");   // Hard: two lives
+            Gm.CurrentLevel.clearDelay = 30f;
+            float quietSince = Time.time;
+            Assert.True(Pilot.Play(120f, Shielded(Pilot.NearestEnemy), until: () =>
+            {
+                if (EnemyBase.LiveEnemies.Any(e => e != null && e.IsAlive)) quietSince = Time.time;
+                return Time.time - quietSince > 4f;
+            }), "the last wave is down");
+            Assert.Equal(GameState.Playing, Gm.State);
+            Health.GrantShield(0.01f);
+            LoseAllLives();
+            Pilot.Wait(30f);
+            Assert.Equal(GameState.GameOver, Gm.State);
+            Assert.False(SaveSystem.IsLevelUnlocked(2, Difficulty.Hard));
+        }
+
+        [Fact]
         public void ClearingLevelOnePaysTheClearBonusUnlocksLevelTwoAndItsBonusRoundPlaysToItsResult()
         {
             using var host = Begin();

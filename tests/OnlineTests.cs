@@ -335,7 +335,16 @@ namespace VRShooter.Tests
                 Assert.Contains("ROUND 1 STANDINGS", shown);
                 Assert.Matches(@"\* ALICE +[1-9][0-9,]* ", shown);
                 Assert.Contains("BOB", shown);
+                Assert.True(Row("BOB").TotalPoints > 0, "the guest's clear bonus is on its own row");
             }
+        }
+
+        [Fact]
+        public void TheGuestsBodyKeepsItsSlotColourOnTheHost()
+        {
+            var (host, guest) = HostAGame();
+            using (host) using (guest)
+                Assert.True(GuestBody().GetComponent<Renderer>().HasPropertyBlock(), "the slot colour's block");
         }
 
         [Fact]

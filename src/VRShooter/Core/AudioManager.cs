@@ -205,7 +205,8 @@ namespace VRShooter.Core
             // previous clip.
             src.Stop();
             src.clip = clip;
-            src.volume = entry.volume * _sfxVolume;
+            // With a mixer, the effects volume is applied in dB on the mixer, not again here.
+            src.volume = entry.volume * (mixer != null ? 1f : _sfxVolume);
             src.pitch = UnityEngine.Random.Range(entry.pitchRange.x, entry.pitchRange.y);
             src.spatialBlend = spatial ? 1f : 0f;
             src.transform.position = position;
@@ -239,16 +240,18 @@ namespace VRShooter.Core
 
             float t = 0f;
             float fromStart = from != null ? from.volume : 0f;
+            // With a mixer, music volume is applied in dB on the mixer, so the source fades to full.
+            float target = mixer != null ? 1f : _musicVolume;
             while (t < musicFadeDuration)
             {
                 // Unscaled time keeps the fade running while timeScale is 0.
                 t += Time.unscaledDeltaTime;
                 float k = Mathf.Clamp01(t / musicFadeDuration);
-                to.volume = k * _musicVolume;
+                to.volume = k * target;
                 if (from != null) from.volume = Mathf.Lerp(fromStart, 0f, k);
                 yield return null;
             }
-            to.volume = _musicVolume;
+            to.volume = target;
             if (from != null) { from.Stop(); from.volume = 0f; }
             _fadeRoutine = null;
         }

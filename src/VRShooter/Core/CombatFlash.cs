@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace VRShooter.Core
@@ -10,6 +11,8 @@ namespace VRShooter.Core
     public static class CombatFlash
     {
         private static Material _whiteMaterial;
+        // Each flashing renderer's own property block, held until Restore puts it back.
+        private static readonly ConditionalWeakTable<Renderer, MaterialPropertyBlock> _blocks = new ConditionalWeakTable<Renderer, MaterialPropertyBlock>();
 
         /// <summary>
         /// Callers must capture each renderer's sharedMaterials before calling this, because
@@ -32,12 +35,19 @@ namespace VRShooter.Core
                 // Assigning sharedMaterials avoids creating a material instance per renderer on
                 // every flash.
                 r.sharedMaterials = slots;
-                // Clears per-renderer overrides so block colours don't tint the white.
+                // Clears per-renderer overrides so block colours don't tint the white; a flash that
+                // restarts keeps the block captured first.
+                if (!_blocks.TryGetValue(r, out _))
+                {
+                    var block = new MaterialPropertyBlock();
+                    r.GetPropertyBlock(block);
+                    _blocks.Add(r, block);
+                }
                 r.SetPropertyBlock(null);
             }
         }
 
-        /// <summary>Restore previously-captured sharedMaterials arrays.</summary>
+        /// <summary>Restore previously-captured sharedMaterials arrays and the property blocks Apply cleared.</summary>
         public static void Restore(Dictionary<Renderer, Material[]> originals)
         {
             // Renderers destroyed since capture are skipped.
@@ -47,7 +57,11 @@ namespace VRShooter.Core
                 Renderer r = kv.Key;
                 if (r == null) continue;
                 r.sharedMaterials = kv.Value;
-                r.SetPropertyBlock(null);
+                if (_blocks.TryGetValue(r, out MaterialPropertyBlock block))
+                {
+                    _blocks.Remove(r);
+                    r.SetPropertyBlock(block);
+                }
             }
         }
 

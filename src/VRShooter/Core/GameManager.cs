@@ -305,6 +305,7 @@ namespace VRShooter.Core
             if (State == GameState.GameOver) yield break;   // died mid-level
 
             yield return new WaitForSeconds(def.clearDelay);
+            if (State == GameState.GameOver) yield break;   // died during the clear delay
             // LevelClear is set before the unlock and the bonus so the clear sting plays and
             // listeners see the state change before any score moves.
             SetState(GameState.LevelClear);
@@ -451,9 +452,12 @@ namespace VRShooter.Core
             {
                 var nm = Unity.Netcode.NetworkManager.Singleton;
                 // A server credits the shooter's client when ShotCredit is set; otherwise it
-                // credits its own client id, or 0 when no NetworkManager exists.
+                // credits the client holding another seat's row (a clear bonus), or its own client
+                // id, or 0 when no NetworkManager exists.
                 ulong who = ShotCredit.Active ? ShotCredit.ClientId
                             : (nm != null ? nm.LocalClientId : 0UL);
+                if (!ShotCredit.Active && seat != LocalSeat)
+                    foreach (PlayerSlot row in mirror.Standings()) if (row.Seat == seat) who = row.ClientId;
                 mirror.CreditPoints(who, amount, null);
             }
             else if (seat == LocalSeat)

@@ -487,9 +487,9 @@ namespace VRShooter.Core
                 limit.dampen = 0f;
                 limit.drag = new ParticleSystem.MinMaxCurve(_drag);
                 limit.multiplyDragByParticleSize = false;
-                // Drag proportional to velocity makes the slowdown linear, matching the
-                // exponential model in SpeedForReach.
-                limit.multiplyDragByParticleVelocity = true;
+                // Drag not multiplied by velocity slows each particle exponentially, matching
+                // the model in SpeedForReach.
+                limit.multiplyDragByParticleVelocity = false;
             }
             renderer.renderMode = ParticleSystemRenderMode.Billboard;
             renderer.alignment = ParticleSystemRenderSpace.View;
@@ -518,12 +518,12 @@ namespace VRShooter.Core
                 Vector3 worldDirection;
                 if (spherical)
                 {
-                    // Lifted toward +Y so burst halves travel upward instead of out the sides.
+                    // Lifted toward the normal's side of Y so burst halves travel up (or down)
+                    // instead of out the sides.
                     worldDirection = Random.onUnitSphere;
-                    // Y is folded to be non-negative and given a 0.1 floor, so spherical bursts
-                    // never fire downward even when SpawnSparkle passes Vector3.down; the normal
-                    // argument is ignored here.
-                    worldDirection.y = Mathf.Abs(worldDirection.y) * 0.9f + 0.1f;
+                    // Y is folded to the side of the normal and given a 0.1 floor, so spherical
+                    // bursts fire upward, or downward when SpawnSparkle passes Vector3.down.
+                    worldDirection.y = (Mathf.Abs(worldDirection.y) * 0.9f + 0.1f) * (normal.y < 0f ? -1f : 1f);
                     worldDirection.Normalize();
                 }
                 else
@@ -628,10 +628,10 @@ namespace VRShooter.Core
                 if (_sparkleMaterial.HasProperty("_Surface")) _sparkleMaterial.SetFloat("_Surface", 1f); // Transparent
                 // Additive blending: transparent parts of the star add nothing to the scene.
                 if (_sparkleMaterial.HasProperty("_Blend")) _sparkleMaterial.SetFloat("_Blend", 2f); // Additive
-                // The premultiply keyword and the SrcAlpha/One blend are set directly, so additive
-                // output does not depend on _Blend being present.
+                // The premultiply keyword and the One/One blend are set directly, so additive
+                // output does not depend on _Blend being present; the colour is weighted by alpha once.
                 _sparkleMaterial.EnableKeyword("_ALPHAPREMULTIPLY_ON");
-                _sparkleMaterial.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+                _sparkleMaterial.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.One);
                 _sparkleMaterial.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);
                 _sparkleMaterial.SetInt("_ZWrite", 0);
                 // 3000 is the transparent queue, drawn after opaque geometry and without depth

@@ -119,6 +119,7 @@ namespace VRShooter.Core
             // Only the score is copied in; NextExtraLife stays where it is, so this mirror never
             // awards extra lives off replicated scores.
             if (!InRange(seat) || _seats[seat].Score == score) return;
+            if (!_seats[seat].Occupied) _seats[seat].NextExtraLife = _firstExtraLifeScore;
             _seats[seat].Occupied = true;
             _seats[seat].Score = score;
             Raise(OnSeatScoreChanged, seat);
@@ -260,6 +261,7 @@ namespace VRShooter.Core
             // arrives already eliminated raises OnSeatEliminated.
             var wasEliminated = _seats[seat].Occupied && _seats[seat].Eliminated;
             var changed = !_seats[seat].Occupied || _seats[seat].Lives != lives || _seats[seat].Eliminated != eliminated;
+            if (!_seats[seat].Occupied) _seats[seat].NextExtraLife = _firstExtraLifeScore;
             _seats[seat].Occupied = true;
             _seats[seat].Lives = Mathf.Max(0, lives);
             _seats[seat].Eliminated = eliminated;
