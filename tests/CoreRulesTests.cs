@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using VRShooter.Core;
 using VRShooter.Mushrooms;
@@ -94,6 +95,20 @@ namespace VRShooter.Tests
                         Assert.InRange(p.y, b.nearZ, b.farZ);
                     }
                 }
+        }
+
+        [Fact]
+        public void VoxelShellOfARendererWithNoMeshToReadCoversItUnderADiagonalRoot()
+        {
+            EngineLoop.Reset();
+            var root = new GameObject("Enemy");
+            root.transform.rotation = Quaternion.Euler(0f, 45f, 0f);
+            var marker = new GameObject("Marker").AddComponent<SpriteRenderer>();
+            marker.transform.SetParent(root.transform, false);
+            marker.sprite = Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 16f);
+            VoxelShatterSampler.VoxelModel model = VoxelShatterSampler.Get(root.transform, root.GetInstanceID());
+            // The sprite is 2 units wide along the root's x, and its shell must be too.
+            Assert.True(model.Cells.Max(c => c.x) - model.Cells.Min(c => c.x) >= 2f - model.CellSize);
         }
 
         [Fact]

@@ -170,6 +170,19 @@ namespace VRShooter.Tests
         }
 
         [Fact]
+        public void AFieldReformedAgainWhileStillFormingStandsOnceAtEachPlace()
+        {
+            using var host = Begin();
+            MushroomField.Instance.RestartReform(2, MushroomPatternType.Grid, 20, Gm.bounds);
+            Pilot.Wait(0.4f);
+            MushroomField.Instance.RestartReform(2, MushroomPatternType.Grid, 20, Gm.bounds);
+            Pilot.Wait(3f);
+            Mushroom[] standing = UnityEngine.Object.FindObjectsOfType<Mushroom>();
+            Assert.Equal(20, standing.Length);
+            Assert.Equal(20, standing.Select(m => m.placementIndex).Distinct().Count());
+        }
+
+        [Fact]
         public void PlayerStrafesMovesInDepthJumpsCrouchesAndLooks()
         {
             using var host = Begin();
@@ -435,6 +448,19 @@ namespace VRShooter.Tests
             Assert.True(shotAt, "the boss shot at the player");
             Assert.True(biggestHit * boss.maxHealth * 0.75f >= 2.5f, "a weak point takes triple damage");
             Assert.True(Pilot.Wait(5f, () => host.Screen().Contains("DEMO COMPLETE")));
+            BonusTarget[] before = UnityEngine.Object.FindObjectsOfType<BonusTarget>();
+            Assert.False(Pilot.Wait(16f, () => UnityEngine.Object.FindObjectsOfType<BonusTarget>().Except(before).Any()), "a bonus after the boss fell");
+        }
+
+        [Fact]
+        public void AnEnemyShotTakesTheMaterialsItMadeWithItWhenItGoes()
+        {
+            using var host = Begin();
+            EnemyProjectile shot = EnemyProjectile.Spawn(VRShooter.Host.Prefabs.EnemyShot(), Ahead(20f), Vector3.up, 10f, true, ShotAim.Body, Player);
+            Material[] made = shot.GetComponentsInChildren<Renderer>().Select(r => r.sharedMaterial).ToArray();
+            Assert.NotEmpty(made);
+            Assert.True(Pilot.Wait(8f, () => shot == null));
+            Assert.All(made, m => Assert.True(m == null));
         }
     }
 }

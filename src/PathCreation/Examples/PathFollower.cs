@@ -34,6 +34,15 @@ namespace PathCreation.Examples
             } 
         }
 
+        // The path can outlive the follower, so the follower stops listening when it goes.
+        void OnDestroy()
+        {
+            if (pathCreator != null)
+            {
+                pathCreator.pathUpdated -= OnPathChanged;
+            }
+        }
+
         // If the path changes during the game, update the distance travelled so that the follower's position on the new path
         // is as close as possible to its position on the old path
         void OnPathChanged()

@@ -88,10 +88,13 @@ namespace VRShooter.Core
                 if (!IsSampleable(r)) continue;
                 Bounds wb = r.bounds;
                 Vector3 ce = worldToLocal.MultiplyPoint3x4(wb.center);
-                Vector3 ex = worldToLocal.MultiplyVector(wb.extents);
-                // Rotation or mirrored scale can make transformed extents negative, and the box
-                // needs positive half-sizes.
-                ex = new Vector3(Mathf.Abs(ex.x), Mathf.Abs(ex.y), Mathf.Abs(ex.z));
+                Vector3 e = wb.extents;
+                // Rotation or mirrored scale mixes the axes: each root-space half-size sums every
+                // world half-size by the absolute matrix entry, so the box still encloses the bounds.
+                Vector3 ex = new Vector3(
+                    Mathf.Abs(worldToLocal.m00) * e.x + Mathf.Abs(worldToLocal.m01) * e.y + Mathf.Abs(worldToLocal.m02) * e.z,
+                    Mathf.Abs(worldToLocal.m10) * e.x + Mathf.Abs(worldToLocal.m11) * e.y + Mathf.Abs(worldToLocal.m12) * e.z,
+                    Mathf.Abs(worldToLocal.m20) * e.x + Mathf.Abs(worldToLocal.m21) * e.y + Mathf.Abs(worldToLocal.m22) * e.z);
                 Bounds lb = new Bounds(ce, ex * 2f);
                 if (!any) { bounds = lb; any = true; }
                 else bounds.Encapsulate(lb);
@@ -243,8 +246,8 @@ namespace VRShooter.Core
                 {
                     if (scratch == null) scratch = new Mesh();
                     // Bakes the current pose, so the debris takes the shape at the moment of
-                    // death.
-                    smr.BakeMesh(scratch, true);
+                    // death. Baked without scale: localToWorldMatrix below applies it.
+                    smr.BakeMesh(scratch, false);
                     mesh = scratch;
                 }
                 else
@@ -314,8 +317,13 @@ namespace VRShooter.Core
             Bounds worldBounds, float cellSize, float inv)
         {
             Vector3 centre = worldToLocal.MultiplyPoint3x4(worldBounds.center);
-            Vector3 ext = worldToLocal.MultiplyVector(worldBounds.extents);
-            ext = new Vector3(Mathf.Abs(ext.x), Mathf.Abs(ext.y), Mathf.Abs(ext.z));
+            Vector3 e = worldBounds.extents;
+            // Summed by absolute matrix entries, as in Build, so a rotated root still gets a box
+            // that covers the renderer.
+            Vector3 ext = new Vector3(
+                Mathf.Abs(worldToLocal.m00) * e.x + Mathf.Abs(worldToLocal.m01) * e.y + Mathf.Abs(worldToLocal.m02) * e.z,
+                Mathf.Abs(worldToLocal.m10) * e.x + Mathf.Abs(worldToLocal.m11) * e.y + Mathf.Abs(worldToLocal.m12) * e.z,
+                Mathf.Abs(worldToLocal.m20) * e.x + Mathf.Abs(worldToLocal.m21) * e.y + Mathf.Abs(worldToLocal.m22) * e.z);
             int nx = Mathf.Clamp(Mathf.RoundToInt(ext.x * 2f * inv), 1, 8);
             int ny = Mathf.Clamp(Mathf.RoundToInt(ext.y * 2f * inv), 1, 8);
             int nz = Mathf.Clamp(Mathf.RoundToInt(ext.z * 2f * inv), 1, 8);

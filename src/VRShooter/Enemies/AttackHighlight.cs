@@ -6,6 +6,8 @@ namespace VRShooter.Enemies
     {
         private GameObject _marker;
         private SpriteRenderer _markerRenderer;
+        private Texture2D _markerTexture;
+        private Sprite _markerSprite;
         private Renderer[] _renderers;
         private MaterialPropertyBlock _block;
         private bool _highlighted;
@@ -26,9 +28,11 @@ namespace VRShooter.Enemies
         private void CreateMarker()
         {
             _marker = new GameObject("ATTACKING Highlight"); _marker.transform.SetParent(transform, false); _marker.transform.localPosition = new Vector3(0f, 1.55f, 0f); _marker.transform.localScale = Vector3.one * 0.72f;
-            SpriteRenderer renderer = _marker.AddComponent<SpriteRenderer>(); Texture2D texture = CreateDiamondTexture();
-            renderer.sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), 32f); renderer.color = new Color(1f, 0.86f, 0.16f, 0.92f); renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false; _markerRenderer = renderer;
+            SpriteRenderer renderer = _marker.AddComponent<SpriteRenderer>(); Texture2D texture = _markerTexture = CreateDiamondTexture();
+            renderer.sprite = _markerSprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), 32f); renderer.color = new Color(1f, 0.86f, 0.16f, 0.92f); renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false; _markerRenderer = renderer;
         }
+        // The marker's texture and sprite are made at runtime, so they go with the enemy.
+        private void OnDestroy() { if (_markerSprite != null) Destroy(_markerSprite); if (_markerTexture != null) Destroy(_markerTexture); }
         private void LateUpdate()
         {
             if (!_highlighted || _marker == null) return; if (_block == null) _block = new MaterialPropertyBlock();

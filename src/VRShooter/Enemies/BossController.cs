@@ -1146,7 +1146,7 @@ namespace VRShooter.Enemies
 
             // Markers are removed even if the boss died during the tell, before the early return.
             for (int i = 0; i < markers.Count; i++)
-                if (markers[i] != null) Destroy(markers[i].gameObject);
+                if (markers[i] != null) { Destroy(markers[i].sharedMaterial); Destroy(markers[i].gameObject); }
 
             if (!IsAlive) yield break;
 
@@ -1173,7 +1173,7 @@ namespace VRShooter.Enemies
             line.numCapVertices = 2;
             line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             line.receiveShadows = false;
-            // A new material per marker; it is not destroyed with the marker.
+            // A new material per marker; it is destroyed with the marker after the tell.
             line.material = new Material(Shader.Find("Sprites/Default"));
 
             Vector3 flat = direction;

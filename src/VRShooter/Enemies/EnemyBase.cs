@@ -900,6 +900,7 @@ namespace VRShooter.Enemies
         {
             if (_player == null)
             {
+                ReleaseAttackSlot();
                 SetState(EnemyState.Wandering);
                 return;
             }

@@ -45,6 +45,8 @@ namespace VRShooter.Enemies
         private float _expireTime;
         private bool _spent;
         private bool _cosmetic;
+        // The materials this shot makes for itself; they go with it in OnDestroy.
+        private readonly List<Material> _materials = new List<Material>();
 
         public static readonly List<EnemyProjectile> Live = new List<EnemyProjectile>();
         static int _projectileLayer = -1;
@@ -258,6 +260,11 @@ namespace VRShooter.Enemies
             Live.Remove(this);
         }
 
+        void OnDestroy()
+        {
+            foreach (Material m in _materials) Destroy(m);
+        }
+
         /// <summary>Player fire reaching a shootable bolt.</summary>
         public void Hurt(int damage)
         {
@@ -349,6 +356,7 @@ namespace VRShooter.Enemies
                 if (mat.HasProperty("_EmissionColor")) mat.SetColor("_EmissionColor", color * 4f);
                 mat.EnableKeyword("_EMISSION");
                 r.material = mat;
+                _materials.Add(mat);
             }
 
             if (!hasRenderer)
@@ -402,7 +410,7 @@ namespace VRShooter.Enemies
             tr.endColor = new Color(color.r, color.g, color.b, 0f);
         }
 
-        static Material UnlitMaterial(Color color)
+        Material UnlitMaterial(Color color)
         {
             Shader shader = Shader.Find("Universal Render Pipeline/Particles/Unlit");
             // Falls back when the URP particle shader is not included in the build.
@@ -412,6 +420,7 @@ namespace VRShooter.Enemies
             if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", color);
             // _Surface 1 switches URP to transparent so the trail's alpha fade shows.
             if (mat.HasProperty("_Surface")) mat.SetFloat("_Surface", 1f);
+            _materials.Add(mat);
             return mat;
         }
     }

@@ -261,8 +261,7 @@ namespace VRShooter.Enemies
                 StartCoroutine(SecretUapPass());
             }
 
-            // The bonus loop is stopped only in the normal-level branch or by Abort; on a boss
-            // level it keeps running after the boss falls.
+            // The bonus loop is stopped once the level's waves or its boss are done, or by Abort.
             _bonusRoutine = StartCoroutine(BonusLoop());
 
             if (level.isBossLevel)
@@ -278,6 +277,7 @@ namespace VRShooter.Enemies
                     StopCoroutine(_chargeRoutine);
                     _chargeRoutine = null;
                 }
+                if (_bonusRoutine != null) { StopCoroutine(_bonusRoutine); _bonusRoutine = null; }
             }
             else
             {

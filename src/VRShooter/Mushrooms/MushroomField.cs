@@ -141,9 +141,9 @@ namespace VRShooter.Mushrooms
         /// <summary>Restart a clear/reform, stopping one that is still running.</summary>
         public void RestartReform(int levelNumber, MushroomPatternType pattern, int count, PlayfieldBounds bounds)
         {
-            // Stopping the outer routine does not stop the nested Clear, Spawn or PopIn coroutines
-            // it started, so they can still run on.
-            if (_reformRoutine != null) StopCoroutine(_reformRoutine);
+            // Stopping the outer routine alone would not stop the nested Clear, Spawn or PopIn
+            // coroutines it started, so every routine of the field is stopped.
+            if (_reformRoutine != null) StopAllCoroutines();
             _reformRoutine = StartCoroutine(Reform(levelNumber, pattern, count, bounds));
         }
 
