@@ -29,7 +29,7 @@ public class WeaponPickup : MonoBehaviour
          // now; it gets hidden.
          rayGun = GameObject.FindWithTag("Gun");
          Instantiate(Sparkles, transform.position, transform.rotation);
-         rayGun.gameObject.SetActive(false);
+         if (rayGun != null) rayGun.gameObject.SetActive(false);
 
          // powerUp 0, 1 and 2 enable Gun1, Gun2 and Gun3; any other value leaves no gun active.
          if (powerUp == 0)

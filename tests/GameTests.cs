@@ -308,15 +308,20 @@ namespace VRShooter.Tests
             Assert.Contains(UnityEngine.Object.FindObjectOfType<WaveDirector>().enemyCatalogue.Where(d => !d.isFlying),
                 d => replay.Contains("KILLED BY  " + d.displayName.ToUpperInvariant()));
 
-            // One that comes straight through, level, hits as well.
+            // One that comes straight through, level, hits as well: a shield takes it without stalling play, then it hits.
             Assert.True(Pilot.Wait(20f, () => Playing && !Health.IsDowned && !Health.IsInvulnerable && EnemyBase.LiveEnemies.Any(e => e.IsAlive && !e.definition.isFlying)));
             lives = Gm.Lives;
             EnemyBase ant = EnemyBase.LiveEnemies.First(e => e.IsAlive && !e.definition.isFlying);
-            Assert.True(Pilot.Wait(0.5f, () =>
+            bool Through()
             {
                 ant.transform.SetPositionAndRotation(new Vector3(Player.position.x, ant.transform.position.y, Player.position.z), Quaternion.identity);
                 return Gm.Lives < lives;
-            }));
+            }
+            Health.GrantShield(1f);
+            float shielded = Time.time;
+            Assert.False(Pilot.Wait(0.6f, Through));
+            Assert.True(Time.time - shielded > 0.45f, "play stalled: " + (Time.time - shielded));
+            Assert.True(Pilot.Wait(1f, Through));
         }
 
         [Fact]

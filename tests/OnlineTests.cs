@@ -352,6 +352,12 @@ namespace VRShooter.Tests
                 Assert.True(Time.time > before + 0.9f);
                 Assert.DoesNotContain("PAUSED", host.Screen());
                 Assert.Contains("PAUSED", guest.Screen());
+
+                // Behind its pause the guest's ship neither moves nor fires.
+                string Ship() => Regex.Match(guest.Run("find Player"), @"\n +Player at .*").Value;
+                string at = Ship();
+                Assert.Contains("find PlayerProjectile: 0", guest.Run("hold D", "hold LeftControl", "wait 0.5", "release D", "release LeftControl", "find PlayerProjectile"));
+                Assert.Equal(at, Ship());
             }
         }
 

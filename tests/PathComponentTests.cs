@@ -194,6 +194,15 @@ namespace VRShooter.Tests
             second.health = 0;
             Run(1);
             Assert.Equal("Gun 3", Shown()); // the gun showing then (Gun 1) is the one hidden
+
+            WeaponPickup blank = Pickup(3); // no gun of its own: none shows after it
+            blank.health = 0;
+            Run(1);
+            WeaponPickup third = Pickup(1);
+            third.health = 0;
+            Run(1);
+            Assert.True(third == null);
+            Assert.Equal("Gun 2", Shown());
         }
 
         [Fact]

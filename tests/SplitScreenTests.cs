@@ -63,11 +63,27 @@ namespace VRShooter.Tests
             Assert.Equal(new[] { rigs[1] }, Shooters(before, rigs));
 
             float x1 = rigs[0].transform.position.x, x2 = rigs[1].transform.position.x;
-            host.Run("hold D", "wait 0.5", "release D");
+            host.Run("hold D", "wait 0.5", "release D", "wait 0.3");
             Assert.True(rigs[0].transform.position.x > x1 + 1f);
             Assert.Equal(x2, rigs[1].transform.position.x);
+            x1 = rigs[0].transform.position.x;
             host.Run("axis J1Horizontal -1", "wait 0.5", "axis J1Horizontal 0");
             Assert.True(rigs[1].transform.position.x < x2 - 1f);
+            Assert.Equal(x1, rigs[0].transform.position.x); // the pad moves its own seat only
+        }
+
+        [Fact]
+        public void TwoKeyboardSeatsEachReadOnlyTheirOwnKeys()
+        {
+            using var host = StartSplit(2);
+            PlayerController[] rigs = Rigs();
+            rigs[1].input.binding = InputBinding.KeyboardRight;
+            var body = rigs[0].GetComponent<CapsuleCollider>();
+            float standing = body.height, x1 = rigs[0].transform.position.x, x2 = rigs[1].transform.position.x;
+            host.Run("hold RightControl", "hold RightArrow", "wait 0.3");
+            Assert.True(rigs[1].transform.position.x > x2 + 1f);
+            Assert.Equal(x1, rigs[0].transform.position.x);
+            Assert.Equal(standing, body.height, 2);
         }
 
         [Fact]

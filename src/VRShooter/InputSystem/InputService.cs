@@ -248,8 +248,11 @@ namespace VRShooter.InputSystem
             if (!padConnected) { _active = ControlScheme.KeyboardMouse; return; }
 
             // The 0.35 threshold keeps stick drift from pulling the scheme to Gamepad; with no
-            // fresh input from either device the current scheme is kept.
-            if (Mathf.Abs(Input.GetAxisRaw("Horizontal")) > 0.35f ||
+            // fresh input from either device the current scheme is kept. Horizontal also reads A/D
+            // and the arrows, so it counts for the pad only while none of those keys is held.
+            bool keyStrafe = Input.GetKey(KeyCode.A) || Input.GetKey(KeyCode.D) ||
+                             Input.GetKey(KeyCode.LeftArrow) || Input.GetKey(KeyCode.RightArrow);
+            if ((Mathf.Abs(Input.GetAxisRaw("Horizontal")) > 0.35f && !keyStrafe) ||
                 Input.GetKey(KeyCode.JoystickButton0) || Input.GetKey(KeyCode.JoystickButton5))
             {
                 _active = ControlScheme.Gamepad;
@@ -264,17 +267,25 @@ namespace VRShooter.InputSystem
 
         private void ReadKeyboardMouse()
         {
-            Move = Input.GetAxisRaw("Horizontal");
-            MoveDepth = Input.GetAxisRaw("Vertical");
+            // The left keyboard reads its own keys only: the shared axes and buttons also read the
+            // arrows and every pad, which belong to the other seats.
+            bool left = binding == InputBinding.KeyboardLeft;
+            Move = left ? KeyAxis(KeyCode.D, KeyCode.A) : Input.GetAxisRaw("Horizontal");
+            MoveDepth = left ? KeyAxis(KeyCode.W, KeyCode.S) : Input.GetAxisRaw("Vertical");
 
             float x = Input.GetAxis("Mouse X") * mouseSensitivity;
             float y = Input.GetAxis("Mouse Y") * mouseSensitivity;
             AimDelta = new Vector2(x, invertY ? -y : y);
 
-            FireHeld = Input.GetButton("Fire1") || Input.GetMouseButton(0);
-            FirePressed = Input.GetButtonDown("Fire1") || Input.GetMouseButtonDown(0);
-            JumpPressed = Input.GetButtonDown("Jump");
-            CrouchHeld = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) || Input.GetKey(KeyCode.C);
+            FireHeld = (left ? Input.GetKey(KeyCode.LeftControl) : Input.GetButton("Fire1")) || Input.GetMouseButton(0);
+            FirePressed = (left ? Input.GetKeyDown(KeyCode.LeftControl) : Input.GetButtonDown("Fire1")) || Input.GetMouseButtonDown(0);
+            JumpPressed = left ? Input.GetKeyDown(KeyCode.Space) : Input.GetButtonDown("Jump");
+            CrouchHeld = Input.GetKey(KeyCode.LeftControl) || (!left && Input.GetKey(KeyCode.RightControl)) || Input.GetKey(KeyCode.C);
+        }
+
+        private static float KeyAxis(KeyCode positive, KeyCode negative)
+        {
+            return (Input.GetKey(positive) ? 1f : 0f) - (Input.GetKey(negative) ? 1f : 0f);
         }
 
         private void ReadBoundDevice()

@@ -124,10 +124,12 @@ namespace VRShooter.Player
             PlaceWall(3, new Vector3(cx, y, _zMax), Quaternion.Euler(0f, 180f, 0f), sizeX);
 
             // Band flat on the floor along each edge.
-            PlaceLine(0, new Vector3(_xMin, y + 0.05f, cz), new Vector3(0.55f, sizeZ, 1f));
-            PlaceLine(1, new Vector3(_xMax, y + 0.05f, cz), new Vector3(0.55f, sizeZ, 1f));
-            PlaceLine(2, new Vector3(cx, y + 0.05f, _zMin), new Vector3(sizeX, 0.55f, 1f));
-            PlaceLine(3, new Vector3(cx, y + 0.05f, _zMax), new Vector3(sizeX, 0.55f, 1f));
+            // The line texture fades across U, so each band keeps its width on the quad's X: the
+            // min-Z and max-Z bands are turned a quarter about Y to lie along X.
+            PlaceLine(0, new Vector3(_xMin, y + 0.05f, cz), new Vector3(0.55f, sizeZ, 1f), 0f);
+            PlaceLine(1, new Vector3(_xMax, y + 0.05f, cz), new Vector3(0.55f, sizeZ, 1f), 0f);
+            PlaceLine(2, new Vector3(cx, y + 0.05f, _zMin), new Vector3(0.55f, sizeX, 1f), 90f);
+            PlaceLine(3, new Vector3(cx, y + 0.05f, _zMax), new Vector3(0.55f, sizeX, 1f), 90f);
 
             SetTiling(_wallMats[0], sizeZ / wallHeight);
             SetTiling(_wallMats[1], sizeZ / wallHeight);
@@ -146,14 +148,14 @@ namespace VRShooter.Player
             t.localScale = new Vector3(length, wallHeight, 1f);
         }
 
-        private void PlaceLine(int index, Vector3 pos, Vector3 scale)
+        private void PlaceLine(int index, Vector3 pos, Vector3 scale, float yaw)
         {
             var t = _lines[index];
             if (t == null) return;
             t.position = pos;
-            // Lays the quad flat on the floor. The band's length therefore goes in the scale's Y,
-            // not Z.
-            t.rotation = Quaternion.Euler(90f, 0f, 0f);
+            // Lays the quad flat on the floor, turned by yaw. The band's length therefore goes in
+            // the scale's Y, not Z.
+            t.rotation = Quaternion.Euler(90f, yaw, 0f);
             t.localScale = scale;
         }
 

@@ -262,9 +262,8 @@ namespace VRShooter.Player
             }
 
             GameManager gm = GameManager.Instance;
-            // Update treats a paused game as not playing, but FixedUpdate checks only the state.
-            // While paused in the Playing state, FixedUpdate still moves the ship on whatever
-            // input it reads.
+            // A paused game counts as not playing, here and in FixedUpdate, also while a local
+            // pause leaves the state at Playing.
             bool playing = (gm == null || (gm.State == GameState.Playing && !gm.IsPaused)) && !Downed;
 
             if (input.PausePressed && gm != null)
@@ -367,7 +366,7 @@ namespace VRShooter.Player
         {
             InputService input = Input;
             GameManager gm = GameManager.Instance;
-            bool playing = input != null && (gm == null || gm.State == GameState.Playing) && !Downed;
+            bool playing = input != null && (gm == null || (gm.State == GameState.Playing && !gm.IsPaused)) && !Downed;
 
             // A downed ship stops drifting.
             if (!playing && Downed)

@@ -10,7 +10,7 @@ using VRShooter.UI;
 namespace VRShooter.Player
 {
     /// <summary>
-    /// Player vitality, respawn and hit detection. A hit first consumes an active shield.
+    /// Player vitality, respawn and hit detection. An active shield absorbs a hit first.
     /// Otherwise the player's seat takes the hit: the player either respawns with a short,
     /// blinking invulnerability window or, once the seat is eliminated, stays down.
     /// </summary>
@@ -180,7 +180,10 @@ namespace VRShooter.Player
             if (HasShield)
             {
                 // A shield absorbs every hit while it lasts; it is not consumed, only the timer
-                // ends it.
+                // ends it. A body that stays in contact hits every step, so the absorb feedback
+                // plays at most once per ShieldAbsorbCooldown.
+                if (Time.unscaledTime < _nextShieldAbsorb) return;
+                _nextShieldAbsorb = Time.unscaledTime + ShieldAbsorbCooldown;
                 AbsorbWithShield();
                 return;
             }
@@ -427,5 +430,7 @@ namespace VRShooter.Player
 
         const float ProxyHitCooldown = 0.5f;
         float _nextProxyHit;
+        const float ShieldAbsorbCooldown = 0.5f;
+        float _nextShieldAbsorb;
     }
 }

@@ -29,6 +29,8 @@ namespace VRShooter.Player
         Color _impactColor = new Color(0.18f, 0.9f, 1f, 1f);
         WeaponType _weaponType;
         readonly HashSet<int> _damaged = new HashSet<int>();
+        // Materials made for this round, destroyed with it.
+        readonly List<Material> _materials = new List<Material>();
         public const float DefaultRocketBlastRadius = 5.6f;
         float _blastRadius = DefaultRocketBlastRadius;
 
@@ -102,6 +104,7 @@ namespace VRShooter.Player
 
         void OnEnable()  { if (!Live.Contains(this)) Live.Add(this); }
         void OnDisable() { Live.Remove(this); }
+        void OnDestroy() { foreach (Material material in _materials) Destroy(material); }
 
         void OnTriggerEnter(Collider other)
         {
@@ -237,6 +240,7 @@ namespace VRShooter.Player
                     if (material.HasProperty("_EmissionColor")) material.SetColor("_EmissionColor", color * 3f);
                     material.EnableKeyword("_EMISSION");
                     renderer.material = material;
+                    _materials.Add(material);
                 }
             }
 
@@ -294,7 +298,7 @@ namespace VRShooter.Player
             trail.endColor = new Color(color.r, color.g, color.b, 0f);
         }
 
-        static Material CreateUnlitMaterial(Color color)
+        Material CreateUnlitMaterial(Color color)
         {
             Shader shader = Shader.Find("Universal Render Pipeline/Particles/Unlit");
             // Falls back to Sprites/Default when the URP particle shader is not in the build.
@@ -305,6 +309,7 @@ namespace VRShooter.Player
             // _Surface set to 1 makes the URP material transparent so the trail fade-out alpha
             // shows.
             if (material.HasProperty("_Surface")) material.SetFloat("_Surface", 1f);
+            _materials.Add(material);
             return material;
         }
 

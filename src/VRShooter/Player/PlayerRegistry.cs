@@ -102,6 +102,8 @@ namespace VRShooter.Player
                 RefreshFromScene();
                 t = NearestTo(position);
                 health = t != null ? t.GetComponentInParent<PlayerHealth>() : null;
+                if (health != null && health.IsNetworkProxy)
+                    health = NearestLocalHealthTo(position);
                 if (health == null)
                     Debug.LogWarning($"[PlayerRegistry] No player found for a pickup at {position}");
             }

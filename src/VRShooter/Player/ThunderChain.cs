@@ -52,8 +52,8 @@ namespace VRShooter.Player
                     Damageable = damageable,
                     Id = owner.GetInstanceID()
                 };
-                // World-space bounds of the owner's renderers; falls back to its position when no visible
-                // mesh exists.
+                // World-space bounds of the owner's shown renderers; falls back to its position when no
+                // visible mesh exists.
                 bool found = false;
                 // The zero-size box at the owner's position is only used when there are no
                 // qualifying renderers.
@@ -64,6 +64,8 @@ namespace VRShooter.Player
                     // Particle and trail renderers are left out because their bounds can stretch
                     // far past the body they belong to.
                     if (r is ParticleSystemRenderer || r is TrailRenderer) continue;
+                    // A hidden renderer reports empty bounds, which would stretch the box.
+                    if (!r.enabled || !r.gameObject.activeInHierarchy) continue;
                     if (!found) { b = r.bounds; found = true; }
                     else b.Encapsulate(r.bounds);
                 }

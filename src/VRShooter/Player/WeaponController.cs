@@ -145,7 +145,7 @@ namespace VRShooter.Player
             var gm = GameManager.Instance;
             // Recoil still recovers while paused, so the gun does not stay kicked back when play
             // resumes.
-            if (gm != null && gm.State != GameState.Playing) { RecoverRecoil(); return; }
+            if (gm != null && (gm.State != GameState.Playing || gm.IsPaused)) { RecoverRecoil(); return; }
             // Downed (co-op): the camera no longer aims a gun, so quietly holding a trigger while
             // incapacitated must not fire at anything under the crosshair either.
             var health = Health;
@@ -370,9 +370,9 @@ namespace VRShooter.Player
         /// <summary>Apply a temporary upgrade, reverting to the current base weapon after the duration.</summary>
         public void ApplyPowerUp(WeaponMode newMode, float fireRateOverride = -1f)
         {
-            // Only one upgrade runs at a time: a new pickup stops the old timer and starts the
-            // full duration again instead of stacking.
-            if (_powerUpRoutine != null) StopCoroutine(_powerUpRoutine);
+            // Only one upgrade runs at a time: a new pickup ends the old one, restoring the base
+            // weapon, and starts the full duration again instead of stacking.
+            if (_powerUpRoutine != null) { StopCoroutine(_powerUpRoutine); RestoreBaseWeapon(); }
             _powerUpRoutine = StartCoroutine(PowerUpRoutine(newMode, fireRateOverride));
         }
 
@@ -516,7 +516,7 @@ namespace VRShooter.Player
             if (prefab == null)
             {
                 foreach (var renderer in _legacyWeaponRenderers)
-                    if (renderer != null) renderer.enabled = true;
+                    if (renderer != null) { renderer.enabled = true; renderer.gameObject.SetActive(true); }
                 return;
             }
             var parent = recoilTarget != null ? recoilTarget : transform;
