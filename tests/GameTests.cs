@@ -7,6 +7,7 @@ using VRShooter.Enemies;
 using VRShooter.InputSystem;
 using VRShooter.Mushrooms;
 using VRShooter.Player;
+using VRShooter.UI;
 using Xunit;
 
 namespace VRShooter.Tests
@@ -329,9 +330,11 @@ namespace VRShooter.Tests
             Assert.Contains("state=Paused", paused);
             Assert.Contains("RETRY LEVEL", paused);
             Assert.Contains("state=Playing", host.Run("click RESUME", "state"));
+            // Up wraps round to QUIT TO MAIN MENU and down comes back to RESUME: Enter takes the highlighted row.
+            Assert.Contains("state=Playing", host.Run("press Escape", "wait 0.4", "press UpArrow", "press DownArrow", "wait 0.2", "press Return", "state"));
 
-            // The keyboard way: down to RETRY LEVEL, then Enter.
-            Assert.Contains("state=BossIntro level=3", host.Run("press Escape", "wait 0.4", "press DownArrow", "wait 0.2", "press Return", "state"));
+            // The keyboard way: a key held a few frames goes down one row to RETRY LEVEL, then Enter.
+            Assert.Contains("state=BossIntro level=3", host.Run("press Escape", "wait 0.4", "hold DownArrow", "wait 0.1", "release DownArrow", "press Return", "state"));
             Assert.True(Pilot.Wait(8f, () => Playing));
             Assert.Contains("state=LevelIntro level=1", host.Run("press Escape", "wait 0.4", "click RESTART GAME", "state"));
             Assert.True(Pilot.Wait(8f, () => Playing));
@@ -365,7 +368,8 @@ namespace VRShooter.Tests
             Assert.True(Pilot.Wait(8f, () => Playing));
             LoseAllLives();
             Assert.True(Pilot.Wait(5f, () => host.Screen().Contains("QUIT TO MAIN MENU")));
-            Assert.Contains("scene=MainMenu", host.Run("click QUIT TO MAIN MENU", "wait 0.2", "state"));
+            // Up wraps round from RETRY LEVEL to QUIT TO MAIN MENU, and Enter takes it.
+            Assert.Contains("scene=MainMenu", host.Run("wait 0.4", "press UpArrow", "press Return", "wait 0.2", "state"));
             string table = host.Run("wait 0.5", "click HIGH SCORES", "screen");
             Assert.Contains("ONE  " + score.ToString("D7"), table);
             Assert.Contains("TWO  ", table);
@@ -393,9 +397,13 @@ namespace VRShooter.Tests
             Assert.Matches(@"\n +ANTS [1-9]", result);
             Assert.True(Gm.Score > before, "the round paid its catches");
             Assert.True(Pilot.Wait(15f, () => host.Screen().Contains("PICK YOUR WEAPON")), "a catch earns the weapon draft");
-            host.Run("wait 0.5", "press Return");
+            // A click on a card that is not highlighted takes that card; the cards stand at x 520, 960 and 1400.
+            List<string> lines = host.Run("wait 0.5", "screen").Split('\n').Select(l => l.Trim()).ToList();
+            int timer = lines.FindIndex(l => l.StartsWith("TAKING "));
+            int card = Enumerable.Range(0, 3).First(i => !lines[timer].StartsWith("TAKING " + lines[timer + 1 + 2 * i] + " IN"));
+            host.Run("mouse " + (520 + 440 * card) + " 518", "mousedown", "mouseup");
             Assert.True(Pilot.Wait(10f, () => !Gm.InBonusStage && Gm.CurrentLevelNumber == 2), host.Run("state"));
-            Assert.NotEqual(WeaponType.Raygun, Weapon.CurrentWeaponType);
+            Assert.Equal(lines[timer + 1 + 2 * card], BonusPowerUpChoiceUI.DisplayName(Weapon.CurrentWeaponType));
         }
 
         [Fact]

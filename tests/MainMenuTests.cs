@@ -117,6 +117,27 @@ namespace VRShooter.Tests
         }
 
         [Fact]
+        public void KonamiCodeBySwipesAndTapsUnlocksAllStages()
+        {
+            using var host = new TestHost();
+            // A finger down and up, with the left click that Unity simulates for a touch by default.
+            void Finger(float x, float y, float dx, float dy)
+            {
+                foreach (var (phase, at) in new[] { (TouchPhase.Began, new Vector2(x, y)), (TouchPhase.Ended, new Vector2(x + dx, y + dy)) })
+                {
+                    InputDriver.SetTouches(new Touch { fingerId = 1, phase = phase, position = at });
+                    InputDriver.SetMousePosition(at);
+                    InputDriver.SetMouseButton(0, phase == TouchPhase.Began);
+                    EngineLoop.Frame(1f / 60f);
+                }
+            }
+            foreach (var (dx, dy) in new[] { (0, 1), (0, 1), (0, -1), (0, -1), (-1, 0), (1, 0), (-1, 0), (1, 0) })
+                Finger(300, 300, 200 * dx, 200 * dy);
+            foreach (float x in new[] { 200f, 200f, 1700f, 1700f }) Finger(x, 200, 0, 0);   // left half shoots, right half jumps
+            Assert.Contains("ALL STAGES OPEN", host.Screen());
+        }
+
+        [Fact]
         public void HighScoresListsTheSavedTable()
         {
             string home = Path.Combine(Path.GetTempPath(), "vrshooter-test-" + System.Guid.NewGuid().ToString("N"));

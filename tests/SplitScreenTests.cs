@@ -136,7 +136,10 @@ namespace VRShooter.Tests
             float standing = body.height;
 
             float x = ship.transform.position.x;
-            host.Run("touch down 1 300 300", "touch move 1 430 300", "wait 0.5", "touch up 1");
+            host.Run("touch down 1 300 300", "touch move 1 430 300");
+            // The knob, a child of the stick's base, stands knobRange (70) from it towards the finger.
+            Assert.Equal(new Vector2(70f, 0f), ((RectTransform)GameObject.Find("Stick Knob").transform).anchoredPosition);
+            host.Run("wait 0.5", "touch up 1");
             Assert.True(ship.transform.position.x > x + 1f);
 
             // FIRE, then a finger resting on the aiming half: each fires while down and stops when lifted.

@@ -197,6 +197,11 @@ namespace VRShooter.UI
                 // A tap moves the highlight to the tapped card before accepting it, so the tapped
                 // card is the one chosen.
                 if (ReadTouchPick()) taken = true;
+                // A click on a card (or a tap's simulated click) moves the highlight to it first, so
+                // the confirm below takes the clicked card.
+                if (Input.GetMouseButtonDown(0))
+                    for (int i = 0; i < _cards.Count; i++)
+                        if (RectTransformUtility.RectangleContainsScreenPoint(_cards[i].Root, Input.mousePosition)) _index = i;
                 if (ReadConfirm()) taken = true;
                 Highlight();
                 yield return null;
@@ -257,6 +262,8 @@ namespace VRShooter.UI
             return Input.GetKeyDown(KeyCode.Space)
                    || Input.GetKeyDown(KeyCode.Return)
                    || Input.GetKeyDown(KeyCode.LeftControl)
+                   || Input.GetKeyDown(KeyCode.RightControl)
+                   || Input.GetKeyDown(KeyCode.LeftShift)
                    || Input.GetKeyDown(KeyCode.RightShift)
                    || Input.GetMouseButtonDown(0)
                    || Input.GetKeyDown(KeyCode.JoystickButton0)

@@ -182,8 +182,11 @@ namespace VRShooter.UI
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
 
+            // No button is left selected in the EventSystem: Update steps and submits the highlighted
+            // row itself, and a selected button would be moved and submitted apart from it, past the
+            // opening guard.
             if (EventSystem.current != null && _buttons.Count > 0)
-                EventSystem.current.SetSelectedGameObject(_buttons[0].gameObject);
+                EventSystem.current.SetSelectedGameObject(null);
         }
 
         void Update()

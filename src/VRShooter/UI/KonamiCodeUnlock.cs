@@ -79,9 +79,9 @@ namespace VRShooter.UI
         private void ReadKeyboard()
         {
             // The left mouse button also counts as shoot, so a click on a menu button can advance
-            // or break a run.
+            // or break a run. The click a touch simulates is not one: ReadTouch reads the finger.
             if (Input.GetKeyDown(KeyCode.LeftControl) || Input.GetKeyDown(KeyCode.RightShift)
-                || Input.GetKeyDown(KeyCode.Return) || Input.GetMouseButtonDown(0))
+                || Input.GetKeyDown(KeyCode.Return) || (Input.GetMouseButtonDown(0) && Input.touchCount == 0))
                 Push(Beat.Shoot);
             if (Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.RightControl))
                 Push(Beat.Jump);

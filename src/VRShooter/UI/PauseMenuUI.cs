@@ -98,8 +98,10 @@ namespace VRShooter.UI
             if (Time.unscaledTime - _openedAt < 0.25f) return;
 
             int step = 0;
-            if (KeyDown(KeyCode.DownArrow) || KeyDown(KeyCode.S)) step = 1;
-            else if (KeyDown(KeyCode.UpArrow) || KeyDown(KeyCode.W)) step = -1;
+            // Keys also set the latch, so the Vertical axis the same held key drives does not step
+            // a second row on the next frame.
+            if (KeyDown(KeyCode.DownArrow) || KeyDown(KeyCode.S)) { step = 1; _axisLatched = true; }
+            else if (KeyDown(KeyCode.UpArrow) || KeyDown(KeyCode.W)) { step = -1; _axisLatched = true; }
             else
             {
                 float vertical = Input.GetAxisRaw("Vertical");
@@ -172,9 +174,11 @@ namespace VRShooter.UI
                 RefreshSelection();
                 Cursor.lockState = CursorLockMode.None;
                 Cursor.visible = true;
-                // Start focus on the first row so nothing stale stays selected.
+                // Clear the EventSystem's selection so nothing stale stays selected: Update steps and
+                // submits the highlighted row itself, and a selected button would be moved and
+                // submitted apart from it, past the opening guard.
                 if (EventSystem.current != null && _buttons.Count > 0)
-                    EventSystem.current.SetSelectedGameObject(_buttons[0].gameObject);
+                    EventSystem.current.SetSelectedGameObject(null);
             }
         }
 

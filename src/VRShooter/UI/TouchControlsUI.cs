@@ -242,7 +242,9 @@ namespace VRShooter.UI
                 // Limits the knob's displacement to knobRange canvas units from the base, wherever
                 // the finger actually is.
                 offset = Vector2.ClampMagnitude(offset, knobRange);
-                stickKnob.anchoredPosition = stickBase.anchoredPosition + offset;
+                // The knob is the base's child (idle eases it back to zero, the base's centre), so
+                // the offset alone places it.
+                stickKnob.anchoredPosition = offset;
             }
         }
 
