@@ -387,12 +387,18 @@ namespace VRShooter.Tests
             }
         }
 
-        [Fact]
-        public void TheHostPageListsTheRoutersPublicAddressAndLeaveReleasesTheMapping()
+        static string OwnAddress()
         {
             string own = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Select(a => a.Address).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a))?.ToString();
             Assert.True(own != null, "the machine needs an address on a network for a router to map");
+            return own;
+        }
+
+        [Fact]
+        public void TheHostPageListsTheRoutersPublicAddressAndLeaveReleasesTheMapping()
+        {
+            string own = OwnAddress();
             using var router = new UpnpGateway("203.0.113.7");
             try
             {
@@ -417,6 +423,49 @@ namespace VRShooter.Tests
             {
                 Environment.SetEnvironmentVariable("VRSHOOTER_ROUTE_PROBE", Loopback["VRSHOOTER_ROUTE_PROBE"]);
                 Environment.SetEnvironmentVariable("VRSHOOTER_SSDP", Loopback["VRSHOOTER_SSDP"]);
+            }
+        }
+
+        [Fact]
+        public void ARouterThatMapsBehindASecondRouterDoesNotCallTheCodeOpen()
+        {
+            // The router opens the port but reports a private address; STUN sees the outer router's.
+            using var router = new UpnpGateway("10.0.0.1");
+            using var stun = new StunServer("203.0.113.7");
+            using var host = new Peer(new Dictionary<string, string>(Loopback)
+            {
+                ["VRSHOOTER_ROUTE_PROBE"] = OwnAddress(),
+                ["VRSHOOTER_SSDP"] = "127.0.0.1:" + router.SsdpPort,
+                ["VRSHOOTER_STUN"] = "127.0.0.1:" + stun.Port
+            });
+            host.Run("click MULTIPLAYER", "set NameField ALICE", "click HOST OVER WI-FI");
+            string page = "";
+            for (int i = 0; i < 100 && !(page = host.Run("click SHOW ANOTHER ADDRESS", "screen")).Contains("FRIEND CODE - INTERNET"); i++)
+                System.Threading.Thread.Sleep(50);
+            Assert.True(FriendCode.TryDecode(CodeOf(page), out string address, out _), page);
+            Assert.Equal("203.0.113.7", address);
+            Assert.Contains("Your router opened UDP 7777, but a second router in front of it did not. Forward UDP 7777 to 10.0.0.1", page);
+        }
+
+        [Fact]
+        public void AHostWhosePortIsTakenSaysSoAndAModeSwitchKeepsThePage()
+        {
+            using var taken = new UdpClient(new IPEndPoint(IPAddress.Any, Port));
+            using var host = HostLobby("ALICE");
+            Assert.Contains("Could not open UDP 7777 for hosting.", host.Screen());
+
+            // A relay host that is up, switched to direct: the page stays and says why direct failed.
+            Environment.SetEnvironmentVariable("UNITY_CLOUD_PROJECT_ID", "vrshooter-test");
+            try
+            {
+                host.Run("click CANCEL", "click HOST OVER WI-FI", "wait 0.2", "click MODE: ANY NETWORK  (switch to direct)", "wait 0.2");
+                string page = host.Screen();
+                Assert.Contains("HOST A GAME", page);
+                Assert.Contains("Could not open UDP 7777 for hosting.", page);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UNITY_CLOUD_PROJECT_ID", "");
             }
         }
 

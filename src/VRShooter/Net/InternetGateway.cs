@@ -38,7 +38,7 @@ namespace VRShooter.Net
             Working,
             /// <summary>Port open (or confirmed reachable) - give out the code.</summary>
             Ready,
-            /// <summary>UPnP refused: someone has to forward by hand.</summary>
+            /// <summary>UPnP refused, or only opened a router behind another: someone has to forward by hand.</summary>
             NeedsManualForward,
             Failed
         }
@@ -145,6 +145,14 @@ namespace VRShooter.Net
                 catch (Exception ex) { Debug.LogWarning("[InternetGateway] STUN failed: " + ex.Message); }
             }
 
+            // Release came while the router or STUN was still being asked: give back what was
+            // mapped since, and leave the state Idle.
+            if (_state != Status.Working)
+            {
+                Release();
+                return;
+            }
+
             if (string.IsNullOrEmpty(address) || !IsRoutable(address))
             {
                 _state = Status.Failed;
@@ -168,8 +176,10 @@ namespace VRShooter.Net
             }
 
             // Reached only with a routable address that differs from the local one. Ready here
-            // means the router accepted the mapping.
-            if (_portOpen)
+            // means the router accepted the mapping and is itself the one on the internet. A router
+            // that reports a private address sits behind a second one, which STUN saw and which
+            // opened nothing.
+            if (_portOpen && (string.IsNullOrEmpty(publicFromUpnp) || IsRoutable(publicFromUpnp)))
             {
                 _state = Status.Ready;
                 _detail = "Your router opened UDP " + _port + " by itself. This code works from anywhere.";
@@ -177,8 +187,9 @@ namespace VRShooter.Net
             }
 
             _state = Status.NeedsManualForward;
-            _detail = "Your router would not open the port automatically. " +
-                      "Forward UDP " + _port + " to " + _localAddress + " in its settings and this code works from anywhere.";
+            _detail = (_portOpen ? "Your router opened UDP " + _port + ", but a second router in front of it did not. "
+                                 : "Your router would not open the port automatically. ") +
+                      "Forward UDP " + _port + " to " + (_portOpen ? publicFromUpnp : _localAddress) + " in its settings and this code works from anywhere.";
         }
 
         /// <summary>True for an address a friend on another network could actually dial.</summary>

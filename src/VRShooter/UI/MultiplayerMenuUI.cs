@@ -59,6 +59,7 @@ namespace VRShooter.UI
         Button _modeButton;
         Text _modeLabel;
         Button _cycleButton;
+        Coroutine _relayBooking;
 
         static readonly Color Accent = new Color(0.30f, 0.85f, 1.00f);
         static readonly Color Warn = new Color(1.00f, 0.45f, 0.30f);
@@ -408,6 +409,13 @@ namespace VRShooter.UI
             _modeButton = null;
             _modeLabel = null;
             _cycleButton = null;
+            // A relay booking belongs to the host page it was started from; once that page is left
+            // or rebuilt, its fallback to a direct host must not run.
+            if (_relayBooking != null)
+            {
+                StopCoroutine(_relayBooking);
+                _relayBooking = null;
+            }
 
             // Setting this to -1 forces the next RefreshLobby to rebuild the roster and stops that
             // rebuild from being treated as a join.
@@ -643,8 +651,10 @@ namespace VRShooter.UI
             ClearBody();
 
             // Switching modes has to drop whatever is already up. Otherwise toggling after the wifi
-            // host had started leaves the port held by two sessions at once.
+            // host had started leaves the port held by two sessions at once. The drop watch re-arms
+            // once the new session is up, so the one left here is not reported as ended.
             LeaveAnySession();
+            _lobbyEstablished = false;
 
             _modeButton = NewButton(" ", _body, ToggleHostMode);
             var modeRect = _modeButton.GetComponent<RectTransform>();
@@ -699,7 +709,7 @@ namespace VRShooter.UI
                 SetStatus("Booking a relay...", Accent);
                 // The relay booking runs in the background. The RefreshLobby call below still
                 // happens immediately, and the code shows dashes until the booking is Ready.
-                StartCoroutine(StartRelayHost(session));
+                _relayBooking = StartCoroutine(StartRelayHost(session));
             }
             else if (!session.HostWifi(7777))
             {
@@ -881,10 +891,14 @@ namespace VRShooter.UI
                     _startLabel.color = enough ? Color.white : new Color(0.6f, 0.62f, 0.7f);
                 }
 
-                SetStatus(enough
-                    ? "Everyone is in. Start when you are ready."
-                    : "Read the code to your friend. START unlocks the moment they connect.",
-                    enough ? Good : Color.white);
+                // A host that failed to start keeps its reason on screen.
+                if (string.IsNullOrEmpty(session.LastError))
+                {
+                    SetStatus(enough
+                        ? "Everyone is in. Start when you are ready."
+                        : "Read the code to your friend. START unlocks the moment they connect.",
+                        enough ? Good : Color.white);
+                }
             }
             else if (!isHost)
             {
