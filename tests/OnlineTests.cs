@@ -376,14 +376,20 @@ namespace VRShooter.Tests
             using (var host = HostLobby("ALICE"))
             using (var guest = new Peer(Loopback))
             {
-                // LEAVE in the waiting room: the host's roster drops back to waiting.
+                // LEAVE in the waiting room: the host's roster drops back to waiting. Back in by the
+                // address typed as it is, three times, so the last connection id is 4.
                 Join(guest, host, "127.0.0.1");
-                Assert.Contains("JOIN A FRIEND", guest.Run("click LEAVE", "screen"));
-                Until(() => host.Screen().Contains("2. WAITING FOR A FRIEND"), host, guest, "the host is told the guest left");
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.Contains("JOIN A FRIEND", guest.Run("click LEAVE", "screen"));
+                    Until(() => host.Screen().Contains("2. WAITING FOR A FRIEND"), host, guest, "the host is told the guest left");
+                    guest.Run("click JOIN A FRIEND", "set CodeField 127.0.0.1", "click CONNECT");
+                    Until(() => guest.Screen().Contains("YOU ARE IN THE GAME"), host, guest, "the guest is back in");
+                }
+                // A rejoin's higher id never takes the host's seat.
+                Assert.DoesNotContain(NetworkGameState.Instance.Standings(), r => r.ClientId != 0 && r.Seat == 0);
 
-                // Back in by the address typed as it is; then the host's CANCEL sends the guest's page back.
-                guest.Run("click JOIN A FRIEND", "set CodeField 127.0.0.1", "click CONNECT");
-                Until(() => guest.Screen().Contains("YOU ARE IN THE GAME"), host, guest, "the guest is back in");
+                // The host's CANCEL sends the guest's page back.
                 host.Run("click CANCEL");
                 Assert.False(NetworkManager.Singleton.IsListening);
                 Until(() => guest.Screen().Contains("[HOST OVER WI-FI]"), host, guest, "the guest is told the host left");
@@ -455,7 +461,7 @@ namespace VRShooter.Tests
             });
             host.Run("click MULTIPLAYER", "set NameField ALICE", "click HOST OVER WI-FI");
             string page = "";
-            for (int i = 0; i < 100 && !(page = host.Run("click SHOW ANOTHER ADDRESS", "screen")).Contains("FRIEND CODE - INTERNET"); i++)
+            for (int i = 0; i < 100 && !(page = host.Run("click SHOW ANOTHER ADDRESS", "screen")).Contains("Your router opened UDP 7777"); i++)
                 System.Threading.Thread.Sleep(50);
             Assert.True(FriendCode.TryDecode(CodeOf(page), out string address, out _), page);
             Assert.Equal("203.0.113.7", address);

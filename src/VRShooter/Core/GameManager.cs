@@ -825,8 +825,8 @@ namespace VRShooter.Core
         {
             var nm = Unity.Netcode.NetworkManager.Singleton;
             if (nm == null || !nm.IsListening) return;
-            // The seat is the client id mod 4, so ids 0 and 4 share seat 0.
-            SetLocalSeat((int)(nm.LocalClientId % 4UL));
+            // The seat comes from the client id as the roster rows' seats do.
+            SetLocalSeat(PlayerSlot.SeatOf(nm.LocalClientId));
         }
 
         private void SetState(GameState s)

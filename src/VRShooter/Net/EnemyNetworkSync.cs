@@ -218,9 +218,9 @@ namespace VRShooter.Net
             if (manager == null || !manager.IsListening) { return; }
 
             ulong client = rpc.Receive.SenderClientId;
-            // The seat is the client id modulo 4. For example, client 5 gets seat 1 and client 4
-            // gets seat 0.
-            HurtWithCredit(amount, (int)(client % 4ul), client, targetKey);
+            // The seat comes from the client id as the roster rows' seats do. For example, client 5
+            // gets seat 2 and client 4 gets seat 1.
+            HurtWithCredit(amount, PlayerSlot.SeatOf(client), client, targetKey);
         }
 
         private void HurtWithCredit(int amount, int seat, ulong clientId, int targetKey)

@@ -548,7 +548,7 @@ namespace VRShooter.Net
 
             // Whoever actually fired gets the credit for this hit, not the host.
             var sender = rpc.Receive.SenderClientId;
-            Player.ShotCredit.Push((int)(sender % 4ul), sender);
+            Player.ShotCredit.Push(PlayerSlot.SeatOf(sender), sender);
             try
             {
                 mushroom.Hurt(damage);

@@ -36,7 +36,10 @@ namespace VRShooter.Net
         public bool Eliminated;
 
         /// <summary>Seat number, 0-3, derived from the client id.</summary>
-        public int Seat => (int)(ClientId % 4ul);
+        public int Seat => SeatOf(ClientId);
+
+        /// <summary>The host sits at 0 and clients go round seats 1-3, so a rejoin's higher id never takes the host's seat.</summary>
+        public static int SeatOf(ulong clientId) => clientId == 0ul ? 0 : (int)((clientId - 1ul) % 3ul) + 1;
 
         public void NetworkSerialize<T>(BufferSerializer<T> serializer) where T : IReaderWriter
         {
