@@ -65,7 +65,8 @@ namespace VRShooter.UI
             // Created after the track, so the fill draws on top of it at the same size and anchor.
             _timerFill = CreateBar("Bonus Timer Fill", Gold, new Vector2(620, 14));
             // A horizontal fill from the left means lowering fillAmount drains the bar from right
-            // to left.
+            // to left. The fill needs a sprite for that, as the shield bar's does.
+            _timerFill.sprite = ShieldStatusUI.WhiteSprite();
             _timerFill.type = Image.Type.Filled;
             _timerFill.fillMethod = Image.FillMethod.Horizontal;
             _timerFill.fillOrigin = (int)Image.OriginHorizontal.Left;

@@ -132,12 +132,7 @@ namespace VRShooter.UI
             _barFill = fillGo.AddComponent<Image>();
             _barFill.color = Tint;
             _barFill.raycastTarget = false;
-            // Filled works only on an Image with a sprite (one without draws a full quad whatever
-            // fillAmount says), so the fill gets a plain white one.
-            var white = new Texture2D(1, 1, TextureFormat.RGBA32, false);
-            white.SetPixels32(new[] { new Color32(255, 255, 255, 255) });
-            white.Apply(false, false);
-            _barFill.sprite = Sprite.Create(white, new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+            _barFill.sprite = WhiteSprite();
             _barFill.type = Image.Type.Filled;
             _barFill.fillMethod = Image.FillMethod.Horizontal;
             _barFill.fillOrigin = (int)Image.OriginHorizontal.Left;
@@ -185,6 +180,18 @@ namespace VRShooter.UI
         void SetShown(bool shown)
         {
             if (_root != null && _root.gameObject.activeSelf != shown) _root.gameObject.SetActive(shown);
+        }
+
+        /// <summary>
+        /// A plain white sprite for a Filled bar: Filled works only on an Image with a sprite (one
+        /// without draws a full quad whatever fillAmount says).
+        /// </summary>
+        internal static Sprite WhiteSprite()
+        {
+            var white = new Texture2D(1, 1, TextureFormat.RGBA32, false);
+            white.SetPixels32(new[] { new Color32(255, 255, 255, 255) });
+            white.Apply(false, false);
+            return Sprite.Create(white, new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
         }
     }
 }
