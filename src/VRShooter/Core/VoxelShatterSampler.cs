@@ -88,13 +88,7 @@ namespace VRShooter.Core
                 if (!IsSampleable(r)) continue;
                 Bounds wb = r.bounds;
                 Vector3 ce = worldToLocal.MultiplyPoint3x4(wb.center);
-                Vector3 e = wb.extents;
-                // Rotation or mirrored scale mixes the axes: each root-space half-size sums every
-                // world half-size by the absolute matrix entry, so the box still encloses the bounds.
-                Vector3 ex = new Vector3(
-                    Mathf.Abs(worldToLocal.m00) * e.x + Mathf.Abs(worldToLocal.m01) * e.y + Mathf.Abs(worldToLocal.m02) * e.z,
-                    Mathf.Abs(worldToLocal.m10) * e.x + Mathf.Abs(worldToLocal.m11) * e.y + Mathf.Abs(worldToLocal.m12) * e.z,
-                    Mathf.Abs(worldToLocal.m20) * e.x + Mathf.Abs(worldToLocal.m21) * e.y + Mathf.Abs(worldToLocal.m22) * e.z);
+                Vector3 ex = RootExtents(worldToLocal, wb.extents);
                 Bounds lb = new Bounds(ce, ex * 2f);
                 if (!any) { bounds = lb; any = true; }
                 else bounds.Encapsulate(lb);
@@ -317,13 +311,7 @@ namespace VRShooter.Core
             Bounds worldBounds, float cellSize, float inv)
         {
             Vector3 centre = worldToLocal.MultiplyPoint3x4(worldBounds.center);
-            Vector3 e = worldBounds.extents;
-            // Summed by absolute matrix entries, as in Build, so a rotated root still gets a box
-            // that covers the renderer.
-            Vector3 ext = new Vector3(
-                Mathf.Abs(worldToLocal.m00) * e.x + Mathf.Abs(worldToLocal.m01) * e.y + Mathf.Abs(worldToLocal.m02) * e.z,
-                Mathf.Abs(worldToLocal.m10) * e.x + Mathf.Abs(worldToLocal.m11) * e.y + Mathf.Abs(worldToLocal.m12) * e.z,
-                Mathf.Abs(worldToLocal.m20) * e.x + Mathf.Abs(worldToLocal.m21) * e.y + Mathf.Abs(worldToLocal.m22) * e.z);
+            Vector3 ext = RootExtents(worldToLocal, worldBounds.extents);
             int nx = Mathf.Clamp(Mathf.RoundToInt(ext.x * 2f * inv), 1, 8);
             int ny = Mathf.Clamp(Mathf.RoundToInt(ext.y * 2f * inv), 1, 8);
             int nz = Mathf.Clamp(Mathf.RoundToInt(ext.z * 2f * inv), 1, 8);
@@ -340,6 +328,19 @@ namespace VRShooter.Core
                     Mathf.Lerp(-ext.z, ext.z, nz == 0 ? 0.5f : (float)z / nz));
                 Add(cells, p, cellSize, inv);
             }
+        }
+
+        /// <summary>
+        /// Root-space half-sizes of world half-sizes. Rotation or mirrored scale mixes the axes, so
+        /// each sums every world half-size by the absolute matrix entry and the box still encloses
+        /// the bounds.
+        /// </summary>
+        private static Vector3 RootExtents(Matrix4x4 worldToLocal, Vector3 e)
+        {
+            return new Vector3(
+                Mathf.Abs(worldToLocal.m00) * e.x + Mathf.Abs(worldToLocal.m01) * e.y + Mathf.Abs(worldToLocal.m02) * e.z,
+                Mathf.Abs(worldToLocal.m10) * e.x + Mathf.Abs(worldToLocal.m11) * e.y + Mathf.Abs(worldToLocal.m12) * e.z,
+                Mathf.Abs(worldToLocal.m20) * e.x + Mathf.Abs(worldToLocal.m21) * e.y + Mathf.Abs(worldToLocal.m22) * e.z);
         }
 
         /// <summary>
