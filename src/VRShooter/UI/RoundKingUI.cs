@@ -22,7 +22,7 @@ namespace VRShooter.UI
         /// Total on-screen time in seconds, fade-in and fade-out included; the hold between them is
         /// what is left, 4.2 - 2 * 0.35 = 3.5 s.
         /// </summary>
-        public const float HoldDuration = 4.2f;
+        public const float ShowDuration = 4.2f;
         const float FadeDuration = 0.35f;
 
         static readonly Color Gold = new Color(1f, 0.84f, 0.22f);
@@ -143,9 +143,9 @@ namespace VRShooter.UI
             }
             _group.alpha = 1f;
 
-            // Clamped so a HoldDuration shorter than both fades gives no hold at all rather than a
+            // Clamped so a ShowDuration shorter than both fades gives no hold at all rather than a
             // negative one.
-            float hold = Mathf.Max(0f, HoldDuration - FadeDuration * 2f);
+            float hold = Mathf.Max(0f, ShowDuration - FadeDuration * 2f);
             elapsed = 0f;
             while (elapsed < hold)
             {
