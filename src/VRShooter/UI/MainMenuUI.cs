@@ -164,14 +164,14 @@ namespace VRShooter.UI
         private void RefreshDifficultyLabel()
         {
             if (difficultyLabel == null) return;
-            string wrapper;
+            string name;
             switch (_difficulty)
             {
-                case Difficulty.Easy: wrapper = "EASY"; break;
-                case Difficulty.Hard: wrapper = "HARD"; break;
-                default: wrapper = "MEDIUM"; break;
+                case Difficulty.Easy: name = "EASY"; break;
+                case Difficulty.Hard: name = "HARD"; break;
+                default: name = "MEDIUM"; break;
             }
-            difficultyLabel.text = "DIFFICULTY:  " + wrapper;
+            difficultyLabel.text = "DIFFICULTY:  " + name;
         }
 
         public void OnQuitPressed()
