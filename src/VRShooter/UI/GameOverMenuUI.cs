@@ -266,13 +266,12 @@ namespace VRShooter.UI
                 _awaitingName = true;
                 // The callback files the run with the manager that made the request, even if
                 // Instance changes before the initials come back.
-                var run = gm;
                 NameEntryUI.Request(
                     gm.Score,
                     SaveSystem.ProvisionalRank(gm.Score),
                     initials =>
                     {
-                        _placement = run.FileRun(initials);
+                        _placement = gm.FileRun(initials);
                         _awaitingName = false;
                     });
                 return;
@@ -401,9 +400,7 @@ namespace VRShooter.UI
 
             var button = go.AddComponent<Button>();
             button.targetGraphic = image;
-            // A per-call copy of the index, so each listener keeps its own row.
-            int captured = index;
-            button.onClick.AddListener(() => Activate(captured));
+            button.onClick.AddListener(() => Activate(index));
 
             // Hovering with the mouse should move the cursor's idea of where it is, so keyboard and
             // mouse never disagree about which line is selected.
@@ -413,7 +410,7 @@ namespace VRShooter.UI
             {
                 // Ignored while closed, so a pointer left over a hidden button cannot move the
                 // selection.
-                if (_open) { _selected = captured; RefreshSelection(); }
+                if (_open) { _selected = index; RefreshSelection(); }
             });
             trigger.triggers.Add(entry);
 

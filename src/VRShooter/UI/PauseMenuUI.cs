@@ -340,9 +340,7 @@ namespace VRShooter.UI
 
             var button = go.AddComponent<Button>();
             button.targetGraphic = image;
-            // Each listener keeps its own row index.
-            int captured = index;
-            button.onClick.AddListener(() => Activate(captured));
+            button.onClick.AddListener(() => Activate(index));
 
             var trigger = go.AddComponent<EventTrigger>();
             var entry = new EventTrigger.Entry { eventID = EventTriggerType.PointerEnter };
@@ -351,7 +349,7 @@ namespace VRShooter.UI
                 // Hover is ignored while closed, so a pointer resting where a row used to be
                 // cannot move the selection.
                 if (!_open) return;
-                _selected = captured;
+                _selected = index;
                 RefreshSelection();
             });
             trigger.triggers.Add(entry);
