@@ -379,7 +379,7 @@ namespace VRShooter.UI
             if (EventSystem.current != null) return;
             var go = new GameObject("EventSystem");
             go.AddComponent<EventSystem>();
-            go.AddComponent<UnityEngine.EventSystems.StandaloneInputModule>();
+            go.AddComponent<StandaloneInputModule>();
             if (Application.isPlaying) DontDestroyOnLoad(go);
         }
 

@@ -243,7 +243,7 @@ namespace VRShooter.UI
                 return;
             }
 
-            var buttons = new System.Collections.Generic.List<RectTransform>();
+            var buttons = new List<RectTransform>();
             float width = entry.sizeDelta.x;
 
             foreach (Transform child in strip)
