@@ -723,7 +723,7 @@ namespace VRShooter.UI
         IEnumerator StartRelayHost(NetworkGameSession session)
         {
             // The capacity of 4 matches the "/ 4" shown in the roster.
-            yield return session.HostViaRelay(4);
+            yield return session.HostViaRelay(PlayerSeats.MaxSeats);
 
             if (session.Relay.State == RelayLink.Status.Ready)
             {
