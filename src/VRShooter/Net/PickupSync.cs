@@ -229,9 +229,8 @@ namespace VRShooter.Net
                     AudioManager.PlaySfx(AudioEvent.PowerUpCollect);
                     break;
                 case PickupKind.Shield:
-                    // The 30 seconds here must match the 30 in the banner text below.
-                    owner.GrantShield(30f);
-                    ArcadeFeedbackUI.ShowWeapon("SHIELD", Mathf.RoundToInt(30f) + " SECONDS OF COVER", new Color(0.3f, 0.85f, 1f));
+                    owner.GrantShield(PlayerHealth.ShieldDuration);
+                    ArcadeFeedbackUI.ShowWeapon("SHIELD", Mathf.RoundToInt(PlayerHealth.ShieldDuration) + " SECONDS OF COVER", new Color(0.3f, 0.85f, 1f));
                     AudioManager.PlaySfx(AudioEvent.PowerUpCollect);
                     break;
                 case PickupKind.ExtraLife:
@@ -247,7 +246,7 @@ namespace VRShooter.Net
 
         static void Announce(WeaponType type)
         {
-            Color read = type == WeaponType.ThunderGun ? new Color(0.2f, 0.8f, 1f)
+            Color tint = type == WeaponType.ThunderGun ? new Color(0.2f, 0.8f, 1f)
                        : type == WeaponType.FireGun ? new Color(1f, 0.25f, 0.03f)
                        : type == WeaponType.SuperRay ? new Color(0.85f, 0.18f, 1f)
                        : new Color(1f, 0.65f, 0.12f);
@@ -255,7 +254,7 @@ namespace VRShooter.Net
                         : type == WeaponType.FireGun ? "INCENDIARY FIREBALLS"
                         : type == WeaponType.SuperRay ? "RAPID IRIDESCENT LASERS"
                         : "EXPLOSIVE ROCKETS";
-            ArcadeFeedbackUI.ShowWeapon(type.ToString(), name, read);
+            ArcadeFeedbackUI.ShowWeapon(type.ToString(), name, tint);
         }
 
         static NetworkPlayer FindBody(ulong clientId)
