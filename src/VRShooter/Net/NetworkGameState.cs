@@ -378,7 +378,7 @@ namespace VRShooter.Net
                 {
                     taker = i;
                 }
-                else if (!slot.Eliminated && slot.Lives - 1 >= 1)
+                else if (!slot.Eliminated && slot.Lives - 1 >= PlayerSeats.MinimumDonorRemainder)
                 {
                     if (giver < 0 || slot.Lives > _roundScores[giver].Lives)
                     {
