@@ -119,10 +119,10 @@ namespace VRShooter.Net
                 ConfigureAsRemote();
             }
 
-            NetworkGameState arrangement = NetworkGameState.Instance;
-            if (IsServer && arrangement != null)
+            NetworkGameState gameState = NetworkGameState.Instance;
+            if (IsServer && gameState != null)
             {
-                arrangement.EnsureRow(OwnerClientId, _displayName.Value.ToString());
+                gameState.EnsureRow(OwnerClientId, _displayName.Value.ToString());
             }
         }
 
@@ -204,10 +204,10 @@ namespace VRShooter.Net
         private void SubmitNameServerRpc(FixedString32Bytes name, ServerRpcParams rpc = default)
         {
             // The server records the sender's name in the game state's table.
-            NetworkGameState arrangement = NetworkGameState.Instance;
-            if (arrangement != null)
+            NetworkGameState gameState = NetworkGameState.Instance;
+            if (gameState != null)
             {
-                arrangement.EnsureRow(rpc.Receive.SenderClientId, name.ToString());
+                gameState.EnsureRow(rpc.Receive.SenderClientId, name.ToString());
             }
         }
 
