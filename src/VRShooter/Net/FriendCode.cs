@@ -158,10 +158,9 @@ namespace VRShooter.Net
         public static string Normalise(string code)
         {
             StringBuilder builder = new StringBuilder(CodeLength);
-            string raw = code;
-            for (int i = 0; i < raw.Length; i++)
+            for (int i = 0; i < code.Length; i++)
             {
-                char c = char.ToUpperInvariant(raw[i]);
+                char c = char.ToUpperInvariant(code[i]);
                 if (c == '-' || c == ' ' || c == '_')
                 {
                     continue;
