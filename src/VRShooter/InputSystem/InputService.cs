@@ -355,7 +355,7 @@ namespace VRShooter.InputSystem
         private void ReadJoystick(int joystick)
         {
             // For joystick 2 this builds names such as "J2Horizontal" and "J2RightStickX".
-            string prefix = "J" + joystick + "";
+            string prefix = "J" + joystick;
 
             // A missing per-joystick axis falls back to the shared axis, which reads every
             // connected pad, not just this one.
@@ -382,7 +382,7 @@ namespace VRShooter.InputSystem
         private static KeyCode PadButton(int joystick, int button)
         {
             // Per-joystick buttons are laid out contiguously from Joystick1Button0 = 350, 20 per pad.
-            return (KeyCode)(350 + (joystick - 1) * 20 + button);
+            return KeyCode.Joystick1Button0 + (joystick - 1) * 20 + button;
         }
 
         private static bool PadKey(int joystick, int button) { return Input.GetKey(PadButton(joystick, button)); }
