@@ -268,8 +268,8 @@ namespace VRShooter.Player
                     // transform, shifted by its bounds centre.
                     if (baked != null) UnityEngine.Object.Destroy(baked);
                     meshes.Add(skin.sharedMesh);
-                    Matrix4x4 skinInvert = toRoot * skin.transform.localToWorldMatrix;
-                    offsets.Add(skinInvert * Matrix4x4.Translate(-skin.sharedMesh.bounds.center));
+                    Matrix4x4 rendererToRoot = toRoot * skin.transform.localToWorldMatrix;
+                    offsets.Add(rendererToRoot * Matrix4x4.Translate(-skin.sharedMesh.bounds.center));
                 }
                 materials.Add(skin.sharedMaterials);
                 blocks.Add(CapturedBlock(skin));
@@ -1002,9 +1002,9 @@ namespace VRShooter.Player
             for (int s = 0; s < ordered.Count; s++)
             {
                 Subject subject = ordered[s];
-                bool attempt = subject.Meshes != null && subject.Meshes.Length > 0;
+                bool hasMeshes = subject.Meshes != null && subject.Meshes.Length > 0;
                 if (made >= MaxGhosts || subject.Positions.Count == 0
-                    || (subject.Template == null && !attempt))
+                    || (subject.Template == null && !hasMeshes))
                 {
                     subject.Source = null;
                     continue;
@@ -1025,7 +1025,7 @@ namespace VRShooter.Player
 
                     // A failed clone falls back to captured meshes when there are any; otherwise
                     // the subject is dropped.
-                    if (!attempt)
+                    if (!hasMeshes)
                     {
                         subject.Source = null;
                         continue;
@@ -1462,7 +1462,7 @@ namespace VRShooter.Player
 
             _camera.transform.position = eye;
             _camera.transform.rotation = Quaternion.LookRotation(
-                centre + Vector3.up * NetPlaybackSpeed - eye, Vector3.up);
+                centre + Vector3.up * 0.9f - eye, Vector3.up);
         }
 
         private void TearDown()
