@@ -34,7 +34,7 @@ namespace VRShooter.Player
         [Tooltip("Damage radius of a rocket detonation, in world units. This ONE number " +
                  "drives the OverlapSphere, the shockwave ring and the fireball, so the blast " +
                  "can be retuned without the visuals drifting off the hitbox.")]
-        public float rocketBlastRadius = 5.6f;
+        public float rocketBlastRadius = PlayerProjectile.DefaultRocketBlastRadius;
 
         [Header("Muzzles")]
         public Transform[] muzzles;            // gun tips
@@ -530,25 +530,25 @@ namespace VRShooter.Player
 
             const float ReferenceGunLength = 1.22f;
             const float MuzzleDistanceFromChest = 0.46f;
-            var weaponTexture = Resources.Load<Material>(
+            var weaponMaterial = Resources.Load<Material>(
                 "Weapons/" + weaponType + "/" + weaponType + "_URP");
             var visualRenderers = _weaponVisual.GetComponentsInChildren<Renderer>(true);
             foreach (var renderer in visualRenderers)
-                if (weaponTexture != null) renderer.sharedMaterial = weaponTexture;
+                if (weaponMaterial != null) renderer.sharedMaterial = weaponMaterial;
             // Colliders on the model are disabled so the shooter's own gun cannot block its shots
             // or the aim ray.
             foreach (var collider in _weaponVisual.GetComponentsInChildren<Collider>(true))
                 collider.enabled = false;
-            Bounds restoredBounds = CalculateLocalBounds(parent, visualRenderers);
-            if (restoredBounds.size.z > 0.001f)
-                _weaponVisual.transform.localScale *= ReferenceGunLength / restoredBounds.size.z;
+            Bounds modelBounds = CalculateLocalBounds(parent, visualRenderers);
+            if (modelBounds.size.z > 0.001f)
+                _weaponVisual.transform.localScale *= ReferenceGunLength / modelBounds.size.z;
 
             // Measure after scaling, then place the actual model bounds relative to the authored
             // chest/tray mount instead of relying on a prefab's private root pivot. The small X/Y
             // offsets keep the weapon on the player's right shoulder; Z is the model's nose.
-            restoredBounds = CalculateLocalBounds(parent, visualRenderers);
+            modelBounds = CalculateLocalBounds(parent, visualRenderers);
             _weaponVisual.transform.localPosition +=
-                new Vector3(0.13f, -0.08f, MuzzleDistanceFromChest) - restoredBounds.center;
+                new Vector3(0.13f, -0.08f, MuzzleDistanceFromChest) - modelBounds.center;
         }
 
         /// <summary>Measures actual renderer bounds in the gun holder's coordinate space.</summary>
