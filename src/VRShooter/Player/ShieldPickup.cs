@@ -113,12 +113,12 @@ namespace VRShooter.Player
             // NearestHealthTo redirects to this client's own player, so the shield never lands on
             // a remote proxy.
             PlayerHealth player = PlayerRegistry.NearestHealthTo(transform.position);
-            if (player != null) player.GrantShield(30f);
+            if (player != null) player.GrantShield(PlayerHealth.ShieldDuration);
             AudioManager.PlaySfx(AudioEvent.PowerUpCollect);
             // The banner shows only when a player was actually shielded, but the sound, score and
             // firework play either way.
             if (player != null)
-                ArcadeFeedbackUI.ShowWeapon("SHIELD", Mathf.RoundToInt(30f).ToString() + " SECONDS OF COVER", Signature);
+                ArcadeFeedbackUI.ShowWeapon("SHIELD", Mathf.RoundToInt(PlayerHealth.ShieldDuration).ToString() + " SECONDS OF COVER", Signature);
             GameManager gm = GameManager.Instance;
             if (gm != null) gm.AddScoreAt(150, transform.position + Vector3.up * 0.45f, Signature);
             MobilePixelFirework.SpawnFirework(transform.position, 0.55f);

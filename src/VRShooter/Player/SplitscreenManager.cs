@@ -21,7 +21,7 @@ namespace VRShooter.Player
         public int localPlayerCount = 1;
 
         [Tooltip("World units between player spawn points along the rail.")]
-        public float spawnSpacing = 4f;
+        public float spawnSpacing = PlayerFormation.DefaultSpacing;
 
         [Tooltip("Viewport arrangement for two players. Three or four always use quadrants.")]
         public SplitLayout twoPlayerLayout = SplitLayout.Horizontal;
