@@ -163,9 +163,9 @@ namespace VRShooter.Player
         {
             if (mat == null) return;
             // Integer tiles so the lines meet cleanly across the joints.
-            var offset = new Vector2(Mathf.Max(1f, Mathf.Round(xTiles)), 1f);
-            if (mat.HasProperty("_BaseMap")) mat.SetTextureScale("_BaseMap", offset);
-            if (mat.HasProperty("_MainTex")) mat.SetTextureScale("_MainTex", offset);
+            var tiling = new Vector2(Mathf.Max(1f, Mathf.Round(xTiles)), 1f);
+            if (mat.HasProperty("_BaseMap")) mat.SetTextureScale("_BaseMap", tiling);
+            if (mat.HasProperty("_MainTex")) mat.SetTextureScale("_MainTex", tiling);
         }
 
         private void LateUpdate()

@@ -127,7 +127,7 @@ namespace VRShooter.Player
             // Rounds pass through each other.
             if (other.GetComponentInParent<PlayerProjectile>() != null) return;
             // Other players are never damaged by player rounds.
-            if (other.GetComponentInParent<NetworkPlayer>() != null) return; // FF off at MVP
+            if (other.GetComponentInParent<NetworkPlayer>() != null) return; // FF off
             // Layers outside the hit mask are ignored without despawning the round.
             if ((_hitMask.value & (1 << other.gameObject.layer)) == 0) return;
 
@@ -196,7 +196,7 @@ namespace VRShooter.Player
                 Collider hit = hits[i];
                 if (hit == null) continue;
                 if (_owner != null && hit.transform.IsChildOf(_owner)) continue;
-                if (hit.GetComponentInParent<NetworkPlayer>() != null) continue; // FF off at MVP
+                if (hit.GetComponentInParent<NetworkPlayer>() != null) continue; // FF off
                 IDamageable damageable = hit.GetComponentInParent<IDamageable>();
                 if (damageable == null) continue;
                 Component c = damageable as Component;

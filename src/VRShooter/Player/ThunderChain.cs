@@ -118,8 +118,7 @@ namespace VRShooter.Player
                         // An id is added to the hit set when it is struck, so each owner is hit at
                         // most once per discharge, even when two nodes can both reach it.
                         if (c.transform == null || hit.Contains(c.Id)) continue;
-                        var bounds = c.bounds;
-                        Vector3 aim = bounds.center;
+                        Vector3 aim = c.bounds.center;
                         if (Vector3.Distance(node.Point, aim) > JumpRadius) continue;
                         hit.Add(c.Id);
                         targets++;
