@@ -500,7 +500,7 @@ namespace VRShooter.Core
         private void AwardLevelClearBonus()
         {
             // Each seat banks its own bonus, with more for every life it still holds.
-            for (int s = 0; s < 4; s++)
+            for (int s = 0; s < PlayerSeats.MaxSeats; s++)
             {
                 if (!_seats.IsOccupied(s)) continue;
                 // For example, level 3 with 2 lives left gives 500 * 3 + 2 * 250 = 2000 before
@@ -532,17 +532,17 @@ namespace VRShooter.Core
             // A spectating client returns above without breaking its combo; only the host and
             // offline play reset it on a hit.
             BreakCombo();
-            var mirror2 = NetworkGameState.Instance;
-            if (mirror2 != null && mirror2.IsServer)
+            var net = NetworkGameState.Instance;
+            if (net != null && net.IsServer)
             {
                 var nm = Unity.Netcode.NetworkManager.Singleton;
                 ulong who = nm != null ? nm.LocalClientId : 0UL;
                 // In a session the hit is charged to the server's own client id, not to the seat
                 // argument.
-                bool everyoneOut = mirror2.SpendLife(who);
+                bool everyoneOut = net.SpendLife(who);
                 // Copies the server's pool back into the local seats so the HUD shows the life
                 // just spent.
-                mirror2.ApplySeatsTo(_seats);
+                net.ApplySeatsTo(_seats);
                 RaiseLives();
                 if (everyoneOut) StartCoroutine(GameOverRoutine());
                 return;
@@ -568,7 +568,7 @@ namespace VRShooter.Core
         /// </summary>
         public void SetLocalSeat(int seat)
         {
-            if (seat < 0 || seat >= 4 || seat == LocalSeat) return;
+            if (seat < 0 || seat >= PlayerSeats.MaxSeats || seat == LocalSeat) return;
             LocalSeat = seat;
             _seats.EnsureSeat(seat);
             RaiseLives();
@@ -745,8 +745,7 @@ namespace VRShooter.Core
                 RevivePlayer();
             }
 
-            int level = CurrentLevelNumber;
-            BeginLevel(level);
+            BeginLevel(CurrentLevelNumber);
         }
 
         /// <summary>Replays from level 1 with the same difficulty as the previous run.</summary>
