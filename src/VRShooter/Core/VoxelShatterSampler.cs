@@ -100,9 +100,9 @@ namespace VRShooter.Core
 
             // Initial guess: about 14 cells across the largest extent.
             float g = maxExtent / 14f;
-            Dictionary<long, Color> colours0;
+            Dictionary<long, Color> colours;
             // For example, a model 2.8 units tall starts with 0.2-unit cells.
-            Dictionary<long, Vector3> cells = Sample(renders, worldToLocal, g, out colours0);
+            Dictionary<long, Vector3> cells = Sample(renders, worldToLocal, g, out colours);
             if (cells.Count == 0) return null;
 
             // Adjust grid resolution so the cell count lands near TargetCells.
@@ -117,10 +117,10 @@ namespace VRShooter.Core
                 // Keeps between 5 and 26 cells across the largest extent.
                 g = Mathf.Clamp(g * factor, maxExtent / 26f, maxExtent / 5f);
 
-                Dictionary<long, Color> colours1;
-                Dictionary<long, Vector3> cells1 = Sample(renders, worldToLocal, g, out colours1);
+                Dictionary<long, Color> resampledColours;
+                Dictionary<long, Vector3> resampled = Sample(renders, worldToLocal, g, out resampledColours);
                 // If the resample comes back empty, the first pass is kept.
-                if (cells1.Count > 0) { cells = cells1; colours0 = colours1; }
+                if (resampled.Count > 0) { cells = resampled; colours = resampledColours; }
             }
 
             // Density boost pass: probe once at a finer resolution and, if the
@@ -129,9 +129,9 @@ namespace VRShooter.Core
             if (cells.Count > 0)
             {
                 // The target is the current count times 1.25, e.g. 400 becomes 500.
-                int beforeWindow = cells.Count;
+                int baseCount = cells.Count;
                 float baseG = g;
-                float boostTarget = beforeWindow * DensityBoost;
+                float boostTarget = baseCount * DensityBoost;
 
                 // Probe on a grid finer by the square root of the boost.
                 float probeG = Mathf.Clamp(baseG / Mathf.Sqrt(DensityBoost), maxExtent / 60f, maxExtent / 5f);
@@ -145,7 +145,7 @@ namespace VRShooter.Core
                     // lands further from the target.
                     g = probeG;
                     cells = pcells;
-                    colours0 = pcolours;
+                    colours = pcolours;
 
                     // If the count is within 15% of the boosted target, one
                     // sample is enough. Otherwise compute a refined resolution
@@ -153,24 +153,24 @@ namespace VRShooter.Core
                     float slopeRange = boostTarget * 0.15f;
                     // A target of 500 accepts 425 to 575. Equal counts would give a zero slope, so
                     // that case stops at the probe.
-                    if (Mathf.Abs(pcells.Count - boostTarget) > slopeRange && pcells.Count != beforeWindow)
+                    if (Mathf.Abs(pcells.Count - boostTarget) > slopeRange && pcells.Count != baseCount)
                     {
                         // Estimate the log-log slope from two data points
                         // (count at baseG, count at probeG) and extrapolate
                         // toward the boosted target.
-                        float logProbeCount = Mathf.Log(beforeWindow);
-                        // logProbeCount above holds the count at baseG; this line takes the probe
+                        float logBaseCount = Mathf.Log(baseCount);
+                        // logBaseCount above holds the count at baseG; this line takes the probe
                         // count.
-                        float logNewCount = Mathf.Log(pcells.Count);
+                        float logProbeCount = Mathf.Log(pcells.Count);
                         float logGCurrent = Mathf.Log(1f / baseG);
                         float logGProbe = Mathf.Log(1f / probeG);
-                        float slope = (logNewCount - logProbeCount) / (logGProbe - logGCurrent);
+                        float slope = (logProbeCount - logBaseCount) / (logGProbe - logGCurrent);
                         // Rejects a flat or undefined slope before it is used as a divisor.
                         if (!float.IsNaN(slope) && !float.IsInfinity(slope) && Mathf.Abs(slope) > 0.001f)
                         {
                             // Solves log count = log base count + slope × (log(1/g) −
                             // log(1/baseG)) for the boosted target.
-                            float logGTarget = logGCurrent + (Mathf.Log(boostTarget) - logProbeCount) / slope;
+                            float logGTarget = logGCurrent + (Mathf.Log(boostTarget) - logBaseCount) / slope;
                             // Clamped to the same 5 to 60 cells-across range as the probe.
                             float refined = Mathf.Clamp(1f / Mathf.Exp(logGTarget), maxExtent / 60f, maxExtent / 5f);
                             Dictionary<long, Color> rcolours;
@@ -179,7 +179,7 @@ namespace VRShooter.Core
                             {
                                 g = refined;
                                 cells = rcells;
-                                colours0 = rcolours;
+                                colours = rcolours;
                             }
                         }
                     }
@@ -193,18 +193,18 @@ namespace VRShooter.Core
 
             // Colours are used only when every cell has one. A single bounds-filled or uncoloured
             // renderer drops colour for the whole model.
-            bool anyColoured = colours0.Count == cells.Count;
+            bool allColoured = colours.Count == cells.Count;
             Vector3[] outCells = new Vector3[cells.Count];
-            Color[] outCols = anyColoured ? new Color[cells.Count] : null;
+            Color[] outCols = allColoured ? new Color[cells.Count] : null;
             int i = 0;
             foreach (KeyValuePair<long, Vector3> kv in cells)
             {
                 outCells[i] = kv.Value;
-                if (anyColoured)
+                if (allColoured)
                 {
                     Color c;
-                    if (colours0.TryGetValue(kv.Key, out c)) outCols[i] = c;
-                    else { anyColoured = false; outCols = null; }
+                    if (colours.TryGetValue(kv.Key, out c)) outCols[i] = c;
+                    else { allColoured = false; outCols = null; }
                 }
                 i++;
             }
