@@ -109,11 +109,11 @@ namespace VRShooter.Mushrooms
             int levelNumber = level != null ? level.levelNumber : 1;
 
             // Ship the arguments the layout runs on, so every client rebuilds the same field.
-            var gs0 = NetworkGameState.Instance;
+            var gs = NetworkGameState.Instance;
             // Only the server broadcasts; clients rebuild from this message through Reform with
             // the same arguments.
-            if (gs0 != null && gs0.IsServer)
-                gs0.BroadcastMushroomField(levelNumber, (int)level.mushroomPattern, count, bounds);
+            if (gs != null && gs.IsServer)
+                gs.BroadcastMushroomField(levelNumber, (int)level.mushroomPattern, count, bounds);
 
             yield return StartCoroutine(Reform(levelNumber, level.mushroomPattern, count, bounds));
         }
