@@ -567,9 +567,9 @@ namespace VRShooter.Core
             emission.enabled = false;
             var shape = particles.shape;
             shape.enabled = false;
-            var size0 = particles.sizeOverLifetime;
-            size0.enabled = true;
-            size0.size = new ParticleSystem.MinMaxCurve(1, new AnimationCurve(
+            var sizeOverLifetime = particles.sizeOverLifetime;
+            sizeOverLifetime.enabled = true;
+            sizeOverLifetime.size = new ParticleSystem.MinMaxCurve(1, new AnimationCurve(
                 new Keyframe(0f, 0.25f), new Keyframe(0.22f, 1f),
                 new Keyframe(0.72f, 0.88f), new Keyframe(1f, 0f)));
             renderer.renderMode = ParticleSystemRenderMode.Billboard;
@@ -636,7 +636,7 @@ namespace VRShooter.Core
                 _sparkleMaterial.SetInt("_ZWrite", 0);
                 // 3000 is the transparent queue, drawn after opaque geometry and without depth
                 // writes.
-                _sparkleMaterial.renderQueue = 3000;
+                _sparkleMaterial.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
                 return _sparkleMaterial;
             }
         }
