@@ -16,7 +16,7 @@ namespace VRShooter.Core
         {
             // Every event value of 120 or more gets the same quieter volume, checked before the
             // named cases.
-            if ((int)evt >= 120) return .34f;
+            if (evt >= AudioEvent.UIHover) return .34f;
             if (evt == AudioEvent.PlayerShoot) return .28f;
             if (evt == AudioEvent.EnemyHit || evt == AudioEvent.MushroomHit) return .22f;
             return .42f;
@@ -45,7 +45,7 @@ namespace VRShooter.Core
             else if (evt == AudioEvent.ThunderChain) { start = 2100f; end = 780f; duration = .1f; noise = .66f; }
             else if (evt == AudioEvent.FireShot) { start = 700f; end = 240f; duration = .2f; noise = .5f; }
             else if (evt == AudioEvent.BossSwing) { start = 620f; end = 90f; duration = .36f; noise = .42f; }
-            else if (seed >= 120) { start = 720f; end = seed == 123 ? 190f : 980f; duration = .065f; noise = 0f; }
+            else if (evt >= AudioEvent.UIHover) { start = 720f; end = evt == AudioEvent.UIError ? 190f : 980f; duration = .065f; noise = 0f; }
             // Waveform is seed % 3: 0 is sine, 1 is square, 2 is triangle. Clips are cached, so
             // each one is built only once.
             var clip = CreateTone("Fallback_" + evt, start, end, duration, noise, seed % 3);
@@ -87,13 +87,13 @@ namespace VRShooter.Core
         {
             // Eight seconds at 22050 Hz: 32 quarter-second notes, which is four passes through the
             // 8-note table, so the loop point lines up.
-            int samples = Mathf.RoundToInt(22050 * 8);
+            int samples = Mathf.RoundToInt(SfxRate * 8);
             var data = new float[samples];
             var notes = new float[] { 130.81f, 155.56f, 196f, 233.08f, 130.81f, 174.61f, 207.65f, 155.56f };
             uint state = 0xA53C9E21;
             for (int i = 0; i < samples; i++)
             {
-                float t = i / 22050f;
+                float t = i / (float)SfxRate;
                 int note = Mathf.FloorToInt(t / .25f);
                 float within = (t % .25f) / .25f;
                 float frequency = notes[note % notes.Length];
