@@ -136,8 +136,7 @@ namespace VRShooter.Enemies
                 Mathf.Cos(f * 1.3f));
             // Strain is squared so light strain barely shows: strain 0.5 gives a quarter of
             // shakeAmplitude, about 0.08 units at 0.32.
-            Vector3 shake = Vector3.Lerp(drift, buzz, tremorMix) * shakeAmplitude * strain * strain;
-            return shake;
+            return Vector3.Lerp(drift, buzz, tremorMix) * shakeAmplitude * strain * strain;
         }
 
         /// <summary>
