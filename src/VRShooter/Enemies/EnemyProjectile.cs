@@ -191,9 +191,9 @@ namespace VRShooter.Enemies
                 float reach = hitRadius * WideHitScale;
                 // The 0.9 offset puts the centre of the sphere at chest height above the player's
                 // origin.
-                float ddy = (origin.y - (playerPos.y + 0.9f));
+                float dy = (origin.y - (playerPos.y + 0.9f));
                 // Example: hitRadius 0.85 gives a reach of about 1.32 units.
-                if (dx * dx + dz * dz + ddy * ddy > reach * reach) return false;
+                if (dx * dx + dz * dz + dy * dy > reach * reach) return false;
                 Land(health, 0f, true);
                 return true;
             }
