@@ -460,13 +460,13 @@ namespace VRShooter.Enemies
             // definition is applied.
             enemy.Initialise(def, _difficulty, _combat, _levelSpeed, _player, _levelNumber);
 
-            // The start is kept 2 units inside each side and the far edge, and falls in the back
+            // The path end is kept 2 units inside each side and the far edge, and falls in the back
             // three quarters of the roaming band's depth.
-            var start = new Vector2(
+            var end = new Vector2(
                 Random.Range(_combat.minX + 2f, _combat.maxX - 2f),
                 Random.Range(_combat.nearZ + _combat.Depth * 0.25f, _combat.farZ - 2f));
 
-            FlightPath path = PathLibrary.Build(shape, _bounds, start, squad.mirrored);
+            FlightPath path = PathLibrary.Build(shape, _bounds, end, squad.mirrored);
 
             // The lateral offset keeps each member of a pair on its own line into the field.
             enemy.BeginEntrance(path, -1, lateral, squad.speedMultiplier);
@@ -674,7 +674,7 @@ namespace VRShooter.Enemies
 
         /// <summary>
         /// Spawns a single enemy at a given position mid-level. Worms go straight into their
-        /// chase; anything else flies a straight rush path from where it appeared.
+        /// chase; anything else flies a straight rush path in to that position.
         /// </summary>
         public EnemyBase SpawnMinion(EnemyArchetype archetype, Vector3 position)
         {
@@ -701,10 +701,10 @@ namespace VRShooter.Enemies
             }
             else
             {
-                Vector2 start = new Vector2(position.x, position.z);
-                // The rush path starts at the spawn's x and z and is built against the transit
+                Vector2 end = new Vector2(position.x, position.z);
+                // The rush path ends at the spawn's x and z and is built against the transit
                 // band.
-                enemy.BeginEntrance(PathLibrary.Build(PathShape.StraightRush, _bounds, start, false), -1, 0f, 1f);
+                enemy.BeginEntrance(PathLibrary.Build(PathShape.StraightRush, _bounds, end, false), -1, 0f, 1f);
             }
 
             PublishSpawn(enemy);
