@@ -48,6 +48,9 @@ namespace VRShooter.Tests
             Assert.True(saved.invertY);
             Assert.False(saved.screenShakeEnabled);
             Assert.Equal(1, saved.controlScheme);
+            // The music volume was set while the menu's music faded in; the track ends its fade there.
+            host.Run("wait 2");
+            Assert.Equal(0.2f, AudioManager.Instance.GetComponentsInChildren<AudioSource>().Single(s => s.isPlaying && s.name.StartsWith("Music_")).volume, 3);
 
             using var again = host.Restart();
             string screen = again.Run("click OPTIONS", "screen");

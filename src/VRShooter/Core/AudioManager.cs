@@ -241,17 +241,17 @@ namespace VRShooter.Core
             float t = 0f;
             float fromStart = from != null ? from.volume : 0f;
             // With a mixer, music volume is applied in dB on the mixer, so the source fades to full.
-            float target = mixer != null ? 1f : _musicVolume;
+            float Target() => mixer != null ? 1f : _musicVolume;
             while (t < musicFadeDuration)
             {
                 // Unscaled time keeps the fade running while timeScale is 0.
                 t += Time.unscaledDeltaTime;
                 float k = Mathf.Clamp01(t / musicFadeDuration);
-                to.volume = k * target;
+                to.volume = k * Target();
                 if (from != null) from.volume = Mathf.Lerp(fromStart, 0f, k);
                 yield return null;
             }
-            to.volume = target;
+            to.volume = Target();
             if (from != null) { from.Stop(); from.volume = 0f; }
             _fadeRoutine = null;
         }
