@@ -283,6 +283,8 @@ namespace VRShooter.Tests
                 guest.Run("mouseup");
                 Until(() => !guest.Run("find Shield Bubble").Contains(": 0"), host, guest, "the shield is the guest's");
                 Assert.False(GameManager.Instance.playerTransform.GetComponent<PlayerHealth>().HasShield);
+                Assert.True(Row("BOB").TotalPoints >= 150, "the shield's points are the guest's");
+                Assert.Equal(0, Row("ALICE").TotalPoints);
 
                 // One the host takes: the guest's copy goes.
                 var forHost = ShieldPickup.Spawn(ahead + new Vector3(4f, 0f, 0f));

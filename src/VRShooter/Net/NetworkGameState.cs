@@ -700,7 +700,16 @@ namespace VRShooter.Net
             var networkPickup = crate.GetComponent<Player.INetworkPickup>();
             if (networkPickup != null)
             {
-                networkPickup.GrantToClaimant(claimant);
+                // The claimant gets the credit for the pickup's points, not the host.
+                Player.ShotCredit.Push(PlayerSlot.SeatOf(claimant), claimant);
+                try
+                {
+                    networkPickup.GrantToClaimant(claimant);
+                }
+                finally
+                {
+                    Player.ShotCredit.Pop();
+                }
             }
 
             Destroy(crate);
